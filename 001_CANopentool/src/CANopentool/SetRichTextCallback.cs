@@ -1,0 +1,9 @@
+using System.Windows.Forms;
+
+namespace CANopentool
+{
+    /// <summary>
+    /// Signature for setting rich text box text.
+    /// </summary>
+    internal delegate void SetRichTextCallback(RichTextBox richTextBox, string text);
+}
