@@ -6,17 +6,10 @@ using System.Windows.Forms;
 using System.Diagnostics;
 
 
-using Ixxat.Vci4;
-using Ixxat.Vci4.Bal;
-using Ixxat.Vci4.Bal.Can;
 
-using GlobalStuff;
 using System.Data.OleDb;
 using System.Xml.Linq;
 using System.Xml.Schema;
-using CrossFireIXCopTool;
-using vcinet;
-using SimCanCS;
 using System.Runtime.ExceptionServices;
 
 

@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using System.Linq;
 using System.Text;
 using CrossFireIXTool;
-using CrossFireIXCopTool.Properties;
 
 
 namespace CANopentool

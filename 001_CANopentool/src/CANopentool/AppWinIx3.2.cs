@@ -1,11 +1,7 @@
-using Ixxat.Vci4;
-using Ixxat.Vci4.Bal;
-using Ixxat.Vci4.Bal.Can;
 using System;
 using System.Security.Principal;
 using System.Text;
 using System.Windows.Forms;
-using TMCLSAM;
 
 namespace CANopentool
 {

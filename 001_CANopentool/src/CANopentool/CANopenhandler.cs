@@ -5,17 +5,11 @@ using System.Text;
 using System.Collections;
 using System.Threading;
 using System.Threading.Tasks;
-using Ixxat.Vci4.Bal.Can;
 using System.Xml.Serialization;
 using System.IO;
 using System.Diagnostics;
 using System.Windows.Forms;
 using CrossFireIXTool;
-using CANopentool.Util;
-using IxiCANopentool;
-using ConformanceTestWin;
-using ConformanceTestLib.Util;
-using CANControl;
 using CANopentool;
 
 namespace CANopentool
@@ -5039,7 +5033,7 @@ namespace CANopentool
                     // NULs.
                     if (toggleNegated)// Segmented transfer
                     {
-                        UInt32 c = (msgrx.data[0]) & 1;
+                        UInt32 c = (UInt32)((msgrx.data[0]) & 1);
                         UInt32 n = (UInt32)((msgrx.data[0] >> 1) & 7);
                         size += (7 - n);
                         char[] newbyte = new char[7];

@@ -59,6 +59,10 @@ namespace CANopentool
 			CommandLineOperation.Undefined;
 		
 		private static CommandLineOperations m_singleton = null;
+		
+		// The CAN bit rates, in kbit/s, of the normal bus and of the test-CAN mode.
+		public const int BAUDRATE_250_K = 250;
+		public const int BAUDRATE_1000_K = 1000;
 		private CanOpenHandler m_canOpenHandler = null;
 		
 		#endregion

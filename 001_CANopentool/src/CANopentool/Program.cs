@@ -2,10 +2,6 @@ using System;
 using System.Linq;
 using System.Windows.Forms;
 using System.Diagnostics;
-using DataBaseImpl;
-using Ixxat.Vci4;
-using BasicApp;
-using SdkImpl;
 
 namespace CANopentool
 {

@@ -1,4 +1,5 @@
 using CANopentool.Properties;
+using UpgradeStream = CANopentool.SoftwareUpgrade.UpgradeStream;
 using System;
 using System.Collections.Generic;
 using System.Linq;

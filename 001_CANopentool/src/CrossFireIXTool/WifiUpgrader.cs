@@ -2,10 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using System.IO;
-using Ixxat.Vci4;
-using Ixxat.Vci4.BalObj;
-using Ixxat.Vci4.Bal.CanMessage;
-using Ixxat.Vci4.Bal.Can;
 using CANopentool;
 using System.Threading;
 

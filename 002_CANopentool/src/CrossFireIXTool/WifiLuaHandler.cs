@@ -4,7 +4,6 @@ using System.Text;
 using CANopentool;
 using System.Threading;
 using System.IO;
-using SimCan_CS;
 using System.Windows.Forms;
 using System.Text.RegularExpressions;
 

@@ -11,7 +11,7 @@ using System.Text.RegularExpressions;
 
 namespace CANopentool
 {
-    public partial class AppWinIx1 : System.Windows.Forms.Form, System.Windows.Forms.IMessageFilter
+    public partial class AppWinIx2 : System.Windows.Forms.Form, System.Windows.Forms.IMessageFilter
     {
         public void ReceiveCallbackMon(IAsyncResult ar)
         {

@@ -11,7 +11,7 @@ using CrossFireIXTool;
 
 namespace CANopentool
 {
-  public partial class AppWinIx1 : Form
+  public partial class AppWinIx2 : Form
   {
     private void button37_Click(object sender, EventArgs e)
     {

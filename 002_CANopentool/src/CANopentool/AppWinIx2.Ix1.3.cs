@@ -1,8 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Ixxat.Vci4;
-using Ixxat.Vci4.Bal;
-using Ixxat.Vci4.Bal.Can;
 using System.Net.Sockets;
 using System.Net;
 
@@ -11,7 +8,7 @@ namespace CANopentool
     /// <summary>
     /// The main window of the Ixxat CANopen tool.
     /// </summary>
-    public partial class AppWinIx1 : Form, IMessageFilter
+    public partial class AppWinIx2 : Form, IMessageFilter
     {
         /// <summary>
         /// This value is in kbit/s if it follows the usual CAN convention, but the shown code does

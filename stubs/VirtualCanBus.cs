@@ -1,0 +1,192 @@
+// Stand-in for the CAN line behind the adapters: one in-process virtual bus that every
+// stand-in adapter (Ixxat VCI3, Ixxat VCI4, SimTecc SimCAN) and the stand-in I/O module share.
+// A frame a port sends reaches every other port, never the sender itself.
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace CanStandIns
+{
+    /// <summary>
+    /// One classic CAN frame on the virtual bus.
+    /// </summary>
+    public class VirtualFrame
+    {
+        public uint Id;
+        public byte Length;
+        public bool Rtr;
+        public byte[] Data = new byte[8];
+
+        public VirtualFrame Copy()
+        {
+            VirtualFrame copy = new VirtualFrame();
+            copy.Id = this.Id;
+            copy.Length = this.Length;
+            copy.Rtr = this.Rtr;
+            Array.Copy(this.Data, copy.Data, 8);
+            return copy;
+        }
+    }
+
+    /// <summary>
+    /// One participant of the virtual bus with its own receive queue.
+    /// </summary>
+    public class VirtualPort : IDisposable
+    {
+        private readonly Queue<VirtualFrame> m_rx = new Queue<VirtualFrame>();
+
+        public void Send(VirtualFrame frame)
+        {
+            VirtualCanBus.Deliver(this, frame);
+        }
+
+        internal void Enqueue(VirtualFrame frame)
+        {
+            lock (this.m_rx)
+            {
+                this.m_rx.Enqueue(frame.Copy());
+                Monitor.PulseAll(this.m_rx);
+            }
+        }
+
+        /// <summary>
+        /// Takes the oldest received frame; waits up to timeoutMs for one (0: does not wait).
+        /// </summary>
+        public bool Receive(out VirtualFrame frame, int timeoutMs)
+        {
+            DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            lock (this.m_rx)
+            {
+                while (this.m_rx.Count == 0)
+                {
+                    int left = (int)(end - DateTime.UtcNow).TotalMilliseconds;
+                    if (left <= 0)
+                    {
+                        frame = null;
+                        return false;
+                    }
+                    Monitor.Wait(this.m_rx, left);
+                }
+                frame = this.m_rx.Dequeue();
+                return true;
+            }
+        }
+
+        public void Dispose()
+        {
+            VirtualCanBus.Detach(this);
+        }
+    }
+
+    /// <summary>
+    /// The bus itself. The stand-in I/O module joins it when the first adapter port opens.
+    /// </summary>
+    public static class VirtualCanBus
+    {
+        private static readonly List<VirtualPort> s_ports = new List<VirtualPort>();
+
+        public static VirtualPort Attach()
+        {
+            VirtualPort port = new VirtualPort();
+            lock (s_ports)
+            {
+                s_ports.Add(port);
+            }
+            IoModule.EnsureStarted();
+            return port;
+        }
+
+        internal static VirtualPort AttachModule()
+        {
+            VirtualPort port = new VirtualPort();
+            lock (s_ports)
+            {
+                s_ports.Add(port);
+            }
+            return port;
+        }
+
+        internal static void Detach(VirtualPort port)
+        {
+            lock (s_ports)
+            {
+                s_ports.Remove(port);
+            }
+        }
+
+        internal static void Deliver(VirtualPort sender, VirtualFrame frame)
+        {
+            VirtualPort[] ports;
+            lock (s_ports)
+            {
+                ports = s_ports.ToArray();
+            }
+            foreach (VirtualPort port in ports)
+            {
+                if (port != sender)
+                {
+                    port.Enqueue(frame);
+                }
+            }
+        }
+    }
+}
+
+namespace CanStandIns
+{
+    /// <summary>
+    /// The CAN line of one stand-in adapter: frames pass only while the line is started and its
+    /// channel is active.
+    /// </summary>
+    public class AdapterLine
+    {
+        private VirtualPort m_port;
+
+        public bool Started { get; private set; }
+        public bool Active { get; set; }
+
+        public void Start()
+        {
+            if (this.m_port == null)
+            {
+                this.m_port = VirtualCanBus.Attach();
+            }
+            this.Started = true;
+        }
+
+        /// <summary>
+        /// Leaves the bus: what is sent while the line is stopped is not received.
+        /// </summary>
+        public void Stop()
+        {
+            this.Started = false;
+            if (this.m_port != null)
+            {
+                this.m_port.Dispose();
+                this.m_port = null;
+            }
+        }
+
+        public bool Send(VirtualFrame frame)
+        {
+            VirtualPort port = this.m_port;
+            if (port == null || !this.Started || !this.Active)
+            {
+                return false;
+            }
+            port.Send(frame);
+            return true;
+        }
+
+        public bool Receive(out VirtualFrame frame, int timeoutMs)
+        {
+            frame = null;
+            VirtualPort port = this.m_port;
+            if (port == null || !this.Started || !this.Active)
+            {
+                return false;
+            }
+            return port.Receive(out frame, timeoutMs);
+        }
+    }
+}
