@@ -192,18 +192,5 @@ namespace CANopentool
 
       return;
     }
-
-    /// <summary>
-    /// Limpiar los recursos que se estén utilizando.
-    /// </summary>
-    /// <param name="disposing">true si los recursos administrados se deben desechar; false en caso contrario.</param>
-    protected override void Dispose(bool disposing)
-    {
-      if (disposing && (components != null))
-      {
-        components.Dispose();
-      }
-      base.Dispose(disposing);
-    }
   }
 }
