@@ -145,7 +145,9 @@ namespace CANopentool
                 CommandLineOperations.PerformOperationsIfAny();
             }
             // Attaches to the parent console when started from one; the return value is ignored.
-            AttachConsole(ATTACH_PARENT_PROCESS);
+            // Only Windows has kernel32; elsewhere the process already writes to its terminal.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                AttachConsole(ATTACH_PARENT_PROCESS);
             RunAppWin();
         }
 
