@@ -19,5 +19,10 @@ namespace CANopentool
         static bool RefreshBootAndAppVersionsOnlyOnF5 = true;
         static bool VisitBootToReadBootVersion = true;
         static int cancounter = 0;
+        /// <summary>
+        /// Where an IX image keeps its version as a little-endian word (major version in the
+        /// highest byte), read by the FOTA page.
+        /// </summary>
+        const int IX_BIN_VERSION_OFFSET = 0x100;
     }
 }
