@@ -1147,8 +1147,8 @@ namespace CANopentool
                         break;
 
                     // Identifier 1792 carries the heartbeat or node guarding state. The top bit of
-                    // byte 0 is reported separately as T=1, and the switch compares the full byte.
-                    // So a toggled state such as 0x85 shows as "???" rather than Operational.
+                    // byte 0 (the guarding toggle bit) is reported separately as T=1, and the
+                    // state is read from the low seven bits, so 0x85 shows as Operational with T=1.
                     case 1792:
                         {
                             //NMT HearBeat
@@ -1168,7 +1168,7 @@ namespace CANopentool
                                 {
                                     var t = (0x80 & b0) >> 7;//Unclear meaning, set upon each rx of sync
                                     ownStatus = t == 0 ? ("") : ("T=1 ");
-                                    switch (b0)
+                                    switch (0x7F & b0)
                                     {
                                         case 0x00: status_txt = "Boot"; break; //END
                                         case 0x04: status_txt = "Stopped"; break; //END
