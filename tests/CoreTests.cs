@@ -44,6 +44,39 @@ namespace CANopentool.Tests
             Assert.Equal("0x080 ", ((StdCanMessage)"0x080").AsStr);
         }
 
+        [Fact]
+        public void DiagnosticRepliesMakeTheReport()
+        {
+            var replies = new Dictionary<DiagnosticReqCmd, string>
+            {
+                { DiagnosticReqCmd.NumPowerCycles, "0x559 00 00 00 8C" },
+                { DiagnosticReqCmd.NumRunningMinutes, "0x559 00 00 4E C0" },
+                { DiagnosticReqCmd.MaxTemp, "0x559 00 00 00 50" },
+                { DiagnosticReqCmd.TempInterval_3_07, "0x559 00 00 13 B0" },
+                { DiagnosticReqCmd.MinTemp, "0x559 00 00 00" },
+            };
+            var info = new DiagnosticReqInfo();
+
+            foreach (StdCanMessage request in DiagnosticReqCmdHelper.CreateTxIxRequests())
+            {
+                Assert.Equal("0x559 " + request.data[0].ToString("X2"), request.AsStr);
+                string reply;
+                if (replies.TryGetValue((DiagnosticReqCmd)request.data[0], out reply))
+                {
+                    DiagnosticReqCmdHelper.WriteRequestResult(info, request, reply);
+                }
+            }
+
+            string report = info.AsStr;
+            Assert.Contains("PowerOnCount = 140 = 70 per running week\r\n", report);
+            Assert.Contains("TimeRunning = 20160 minutes = [days=14, hours=0, minutes=0]\r\n", report);
+            Assert.Contains("Tmax = 25 °C\r\n", report);
+            // A reply shorter than four bytes is not stored.
+            Assert.Contains("Tmin = -55 °C\r\n", report);
+            Assert.Contains("TI3 = 25.0 % = 5040 minutes = [days=3, hours=12, minutes=0]\r\n", report);
+            Assert.DoesNotContain("ShutDownReason", report);
+        }
+
         // ---- CANopen frame interpretation ----
 
         [Fact]
