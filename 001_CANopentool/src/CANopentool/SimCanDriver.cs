@@ -102,14 +102,9 @@ namespace CANopentool
             // Casting through uint first means the id is widened to long without sign extension.
             // For example, an id of -1 becomes 4294967295, not -1.
             simMsg.id = (long)(uint)msg.id;
-            simMsg.data[0] = msg.data[0];
-            simMsg.data[1] = msg.data[1];
-            simMsg.data[2] = msg.data[2];
-            simMsg.data[3] = msg.data[3];
-            simMsg.data[4] = msg.data[4];
-            simMsg.data[5] = msg.data[5];
-            simMsg.data[6] = msg.data[6];
-            simMsg.data[7] = msg.data[7];
+            // Only the frame's own bytes: a short frame's data array may hold fewer than eight.
+            for (int i = 0; i < msg.length && i < msg.data.Length; ++i)
+                simMsg.data[i] = msg.data[i];
             simMsg.rmr = msg.rtr;
             // A nonzero result from CanSend is treated as success.
             return (SimCan.CanSend(hInterface, ref simMsg, (uint)msg.length, 0) != 0);

@@ -316,6 +316,34 @@ namespace CANopentool
         }
         #endregion CAN Driver Selection from Settings
 
+        #region MostRecentCanInit
+        /// <summary>
+        /// Records the parameters of the latest CAN Init, so a driver's Reset can repeat it.
+        /// </summary>
+        public static void SetMostRecentCanInit(int baudRate, uint net)
+        {
+            m_mostRecentCanInitBaudRate = baudRate;
+            m_mostRecentCanInitNet = net;
+            m_hasMostRecentCanInit = true;
+        }
+
+        /// <summary>
+        /// False until an Init was recorded; then gives its parameters, whether or not it succeeded.
+        /// </summary>
+        public static bool GetMostRecentCanInit(out int baudRate, out uint net)
+        {
+            baudRate = m_mostRecentCanInitBaudRate;
+            net = m_mostRecentCanInitNet;
+            return m_hasMostRecentCanInit;
+        }
+
+        public static bool WasMostRecentCanInitOk { get; set; }
+
+        private static int m_mostRecentCanInitBaudRate;
+        private static uint m_mostRecentCanInitNet;
+        private static bool m_hasMostRecentCanInit;
+        #endregion MostRecentCanInit
+
         #region UseAppConsole
 
         public static bool UseAppConsole
@@ -391,7 +419,7 @@ namespace CANopentool
 
             foreach(string fn in fileNames)
             {
-                fp = string.Format(@"{0}\{1}", folder, fn);
+                fp = Path.Combine(folder, fn);
 
                 if(File.Exists(fp)) return fp;
             }
@@ -406,9 +434,8 @@ namespace CANopentool
                 if(m_exeFolder == null)
                 {
                     var cbs = Assembly.GetExecutingAssembly().CodeBase;
-                    var eraseFilePrefix = cbs.Replace("file:///", "");
-                    var win = eraseFilePrefix.Replace('/', '\\');
-                    var folder = Path.GetDirectoryName(win);
+                    var exePath = new Uri(cbs).LocalPath;
+                    var folder = Path.GetDirectoryName(exePath);
 
                     
                     m_exeFolder = folder;
