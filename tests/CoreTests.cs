@@ -313,10 +313,11 @@ namespace CANopentool.Tests
             string shortText = "PowerOnCount = 12\r\nTmax = 40 °C";
             string longText = string.Join("\r\n", Enumerable.Range(1, 17).Select(i => "line " + i));
 
+            var before = Application.OpenForms.OfType<DiagResultShowForm>().ToList();
             DiagResultShowForm.ShowIt(shortText);
             DiagResultShowForm.ShowIt(longText);
 
-            var forms = Application.OpenForms.OfType<DiagResultShowForm>().ToList();
+            var forms = Application.OpenForms.OfType<DiagResultShowForm>().Except(before).ToList();
             try
             {
                 Assert.Equal(2, forms.Count);
