@@ -33,6 +33,11 @@ namespace CanStandIns
     /// </summary>
     public class VirtualPort : IDisposable
     {
+        /// <summary>
+        /// A receive FIFO that nobody reads (a channel opened again without a close) drops what
+        /// comes beyond this many frames, as a full adapter FIFO does.
+        /// </summary>
+        private const int FifoLimit = 100000;
         private readonly Queue<VirtualFrame> m_rx = new Queue<VirtualFrame>();
 
         public void Send(VirtualFrame frame)
@@ -44,6 +49,10 @@ namespace CanStandIns
         {
             lock (this.m_rx)
             {
+                if (this.m_rx.Count >= FifoLimit)
+                {
+                    return;
+                }
                 this.m_rx.Enqueue(frame.Copy());
                 Monitor.PulseAll(this.m_rx);
             }
