@@ -22,17 +22,23 @@ namespace Maximatecc.SimTecc
     {
         private static readonly Dictionary<int, AdapterLine> s_lines = new Dictionary<int, AdapterLine>();
         private static int s_nextHandle = 1;
+        private static bool s_initialized;
 
         public static void CanInit()
         {
+            lock (s_lines)
+            {
+                s_initialized = true;
+            }
         }
 
         /// <summary>
-        /// Opens a network by name and returns its handle, or 0 for an unknown name.
+        /// Opens a network by name and returns its handle, or 0 for an unknown name or while the
+        /// library is not initialized (before CanInit, after CanShutDown).
         /// </summary>
         public static int CanOpen(string netName)
         {
-            if (netName != "CAN1" && netName != "CAN2")
+            if (netName != "CAN1" && netName != "CAN2" || !s_initialized)
             {
                 return 0;
             }
@@ -56,6 +62,7 @@ namespace Maximatecc.SimTecc
                     line.Stop();
                 }
                 s_lines.Clear();
+                s_initialized = false;
             }
             return 1;
         }

@@ -1,0 +1,126 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using CanStandIns;
+using Xunit;
+
+namespace CANopentool.Tests
+{
+    public class DriverTests
+    {
+        private static uint Node
+        {
+            get
+            {
+                return (uint)IoModule.NodeId;
+            }
+        }
+
+        /// <summary>
+        /// The driver named in the settings file next to the program is the one ReInitCAN opens
+        /// (again after a reopen), and an SDO write and read go through it to the module.
+        /// </summary>
+        [Theory]
+        [InlineData("vci4", typeof(VCI4Driver), 4u)]
+        [InlineData("vci3", typeof(VCIDriver), 3u)]
+        [InlineData("sim", typeof(SimCanDriver), 9u)]
+        public void DriverChosenInSettingsFileTalksToModule(string setting, Type driverType, uint value)
+        {
+            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DriverSettings.txt");
+            string before = File.Exists(file) ? File.ReadAllText(file) : null;
+            File.WriteAllText(file, "AppConsole=0\r\nCanDriver=" + setting + "\r\n");
+            ForgetSettings();
+            CanOpenHandler handler = new CanOpenHandler();
+            try
+            {
+                handler.ReInitCAN();
+                handler.ReInitCAN();
+
+                Assert.IsType(driverType, handler.CanDriverInterface);
+                Assert.Equal(CanOpenHandler.SENDRESULT.RESULT_OK, handler.WriteData(0x6411, 3, Node, 2, value));
+                Assert.Equal(value, handler.GetSdoValue(0x6411, 3, Node));
+            }
+            finally
+            {
+                handler.Close();
+                if (before == null)
+                {
+                    File.Delete(file);
+                }
+                else
+                {
+                    File.WriteAllText(file, before);
+                }
+                ForgetSettings();
+            }
+        }
+
+        /// <summary>
+        /// VCI4Driver.Reset repeats the Init recorded last, and the line works after it.
+        /// </summary>
+        [Fact]
+        public void Vci4ResetRepeatsLastInit()
+        {
+            CanOpenHandler handler = new CanOpenHandler();
+            try
+            {
+                Assert.True(handler.Init(new VCI4Driver(), 500, 1));
+                int baudRate;
+                uint net;
+                Assert.True(EnvironmentSettings.GetMostRecentCanInit(out baudRate, out net));
+                Assert.Equal(500, baudRate);
+                Assert.Equal(1u, net);
+
+                handler.RestartCAN();
+
+                Assert.True(EnvironmentSettings.WasMostRecentCanInitOk);
+                Assert.NotNull(handler.GetSdoValue(0x1000, 0, Node));
+            }
+            finally
+            {
+                handler.Close();
+            }
+        }
+
+        /// <summary>
+        /// SimCanDriver sends the one-byte diagnostics requests on 0x559, and the answers make the
+        /// report.
+        /// </summary>
+        [Fact]
+        public void SimCanSendsShortDiagnosticsRequests()
+        {
+            CanOpenHandler handler = new CanOpenHandler();
+            try
+            {
+                Assert.True(handler.Init(new SimCanDriver(), 250, 1));
+                string report = null;
+                using (ManualResetEvent ready = new ManualResetEvent(false))
+                {
+                    handler.ReadIxDiagInfo(text =>
+                    {
+                        report = text;
+                        ready.Set();
+                    }, () => { });
+                    Assert.True(ready.WaitOne(5000));
+                }
+                Assert.Contains("PowerOnCount", report);
+            }
+            finally
+            {
+                handler.Close();
+            }
+        }
+
+        /// <summary>
+        /// EnvironmentSettings reads the file once and keeps what it found; this makes it read again.
+        /// </summary>
+        private static void ForgetSettings()
+        {
+            foreach (string field in new[] { "m_settingsDictionary", "m_canDriverSelected", "m_useAppConsole" })
+            {
+                typeof(EnvironmentSettings).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            }
+        }
+    }
+}
