@@ -78,12 +78,14 @@ namespace CanStandIns
         public void Reset()
         {
             this.m_mode = 0;
+            this.m_output.Clear();
             this.Boot();
         }
 
         /// <summary>
         /// 0x1100: 0 holds the chip in reset, 1 resets it into its present mode, 2 starts it in
         /// normal mode, 3 in programming mode. 0x1101 resets it. 0x1102 sets the serial baud index.
+        /// The controller drops what it buffered from the chip when it resets the chip.
         /// </summary>
         public void Control(ushort index, byte value)
         {
@@ -94,9 +96,11 @@ namespace CanStandIns
                     {
                         this.m_mode = value;
                     }
+                    this.m_output.Clear();
                     this.Boot();
                     break;
                 case 0x1101:
+                    this.m_output.Clear();
                     this.Boot();
                     break;
                 case 0x1102:
@@ -107,7 +111,6 @@ namespace CanStandIns
 
         private void Boot()
         {
-            this.m_output.Clear();
             this.m_frame.Clear();
             this.m_inFrame = false;
             this.m_escaped = false;
@@ -365,16 +368,11 @@ namespace CanStandIns
                 return;
             }
             this.Respond(0x04, 0, 0);
-            byte[] answer = this.m_output.ToArray();
             if (BitConverter.ToUInt32(data, 0) != 0)
             {
                 this.m_mode = 2;
             }
             this.Boot();
-            byte[] afterBoot = this.m_output.ToArray();
-            this.m_output.Clear();
-            this.Output(answer);
-            this.Output(afterBoot);
         }
 
         /// <summary>
