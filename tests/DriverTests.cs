@@ -19,7 +19,8 @@ namespace CANopentool.Tests
 
         /// <summary>
         /// The driver named in the settings file next to the program is the one ReInitCAN opens
-        /// (again after a reopen), and an SDO write and read go through it to the module.
+        /// (again after a reopen), and an SDO write and read go through it to the module (the
+        /// node id pin mask, there in the application and in the bootloader; put back after).
         /// </summary>
         [Theory]
         [InlineData("vci4", typeof(VCI4Driver), 4u)]
@@ -28,7 +29,7 @@ namespace CANopentool.Tests
         public void DriverChosenInSettingsFileTalksToModule(string setting, Type driverType, uint value)
         {
             string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DriverSettings.txt");
-            string before = File.Exists(file) ? File.ReadAllText(file) : null;
+            string fileBefore = File.Exists(file) ? File.ReadAllText(file) : null;
             File.WriteAllText(file, "AppConsole=0\r\nCanDriver=" + setting + "\r\n");
             ForgetSettings();
             CanOpenHandler handler = new CanOpenHandler();
@@ -38,19 +39,25 @@ namespace CANopentool.Tests
                 handler.ReInitCAN();
 
                 Assert.IsType(driverType, handler.CanDriverInterface);
-                Assert.Equal(CanOpenHandler.SENDRESULT.RESULT_OK, handler.WriteData(0x6411, 3, Node, 2, value));
-                Assert.Equal(value, handler.GetSdoValue(0x6411, 3, Node));
+                uint? before = handler.GetSdoValue(0x2031, 0, Node);
+                CanOpenHandler.SENDRESULT written = handler.WriteData(0x2031, 0, Node, 1, value);
+                uint? after = handler.GetSdoValue(0x2031, 0, Node);
+                handler.WriteData(0x2031, 0, Node, 1, before ?? 0);
+
+                Assert.NotNull(before);
+                Assert.Equal(CanOpenHandler.SENDRESULT.RESULT_OK, written);
+                Assert.Equal(value, after);
             }
             finally
             {
                 handler.Close();
-                if (before == null)
+                if (fileBefore == null)
                 {
                     File.Delete(file);
                 }
                 else
                 {
-                    File.WriteAllText(file, before);
+                    File.WriteAllText(file, fileBefore);
                 }
                 ForgetSettings();
             }
