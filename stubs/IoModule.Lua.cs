@@ -1,68 +1,84 @@
-// Stand-in for the Lua console of the I/O module's WiFi chip in normal mode: the start banner
-// ("powered by Lua") and the "> " prompt (">> " while a chunk is incomplete), the echo of what is
-// typed, and a small Lua 5.1 interpreter that runs each complete chunk: values, locals, closures,
-// if/while/repeat/for, arithmetic, comparison, concatenation, tables, errors with "stdin:N:" and a
-// stack traceback, a watchdog that restarts the chip on a runaway loop, and the library calls the
-// tool types (print, tostring, tonumber, type, string.upper/lower/len/sub/byte/char/rep, tmr.stop,
-// file.open/write/writeline/close/remove/format, wifi.ap.getmac, uart.on/write). Files live in
-// the chip's memory and outlast a restart; none is run at start.
+// Stand-in for the Lua console of the I/O module's WiFi chip in normal mode. A plain stand-in that
+// recognises the commands the tool types to the chip, not an interpreter: the start banner
+// ("powered by Lua") and the "> " prompt (">> " while a block or bracket is still open), the echo
+// of what is typed, tmr.stop, file.remove/open/close/format, file.writeline and file.write and names
+// set to them (w = file.writeline), string literals ("..", '..', [==[..]==]), the MAC query
+// print(string.upper(wifi.ap.getmac())), the tool's upload function _up=function(n,l,ll) ... end
+// (recognised by its text, with its file name), _up(n,l,ll), which takes the next bytes as packets
+// of l bytes (the last of ll) appended to that file and answers each with its checksum between
+// CRC markers, and name=nil. Anything else gets a Lua-style error: a call of an unknown function
+// "stdin:1: attempt to call ..." with a stack traceback, other text "stdin:1: unexpected symbol".
+// Files live in the chip's memory and outlast a restart; none is run at start.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace CanStandIns
 {
     internal sealed class LuaConsole
     {
         private const string Banner = "\r\nLua console of the WiFi chip, powered by Lua 5.1.4\r\n> ";
-        private const int StepLimit = 2000000;
-        internal const int DepthLimit = 150;
+        private const string Traceback = "\nstack traceback:\n\tstdin:1: in main chunk\n\t[C]: ?\n";
 
-        internal readonly LuaTable Globals = new LuaTable();
-        internal readonly LuaTable StringLibrary = new LuaTable();
+        private static readonly Regex CallForm = new Regex(@"^([A-Za-z_][\w.]*)\s*\((.*)\)$", RegexOptions.Singleline);
+        private static readonly Regex AliasForm = new Regex(@"^([A-Za-z_]\w*)\s*=\s*file\.(writeline|write)$");
+        private static readonly Regex NilForm = new Regex(@"^([A-Za-z_]\w*)\s*=\s*nil$");
+        private static readonly Regex UpArguments = new Regex(@"^\s*(\d+)\s*,\s*(\d+)\s*,\s*(\d+)\s*$");
+        private static readonly Regex LongString = new Regex(@"\G\[(=*)\[");
+        private static readonly Regex Word = new Regex(@"\G\w+");
+        private static readonly Regex OpenArguments = new Regex(@"^\s*(""[^""]*""|'[^']*')\s*,\s*(""[^""]*""|'[^']*')\s*$");
+
+        /// <summary>
+        /// The tool's upload function, with its white space made single spaces; the file name
+        /// (NAME here) is the one part that varies.
+        /// </summary>
+        private static readonly Regex UpDefinition = new Regex("^" + Regex.Escape(
+            "_up=function(n,l,ll) local cs = 0 local i = 0 print(\">\"..\" \") uart.on(\"data\", l, function(b) " +
+            "i = i + 1 file.open(\"NAME\",'a+') file.write(b) file.close() cs=0 for j=1, l do cs = cs + (b:byte(j)*20)%19 end " +
+            "uart.write(0,\"~~~CRC-\"..\"START~~~\"..cs..\"~~~CRC-\"..\"END~~~\") if i == n then uart.on(\"data\") end " +
+            "if i == n-1 and ll>0 then _up(1,ll,ll) end end,0) end").Replace("NAME", "([^\"]+)") + "$");
+
         private readonly WifiChip m_chip;
         private readonly StringBuilder m_line = new StringBuilder();
         private readonly StringBuilder m_chunk = new StringBuilder();
-        private readonly StringBuilder m_data = new StringBuilder();
+        private readonly Dictionary<string, bool> m_writers = new Dictionary<string, bool>();
+        private readonly List<byte> m_packet = new List<byte>();
         private bool m_lastWasCr;
-        private bool m_stopped;
-        private object m_dataHandler;
-        private int m_dataLength;
-        private int m_dataEnd = -1;
-        private bool m_dataToConsole;
         private string m_openFile;
-        private int m_steps;
-        internal int Depth;
+        private string m_upFile;
+        private int m_packetSize;
+        private int m_packets;
+        private int m_lastSize;
+        private int m_received;
 
         public LuaConsole(WifiChip chip)
         {
             this.m_chip = chip;
-            this.OpenLibraries();
             this.Write(Banner);
         }
 
+        /// <summary>
+        /// Bytes from the serial line: a packet of an upload while _up has armed one, else typed.
+        /// </summary>
         public void Input(byte[] bytes)
         {
             foreach (byte b in bytes)
             {
-                if (this.m_stopped)
+                if (this.m_packetSize > 0)
                 {
-                    return;
-                }
-                if (this.m_dataHandler != null)
-                {
-                    this.DataByte(b);
-                    if (!this.m_dataToConsole)
+                    this.m_packet.Add(b);
+                    if (this.m_packet.Count == this.m_packetSize)
                     {
-                        continue;
+                        this.Packet();
                     }
+                    continue;
                 }
                 this.ConsoleByte(b);
             }
         }
 
-        internal void Write(string text)
+        private void Write(string text)
         {
             byte[] bytes = new byte[text.Length];
             for (int i = 0; i < text.Length; i++)
@@ -70,14 +86,6 @@ namespace CanStandIns
                 bytes[i] = (byte)text[i];
             }
             this.m_chip.Output(bytes);
-        }
-
-        internal void Step()
-        {
-            if (++this.m_steps > StepLimit)
-            {
-                throw new LuaWatchdog();
-            }
         }
 
         /// <summary>
@@ -94,7 +102,9 @@ namespace CanStandIns
             this.m_lastWasCr = b == '\r';
             if (b == '\r' || b == '\n')
             {
-                this.RunLine();
+                this.m_chunk.Append(this.m_line.ToString()).Append('\n');
+                this.m_line.Clear();
+                this.RunChunk();
             }
             else
             {
@@ -102,597 +112,331 @@ namespace CanStandIns
             }
         }
 
-        private void RunLine()
+        /// <summary>
+        /// As Lua's console: an incomplete chunk waits for the next line; a chunk with a statement
+        /// of no known form runs nothing; else the statements run in turn until one fails.
+        /// </summary>
+        private void RunChunk()
         {
-            this.m_chunk.Append(this.m_line.ToString()).Append('\n');
-            this.m_line.Clear();
-            LuaBlock chunk;
-            try
-            {
-                chunk = new LuaParser(this.m_chunk.ToString()).ParseChunk();
-            }
-            catch (LuaIncomplete)
+            List<string> statements = Split(this.m_chunk.ToString());
+            if (statements == null)
             {
                 this.Write(">> ");
                 return;
             }
-            catch (LuaError e)
-            {
-                this.m_chunk.Clear();
-                this.Write(e.Message + "\n> ");
-                return;
-            }
             this.m_chunk.Clear();
-            Scope scope = new Scope(null, this);
-            this.RunProtected(() => chunk.Exec(scope));
-            if (!this.m_stopped)
+            List<Func<string>> compiled = new List<Func<string>>();
+            foreach (string statement in statements)
             {
-                this.Write("> ");
+                Func<string> run = this.Compile(statement);
+                if (run == null)
+                {
+                    this.Write("stdin:1: unexpected symbol near '" + Regex.Match(statement, @"^\w+|^\S").Value + "'\n> ");
+                    return;
+                }
+                compiled.Add(run);
             }
-        }
-
-        private void RunProtected(Action action)
-        {
-            this.m_steps = 0;
-            this.Depth = 0;
-            try
+            foreach (Func<string> run in compiled)
             {
-                action();
+                string error = run();
+                if (error != null)
+                {
+                    this.Write("stdin:1: " + error + Traceback);
+                    break;
+                }
             }
-            catch (LuaError e)
-            {
-                this.Write(e.Message + "\nstack traceback:\n\t[C]: ?\n");
-            }
-            catch (LuaReturn)
-            {
-            }
-            catch (LuaBreak)
-            {
-            }
-            catch (LuaWatchdog)
-            {
-                this.m_stopped = true;
-                this.m_chip.Restart();
-            }
+            this.Write("> ");
         }
 
         /// <summary>
-        /// uart.on("data", n, fn, 0): the handler gets every n bytes (or the bytes up to a given
-        /// character) instead of the console.
+        /// The statements of a chunk, split at ';' and after a block's closing 'end', outside
+        /// strings and brackets; null while a block, bracket or long string is still open.
         /// </summary>
-        private void DataByte(byte b)
+        private static List<string> Split(string chunk)
         {
-            this.m_data.Append((char)b);
-            bool complete = this.m_dataLength > 0 ? this.m_data.Length >= this.m_dataLength : (this.m_dataEnd < 0 || b == this.m_dataEnd);
-            if (!complete)
+            List<string> statements = new List<string>();
+            int blocks = 0;
+            int brackets = 0;
+            int start = 0;
+            for (int i = 0; i < chunk.Length; i++)
             {
-                return;
+                char c = chunk[i];
+                Match longString = LongString.Match(chunk, i);
+                if (longString.Success)
+                {
+                    int close = chunk.IndexOf("]" + longString.Groups[1].Value + "]", i + longString.Length, StringComparison.Ordinal);
+                    if (close < 0)
+                    {
+                        return null;
+                    }
+                    i = close + longString.Length - 1;
+                }
+                else if (c == '"' || c == '\'')
+                {
+                    int close = chunk.IndexOf(c, i + 1);
+                    i = close < 0 ? chunk.Length : close;
+                }
+                else if (c == '(' || c == '{' || c == '[')
+                {
+                    brackets++;
+                }
+                else if (c == ')' || c == '}' || c == ']')
+                {
+                    brackets--;
+                }
+                else if (char.IsLetter(c) || c == '_')
+                {
+                    string word = Word.Match(chunk, i).Value;
+                    i += word.Length - 1;
+                    if (word == "function" || word == "if" || word == "do" || word == "repeat")
+                    {
+                        blocks++;
+                    }
+                    else if ((word == "end" || word == "until") && --blocks == 0 && brackets == 0)
+                    {
+                        statements.Add(chunk.Substring(start, i + 1 - start));
+                        start = i + 1;
+                    }
+                }
+                else if (c == ';' && blocks == 0 && brackets == 0)
+                {
+                    statements.Add(chunk.Substring(start, i - start));
+                    start = i + 1;
+                }
             }
-            string received = this.m_data.ToString();
-            this.m_data.Clear();
-            object handler = this.m_dataHandler;
-            this.RunProtected(() => Lua.Call(handler, new List<object> { received }, null));
+            if (blocks > 0 || brackets > 0)
+            {
+                return null;
+            }
+            statements.Add(chunk.Substring(start));
+            return statements.ConvertAll(s => s.Trim()).FindAll(s => s.Length > 0);
         }
 
-        private void OpenLibraries()
+        /// <summary>
+        /// What a statement does when it runs (returning a run-time error or null); null if the
+        /// statement has none of the forms the console knows.
+        /// </summary>
+        private Func<string> Compile(string statement)
         {
-            this.Function(this.Globals, "print", a =>
+            Match match = UpDefinition.Match(Regex.Replace(statement, @"\s+", " "));
+            if (match.Success)
             {
-                StringBuilder line = new StringBuilder();
-                for (int i = 0; i < a.Count; i++)
-                {
-                    line.Append(i > 0 ? "\t" : string.Empty).Append(Lua.ToText(a[i]));
-                }
-                this.Write(line.Append('\n').ToString());
+                string name = match.Groups[1].Value;
+                return () => this.Defined(name);
+            }
+            match = AliasForm.Match(statement);
+            if (match.Success)
+            {
+                string alias = match.Groups[1].Value;
+                bool line = match.Groups[2].Value == "writeline";
+                return () => this.Set(alias, line);
+            }
+            match = NilForm.Match(statement);
+            if (match.Success)
+            {
+                string cleared = match.Groups[1].Value;
+                return () => this.Clear(cleared);
+            }
+            match = CallForm.Match(statement);
+            if (!match.Success)
+            {
                 return null;
-            });
-            this.Function(this.Globals, "tostring", a => Lua.Values(Lua.ToText(Lua.Arg(a, 0))));
-            this.Function(this.Globals, "tonumber", a => Lua.Values(Lua.ToNumber(Lua.Arg(a, 0))));
-            this.Function(this.Globals, "type", a => Lua.Values(Lua.TypeName(Lua.Arg(a, 0))));
+            }
+            string function = match.Groups[1].Value;
+            string arguments = match.Groups[2].Value.Trim();
+            string text = Literal(arguments);
+            Match open = OpenArguments.Match(arguments);
+            Match up = UpArguments.Match(arguments);
+            string mac = Regex.Replace(arguments, @"\s+", string.Empty);
+            switch (function)
+            {
+                case "tmr.stop":
+                    return Regex.IsMatch(arguments, @"^\d+$") ? () => (string)null : (Func<string>)null;
+                case "file.close":
+                    return arguments.Length == 0 ? () => this.Close() : (Func<string>)null;
+                case "file.format":
+                    return arguments.Length == 0 ? () => this.Format() : (Func<string>)null;
+                case "file.remove":
+                    return text != null ? () => this.Remove(text) : (Func<string>)null;
+                case "file.open":
+                    return open.Success ? () => this.Open(Literal(open.Groups[1].Value), Literal(open.Groups[2].Value)) : (Func<string>)null;
+                case "print":
+                    if (mac == "string.upper(wifi.ap.getmac())" || mac == "wifi.ap.getmac()")
+                    {
+                        return () => this.Print(mac.StartsWith("string.upper") ? this.m_chip.AccessPointMac.ToUpperInvariant() : this.m_chip.AccessPointMac);
+                    }
+                    return text != null ? () => this.Print(text) : (Func<string>)null;
+                case "_up":
+                    if (!up.Success)
+                    {
+                        return null;
+                    }
+                    return () => this.Up(int.Parse(up.Groups[1].Value), int.Parse(up.Groups[2].Value), int.Parse(up.Groups[3].Value));
+                case "file.writeline":
+                case "file.write":
+                    return text != null ? () => this.WriteFile(text + (function == "file.writeline" ? "\n" : string.Empty)) : (Func<string>)null;
+            }
+            return () =>
+            {
+                bool line;
+                if (this.m_writers.TryGetValue(function, out line))
+                {
+                    return text != null ? this.WriteFile(text + (line ? "\n" : string.Empty)) : "bad argument #1 to '" + function + "' (string expected)";
+                }
+                int dot = function.LastIndexOf('.');
+                return dot < 0
+                    ? "attempt to call global '" + function + "' (a nil value)"
+                    : "attempt to call field '" + function.Substring(dot + 1) + "' (a nil value)";
+            };
+        }
 
-            this.Globals.Set("string", this.StringLibrary);
-            this.Function(this.StringLibrary, "upper", a => Lua.Values(Ascii(Lua.CheckString(a, 0, "upper"), true)));
-            this.Function(this.StringLibrary, "lower", a => Lua.Values(Ascii(Lua.CheckString(a, 0, "lower"), false)));
-            this.Function(this.StringLibrary, "len", a => Lua.Values((double)Lua.CheckString(a, 0, "len").Length));
-            this.Function(this.StringLibrary, "rep", a =>
+        /// <summary>
+        /// The text of a string literal ("..", '..' or [==[..]==], no escapes); null for any
+        /// other expression.
+        /// </summary>
+        private static string Literal(string expression)
+        {
+            Match match = Regex.Match(expression, @"^(?:""([^""\\]*)""|'([^'\\]*)'|\[(=*)\[(.*)\]\3\])$", RegexOptions.Singleline);
+            if (!match.Success)
             {
-                StringBuilder repeated = new StringBuilder();
-                string s = Lua.CheckString(a, 0, "rep");
-                for (int i = 0; i < Lua.CheckNumber(a, 1, "rep"); i++)
-                {
-                    repeated.Append(s);
-                }
-                return Lua.Values(repeated.ToString());
-            });
-            this.Function(this.StringLibrary, "sub", a =>
+                return null;
+            }
+            if (match.Groups[4].Success)
             {
-                string s = Lua.CheckString(a, 0, "sub");
-                int first = StringPosition(Lua.OptNumber(a, 1, 1), s.Length);
-                int last = StringPosition(Lua.OptNumber(a, 2, -1), s.Length);
-                first = Math.Max(first, 1);
-                last = Math.Min(last, s.Length);
-                return Lua.Values(first > last ? string.Empty : s.Substring(first - 1, last - first + 1));
-            });
-            this.Function(this.StringLibrary, "byte", a =>
-            {
-                string s = Lua.CheckString(a, 0, "byte");
-                int first = StringPosition(Lua.OptNumber(a, 1, 1), s.Length);
-                int last = StringPosition(Lua.OptNumber(a, 2, first), s.Length);
-                List<object> codes = new List<object>();
-                for (int i = Math.Max(first, 1); i <= Math.Min(last, s.Length); i++)
-                {
-                    codes.Add((double)s[i - 1]);
-                }
-                return codes;
-            });
-            this.Function(this.StringLibrary, "char", a =>
-            {
-                StringBuilder s = new StringBuilder();
-                for (int i = 0; i < a.Count; i++)
-                {
-                    s.Append((char)(byte)Lua.CheckNumber(a, i, "char"));
-                }
-                return Lua.Values(s.ToString());
-            });
+                string text = match.Groups[4].Value;
+                return text.Contains("]" + match.Groups[3].Value + "]") ? null : text;
+            }
+            return match.Groups[1].Success ? match.Groups[1].Value : match.Groups[2].Value;
+        }
 
-            LuaTable tmr = new LuaTable();
-            this.Globals.Set("tmr", tmr);
-            this.Function(tmr, "stop", a => null);
+        private string Defined(string name)
+        {
+            this.m_upFile = name;
+            return null;
+        }
 
-            LuaTable file = new LuaTable();
-            this.Globals.Set("file", file);
-            this.Function(file, "open", a =>
+        private string Set(string name, bool line)
+        {
+            this.Clear(name);
+            this.m_writers[name] = line;
+            return null;
+        }
+
+        private string Clear(string name)
+        {
+            this.m_writers.Remove(name);
+            if (name == "_up")
             {
-                string name = Lua.CheckString(a, 0, "open");
-                string mode = Lua.Arg(a, 1) as string ?? "r";
-                bool exists = this.m_chip.Files.ContainsKey(name);
-                if (mode.StartsWith("r") && !exists)
-                {
-                    return null;
-                }
-                if (mode.StartsWith("w") || !exists)
-                {
-                    this.m_chip.Files[name] = new List<byte>();
-                }
-                this.m_openFile = name;
-                return Lua.Values(true);
-            });
-            this.Function(file, "write", a => this.WriteFile(Lua.CheckString(a, 0, "write")));
-            this.Function(file, "writeline", a => this.WriteFile(Lua.CheckString(a, 0, "writeline") + "\n"));
-            this.Function(file, "close", a =>
+                this.m_upFile = null;
+            }
+            return null;
+        }
+
+        private string Print(string text)
+        {
+            this.Write(text + "\n");
+            return null;
+        }
+
+        private string Format()
+        {
+            this.m_chip.Files.Clear();
+            this.m_openFile = null;
+            return this.Print("format done.");
+        }
+
+        private string Remove(string name)
+        {
+            this.m_chip.Files.Remove(name);
+            if (name == this.m_openFile)
             {
                 this.m_openFile = null;
-                return null;
-            });
-            this.Function(file, "remove", a =>
-            {
-                string name = Lua.CheckString(a, 0, "remove");
-                this.m_chip.Files.Remove(name);
-                if (name == this.m_openFile)
-                {
-                    this.m_openFile = null;
-                }
-                return null;
-            });
-            this.Function(file, "format", a =>
-            {
-                this.m_chip.Files.Clear();
-                this.m_openFile = null;
-                this.Write("format done.\n");
-                return null;
-            });
-
-            LuaTable wifi = new LuaTable();
-            LuaTable accessPoint = new LuaTable();
-            this.Globals.Set("wifi", wifi);
-            wifi.Set("ap", accessPoint);
-            this.Function(accessPoint, "getmac", a => Lua.Values(this.m_chip.AccessPointMac));
-
-            LuaTable uart = new LuaTable();
-            this.Globals.Set("uart", uart);
-            this.Function(uart, "on", a =>
-            {
-                if (Lua.CheckString(a, 0, "on") != "data")
-                {
-                    throw new LuaError("bad argument #1 to 'on' (method not supported)");
-                }
-                this.m_data.Clear();
-                this.m_dataHandler = Lua.Arg(a, 2);
-                if (this.m_dataHandler == null)
-                {
-                    return null;
-                }
-                string endChar = Lua.Arg(a, 1) as string;
-                this.m_dataEnd = endChar != null && endChar.Length > 0 ? endChar[0] : -1;
-                this.m_dataLength = endChar != null ? 0 : (int)Lua.CheckNumber(a, 1, "on");
-                this.m_dataToConsole = Lua.OptNumber(a, 3, 1) != 0;
-                return null;
-            });
-            this.Function(uart, "write", a =>
-            {
-                for (int i = 1; i < a.Count; i++)
-                {
-                    this.Write(Lua.CheckString(a, i, "write"));
-                }
-                return null;
-            });
+            }
+            return null;
         }
 
-        private List<object> WriteFile(string text)
+        /// <summary>
+        /// "r" opens a file that exists; "w"/"w+" starts it empty; "a"/"a+" makes it if missing.
+        /// </summary>
+        private string Open(string name, string mode)
         {
-            if (this.m_openFile == null)
+            bool exists = this.m_chip.Files.ContainsKey(name);
+            if (mode.StartsWith("r") && !exists)
             {
                 return null;
             }
-            List<byte> content = this.m_chip.Files[this.m_openFile];
-            foreach (char c in text)
+            if (mode.StartsWith("w") || !exists)
             {
-                content.Add((byte)c);
+                this.m_chip.Files[name] = new List<byte>();
             }
-            return Lua.Values(true);
+            this.m_openFile = name;
+            return null;
         }
 
-        private void Function(LuaTable table, string name, Func<List<object>, List<object>> body)
+        private string Close()
         {
-            table.Set(name, new LuaBuiltin(name, body));
+            this.m_openFile = null;
+            return null;
         }
 
-        private static string Ascii(string s, bool upper)
+        /// <summary>
+        /// With no file open, writing does nothing, as on the chip.
+        /// </summary>
+        private string WriteFile(string text)
         {
-            char[] chars = s.ToCharArray();
-            for (int i = 0; i < chars.Length; i++)
+            if (this.m_openFile != null)
             {
-                if (upper && chars[i] >= 'a' && chars[i] <= 'z')
+                foreach (char c in text)
                 {
-                    chars[i] = (char)(chars[i] - 32);
-                }
-                else if (!upper && chars[i] >= 'A' && chars[i] <= 'Z')
-                {
-                    chars[i] = (char)(chars[i] + 32);
-                }
-            }
-            return new string(chars);
-        }
-
-        private static int StringPosition(double position, int length)
-        {
-            int p = (int)position;
-            return p < 0 ? length + p + 1 : p;
-        }
-    }
-
-    internal sealed class LuaError : Exception
-    {
-        public LuaError(string message, bool located = false)
-            : base(message)
-        {
-            this.Located = located;
-        }
-
-        public bool Located { get; private set; }
-    }
-
-    /// <summary>
-    /// The chunk ends before it is complete: the console waits for more lines.
-    /// </summary>
-    internal sealed class LuaIncomplete : Exception
-    {
-    }
-
-    internal sealed class LuaWatchdog : Exception
-    {
-    }
-
-    internal sealed class LuaBreak : Exception
-    {
-    }
-
-    internal sealed class LuaReturn : Exception
-    {
-        public LuaReturn(List<object> values)
-        {
-            this.Values = values;
-        }
-
-        public List<object> Values { get; private set; }
-    }
-
-    internal sealed class LuaTable
-    {
-        private readonly Dictionary<object, object> m_items = new Dictionary<object, object>();
-
-        public object Get(object key)
-        {
-            object value;
-            return key != null && this.m_items.TryGetValue(key, out value) ? value : null;
-        }
-
-        public void Set(object key, object value)
-        {
-            if (key == null)
-            {
-                throw new LuaError("table index is nil");
-            }
-            if (value == null)
-            {
-                this.m_items.Remove(key);
-            }
-            else
-            {
-                this.m_items[key] = value;
-            }
-        }
-
-        public int Border()
-        {
-            int n = 0;
-            while (this.Get((double)(n + 1)) != null)
-            {
-                n++;
-            }
-            return n;
-        }
-    }
-
-    internal sealed class LuaBuiltin
-    {
-        public LuaBuiltin(string name, Func<List<object>, List<object>> body)
-        {
-            this.Name = name;
-            this.Body = body;
-        }
-
-        public string Name { get; private set; }
-        public Func<List<object>, List<object>> Body { get; private set; }
-    }
-
-    internal sealed class LuaFunction
-    {
-        public string[] Parameters;
-        public LuaBlock Body;
-        public Scope Closure;
-    }
-
-    /// <summary>
-    /// The locals of one block; a name found in none is a global.
-    /// </summary>
-    internal sealed class Scope
-    {
-        private readonly Dictionary<string, object[]> m_cells = new Dictionary<string, object[]>();
-
-        public Scope(Scope parent, LuaConsole console)
-        {
-            this.Parent = parent;
-            this.Console = console;
-        }
-
-        public Scope Parent { get; private set; }
-        public LuaConsole Console { get; private set; }
-
-        public Scope Child()
-        {
-            return new Scope(this, this.Console);
-        }
-
-        public void Declare(string name, object value)
-        {
-            this.m_cells[name] = new object[] { value };
-        }
-
-        public object[] Find(string name)
-        {
-            for (Scope scope = this; scope != null; scope = scope.Parent)
-            {
-                object[] cell;
-                if (scope.m_cells.TryGetValue(name, out cell))
-                {
-                    return cell;
+                    this.m_chip.Files[this.m_openFile].Add((byte)c);
                 }
             }
             return null;
         }
-    }
 
-    /// <summary>
-    /// Lua's rules for values: truth, conversion, arithmetic, comparison, indexing and calls.
-    /// </summary>
-    internal static class Lua
-    {
-        public static List<object> Values(params object[] values)
+        /// <summary>
+        /// _up(n,l,ll): prints "> " and takes the next bytes as n packets of l bytes.
+        /// </summary>
+        private string Up(int packets, int size, int lastSize)
         {
-            return new List<object>(values);
-        }
-
-        public static object Arg(List<object> args, int i)
-        {
-            return i < args.Count ? args[i] : null;
-        }
-
-        public static string CheckString(List<object> args, int i, string function)
-        {
-            object value = Arg(args, i);
-            if (value is double)
+            if (this.m_upFile == null)
             {
-                return ToText(value);
+                return "attempt to call global '_up' (a nil value)";
             }
-            string s = value as string;
-            if (s == null)
-            {
-                throw new LuaError(string.Format("bad argument #{0} to '{1}' (string expected, got {2})", i + 1, function, TypeName(value)));
-            }
-            return s;
-        }
-
-        public static double CheckNumber(List<object> args, int i, string function)
-        {
-            object number = ToNumber(Arg(args, i));
-            if (number == null)
-            {
-                throw new LuaError(string.Format("bad argument #{0} to '{1}' (number expected, got {2})", i + 1, function, TypeName(Arg(args, i))));
-            }
-            return (double)number;
-        }
-
-        public static double OptNumber(List<object> args, int i, double otherwise)
-        {
-            object number = ToNumber(Arg(args, i));
-            return number == null ? otherwise : (double)number;
-        }
-
-        public static bool IsTrue(object value)
-        {
-            return value != null && !(value is bool && !(bool)value);
-        }
-
-        public static string TypeName(object value)
-        {
-            if (value == null)
-            {
-                return "nil";
-            }
-            if (value is bool)
-            {
-                return "boolean";
-            }
-            if (value is double)
-            {
-                return "number";
-            }
-            if (value is string)
-            {
-                return "string";
-            }
-            if (value is LuaTable)
-            {
-                return "table";
-            }
-            return "function";
-        }
-
-        public static object ToNumber(object value)
-        {
-            if (value is double)
-            {
-                return value;
-            }
-            string s = value as string;
-            if (s == null)
-            {
-                return null;
-            }
-            s = s.Trim();
-            double number;
-            if (s.StartsWith("0x") || s.StartsWith("0X"))
-            {
-                long hex;
-                return long.TryParse(s.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out hex) ? (object)(double)hex : null;
-            }
-            return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out number) ? (object)number : null;
-        }
-
-        public static string ToText(object value)
-        {
-            if (value == null)
-            {
-                return "nil";
-            }
-            if (value is bool)
-            {
-                return (bool)value ? "true" : "false";
-            }
-            if (value is double)
-            {
-                double d = (double)value;
-                if (d == Math.Floor(d) && Math.Abs(d) < 1e15)
-                {
-                    return ((long)d).ToString(CultureInfo.InvariantCulture);
-                }
-                return d.ToString("G14", CultureInfo.InvariantCulture);
-            }
-            string s = value as string;
-            if (s != null)
-            {
-                return s;
-            }
-            return string.Format("{0}: 0x{1:x8}", TypeName(value), value.GetHashCode());
-        }
-
-        public static bool RawEquals(object a, object b)
-        {
-            if (a is double && b is double)
-            {
-                return (double)a == (double)b;
-            }
-            if (a is string && b is string)
-            {
-                return string.Equals((string)a, (string)b, StringComparison.Ordinal);
-            }
-            if (a is bool && b is bool)
-            {
-                return (bool)a == (bool)b;
-            }
-            return ReferenceEquals(a, b);
-        }
-
-        public static object Index(Scope scope, object target, object key, string description)
-        {
-            LuaTable table = target as LuaTable;
-            if (table != null)
-            {
-                return table.Get(key);
-            }
-            if (target is string)
-            {
-                return scope.Console.StringLibrary.Get(key);
-            }
-            throw new LuaError(Problem("index", description, target));
+            this.Print("> ");
+            this.m_packets = packets;
+            this.m_packetSize = size;
+            this.m_lastSize = lastSize;
+            this.m_received = 0;
+            this.m_packet.Clear();
+            return null;
         }
 
         /// <summary>
-        /// "attempt to call global 'f' (a nil value)", or without a name "attempt to call a nil value".
+        /// One packet as the upload function handles it: appended to its file, its checksum (each
+        /// byte adds (b*20)%19) sent between the CRC markers; after the n-th packet the bytes go to
+        /// the console again, after the (n-1)-th with ll > 0 _up(1,ll,ll) takes the last one.
         /// </summary>
-        public static string Problem(string action, string description, object value)
+        private void Packet()
         {
-            return description == null
-                ? string.Format("attempt to {0} a {1} value", action, TypeName(value))
-                : string.Format("attempt to {0} {1} (a {2} value)", action, description, TypeName(value));
-        }
-
-        public static List<object> Call(object function, List<object> args, string description)
-        {
-            LuaBuiltin builtin = function as LuaBuiltin;
-            if (builtin != null)
+            this.Open(this.m_upFile, "a+");
+            int sum = 0;
+            foreach (byte b in this.m_packet)
             {
-                return builtin.Body(args) ?? new List<object>();
+                this.m_chip.Files[this.m_upFile].Add(b);
+                sum += (b * 20) % 19;
             }
-            LuaFunction lua = function as LuaFunction;
-            if (lua == null)
+            this.m_packet.Clear();
+            this.Close();
+            this.Write("~~~CRC-START~~~" + sum + "~~~CRC-END~~~");
+            this.m_received++;
+            if (this.m_received == this.m_packets)
             {
-                throw new LuaError(Problem("call", description, function));
+                this.m_packetSize = 0;
             }
-            LuaConsole console = lua.Closure.Console;
-            if (++console.Depth > LuaConsole.DepthLimit)
+            if (this.m_received == this.m_packets - 1 && this.m_lastSize > 0)
             {
-                console.Depth = 0;
-                throw new LuaError("stack overflow");
-            }
-            try
-            {
-                Scope scope = lua.Closure.Child();
-                for (int i = 0; i < lua.Parameters.Length; i++)
-                {
-                    scope.Declare(lua.Parameters[i], Arg(args, i));
-                }
-                lua.Body.Exec(scope);
-                return new List<object>();
-            }
-            catch (LuaReturn r)
-            {
-                return r.Values;
-            }
-            finally
-            {
-                console.Depth--;
+                this.Up(1, this.m_lastSize, this.m_lastSize);
             }
         }
     }

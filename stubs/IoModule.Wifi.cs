@@ -172,14 +172,6 @@ namespace CanStandIns
             }
         }
 
-        /// <summary>
-        /// The Lua firmware's watchdog fired, or it asked for a restart.
-        /// </summary>
-        internal void Restart()
-        {
-            this.Boot();
-        }
-
         private void SlipByte(byte b)
         {
             if (b == 0xC0)
