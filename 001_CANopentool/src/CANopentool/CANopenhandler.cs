@@ -273,9 +273,12 @@ namespace CANopentool
             {
                 errorInfo = ex.ToString();
                 Console.WriteLine("PerformTestCanCommandLineOperations() Exception:\r\n{0}", errorInfo);
+                // A number argument that does not parse is a bad argument (2); any other
+                // exception means the command failed (1).
+                Environment_Exit(ex is FormatException || ex is OverflowException ? 2 : 1);
             }
-            // Blocks the caller until the operation marks itself ready. The success and error
-            // branches end in Environment_Exit before reaching that point.
+            // Blocks the caller until the operation marks itself ready. The success, error and
+            // exception branches end in Environment_Exit before reaching that point.
             while (false == m_commandLineOpeartionReady)
             {
                 System.Threading.Thread.Sleep(40);
@@ -332,7 +335,7 @@ namespace CANopentool
                 case CommandLineOperation.None:
                     break;
                 default:
-                    string[] cmdLineArgs = Environment.GetCommandLineArgs();
+                    string[] cmdLineArgs = CommandLineOperations.ArgvList.ToArray();
 
                     string fileName = GetArg(3, cmdLineArgs);
                     // The extension check is case-sensitive, so "FW.BIN" is rejected with exit
@@ -479,8 +482,8 @@ namespace CANopentool
                             // CodeBase is a file URI. Uri.LocalPath turns it back into a plain
                             // path and decodes escapes such as %20, so IX_MAC.txt is written next
                             // to the executable.
-                            string path_ex = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase) + "\\IX_MAC.txt";
-                            string pathNoEscapeChars_ex = (new Uri(path_ex)).LocalPath;
+                            string path_ex = (new Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase)).LocalPath;
+                            string pathNoEscapeChars_ex = Path.Combine(Path.GetDirectoryName(path_ex), "IX_MAC.txt");
                             System.IO.File.WriteAllText(pathNoEscapeChars_ex, mac);
                             // The "FAILED" text is checked before emptiness, so a failure text
                             // returns exit code 1 rather than 2.

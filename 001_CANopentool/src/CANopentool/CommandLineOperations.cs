@@ -90,8 +90,8 @@ namespace CANopentool
 			if (index < 0) { return String.Empty; }
 
 			// Environment.GetCommandLineArgs puts the executable path at index 0, so the first
-			// real argument is at index 1. The list passed to GetArg is the raw one, without the
-			// "program" insertion done by ArgvList.
+			// real argument is at index 1. The handler passes ArgvList, with "program" inserted
+			// when it was left out, so the file names are at the same index in both forms.
 			if (arguments == null) { arguments = Environment.GetCommandLineArgs(); }
 
 			int arguments_size = (arguments == null ? 0 : arguments.Length);
@@ -195,7 +195,7 @@ namespace CANopentool
 
 		
 		static IList<String> m_argvList = null;
-		private static IList<String> ArgvList
+		internal static IList<String> ArgvList
 		{
 			get {
 				if (m_argvList == null)
