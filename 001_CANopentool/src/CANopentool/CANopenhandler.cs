@@ -3880,6 +3880,7 @@ namespace CANopentool
             UInt32 lastBytesInBolk;
             UInt32 seq;
             UInt32 totalBytesSent;
+            UInt32 sentSegments = 0;
             UInt32 i;
             bool getCRCSupport = false;
             bool waiting;
@@ -4040,6 +4041,15 @@ namespace CANopentool
                                 else
                                 {
                                     waiting = false;
+                                    // The confirmation gives the number of segments per block
+                                    // from here on.
+                                    sentSegments += seq - 1;
+                                    if (sentSegments < totalBytesSent)
+                                    {
+                                        serverBlockSize = msgrx.data[2];
+                                        packets = i + (totalBytesSent - sentSegments + serverBlockSize - 1) / serverBlockSize;
+                                        lastBlockSize = (totalBytesSent - sentSegments - 1) % serverBlockSize + 1;
+                                    }
                                 }
                             }
                             else

@@ -39,13 +39,13 @@ namespace CrossFireIXTool
         private void log(String str) 
         {
             if (!DEBUG) return; // No logging
-            File.AppendAllText("C:\\Temp\\IXTool_WifiUpload.txt", str + "\r\n");
+            File.AppendAllText(Path.Combine(Path.GetTempPath(), "IXTool_WifiUpload.txt"), str + "\r\n");
         }
 
         private void log(String str, byte[] bytes, int size)
         {
             if (!DEBUG) return; // No logging
-            File.AppendAllText("C:\\Temp\\IXTool_WifiUpload.txt",  str + PrintBytes(bytes, size) + "\r\n");
+            File.AppendAllText(Path.Combine(Path.GetTempPath(), "IXTool_WifiUpload.txt"),  str + PrintBytes(bytes, size) + "\r\n");
         }
 
         /// <summary>
