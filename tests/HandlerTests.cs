@@ -19,6 +19,8 @@ namespace CANopentool.Tests
         private readonly CanOpenHandler m_handler = new CanOpenHandler();
         private readonly string m_dir = Path.Combine(Path.GetTempPath(), "HandlerTests" + Guid.NewGuid().ToString("N"));
         private readonly bool m_testCanMode = CommandLineOperations.TestCanModeForCmdLineOp;
+        private readonly bool m_traceWiFi = CanOpenHandler.TraceWiFiLoadStatus;
+        private readonly bool m_msgLogging = MessageConsoleLog.IsMsgLoggingOn;
 
         public HandlerTests()
         {
@@ -29,14 +31,19 @@ namespace CANopentool.Tests
         {
             this.m_handler.Close();
             CommandLineOperations.TestCanModeForCmdLineOp = this.m_testCanMode;
+            CanOpenHandler.TraceWiFiLoadStatus = this.m_traceWiFi;
+            MessageConsoleLog.IsMsgLoggingOn = this.m_msgLogging;
             Directory.Delete(this.m_dir, true);
         }
 
         /// <summary>
-        /// What ExecuteCommandLineCommands does before the operation, in the option's CAN mode.
+        /// What PerformOperationsIfAny and ExecuteCommandLineCommands do before the operation, in
+        /// the option's CAN mode.
         /// </summary>
         private void StartCommandLine(bool testCanMode)
         {
+            MessageConsoleLog.IsMsgLoggingOn = false;
+            CanOpenHandler.TraceWiFiLoadStatus = false;
             CommandLineOperations.TestCanModeForCmdLineOp = testCanMode;
             this.m_handler.ReInitCAN();
             this.m_handler.m_updateProgress += this.m_handler.UpdateProgressImp;
@@ -64,19 +71,36 @@ namespace CANopentool.Tests
         }
 
         /// <summary>
+        /// The built program where the build put it (the runner may load a shadow copy).
+        /// </summary>
+        private static string ProgramPath
+        {
+            get
+            {
+                return new Uri(typeof(CanOpenHandler).Assembly.CodeBase).LocalPath;
+            }
+        }
+
+        /// <summary>
         /// Runs the built program with the arguments, as from a shell; returns its exit code.
         /// </summary>
         private int RunProgram(out string output, params string[] args)
         {
-            string exe = typeof(CanOpenHandler).Assembly.Location;
+            string exe = ProgramPath;
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args));
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
             start.WorkingDirectory = this.m_dir;
             using (Process process = Process.Start(start))
             {
-                output = process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(120000), "the program did not end");
+                System.Threading.Tasks.Task<string> read = process.StandardOutput.ReadToEndAsync();
+                bool ended = process.WaitForExit(60000);
+                if (!ended)
+                {
+                    process.Kill();
+                }
+                Assert.True(ended, "the program did not end");
+                output = read.Result;
                 return process.ExitCode;
             }
         }
@@ -136,7 +160,7 @@ namespace CANopentool.Tests
         [Fact]
         public void GetMac_PrintsMacWritesFileAndExitsZero()
         {
-            string macFile = Path.Combine(Path.GetDirectoryName(typeof(CanOpenHandler).Assembly.Location), "IX_MAC.txt");
+            string macFile = Path.Combine(Path.GetDirectoryName(ProgramPath), "IX_MAC.txt");
             File.Delete(macFile);
             string output;
 
@@ -146,9 +170,18 @@ namespace CANopentool.Tests
             File.Delete(macFile);
         }
 
+        [Fact]
+        public void ProgramAppWithoutCommandWord_ExitsZero()
+        {
+            this.MakeFile("app.bin", RandomBytes(100, 5));
+            string output;
+
+            Assert.Equal(0, this.RunProgram(out output, "app app.bin"));
+        }
+
         [Theory]
         [InlineData("program app missing.bin")]
-        [InlineData("wififirmware wifi.bin fast")]
+        [InlineData("program wififirmware wifi.bin fast")]
         public void BadArgument_ExitsWithCodeTwo(string arguments)
         {
             this.MakeFile("wifi.bin", new byte[] { 1 });
