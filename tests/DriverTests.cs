@@ -80,6 +80,8 @@ namespace CANopentool.Tests
                 Assert.Equal(1u, net);
 
                 handler.RestartCAN();
+                // As the program does after a CAN init, give the handler's receive thread time to start.
+                Thread.Sleep(200);
 
                 Assert.True(EnvironmentSettings.WasMostRecentCanInitOk);
                 Assert.NotNull(handler.GetSdoValue(0x1000, 0, Node));
@@ -101,6 +103,7 @@ namespace CANopentool.Tests
             try
             {
                 Assert.True(handler.Init(new SimCanDriver(), 250, 1));
+                Thread.Sleep(200);
                 string report = null;
                 using (ManualResetEvent ready = new ManualResetEvent(false))
                 {
