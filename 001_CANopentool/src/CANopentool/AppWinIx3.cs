@@ -263,7 +263,7 @@ namespace CANopentool{
             // The upgrade page is disabled while the update runs.
             this.tabPage10.Enabled = false;
 
-            if (this.SwitchToTestCanBaudrateForSwUpdate)
+            if (SwitchToTestCanBaudrateForSwUpdate)
             {
                 this.CanBaudrate = 1000;
             }
@@ -283,12 +283,12 @@ namespace CANopentool{
 
             // Bootup auto features are turned off before the jump to the bootloader, so time-out
             // and node guarding do not act during the transfer.
-            var autofeaturesOn = this.CanOpenHandler.BootupAutoFeaturesOn;
+            var autofeaturesOn = CanOpenHandler.BootupAutoFeaturesOn;
             if (autofeaturesOn)
             {
                 //No time-out and node guarding etc.
-                this.CanOpenHandler.BootupAutoFeaturesDeactivated = false;
-                this.CanOpenHandler.BootupAutoFeaturesOn = false;
+                CanOpenHandler.BootupAutoFeaturesDeactivated = false;
+                CanOpenHandler.BootupAutoFeaturesOn = false;
             }
 
             this.JumpToBootloader();
@@ -297,7 +297,7 @@ namespace CANopentool{
             this.m_isAppSwUpdate = isAppSwUpdate;
 
             // File content validation is turned off only when the test CAN is on.
-            this.UseFileContentValidation = !this.IsTestCanOn;
+            UseFileContentValidation = !this.IsTestCanOn;
 
             // The path is saved only after the jump to the bootloader, so a run that stops at the
             // earlier checks does not trigger the repeat question next time.

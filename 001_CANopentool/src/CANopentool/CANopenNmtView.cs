@@ -214,6 +214,19 @@ namespace CANopentool
 	{
 	    	canOpenHandler = CommandRequestSource.CANopenHandler;
 		label86.Visible = false;
+		NmtNodeManagementStatePage_PerformDataGridPopulationInit();
+		// The handler reports NMT states from its receive thread; the grid is updated on this
+		// form's thread.
+		canOpenHandler.NmtStateD = NmtStateFromBus;
+		FormClosed += delegate { canOpenHandler.NmtStateD = null; };
+	}
+
+	void NmtStateFromBus(int id, int state)
+	{
+		if (IsHandleCreated)
+		{
+			BeginInvoke(new CanOpenHandler.UpdateNMTState(UpdateNMTState), id, state);
+		}
 	}
 
 	void NmtNodeManagementStatePage_Init()
