@@ -69,6 +69,7 @@ namespace CANopentool.Tests
                 this.Get<CheckBox>("checkBox1").Checked = false;
                 Assert.Equal("250", baudrate.Text);
                 Assert.True(bus.Saw(0x555, 0xAD, 0xBC));
+                this.PumpUntil(() => bus.Saw(0x701, 0x00));
             }
             Assert.Equal(1u, this.Sdo(0x2010, 0));
         }
@@ -107,12 +108,14 @@ namespace CANopentool.Tests
                 this.PumpUntil(() => this.m_messages.Contains("Firmware upgrade done") || this.m_messages.Contains("Firmware upgrade failed"), 60000);
                 Assert.Equal(new[] { "Firmware upgrade done" }, this.m_messages);
                 Assert.Equal(100, this.Get<ProgressBar>("progressBar1").Value);
+                Assert.Equal(File.ReadAllBytes(path), IoModule.ProgramData(bootloader ? 2 : 1));
                 Assert.True(this.Get<TabPage>("tabPage10").Enabled);
             }
             finally
             {
                 CanOpenHandler.BootupAutoFeaturesOn = autoFeaturesOn;
                 File.Delete(path);
+                this.RestartUnit();
             }
         }
 
@@ -142,6 +145,7 @@ namespace CANopentool.Tests
                 finally
                 {
                     File.Delete(path);
+                    this.RestartUnit();
                 }
             }
         }
@@ -186,7 +190,10 @@ namespace CANopentool.Tests
             Label status = GetField<Label>(view, "labelStatus");
             this.PumpUntil(() => status.Text == "Done");
             string serial = "SN" + DateTime.Now.Ticks % 100000;
-            info.Text = ReplaceReportValue(info.Text, "UNIT_SER", serial);
+            string report = ReplaceReportValue(info.Text, "DATA", "1");
+            report = ReplaceReportValue(report, "PCB_ART", "C000141-23");
+            report = ReplaceReportValue(report, "CAN", "1");
+            info.Text = ReplaceReportValue(report, "UNIT_SERIAL", serial);
 
             GetField<Button>(view, "buttonWrite").PerformClick();
             this.PumpUntil(() => status.Text == "Done");
@@ -194,6 +201,7 @@ namespace CANopentool.Tests
             GetField<Button>(view, "buttonRead").PerformClick();
             this.PumpUntil(() => status.Text == "Done");
             Assert.Contains(serial, info.Text);
+            Assert.Empty(this.m_messages);
         }
 
         [Fact]
@@ -219,12 +227,14 @@ namespace CANopentool.Tests
         [Fact]
         public void Calibration_VoltageCurrentAndModes()
         {
+            this.Get<CheckBox>("checkBox1").Checked = true;
             this.ShowPage("tabPageCalibration");
-            this.Get<Button>("button3").PerformClick();
-            this.Get<Button>("button7").PerformClick();
-            this.Get<Button>("button4").PerformClick();
+            foreach (string button in new[] { "button3", "button7", "button4" })
+            {
+                this.Get<Button>(button).PerformClick();
+                this.PumpUntil(() => this.Get<TabPage>("tabPageCalibration").Enabled, 60000);
+            }
             RichTextBox log = this.Get<RichTextBox>("richTextBox1");
-            this.PumpUntil(() => this.Get<TabPage>("tabPageCalibration").Enabled, 120000);
             Assert.Equal(new[]
             {
                 "Calibration 0-10 V: OK", "Calibration 0-32 V: OK",
@@ -236,6 +246,12 @@ namespace CANopentool.Tests
             Assert.Equal(3, this.Handler.GetAnalogMode(8));
             this.Get<Button>("button9").PerformClick();
             Assert.Equal(1, this.Handler.GetDigitalMode(4));
+            for (int input = 1; input <= 8; input++)
+            {
+                this.Handler.SetAnalogMode(input, 0);
+                this.Handler.SetDigitalMode(input, 0);
+            }
+            this.Get<CheckBox>("checkBox1").Checked = false;
         }
 
         [Fact]
@@ -266,6 +282,8 @@ namespace CANopentool.Tests
             this.Get<Button>("button6Inp").PerformClick();
             Assert.StartsWith("0x", this.Get<TextBox>("textBox34Inp").Text);
             Assert.Empty(this.m_messages);
+            this.WriteAll(0x2000, 14, 1, 0);
+            this.WriteAll(0x2001, 14, 1, 0);
         }
 
         [Fact]
@@ -315,6 +333,12 @@ namespace CANopentool.Tests
                 Assert.Equal(new[] { "01 01", "80 01", "00 20", "01 20" }, bus.Frames(0x000));
             }
             Assert.Empty(this.m_messages);
+            this.WriteAll(0x2002, 8, 1, 0);
+            this.WriteAll(0x2003, 8, 2, 200);
+            this.WriteAll(0x2004, 8, 2, 100);
+            this.WriteAll(0x2006, 8, 2, 100);
+            this.WriteAll(0x2007, 8, 1, 10);
+            this.WriteAll(0x6411, 8, 2, 0);
         }
 
         [Fact]
@@ -324,6 +348,8 @@ namespace CANopentool.Tests
             Form view = this.WaitForForm("CANopenNmtView");
             DataGridView grid = GetField<DataGridView>(view, "dataGridView3");
             Func<string> state = () => (string)grid.Rows[0].Cells[1].Value;
+            // The unit reports its state by heartbeat, every 100 ms.
+            Assert.True(this.Handler.SetSdoValue(0x1017, 0, 1, 100));
 
             GetField<Button>(view, "NMTOPButton").PerformClick();
             this.PumpUntil(() => state() == "Operational");
@@ -336,6 +362,7 @@ namespace CANopentool.Tests
             GetField<Button>(view, "NMTResetCommButton").PerformClick();
             this.PumpUntil(() => (string)grid.Rows[0].Cells[2].Value == "2");
             Assert.Equal(127, grid.Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow));
+            Assert.True(this.Handler.SetSdoValue(0x1017, 0, 1, 0));
         }
 
         #region Helpers
@@ -435,6 +462,29 @@ namespace CANopentool.Tests
             uint? value = this.Handler.GetSdoValue(index, subIndex, CommandRequestSource.IdInUi);
             Assert.True(value.HasValue, string.Format("no answer for 0x{0:X4}:{1}", index, subIndex));
             return value.Value;
+        }
+
+        /// <summary>
+        /// Puts a test's changes to the unit's objects back to the unit's defaults.
+        /// </summary>
+        private void WriteAll(uint index, uint lastSubIndex, uint size, uint value)
+        {
+            for (uint subIndex = 1; subIndex <= lastSubIndex; subIndex++)
+            {
+                Assert.Equal(CanOpenHandler.SENDRESULT.RESULT_OK, this.Handler.WriteData(index, subIndex, 1, size, value));
+            }
+        }
+
+        /// <summary>
+        /// An NMT reset brings the unit back from its bootloader into its application.
+        /// </summary>
+        private void RestartUnit()
+        {
+            using (BusSniffer bus = new BusSniffer())
+            {
+                this.Handler.PerformMasterCommand(1, CANopenMasterCmd.ResetNode);
+                this.PumpUntil(() => bus.Saw(0x701, 0x00));
+            }
         }
 
         private static string ReplaceReportValue(string report, string name, string value)

@@ -551,12 +551,12 @@ namespace CANopentool
 
         private void IX_CalibrationPage_Calibration_0_10V_Click()
         {
-            this.RunCalibration("Calibration 0-10 V", () => this.canOpenHandler.Calibrate10V(CalibrationRef10V));
+            this.RunCalibrations(Calibration("Calibration 0-10 V", () => this.canOpenHandler.Calibrate10V(CalibrationRef10V)));
         }
 
         private void IX_CalibrationPage_Calibration_0_32V_Click()
         {
-            this.RunCalibration("Calibration 0-32 V", () => this.canOpenHandler.Calibrate32V(CalibrationRef32V));
+            this.RunCalibrations(Calibration("Calibration 0-32 V", () => this.canOpenHandler.Calibrate32V(CalibrationRef32V)));
         }
 
         private void IX_CalibrationPage_CurrentCalibrationInputs_1_4_ToDo_Click()
@@ -603,52 +603,52 @@ namespace CANopentool
 
         private void RunCurrentCalibration(int firstInput, int lastInput)
         {
+            List<KeyValuePair<string, Func<bool>>> calibrations = new List<KeyValuePair<string, Func<bool>>>();
             for (int input = firstInput; input <= lastInput; input++)
             {
                 int calibratedInput = input;
-                this.RunCalibration("Current calibration input " + input, () => this.canOpenHandler.CalibrateCurr(CalibrationRefCurrent, calibratedInput));
+                calibrations.Add(Calibration("Current calibration input " + input, () => this.canOpenHandler.CalibrateCurr(CalibrationRefCurrent, calibratedInput)));
             }
+            this.RunCalibrations(calibrations.ToArray());
+        }
+
+        private static KeyValuePair<string, Func<bool>> Calibration(string name, Func<bool> calibrate)
+        {
+            return new KeyValuePair<string, Func<bool>>(name, calibrate);
         }
 
         /// <summary>
-        /// A calibration takes seconds: it runs on a pool task, one at a time in the order asked,
-        /// with the page disabled until the last one ends. Each result goes to the log.
+        /// A calibration takes seconds: they run in order on a pool task, with the page disabled
+        /// until the last one ends. Each result goes to the log.
         /// </summary>
-        private void RunCalibration(string name, Func<bool> calibration)
+        private void RunCalibrations(params KeyValuePair<string, Func<bool>>[] calibrations)
         {
             this.tabPageCalibration.Enabled = false;
-            this.m_calibrationCount++;
-            this.m_calibrationTask = this.m_calibrationTask.ContinueWith(previous =>
+            Task.Run(() =>
             {
-                this.BeginTestCanVisitInvoke(true);
-                bool ok = calibration();
-                this.BeginTestCanVisitInvoke(false);
-                this.BeginInvoke(new Action<string, bool>(this.CalibrationDone), name, ok);
+                this.Invoke(new Action(this.BeginTestCanVisit));
+                foreach (KeyValuePair<string, Func<bool>> calibration in calibrations)
+                {
+                    // A fresh temporary interface holds only readings sent after this
+                    // calibration's reference, not those queued during the one before.
+                    this.canOpenHandler.TerminateCanTemp();
+                    bool ok = calibration.Value();
+                    this.BeginInvoke(new Action<string>(this.AddCalibrationText), calibration.Key + (ok ? ": OK" : ": FAILED"));
+                }
+                this.Invoke(new Action(this.EndTestCanVisit));
+                this.BeginInvoke(new Action(this.CalibrationsDone));
             });
         }
 
-        private void BeginTestCanVisitInvoke(bool begin)
+        private void CalibrationsDone()
         {
-            this.Invoke(begin ? new Action(this.BeginTestCanVisit) : new Action(this.EndTestCanVisit));
-        }
-
-        private void CalibrationDone(string name, bool ok)
-        {
-            this.AddCalibrationText(name + (ok ? ": OK" : ": FAILED"));
-            this.m_calibrationCount--;
-            if (this.m_calibrationCount == 0)
-            {
-                this.tabPageCalibration.Enabled = true;
-            }
+            this.tabPageCalibration.Enabled = true;
         }
 
         private void AddCalibrationText(string text)
         {
             this.richTextBox1.AppendText(text + "\r\n");
         }
-
-        private Task m_calibrationTask = Task.FromResult(true);
-        private int m_calibrationCount;
 
         #endregion Calibration page
     }
