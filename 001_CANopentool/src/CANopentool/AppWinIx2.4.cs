@@ -932,6 +932,8 @@ namespace CANopentool
             BackgroundWorker worker = (BackgroundWorker)sender;
             while (!worker.CancellationPending)
             {
+                // Read on a fresh temporary interface, so the values are the latest ones.
+                this.canOpenHandler.TerminateCanTemp();
                 StdCanMessage msg1;
                 StdCanMessage msg2;
                 this.canOpenHandler.GetMessageIX(out msg1, out msg2);
@@ -992,6 +994,7 @@ namespace CANopentool
             bool ok = true;
             for (int input = first; input <= last; input++)
             {
+                this.canOpenHandler.TerminateCanTemp();
                 ok &= this.canOpenHandler.CalibrateCurr(CalibrationReferenceCurrent, input);
             }
             return ok;
@@ -1033,6 +1036,8 @@ namespace CANopentool
             this.AppendCalibrationText(name + " ...");
             Task.Run(() =>
             {
+                // A fresh temporary interface holds only the readings sent after the reference.
+                this.canOpenHandler.TerminateCanTemp();
                 bool ok = calibrate();
                 this.AppendCalibrationText(name + (ok ? " OK" : " FAILED"));
             });
