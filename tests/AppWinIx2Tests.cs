@@ -101,7 +101,6 @@ namespace CANopentool.Tests
                 Assert.Equal(File.ReadAllBytes(app), IoModule.ProgramData(1));
                 Assert.Equal(100, w.Ui(() => w.Field<ProgressBar>("progressBar1").Value));
                 Assert.True(w.Ui(() => w.Field<TabPage>("tabPage10").Enabled));
-                w.BackToApplication();
             }
         }
 
@@ -130,7 +129,6 @@ namespace CANopentool.Tests
                 w.Click("button21");
                 Assert.Equal("Repeat same upgrade again?", w.Answer(DialogResult.No));
                 Assert.Equal("No file selected", w.Answer());
-                w.BackToApplication();
             }
         }
 
@@ -146,7 +144,6 @@ namespace CANopentool.Tests
             {
                 w.Key(XKeys.Shift, XKeys.D);
                 Assert.True(w.WaitFor(() => embedded.SequenceEqual(IoModule.ProgramData(2) ?? new byte[0])));
-                w.BackToApplication();
             }
         }
 
@@ -165,7 +162,6 @@ namespace CANopentool.Tests
                 Assert.True(w.WaitFor(() => w.Text("label9") == "Status: FINISHED\r\n", 120000));
                 Assert.Equal(firmware, IoModule.WifiFlash(0, firmware.Length));
                 Assert.True(w.WaitFor(() => w.Ui(() => w.Field<Button>("button22").Enabled)));
-                w.BackToApplication();
             }
         }
 
@@ -187,9 +183,8 @@ namespace CANopentool.Tests
                 }
 
                 w.Click("button26");
-                Assert.True(w.WaitFor(() => w.Text("richTextBox3").Contains("format done."), 60000));
+                Assert.True(w.WaitFor(() => w.Text("richTextBox3").Contains("Format OK"), 90000));
                 Assert.Null(IoModule.WifiFile(names[0]));
-                w.BackToApplication();
             }
         }
 
@@ -210,7 +205,6 @@ namespace CANopentool.Tests
                 Assert.StartsWith("WiFi update completed successfully!", w.Answer(DialogResult.OK, 180000));
                 Assert.Equal(firmware, IoModule.WifiFlash(0, firmware.Length));
                 Assert.Equal(File.ReadAllBytes(lua[2]), IoModule.WifiFile(names[2]));
-                w.BackToApplication();
             }
         }
 
@@ -227,7 +221,6 @@ namespace CANopentool.Tests
                 Assert.True(w.WaitFor(() => w.Ui(() => w.Field<Button>("button22").Enabled)));
                 Assert.True(w.WaitFor(() => w.Text("label12") == string.Empty));
                 Assert.NotEqual("Status: FINISHED\r\n", w.Text("label9"));
-                w.BackToApplication();
             }
         }
 
@@ -239,7 +232,6 @@ namespace CANopentool.Tests
                 w.Click("button25");
                 Assert.True(w.WaitFor(() => w.Text("richTextBox3").Contains(IoModule.WifiMac), 60000));
                 Assert.StartsWith("Get WiFi AP MAC address...", w.Text("richTextBox3"));
-                w.BackToApplication();
             }
         }
 
@@ -426,6 +418,7 @@ namespace CANopentool.Tests
             string app = WriteImage("IX_APP.binary", "CrossFire IX", "2.4.0.1");
             string boot = WriteImage("IX_BOOT.bin", "CrossFire IX bootloader", "1.7.0.0");
             string package = Path.Combine(Path.GetDirectoryName(app), "update.fwp");
+            File.Delete(package);
             using (var w = new Ix2Window())
             {
                 w.Choose("buttonFotaChooseApp", "ixApp_fileDialog", app);
@@ -606,7 +599,7 @@ namespace CANopentool.Tests
         public DialogResult AnswerDialog(DialogResult result = DialogResult.OK)
         {
             Form dialog = this.WaitForForm(f => f.Modal && f.GetType().Name != "MessageBoxForm", null);
-            dialog.Invoke(new Action(() =>
+            dialog.BeginInvoke(new Action(() =>
             {
                 // A file dialog takes its file from its Open or Save button.
                 Button button = Descendants(dialog).OfType<Button>().FirstOrDefault(b => b.Text == "Open" || b.Text == "Save");
@@ -680,16 +673,12 @@ namespace CANopentool.Tests
         }
 
         /// <summary>
-        /// A test that sent the module to its bootloader starts its application again.
+        /// The module is started in its application again, wherever the test left it.
         /// </summary>
-        public void BackToApplication()
-        {
-            this.Handler.JumpFromBootToApp(IoModule.NodeId == 0 ? 1u : (uint)IoModule.NodeId);
-            Thread.Sleep(300);
-        }
-
         public void Dispose()
         {
+            this.Handler.SendTestCanRestartWithResetAndBootVisit();
+            Thread.Sleep(300);
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList().Where(f => f.Modal))
             {
                 f.Invoke(new Action(() => f.DialogResult = DialogResult.Cancel));

@@ -799,16 +799,22 @@ namespace CANopentool
         }
 
         /// <summary>
-        /// From any thread; from another one the text is set later on the window's thread, so a
-        /// thread that waits for the window never blocks on it.
+        /// From any thread, the text is set in turn on the window's thread: a thread the window
+        /// waits for never blocks on it, and a text set after such a thread ended is not
+        /// overwritten by one that thread queued before.
         /// </summary>
         private void SetLabelText(Label label, string text)
         {
-            if (label.InvokeRequired)
+            if (!label.IsHandleCreated)
             {
-                label.BeginInvoke(new SetLabelTextCallback(this.SetLabelText), label, text);
+                label.Text = text;
                 return;
             }
+            label.BeginInvoke(new SetLabelTextCallback(SetLabelTextNow), label, text);
+        }
+
+        private static void SetLabelTextNow(Label label, string text)
+        {
             label.Text = text;
         }
 
