@@ -129,6 +129,14 @@ namespace CANopentool.Tests
                 w.Click("button21");
                 Assert.Equal("Repeat same upgrade again?", w.Answer(DialogResult.No));
                 Assert.Equal("No file selected", w.Answer());
+
+                // The WiFi file fields: empty, and a file with nothing in it.
+                w.Click("button22");
+                Assert.Equal("No file selected", w.Answer());
+                w.SetText("textBox6", WriteFile("empty.bin", new byte[0]));
+                w.Click("button22");
+                Assert.Equal("Empty file", w.Answer());
+                Assert.True(w.Ui(() => w.Field<Button>("button22").Enabled));
             }
         }
 
