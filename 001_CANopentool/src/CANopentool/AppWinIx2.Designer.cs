@@ -891,7 +891,6 @@ namespace CANopentool
             this.ClientSize = new Size(920, 660);
             this.Name = "AppWinIx2";
             this.Text = "IX CANopen tool";
-            this.KeyPreview = true;
             this.Controls.Add(NewCaption("CAN driver", 8, 12));
             this.Controls.Add(NewCaption("Baud rate", 180, 12));
             this.Controls.Add(NewCaption("Node id", 424, 12));
