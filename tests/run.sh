@@ -2,6 +2,6 @@
 # Builds the program and its tests, then runs the tests under Mono on a virtual display.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-dotnet build tests/CANopentool.Tests.csproj -nologo -v q ${BUILD_ARGS:-}
+dotnet build tests/CANopentool.Tests.csproj -nologo -v q
 runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48" -name xunit.console.exe | head -n 1)
 MONO_IOMAP=all xvfb-run -a -s "-screen 0 1280x1024x24" mono "$runner" tests/bin/Debug/net48/CANopentool.Tests.dll -parallel none "$@"
