@@ -36,6 +36,8 @@ namespace CanStandIns
                     }
                     s_device = new IoModuleDevice(nodeId);
                     s_device.Start();
+                    // The unit's WiFi side on the bench is powered until the bench supply switches it.
+                    WifiMonitorSender.Powered = true;
                 }
             }
         }
