@@ -65,7 +65,8 @@ namespace CANopentool
             CommandRequestSource.IdInUi = this.DeviceIdCANopen;
             this.canOpenHandler.m_updateProgress += this.OnUpdateProgress;
 
-            this.comboBox1.SelectedIndex = this.comboBox1.Items.IndexOf(CanDriverName(EnvironmentSettings.CanDriverSelected));
+            // The driver combo lists the drivers in CanDriverSelected order.
+            this.comboBox1.SelectedIndex = (int)EnvironmentSettings.CanDriverSelected;
             this.CanBaudrate = 250;
             this.comboBox6Inp.SelectedIndex = 0;
             this.comboBox5Inp.SelectedIndex = 0;
@@ -155,19 +156,6 @@ namespace CANopentool
         #endregion Load and closing
 
         #region CAN connection
-
-        private static string CanDriverName(CanDriverSelected driver)
-        {
-            switch (driver)
-            {
-                case CanDriverSelected.IxxatVci4:
-                    return "VCI4";
-                case CanDriverSelected.SimCan:
-                    return "SimCan";
-                default:
-                    return "VCI3";
-            }
-        }
 
         private CanDriverInterface CreateCanDriver()
         {
