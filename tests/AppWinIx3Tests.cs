@@ -243,9 +243,9 @@ namespace CANopentool.Tests
             }, log.Lines.Where(l => l != "").ToArray());
 
             this.Get<Button>("button8").PerformClick();
-            Assert.Equal(3, this.Handler.GetAnalogMode(8));
+            Assert.Equal(7, this.Handler.GetAnalogMode(8));
             this.Get<Button>("button9").PerformClick();
-            Assert.Equal(1, this.Handler.GetDigitalMode(4));
+            Assert.Equal(2, this.Handler.GetDigitalMode(4));
             for (int input = 1; input <= 8; input++)
             {
                 this.Handler.SetAnalogMode(input, 0);

@@ -45,14 +45,14 @@ namespace CANopentool
         /// µA for the current inputs.
         /// </summary>
         private const UInt16 CalibrationRef10V = 10000;
-        private const UInt16 CalibrationRef32V = 30000;
+        private const UInt16 CalibrationRef32V = 32000;
         private const UInt16 CalibrationRefCurrent = 20000;
         /// <summary>
-        /// The modes the calibration page sets: analog inputs 1-8 as 4-20 mA inputs, digital
-        /// ports 1-4 as digital inputs 0-12 V.
+        /// The modes the calibration page sets, as in AppWinIx2: analog inputs 1-8 at 0-32 V,
+        /// digital ports 1-4 as digital inputs 0-24 V.
         /// </summary>
-        private const int CalibrationAnalogMode = 3;
-        private const int CalibrationDigitalMode = 1;
+        private const int CalibrationAnalogMode = 7;
+        private const int CalibrationDigitalMode = 2;
 
         #endregion Fields
 
