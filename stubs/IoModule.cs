@@ -36,8 +36,8 @@ namespace CanStandIns
                     }
                     s_device = new IoModuleDevice(nodeId);
                     s_device.Start();
-                    // The unit's WiFi side on the bench is powered until the bench supply switches it.
-                    WifiMonitorSender.Powered = true;
+                    // The unit's WiFi side is powered with it.
+                    WifiMonitorSender.Start();
                 }
             }
         }
@@ -528,16 +528,21 @@ namespace CanStandIns
                     this.Send(0x209, this.m_frequencyModes);
                     break;
                 case 0x203:
-                    this.Send(0x203, 0, 0, 0, 0);
+                    // A digital input reads high above half its mode's nominal voltage (10 V, 22 V).
+                    byte[] levels = new byte[4];
+                    for (int i = 0; i < 4; i++)
+                    {
+                        int nominal = this.m_digitalModes[i] == 1 ? 10000 : this.m_digitalModes[i] == 2 ? 22000 : 0;
+                        levels[i] = (byte)(nominal > 0 && this.m_analogIn[i] * 2 > nominal ? 1 : 0);
+                    }
+                    this.Send(0x203, levels);
                     break;
                 case 0x206:
+                    // No pulses reach the frequency inputs: no edges counted, 0 Hz.
                     this.Send(0x206, 0, 0);
                     break;
                 case 0x207:
-                    byte[] frequencies = new byte[8];
-                    Array.Copy(BitConverter.GetBytes(0f), 0, frequencies, 0, 4);
-                    Array.Copy(BitConverter.GetBytes(0f), 0, frequencies, 4, 4);
-                    this.Send(0x207, frequencies);
+                    this.Send(0x207, new byte[8]);
                     break;
                 case 0x106:
                 case 0x107:

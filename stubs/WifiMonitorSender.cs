@@ -1,5 +1,5 @@
 // Stand-in for the device side of the WiFi current monitor (the WiFi I/O unit measuring its eight
-// input currents): while it is powered and has booted, it sends a measurement datagram every
+// input currents): powered with the I/O module stand-in, it sends a measurement datagram every
 // 100 ms by UDP to 127.0.0.1:7777, in the layout the tool reads (AppWinIx2.ByteArrayToWifiMeasureData).
 using System;
 using System.Net.Sockets;
@@ -23,41 +23,20 @@ namespace CanStandIns
         private static readonly object s_lock = new object();
         private static readonly ushort[] s_inputCurrents = new ushort[8];
         private static Thread s_thread;
-        private static volatile bool s_powered;
-        private static DateTime s_poweredAt;
         private static int s_sequence;
 
         /// <summary>
-        /// Time from power-on to the first datagram.
+        /// Powers the unit: from then on it sends a measurement every 100 ms.
         /// </summary>
-        public static int BootMilliseconds = 500;
-
-        public static int DatagramsSent { get; private set; }
-
-        /// <summary>
-        /// The supply output: the unit sends only while it is on.
-        /// </summary>
-        public static bool Powered
+        public static void Start()
         {
-            get
+            lock (s_lock)
             {
-                return s_powered;
-            }
-            set
-            {
-                lock (s_lock)
+                if (s_thread == null)
                 {
-                    if (value && !s_powered)
-                    {
-                        s_poweredAt = DateTime.UtcNow;
-                    }
-                    s_powered = value;
-                    if (s_thread == null)
-                    {
-                        s_thread = new Thread(Run);
-                        s_thread.IsBackground = true;
-                        s_thread.Start();
-                    }
+                    s_thread = new Thread(Run);
+                    s_thread.IsBackground = true;
+                    s_thread.Start();
                 }
             }
         }
@@ -78,7 +57,7 @@ namespace CanStandIns
         /// sequence number, the digital inputs and the open-collector status as bit masks over the
         /// inputs, all little-endian.
         /// </summary>
-        public static byte[] BuildFrame(int sequence)
+        private static byte[] BuildFrame(int sequence)
         {
             byte[] frame = new byte[FrameLength];
             PutUInt16(frame, 0, Header);
@@ -120,13 +99,8 @@ namespace CanStandIns
                 while (true)
                 {
                     Thread.Sleep(100);
-                    if (!s_powered || (DateTime.UtcNow - s_poweredAt).TotalMilliseconds < BootMilliseconds)
-                    {
-                        continue;
-                    }
                     byte[] frame = BuildFrame(s_sequence++);
                     client.Send(frame, frame.Length, "127.0.0.1", Port);
-                    DatagramsSent++;
                 }
             }
         }

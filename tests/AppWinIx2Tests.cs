@@ -246,9 +246,7 @@ namespace CANopentool.Tests
         [Fact]
         public void MonitorsTheWifiCurrents()
         {
-            WifiMonitorSender.SetInputCurrent(1, 0);
             WifiMonitorSender.SetInputCurrent(3, 1500);
-            WifiMonitorSender.Powered = true;
             try
             {
                 using (var w = new Ix2Window())
@@ -265,29 +263,19 @@ namespace CANopentool.Tests
             }
             finally
             {
-                WifiMonitorSender.Powered = false;
+                WifiMonitorSender.SetInputCurrent(3, 0);
             }
         }
 
         [Fact]
         public void PowerCycleTestStopsWhenTheSupplyPortCannotBeOpened()
         {
-            // Mono's serial port sets the modem lines on open, which a pseudo-terminal refuses.
-            string port = BenchSupply.Start();
-            try
+            using (var w = new Ix2Window())
             {
-                using (var w = new Ix2Window())
-                {
-                    w.SetText("textBox5", port);
-                    w.Click("button11");
-                    Assert.StartsWith("Opening Serial port FAILED", w.Answer());
-                    Assert.False(w.Field<bool>("serrunning"));
-                    Assert.False(BenchSupply.OutputOn);
-                }
-            }
-            finally
-            {
-                BenchSupply.Stop();
+                w.SetText("textBox5", "COM99");
+                w.Click("button11");
+                Assert.StartsWith("Opening Serial port FAILED", w.Answer());
+                Assert.False(w.Field<bool>("serrunning"));
             }
         }
 

@@ -96,7 +96,6 @@ namespace CANopentool.Tests
         [InlineData(true)]
         public void FirmwareUpgrade_FromChosenBinWithProgressAndVersion(bool bootloader)
         {
-            bool autoFeaturesOn = CanOpenHandler.BootupAutoFeaturesOn;
             string path = WriteBin(bootloader, "2.3.4.5");
             try
             {
@@ -110,10 +109,10 @@ namespace CANopentool.Tests
                 Assert.Equal(100, this.Get<ProgressBar>("progressBar1").Value);
                 Assert.Equal(File.ReadAllBytes(path), IoModule.ProgramData(bootloader ? 2 : 1));
                 Assert.True(this.Get<TabPage>("tabPage10").Enabled);
+                Assert.True(CanOpenHandler.BootupAutoFeaturesOn);
             }
             finally
             {
-                CanOpenHandler.BootupAutoFeaturesOn = autoFeaturesOn;
                 File.Delete(path);
                 this.RestartUnit();
             }
@@ -139,7 +138,7 @@ namespace CANopentool.Tests
                     this.Get<Button>("button23").PerformClick();
                     this.Get<Button>("button21").PerformClick();
                     this.PumpUntil(() => this.m_messages.Count == 3);
-                    Assert.Equal("The file is not a application binary", this.m_messages[2]);
+                    Assert.Equal("The file is not an application binary", this.m_messages[2]);
                     Assert.False(bus.Saw(0x601, 0xC6));
                 }
                 finally

@@ -504,6 +504,8 @@ namespace CANopentool
         private void SwUpdateDone(SwUpgradeResult result)
         {
             this.tabPage10.Enabled = true;
+            // The bootup auto features, turned off for the transfer, are on again.
+            CanOpenHandler.BootupAutoFeaturesOn = true;
             string text;
             switch (result)
             {
@@ -511,7 +513,7 @@ namespace CANopentool
                     text = "Firmware upgrade done";
                     break;
                 case SwUpgradeResult.BinFileNotOk:
-                    text = "The file is not a " + (this.m_isBootSwUpdate ? "bootloader" : "application") + " binary";
+                    text = (this.m_isBootSwUpdate ? "The file is not a bootloader" : "The file is not an application") + " binary";
                     break;
                 default:
                     text = "Firmware upgrade failed";
