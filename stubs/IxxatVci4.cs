@@ -245,66 +245,28 @@ namespace Ixxat.Vci4.Bal.Can
         }
     }
 
-    internal class StandInCanControl : ICanControl
+    internal class StandInCanControl : AdapterControl, ICanControl
     {
-        private readonly AdapterLine m_line;
-
         public StandInCanControl(AdapterLine line)
+            : base(line)
         {
-            this.m_line = line;
         }
 
         public void InitLine(CanOperatingModes mode, CanBitrate bitrate)
         {
-            this.m_line.Stop();
+            this.Line.Stop();
         }
 
         public void SetAccFilter(CanFilter select, uint code, uint mask)
         {
         }
-
-        public void StartLine()
-        {
-            this.m_line.Start();
-        }
-
-        public void StopLine()
-        {
-            this.m_line.Stop();
-        }
-
-        public void ResetLine()
-        {
-            this.m_line.Stop();
-        }
-
-        public void Dispose()
-        {
-            this.m_line.Stop();
-        }
     }
 
-    internal class StandInCanChannel : ICanChannel, ICanMessageReader, ICanMessageWriter
+    internal class StandInCanChannel : AdapterChannel, ICanChannel, ICanMessageReader, ICanMessageWriter
     {
-        private readonly AdapterLine m_line;
-
         public StandInCanChannel(AdapterLine line)
+            : base(line)
         {
-            this.m_line = line;
-        }
-
-        public void Initialize(ushort rxFifoSize, ushort txFifoSize, bool exclusive)
-        {
-        }
-
-        public void Activate()
-        {
-            this.m_line.Active = true;
-        }
-
-        public void Deactivate()
-        {
-            this.m_line.Active = false;
         }
 
         public ICanMessageReader GetMessageReader()
@@ -321,7 +283,7 @@ namespace Ixxat.Vci4.Bal.Can
         {
             msg = null;
             VirtualFrame frame;
-            if (!this.m_line.Receive(out frame, 0))
+            if (!this.Line.Receive(out frame, 0))
             {
                 return false;
             }
@@ -348,12 +310,7 @@ namespace Ixxat.Vci4.Bal.Can
             {
                 frame.Data[i] = msg[i];
             }
-            return this.m_line.Send(frame);
-        }
-
-        public void Dispose()
-        {
-            this.m_line.Active = false;
+            return this.Line.Send(frame);
         }
     }
 }

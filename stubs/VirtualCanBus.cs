@@ -198,4 +198,70 @@ namespace CanStandIns
             return port.Receive(out frame, timeoutMs);
         }
     }
+
+    /// <summary>
+    /// The control socket of a stand-in adapter: starts and stops its line. The vendor stand-ins add
+    /// the members whose types are their own.
+    /// </summary>
+    public class AdapterControl : IDisposable
+    {
+        protected readonly AdapterLine Line;
+
+        public AdapterControl(AdapterLine line)
+        {
+            this.Line = line;
+        }
+
+        public void StartLine()
+        {
+            this.Line.Start();
+        }
+
+        public void StopLine()
+        {
+            this.Line.Stop();
+        }
+
+        public void ResetLine()
+        {
+            this.Line.Stop();
+        }
+
+        public void Dispose()
+        {
+            this.Line.Stop();
+        }
+    }
+
+    /// <summary>
+    /// The message channel of a stand-in adapter: frames pass while it is active.
+    /// </summary>
+    public class AdapterChannel : IDisposable
+    {
+        protected readonly AdapterLine Line;
+
+        public AdapterChannel(AdapterLine line)
+        {
+            this.Line = line;
+        }
+
+        public void Initialize(ushort rxFifoSize, ushort txFifoSize, bool exclusive)
+        {
+        }
+
+        public void Activate()
+        {
+            this.Line.Active = true;
+        }
+
+        public void Deactivate()
+        {
+            this.Line.Active = false;
+        }
+
+        public void Dispose()
+        {
+            this.Line.Active = false;
+        }
+    }
 }
