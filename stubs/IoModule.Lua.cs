@@ -16,34 +16,39 @@ using System.Text.RegularExpressions;
 
 namespace CanStandIns
 {
-    internal sealed class LuaConsole
+    /// <summary>
+    /// A statement of the console as it runs: returns a run-time error, or null.
+    /// </summary>
+    internal delegate string LuaStatement();
+
+    internal class LuaConsole
     {
         private const string Banner = "\r\nLua console of the WiFi chip, powered by Lua 5.1.4\r\n> ";
         private const string Traceback = "\nstack traceback:\n\tstdin:1: in main chunk\n\t[C]: ?\n";
 
-        private static readonly Regex CallForm = new Regex(@"^([A-Za-z_][\w.]*)\s*\((.*)\)$", RegexOptions.Singleline);
-        private static readonly Regex AliasForm = new Regex(@"^([A-Za-z_]\w*)\s*=\s*file\.(writeline|write)$");
-        private static readonly Regex NilForm = new Regex(@"^([A-Za-z_]\w*)\s*=\s*nil$");
-        private static readonly Regex UpArguments = new Regex(@"^\s*(\d+)\s*,\s*(\d+)\s*,\s*(\d+)\s*$");
-        private static readonly Regex LongString = new Regex(@"\G\[(=*)\[");
-        private static readonly Regex Word = new Regex(@"\G\w+");
-        private static readonly Regex OpenArguments = new Regex(@"^\s*(""[^""]*""|'[^']*')\s*,\s*(""[^""]*""|'[^']*')\s*$");
+        private static Regex CallForm = new Regex(@"^([A-Za-z_][\w.]*)\s*\((.*)\)$", RegexOptions.Singleline);
+        private static Regex AliasForm = new Regex(@"^([A-Za-z_]\w*)\s*=\s*file\.(writeline|write)$");
+        private static Regex NilForm = new Regex(@"^([A-Za-z_]\w*)\s*=\s*nil$");
+        private static Regex UpArguments = new Regex(@"^\s*(\d+)\s*,\s*(\d+)\s*,\s*(\d+)\s*$");
+        private static Regex LongString = new Regex(@"\G\[(=*)\[");
+        private static Regex Word = new Regex(@"\G\w+");
+        private static Regex OpenArguments = new Regex(@"^\s*(""[^""]*""|'[^']*')\s*,\s*(""[^""]*""|'[^']*')\s*$");
 
         /// <summary>
         /// The tool's upload function, with its white space made single spaces; the file name
         /// (NAME here) is the one part that varies.
         /// </summary>
-        private static readonly Regex UpDefinition = new Regex("^" + Regex.Escape(
+        private static Regex UpDefinition = new Regex("^" + Regex.Escape(
             "_up=function(n,l,ll) local cs = 0 local i = 0 print(\">\"..\" \") uart.on(\"data\", l, function(b) " +
             "i = i + 1 file.open(\"NAME\",'a+') file.write(b) file.close() cs=0 for j=1, l do cs = cs + (b:byte(j)*20)%19 end " +
             "uart.write(0,\"~~~CRC-\"..\"START~~~\"..cs..\"~~~CRC-\"..\"END~~~\") if i == n then uart.on(\"data\") end " +
             "if i == n-1 and ll>0 then _up(1,ll,ll) end end,0) end").Replace("NAME", "([^\"]+)") + "$");
 
-        private readonly WifiChip m_chip;
-        private readonly StringBuilder m_line = new StringBuilder();
-        private readonly StringBuilder m_chunk = new StringBuilder();
-        private readonly Dictionary<string, bool> m_writers = new Dictionary<string, bool>();
-        private readonly List<byte> m_packet = new List<byte>();
+        private WifiChip m_chip;
+        private StringBuilder m_line = new StringBuilder();
+        private StringBuilder m_chunk = new StringBuilder();
+        private Dictionary<string, bool> m_writers = new Dictionary<string, bool>();
+        private List<byte> m_packet = new List<byte>();
         private bool m_lastWasCr;
         private string m_openFile;
         private string m_upFile;
@@ -125,10 +130,10 @@ namespace CanStandIns
                 return;
             }
             this.m_chunk.Clear();
-            List<Func<string>> compiled = new List<Func<string>>();
+            List<LuaStatement> compiled = new List<LuaStatement>();
             foreach (string statement in statements)
             {
-                Func<string> run = this.Compile(statement);
+                LuaStatement run = this.Compile(statement);
                 if (run == null)
                 {
                     this.Write("stdin:1: unexpected symbol near '" + Regex.Match(statement, @"^\w+|^\S").Value + "'\n> ");
@@ -136,7 +141,7 @@ namespace CanStandIns
                 }
                 compiled.Add(run);
             }
-            foreach (Func<string> run in compiled)
+            foreach (LuaStatement run in compiled)
             {
                 string error = run();
                 if (error != null)
@@ -216,7 +221,7 @@ namespace CanStandIns
         /// What a statement does when it runs (returning a run-time error or null); null if the
         /// statement has none of the forms the console knows.
         /// </summary>
-        private Func<string> Compile(string statement)
+        private LuaStatement Compile(string statement)
         {
             Match match = UpDefinition.Match(Regex.Replace(statement, @"\s+", " "));
             if (match.Success)
@@ -251,21 +256,21 @@ namespace CanStandIns
             switch (function)
             {
                 case "tmr.stop":
-                    return Regex.IsMatch(arguments, @"^\d+$") ? () => (string)null : (Func<string>)null;
+                    return Regex.IsMatch(arguments, @"^\d+$") ? () => (string)null : (LuaStatement)null;
                 case "file.close":
-                    return arguments.Length == 0 ? () => this.Close() : (Func<string>)null;
+                    return arguments.Length == 0 ? () => this.Close() : (LuaStatement)null;
                 case "file.format":
-                    return arguments.Length == 0 ? () => this.Format() : (Func<string>)null;
+                    return arguments.Length == 0 ? () => this.Format() : (LuaStatement)null;
                 case "file.remove":
-                    return text != null ? () => this.Remove(text) : (Func<string>)null;
+                    return text != null ? () => this.Remove(text) : (LuaStatement)null;
                 case "file.open":
-                    return open.Success ? () => this.Open(Literal(open.Groups[1].Value), Literal(open.Groups[2].Value)) : (Func<string>)null;
+                    return open.Success ? () => this.Open(Literal(open.Groups[1].Value), Literal(open.Groups[2].Value)) : (LuaStatement)null;
                 case "print":
                     if (mac == "string.upper(wifi.ap.getmac())" || mac == "wifi.ap.getmac()")
                     {
                         return () => this.Print(mac.StartsWith("string.upper") ? this.m_chip.AccessPointMac.ToUpperInvariant() : this.m_chip.AccessPointMac);
                     }
-                    return text != null ? () => this.Print(text) : (Func<string>)null;
+                    return text != null ? () => this.Print(text) : (LuaStatement)null;
                 case "_up":
                     if (!up.Success)
                     {
@@ -274,7 +279,7 @@ namespace CanStandIns
                     return () => this.Up(int.Parse(up.Groups[1].Value), int.Parse(up.Groups[2].Value), int.Parse(up.Groups[3].Value));
                 case "file.writeline":
                 case "file.write":
-                    return text != null ? () => this.WriteFile(text + (function == "file.writeline" ? "\n" : string.Empty)) : (Func<string>)null;
+                    return text != null ? () => this.WriteFile(text + (function == "file.writeline" ? "\n" : string.Empty)) : (LuaStatement)null;
             }
             return () =>
             {

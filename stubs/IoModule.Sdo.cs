@@ -10,9 +10,19 @@ using System.Text;
 namespace CanStandIns
 {
     /// <summary>
+    /// Computes an object's value on a read.
+    /// </summary>
+    internal delegate byte[] OdEntryRead();
+
+    /// <summary>
+    /// Acts on a value written to an object; returns an abort code, or 0 to store it.
+    /// </summary>
+    internal delegate uint OdEntryWritten(byte[] value);
+
+    /// <summary>
     /// One object of the dictionary.
     /// </summary>
-    internal sealed class OdEntry
+    internal class OdEntry
     {
         public ushort Index;
         public byte Sub;
@@ -31,15 +41,15 @@ namespace CanStandIns
         /// <summary>
         /// Computes the value on a read while nothing was written.
         /// </summary>
-        public Func<byte[]> Read;
+        public OdEntryRead Read;
 
         /// <summary>
         /// Acts on a written value; returns an abort code, or 0 to store it.
         /// </summary>
-        public Func<byte[], uint> Written;
+        public OdEntryWritten Written;
     }
 
-    internal sealed partial class IoModuleDevice
+    internal partial class IoModuleDevice
     {
         private const uint AppVersion = 0x02030007;
         private const uint BootVersion = 0x01060002;
@@ -66,8 +76,8 @@ namespace CanStandIns
             BlockEnd,
         }
 
-        private readonly Dictionary<uint, OdEntry> m_od = new Dictionary<uint, OdEntry>();
-        private readonly List<byte> m_transfer = new List<byte>();
+        private Dictionary<uint, OdEntry> m_od = new Dictionary<uint, OdEntry>();
+        private List<byte> m_transfer = new List<byte>();
         private SdoState m_sdoState;
         private OdEntry m_sdoEntry;
         private long m_sdoLastFrame;
@@ -520,7 +530,7 @@ namespace CanStandIns
             return entry;
         }
 
-        private OdEntry AddComputed(ushort index, byte sub, int size, Func<byte[]> read)
+        private OdEntry AddComputed(ushort index, byte sub, int size, OdEntryRead read)
         {
             OdEntry entry = this.Add(index, sub, size, 0, true);
             entry.Value = null;
@@ -629,7 +639,7 @@ namespace CanStandIns
                 this.Wifi.Input(v);
                 return 0;
             };
-            foreach (OdEntry entry in new[] { wifi, this.m_od[Key(0x1F50, 1)], this.m_od[Key(0x1F50, 2)] })
+            foreach (OdEntry entry in new OdEntry[] { wifi, this.m_od[Key(0x1F50, 1)], this.m_od[Key(0x1F50, 2)] })
             {
                 entry.InApplication = false;
                 entry.InBootloader = true;

@@ -10,7 +10,7 @@ using System.Collections.Generic;
 
 namespace CanStandIns
 {
-    internal sealed class WifiChip
+    internal class WifiChip
     {
         /// <summary>
         /// What the controller buffers from the chip; more is lost.
@@ -25,11 +25,11 @@ namespace CanStandIns
             Lua,
         }
 
-        internal readonly Dictionary<string, List<byte>> Files = new Dictionary<string, List<byte>>();
-        private readonly Queue<byte> m_output = new Queue<byte>();
-        private readonly byte[] m_stationMac = { 0x18, 0xFE, 0x34, 0xA1, 0xB2, 0xC3 };
-        private readonly Dictionary<uint, uint> m_registers = new Dictionary<uint, uint>();
-        private readonly List<byte> m_frame = new List<byte>();
+        internal Dictionary<string, List<byte>> Files = new Dictionary<string, List<byte>>();
+        private Queue<byte> m_output = new Queue<byte>();
+        private byte[] m_stationMac = { 0x18, 0xFE, 0x34, 0xA1, 0xB2, 0xC3 };
+        private Dictionary<uint, uint> m_registers = new Dictionary<uint, uint>();
+        private List<byte> m_frame = new List<byte>();
         private byte[] m_flash;
         private byte m_mode;
         private byte m_baudIndex;

@@ -6,7 +6,8 @@
 // versions, FRAM on 0x219/0x21A) and the WiFi chip behind object 0x1F50 sub 3. The SDO server and
 // object dictionary are in IoModule.Sdo.cs, the WiFi chip in IoModule.Wifi.cs and its Lua console in
 // IoModule.Lua.cs. The module is node 1 unless the environment variable IOMODULE_NODE_ID names
-// another.
+// another. Its CAN runs at the rate stored in object 0x2011 (250 kbit/s at first), at 1000 kbit/s
+// in test CAN. With IOMODULE_TEST_CAN=1 it starts in its test-CAN program, as on a production rig.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -19,14 +20,14 @@ namespace CanStandIns
     /// </summary>
     public static class IoModule
     {
-        private static readonly object s_lock = new object();
-        private static IoModuleDevice s_device;
+        private static object m_lock = new object();
+        private static IoModuleDevice m_device;
 
         public static void EnsureStarted()
         {
-            lock (s_lock)
+            lock (m_lock)
             {
-                if (s_device == null)
+                if (m_device == null)
                 {
                     byte nodeId;
                     string setting = Environment.GetEnvironmentVariable("IOMODULE_NODE_ID");
@@ -34,8 +35,8 @@ namespace CanStandIns
                     {
                         nodeId = 1;
                     }
-                    s_device = new IoModuleDevice(nodeId);
-                    s_device.Start();
+                    m_device = new IoModuleDevice(nodeId, Environment.GetEnvironmentVariable("IOMODULE_TEST_CAN") == "1");
+                    m_device.Start();
                     // The unit's WiFi side is powered with it.
                     WifiMonitorSender.Start();
                 }
@@ -47,7 +48,7 @@ namespace CanStandIns
             get
             {
                 EnsureStarted();
-                return s_device;
+                return m_device;
             }
         }
 
@@ -128,7 +129,7 @@ namespace CanStandIns
         TestCan,
     }
 
-    internal sealed partial class IoModuleDevice
+    internal partial class IoModuleDevice
     {
         private const byte NmtBootUp = 0x00;
         private const byte NmtStopped = 0x04;
@@ -141,20 +142,26 @@ namespace CanStandIns
         private const int RestartMs = 50;
         private const int TestCanValuesIntervalMs = 100;
         private const int FramSize = 16 * 1024 / 2;
+        private const int TestCanBitRate = 1000;
 
-        internal readonly object Sync = new object();
-        internal readonly WifiChip Wifi = new WifiChip();
-        internal readonly Dictionary<int, byte[]> ProgramData = new Dictionary<int, byte[]>();
+        /// <summary>
+        /// The bit rates in kbit/s of the indexes object 0x2011 stores.
+        /// </summary>
+        private static int[] BitRates = { 1000, 800, 500, 250, 125, 100, 50, 20, 10 };
 
-        private readonly VirtualPort m_port;
-        private readonly Stopwatch m_clock = Stopwatch.StartNew();
-        private readonly byte m_pinNodeId;
-        private readonly byte[] m_fram = new byte[FramSize];
-        private readonly int[] m_temperatures = { 25, 27, 24 };
-        private readonly ushort[] m_analogIn = new ushort[14];
-        private readonly byte[] m_analogModes = new byte[8];
-        private readonly byte[] m_digitalModes = new byte[4];
-        private readonly byte[] m_frequencyModes = new byte[2];
+        internal object Sync = new object();
+        internal WifiChip Wifi = new WifiChip();
+        internal Dictionary<int, byte[]> ProgramData = new Dictionary<int, byte[]>();
+
+        private VirtualPort m_port;
+        private Stopwatch m_clock = Stopwatch.StartNew();
+        private byte m_pinNodeId;
+        private byte[] m_fram = new byte[FramSize];
+        private int[] m_temperatures = { 25, 27, 24 };
+        private ushort[] m_analogIn = new ushort[14];
+        private byte[] m_analogModes = new byte[8];
+        private byte[] m_digitalModes = new byte[4];
+        private byte[] m_frequencyModes = new byte[2];
         private Firmware m_firmware = Firmware.Application;
         private byte m_nmtState = NmtPreOperational;
         private long m_restartAt = -1;
@@ -165,13 +172,19 @@ namespace CanStandIns
         private bool m_guardToggle;
         private uint m_restartCount = 1;
         private uint m_lastShutdownReason;
+        private bool m_onTestCanBus;
 
-        public IoModuleDevice(byte nodeId)
+        public IoModuleDevice(byte nodeId, bool onTestCan)
         {
             this.m_pinNodeId = nodeId;
             this.NodeId = nodeId;
             this.m_port = VirtualCanBus.AttachModule();
             this.BuildObjectDictionary();
+            if (onTestCan)
+            {
+                this.m_firmware = Firmware.TestCan;
+            }
+            this.TakeBitRate();
         }
 
         internal byte NodeId { get; private set; }
@@ -306,6 +319,7 @@ namespace CanStandIns
                 this.m_restartAt = -1;
                 this.m_firmware = this.m_restartInto;
                 this.NodeId = this.ConfiguredNodeId();
+                this.TakeBitRate();
                 this.m_nmtState = NmtPreOperational;
                 this.m_guardToggle = false;
                 if (this.m_restartSendsBootUp)
@@ -333,6 +347,20 @@ namespace CanStandIns
                 this.Send(0x700u + this.NodeId, this.m_nmtState);
                 this.m_nextHeartbeat = now + heartbeatMs;
             }
+        }
+
+        /// <summary>
+        /// The rate the controller starts its CAN at: test CAN's in the test-CAN program and in a
+        /// bootloader started from there (an upgrade over test CAN), else the stored rate (0x2011),
+        /// so a written rate takes effect with the next restart.
+        /// </summary>
+        private void TakeBitRate()
+        {
+            if (this.m_firmware != Firmware.Bootloader)
+            {
+                this.m_onTestCanBus = this.m_firmware == Firmware.TestCan;
+            }
+            this.m_port.BitRate = this.m_onTestCanBus ? TestCanBitRate : BitRates[this.ReadUInt(0x2011, 0)];
         }
 
         private byte[] BigEndianValues(int first)

@@ -68,7 +68,7 @@ namespace Ixxat.Vci3.Bal
     /// </summary>
     internal class StandInBal : IBalObject
     {
-        private readonly AdapterLine m_line = new AdapterLine();
+        private AdapterLine m_line = new AdapterLine();
 
         public object OpenSocket(byte portNo, Type socketType)
         {
@@ -159,7 +159,7 @@ namespace Ixxat.Vci3.Bal.Can
     /// </summary>
     public class CanMessage
     {
-        private readonly byte[] m_data = new byte[8];
+        private byte[] m_data = new byte[8];
 
         public uint TimeStamp { get; set; }
         public uint Identifier { get; set; }
@@ -218,6 +218,7 @@ namespace Ixxat.Vci3.Bal.Can
         public void InitLine(CanOperatingModes mode, CanBitrate bitrate)
         {
             this.Line.Stop();
+            this.Line.SetBitTiming(bitrate.Btr0, bitrate.Btr1);
         }
 
         public void SetAccFilter(CanFilter select, uint code, uint mask)

@@ -12,11 +12,11 @@ namespace Ixxat.Vci4
 
     public static class VciServer
     {
-        private static readonly IVciServer s_server = new StandInVciServer();
+        private static IVciServer m_server = new StandInVciServer();
 
         public static IVciServer Instance()
         {
-            return s_server;
+            return m_server;
         }
     }
 
@@ -228,7 +228,7 @@ namespace Ixxat.Vci4.Bal.Can
 
     internal class StandInCanMessage : ICanMessage
     {
-        private readonly byte[] m_data = new byte[8];
+        private byte[] m_data = new byte[8];
 
         public uint TimeStamp { get; set; }
         public uint Identifier { get; set; }
@@ -255,6 +255,7 @@ namespace Ixxat.Vci4.Bal.Can
         public void InitLine(CanOperatingModes mode, CanBitrate bitrate)
         {
             this.Line.Stop();
+            this.Line.SetBitTiming(bitrate.Btr0, bitrate.Btr1);
         }
 
         public void SetAccFilter(CanFilter select, uint code, uint mask)

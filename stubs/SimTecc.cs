@@ -1,6 +1,7 @@
 // Stand-in for the SimTecc SimCAN library (Maximatecc.SimTecc): only the members the tool calls.
 // Its networks CAN1 and CAN2 are the in-process virtual bus; CanReceive waits up to its timeout and
-// CanShutDown closes every open network, as the real library does.
+// CanShutDown closes every open network, as the real library does. The caller gives the library no
+// bit rate (a network takes it from SimCAN's own configuration): the networks run at 250 kbit/s.
 using System.Collections.Generic;
 using CanStandIns;
 
@@ -20,15 +21,15 @@ namespace Maximatecc.SimTecc
 
     public static class SimCan
     {
-        private static readonly Dictionary<int, AdapterLine> s_lines = new Dictionary<int, AdapterLine>();
-        private static int s_nextHandle = 1;
-        private static bool s_initialized;
+        private static Dictionary<int, AdapterLine> m_lines = new Dictionary<int, AdapterLine>();
+        private static int m_nextHandle = 1;
+        private static bool m_initialized;
 
         public static void CanInit()
         {
-            lock (s_lines)
+            lock (m_lines)
             {
-                s_initialized = true;
+                m_initialized = true;
             }
         }
 
@@ -38,41 +39,41 @@ namespace Maximatecc.SimTecc
         /// </summary>
         public static int CanOpen(string netName)
         {
-            if (netName != "CAN1" && netName != "CAN2" || !s_initialized)
+            if (netName != "CAN1" && netName != "CAN2" || !m_initialized)
             {
                 return 0;
             }
             AdapterLine line = new AdapterLine();
             line.Active = true;
             line.Start();
-            lock (s_lines)
+            lock (m_lines)
             {
-                int handle = s_nextHandle++;
-                s_lines[handle] = line;
+                int handle = m_nextHandle++;
+                m_lines[handle] = line;
                 return handle;
             }
         }
 
         public static int CanShutDown()
         {
-            lock (s_lines)
+            lock (m_lines)
             {
-                foreach (AdapterLine line in s_lines.Values)
+                foreach (AdapterLine line in m_lines.Values)
                 {
                     line.Stop();
                 }
-                s_lines.Clear();
-                s_initialized = false;
+                m_lines.Clear();
+                m_initialized = false;
             }
             return 1;
         }
 
         private static AdapterLine Line(int hInterface)
         {
-            lock (s_lines)
+            lock (m_lines)
             {
                 AdapterLine line;
-                return s_lines.TryGetValue(hInterface, out line) ? line : null;
+                return m_lines.TryGetValue(hInterface, out line) ? line : null;
             }
         }
 

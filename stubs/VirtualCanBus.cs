@@ -1,6 +1,6 @@
 // Stand-in for the CAN line behind the adapters: one in-process virtual bus that every
 // stand-in adapter (Ixxat VCI3, Ixxat VCI4, SimTecc SimCAN) and the stand-in I/O module share.
-// A frame a port sends reaches every other port, never the sender itself.
+// A frame a port sends reaches every other port at the same bit rate, never the sender itself.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -38,7 +38,12 @@ namespace CanStandIns
         /// comes beyond this many frames, as a full adapter FIFO does.
         /// </summary>
         private const int FifoLimit = 100000;
-        private readonly Queue<VirtualFrame> m_rx = new Queue<VirtualFrame>();
+        private Queue<VirtualFrame> m_rx = new Queue<VirtualFrame>();
+
+        /// <summary>
+        /// The port's bit rate in kbit/s: it hears only the ports at the same rate.
+        /// </summary>
+        public int BitRate = 250;
 
         public void Send(VirtualFrame frame)
         {
@@ -92,14 +97,14 @@ namespace CanStandIns
     /// </summary>
     public static class VirtualCanBus
     {
-        private static readonly List<VirtualPort> s_ports = new List<VirtualPort>();
+        private static List<VirtualPort> m_ports = new List<VirtualPort>();
 
         public static VirtualPort Attach()
         {
             VirtualPort port = new VirtualPort();
-            lock (s_ports)
+            lock (m_ports)
             {
-                s_ports.Add(port);
+                m_ports.Add(port);
             }
             IoModule.EnsureStarted();
             return port;
@@ -108,31 +113,31 @@ namespace CanStandIns
         internal static VirtualPort AttachModule()
         {
             VirtualPort port = new VirtualPort();
-            lock (s_ports)
+            lock (m_ports)
             {
-                s_ports.Add(port);
+                m_ports.Add(port);
             }
             return port;
         }
 
         internal static void Detach(VirtualPort port)
         {
-            lock (s_ports)
+            lock (m_ports)
             {
-                s_ports.Remove(port);
+                m_ports.Remove(port);
             }
         }
 
         internal static void Deliver(VirtualPort sender, VirtualFrame frame)
         {
             VirtualPort[] ports;
-            lock (s_ports)
+            lock (m_ports)
             {
-                ports = s_ports.ToArray();
+                ports = m_ports.ToArray();
             }
             foreach (VirtualPort port in ports)
             {
-                if (port != sender)
+                if (port != sender && port.BitRate == sender.BitRate)
                 {
                     port.Enqueue(frame);
                 }
@@ -150,9 +155,23 @@ namespace CanStandIns
     public class AdapterLine
     {
         private VirtualPort m_port;
+        private int m_bitRate = 250;
 
         public bool Started { get; private set; }
         public bool Active { get; set; }
+
+        /// <summary>
+        /// Sets the line's bit rate from the bus timing registers of the adapter's SJA1000-type
+        /// controller at 16 MHz: BTR0 holds the prescaler, BTR1 the two time segments. It takes
+        /// effect when the line starts. A line that is never set (a SimCAN network, whose rate the
+        /// library's own configuration holds) runs at 250 kbit/s.
+        /// </summary>
+        public void SetBitTiming(byte btr0, byte btr1)
+        {
+            int prescaler = 2 * ((btr0 & 0x3F) + 1);
+            int quanta = 1 + ((btr1 & 0x0F) + 1) + (((btr1 >> 4) & 0x07) + 1);
+            this.m_bitRate = 16000 / (prescaler * quanta);
+        }
 
         public void Start()
         {
@@ -160,6 +179,7 @@ namespace CanStandIns
             {
                 this.m_port = VirtualCanBus.Attach();
             }
+            this.m_port.BitRate = this.m_bitRate;
             this.Started = true;
         }
 
@@ -205,7 +225,7 @@ namespace CanStandIns
     /// </summary>
     public class AdapterControl : IDisposable
     {
-        protected readonly AdapterLine Line;
+        protected AdapterLine Line;
 
         public AdapterControl(AdapterLine line)
         {
@@ -238,7 +258,7 @@ namespace CanStandIns
     /// </summary>
     public class AdapterChannel : IDisposable
     {
-        protected readonly AdapterLine Line;
+        protected AdapterLine Line;
 
         public AdapterChannel(AdapterLine line)
         {

@@ -20,23 +20,23 @@ namespace CanStandIns
         public const int DigitalThreshold = 1000;
         public const int OverCurrent = 20000;
 
-        private static readonly object s_lock = new object();
-        private static readonly ushort[] s_inputCurrents = new ushort[8];
-        private static Thread s_thread;
-        private static int s_sequence;
+        private static object m_lock = new object();
+        private static ushort[] m_inputCurrents = new ushort[8];
+        private static Thread m_thread;
+        private static int m_sequence;
 
         /// <summary>
         /// Powers the unit: from then on it sends a measurement every 100 ms.
         /// </summary>
         public static void Start()
         {
-            lock (s_lock)
+            lock (m_lock)
             {
-                if (s_thread == null)
+                if (m_thread == null)
                 {
-                    s_thread = new Thread(Run);
-                    s_thread.IsBackground = true;
-                    s_thread.Start();
+                    m_thread = new Thread(Run);
+                    m_thread.IsBackground = true;
+                    m_thread.Start();
                 }
             }
         }
@@ -46,9 +46,9 @@ namespace CanStandIns
         /// </summary>
         public static void SetInputCurrent(int input, ushort microAmps)
         {
-            lock (s_lock)
+            lock (m_lock)
             {
-                s_inputCurrents[input - 1] = microAmps;
+                m_inputCurrents[input - 1] = microAmps;
             }
         }
 
@@ -64,11 +64,11 @@ namespace CanStandIns
             PutUInt16(frame, 2, FrameLength);
             int digin = 0;
             int ocstatus = 0;
-            lock (s_lock)
+            lock (m_lock)
             {
                 for (int i = 0; i < 8; i++)
                 {
-                    int current = Math.Min(ushort.MaxValue, s_inputCurrents[i] + (sequence + i) % 5);
+                    int current = Math.Min(ushort.MaxValue, m_inputCurrents[i] + (sequence + i) % 5);
                     PutUInt16(frame, 4 + 2 * i, (ushort)current);
                     if (current > DigitalThreshold)
                     {
@@ -99,7 +99,7 @@ namespace CanStandIns
                 while (true)
                 {
                     Thread.Sleep(100);
-                    byte[] frame = BuildFrame(s_sequence++);
+                    byte[] frame = BuildFrame(m_sequence++);
                     client.Send(frame, frame.Length, "127.0.0.1", Port);
                 }
             }

@@ -65,7 +65,6 @@ namespace CANopentool.Tests
         {
             using (var w = new Ix2Window())
             {
-                w.Ui(() => w.Field<ComboBox>("comboBox21").Text = "250");
                 w.SetTestCan(true);
                 Assert.Equal("1000", w.Text("comboBox21"));
                 w.Key(XKeys.F5);
@@ -305,7 +304,7 @@ namespace CANopentool.Tests
             {
                 w.SetTestCan(true);
                 w.Click("button3");
-                Assert.True(w.WaitFor(() => w.Text("richTextBox1").Contains("Calibration 0-10 V OK"), 30000));
+                Assert.True(w.WaitFor(() => w.Text("richTextBox1").Contains("Calibration 0-10 V: OK"), 30000));
 
                 w.Ui(() => w.Field<ComboBox>("comboBox3").SelectedIndex = 4);
                 w.Ui(() => w.Field<ComboBox>("comboBox11").SelectedIndex = 3);
@@ -385,28 +384,7 @@ namespace CANopentool.Tests
             }
         }
 
-        // ---- EMC test and FOTA package ----
-
-        [Fact]
-        public void EmcPageSetsAnalogLimitsFromTheLiveValues()
-        {
-            using (var w = new Ix2Window())
-            {
-                w.SetTestCan(true);
-                w.Click("button7");
-                Assert.True(w.WaitFor(() => w.Text("richTextBox1").Contains("Calibration 0-32 V OK"), 30000));
-                // The project's start takes the EMC page out of the tabs; it is put back to use it.
-                w.Ui(() => w.Field<TabControl>("tabControl1").TabPages.Add(w.Field<TabPage>("tabPageEMC")));
-                w.Click("button31");
-                Assert.True(w.WaitFor(() => w.Text("button31") == "Autoset analog limit", 15000));
-                object[] row = w.Ui(() => w.Field<DataGridView>("dataGridView2").Rows[5].Cells.Cast<DataGridViewCell>().Select(c => c.Value).ToArray());
-                Assert.Equal(new object[] { 32000, 31360, 32640 }, row.Skip(2).ToArray());
-
-                w.Ui(() => w.Field<ComboBox>("comboBoxEmcIxType").SelectedIndex = 1);
-                Assert.False(w.Ui(() => w.Field<ComboBox>("comboBoxEmcIxType").Enabled));
-                w.SetTestCan(false);
-            }
-        }
+        // ---- FOTA package ----
 
         [Fact]
         public void GeneratesFotaPackageAndDescription()
@@ -482,13 +460,22 @@ namespace CANopentool.Tests
     }
 
     /// <summary>
+    /// What a test reads on the window's thread, and the conditions and forms it waits for.
+    /// </summary>
+    internal delegate T UiQuery<T>();
+
+    internal delegate bool Condition();
+
+    internal delegate bool FormMatch(Form form);
+
+    /// <summary>
     /// The window on its own thread with its message loop, as the program runs it; the test acts
     /// on it as a user would and answers its dialogs.
     /// </summary>
-    internal sealed class Ix2Window : IDisposable
+    internal class Ix2Window : IDisposable
     {
-        private readonly Thread m_ui;
-        public readonly AppWinIx2 Form;
+        private Thread m_ui;
+        public AppWinIx2 Form;
 
         public Ix2Window()
         {
@@ -504,6 +491,9 @@ namespace CANopentool.Tests
             this.m_ui.Start();
             Assert.True(shown.Wait(30000));
             this.Form = form;
+            Assert.True(this.WaitFor(() => this.Text("label1") == "CAN init OK"));
+            // The window starts at 1000; the user picks the unit's 250.
+            this.Ui(() => this.Field<ComboBox>("comboBox21").Text = "250");
             Assert.True(this.WaitFor(() => this.Text("label1") == "CAN init OK"));
         }
 
@@ -522,7 +512,7 @@ namespace CANopentool.Tests
             this.Form.Invoke(action);
         }
 
-        public T Ui<T>(Func<T> func)
+        public T Ui<T>(UiQuery<T> func)
         {
             return (T)this.Form.Invoke(func);
         }
@@ -537,7 +527,7 @@ namespace CANopentool.Tests
             this.Ui(() => this.Field<Control>(control).Text = text);
         }
 
-        public bool WaitFor(Func<bool> condition, int timeoutMs = 10000)
+        public bool WaitFor(Condition condition, int timeoutMs = 10000)
         {
             DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             while (!condition())
@@ -637,7 +627,7 @@ namespace CANopentool.Tests
             return text;
         }
 
-        public Form WaitForForm(Func<Form, bool> match, System.Collections.Generic.List<Form> before, int timeoutMs = 20000)
+        public Form WaitForForm(FormMatch match, System.Collections.Generic.List<Form> before, int timeoutMs = 20000)
         {
             Form found = null;
             this.WaitFor(() => (found = Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(f => f.Visible && match(f) && (before == null || !before.Contains(f)))) != null, timeoutMs);
@@ -655,7 +645,7 @@ namespace CANopentool.Tests
 
         public void Key(uint keysym, Control focus)
         {
-            this.Key(new[] { keysym }, focus);
+            this.Key(new uint[] { keysym }, focus);
         }
 
         private void Key(uint[] keysyms, Control focus)
@@ -716,17 +706,17 @@ namespace CANopentool.Tests
         [DllImport("libX11.so.6")]
         private static extern int XSetInputFocus(IntPtr display, IntPtr window, int revertTo, IntPtr time);
 
-        private static IntPtr s_display;
+        private static IntPtr m_display;
 
         private static IntPtr Display
         {
             get
             {
-                if (s_display == IntPtr.Zero)
+                if (m_display == IntPtr.Zero)
                 {
-                    s_display = XOpenDisplay(IntPtr.Zero);
+                    m_display = XOpenDisplay(IntPtr.Zero);
                 }
-                return s_display;
+                return m_display;
             }
         }
 

@@ -18,9 +18,9 @@ namespace CANopentool.Tests
     /// </summary>
     public class AppWinIx3Tests : IDisposable
     {
-        private readonly AppWinIx3 m_win;
-        private readonly List<string> m_messages = new List<string>();
-        private readonly System.Windows.Forms.Timer m_dialogTimer = new System.Windows.Forms.Timer();
+        private AppWinIx3 m_win;
+        private List<string> m_messages = new List<string>();
+        private System.Windows.Forms.Timer m_dialogTimer = new System.Windows.Forms.Timer();
         private string m_fileToChoose;
 
         public AppWinIx3Tests()
@@ -56,19 +56,24 @@ namespace CANopentool.Tests
             driver.Text = "VCI3";
             baudrate.Text = "500";
             Assert.Equal("CAN init OK", status.Text);
+            // The unit runs at 250: a window at another rate gets no answer.
+            Assert.Null(this.Handler.GetSdoValue(0x2010, 0, 1));
             baudrate.Text = "250";
             status.Text = "";
             this.Get<Button>("button69").PerformClick();
             Assert.Equal("CAN init OK", status.Text);
 
             using (BusSniffer bus = new BusSniffer())
+            using (BusSniffer testCan = new BusSniffer(1000))
             {
                 this.Get<CheckBox>("checkBox1").Checked = true;
                 Assert.Equal("1000", baudrate.Text);
                 Assert.True(bus.Saw(0x601, 0x2B, 0x07, 0x30, 0x00, 0x36, 0x15));
+                // The test-CAN program sends its readings at 1000.
+                this.PumpUntil(() => testCan.Saw(0x300));
                 this.Get<CheckBox>("checkBox1").Checked = false;
                 Assert.Equal("250", baudrate.Text);
-                Assert.True(bus.Saw(0x555, 0xAD, 0xBC));
+                Assert.True(testCan.Saw(0x555, 0xAD, 0xBC));
                 this.PumpUntil(() => bus.Saw(0x701, 0x00));
             }
             Assert.Equal(1u, this.Sdo(0x2010, 0));
@@ -105,7 +110,7 @@ namespace CANopentool.Tests
 
                 this.Get<Button>(bootloader ? "button18" : "button21").PerformClick();
                 this.PumpUntil(() => this.m_messages.Contains("Firmware upgrade done") || this.m_messages.Contains("Firmware upgrade failed"), 60000);
-                Assert.Equal(new[] { "Firmware upgrade done" }, this.m_messages);
+                Assert.Equal(new string[] { "Firmware upgrade done" }, this.m_messages);
                 Assert.Equal(100, this.Get<ProgressBar>("progressBar1").Value);
                 Assert.Equal(File.ReadAllBytes(path), IoModule.ProgramData(bootloader ? 2 : 1));
                 Assert.True(this.Get<TabPage>("tabPage10").Enabled);
@@ -131,7 +136,7 @@ namespace CANopentool.Tests
                     appFile.Text = path;
                     this.Get<Button>("button21").PerformClick();
                     Assert.Equal("", appFile.Text);
-                    Assert.Equal(new[] { "No file selected", "No file selected" }, this.m_messages);
+                    Assert.Equal(new string[] { "No file selected", "No file selected" }, this.m_messages);
                     Assert.False(bus.Saw(0x601, 0x2F, 0x51, 0x1F, 0x01, 0x00));
 
                     this.m_fileToChoose = path;
@@ -228,13 +233,13 @@ namespace CANopentool.Tests
         {
             this.Get<CheckBox>("checkBox1").Checked = true;
             this.ShowPage("tabPageCalibration");
-            foreach (string button in new[] { "button3", "button7", "button4" })
+            foreach (string button in new string[] { "button3", "button7", "button4" })
             {
                 this.Get<Button>(button).PerformClick();
                 this.PumpUntil(() => this.Get<TabPage>("tabPageCalibration").Enabled, 60000);
             }
             RichTextBox log = this.Get<RichTextBox>("richTextBox1");
-            Assert.Equal(new[]
+            Assert.Equal(new string[]
             {
                 "Calibration 0-10 V: OK", "Calibration 0-32 V: OK",
                 "Current calibration input 1: OK", "Current calibration input 2: OK",
@@ -329,7 +334,7 @@ namespace CANopentool.Tests
                 this.Get<Button>("button29Outp").PerformClick();
                 this.Get<Button>("button30Outp").PerformClick();
                 this.Get<Button>("button54Outp").PerformClick();
-                Assert.Equal(new[] { "01 01", "80 01", "00 20", "01 20" }, bus.Frames(0x000));
+                Assert.Equal(new string[] { "01 01", "80 01", "00 20", "01 20" }, bus.Frames(0x000));
             }
             Assert.Empty(this.m_messages);
             this.WriteAll(0x2002, 8, 1, 0);
@@ -346,7 +351,7 @@ namespace CANopentool.Tests
             Click(this.Get<PictureBox>("pictureBox2"));
             Form view = this.WaitForForm("CANopenNmtView");
             DataGridView grid = GetField<DataGridView>(view, "dataGridView3");
-            Func<string> state = () => (string)grid.Rows[0].Cells[1].Value;
+            UiQuery<string> state = () => (string)grid.Rows[0].Cells[1].Value;
             // The unit reports its state by heartbeat, every 100 ms.
             Assert.True(this.Handler.SetSdoValue(0x1017, 0, 1, 100));
 
@@ -396,7 +401,7 @@ namespace CANopentool.Tests
             typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { new KeyEventArgs(Keys.Enter) });
         }
 
-        private void PumpUntil(Func<bool> done, int timeoutMs = 10000)
+        private void PumpUntil(Condition done, int timeoutMs = 10000)
         {
             DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             while (!done())
@@ -517,12 +522,17 @@ namespace CANopentool.Tests
         }
 
         /// <summary>
-        /// Watches the bus from a port of its own.
+        /// Watches the bus from a port of its own, at 250 kbit/s or the rate given.
         /// </summary>
-        private sealed class BusSniffer : IDisposable
+        private class BusSniffer : IDisposable
         {
-            private readonly VirtualPort m_port = VirtualCanBus.Attach();
-            private readonly List<VirtualFrame> m_frames = new List<VirtualFrame>();
+            private VirtualPort m_port = VirtualCanBus.Attach();
+            private List<VirtualFrame> m_frames = new List<VirtualFrame>();
+
+            public BusSniffer(int bitRate = 250)
+            {
+                this.m_port.BitRate = bitRate;
+            }
 
             public bool Saw(uint id, params byte[] data)
             {

@@ -347,10 +347,10 @@ namespace CANopentool.Tests
                 form = Application.OpenForms.OfType<ErrorReportForm>().FirstOrDefault(f => f.Visible);
             }
             Assert.NotNull(form);
-            string[] texts = (string[])form.Invoke(new Func<string[]>(() => new[] { form.Text, form.Controls[0].Text, form.Controls[1].Text }));
+            string[] texts = (string[])form.Invoke(new UiQuery<string[]>(() => new string[] { form.Text, form.Controls[0].Text, form.Controls[1].Text }));
             form.Invoke(new Action(() => form.Close()));
 
-            Assert.Equal(new[] { "CrossFire IX Tool", "Could not open the file", "line one\r\nline two" }, texts);
+            Assert.Equal(new string[] { "CrossFire IX Tool", "Could not open the file", "line one\r\nline two" }, texts);
         }
     }
 }

@@ -33,8 +33,11 @@ namespace CANopentool.Tests
             File.WriteAllText(file, "AppConsole=0\r\nCanDriver=" + setting + "\r\n");
             ForgetSettings();
             CanOpenHandler handler = new CanOpenHandler();
+            bool testCanMode = CommandLineOperations.TestCanModeForCmdLineOp;
             try
             {
+                // At the unit's 250, as the command line's options without test CAN set it.
+                CommandLineOperations.TestCanModeForCmdLineOp = false;
                 handler.ReInitCAN();
                 handler.ReInitCAN();
 
@@ -51,6 +54,7 @@ namespace CANopentool.Tests
             finally
             {
                 handler.Close();
+                CommandLineOperations.TestCanModeForCmdLineOp = testCanMode;
                 if (fileBefore == null)
                 {
                     File.Delete(file);
@@ -64,7 +68,8 @@ namespace CANopentool.Tests
         }
 
         /// <summary>
-        /// VCI4Driver.Reset repeats the Init recorded last, and the line works after it.
+        /// VCI4Driver.Reset repeats the Init recorded last: the line is back at 500, where a
+        /// request reaches a port at that rate and the unit, at 250, does not answer.
         /// </summary>
         [Fact]
         public void Vci4ResetRepeatsLastInit()
@@ -79,12 +84,19 @@ namespace CANopentool.Tests
                 Assert.Equal(500, baudRate);
                 Assert.Equal(1u, net);
 
-                handler.RestartCAN();
-                // As the program does after a CAN init, give the handler's receive thread time to start.
-                Thread.Sleep(200);
+                using (VirtualPort bus = VirtualCanBus.Attach())
+                {
+                    bus.BitRate = 500;
+                    handler.RestartCAN();
+                    // As the program does after a CAN init, give the handler's receive thread time to start.
+                    Thread.Sleep(200);
 
-                Assert.True(EnvironmentSettings.WasMostRecentCanInitOk);
-                Assert.NotNull(handler.GetSdoValue(0x1000, 0, Node));
+                    Assert.True(EnvironmentSettings.WasMostRecentCanInitOk);
+                    Assert.Null(handler.GetSdoValue(0x1000, 0, Node));
+                    VirtualFrame frame;
+                    Assert.True(bus.Receive(out frame, 0));
+                    Assert.Equal(0x600u + Node, frame.Id);
+                }
             }
             finally
             {
@@ -127,7 +139,7 @@ namespace CANopentool.Tests
         /// </summary>
         private static void ForgetSettings()
         {
-            foreach (string field in new[] { "m_settingsDictionary", "m_canDriverSelected", "m_useAppConsole" })
+            foreach (string field in new string[] { "m_settingsDictionary", "m_canDriverSelected", "m_useAppConsole" })
             {
                 typeof(EnvironmentSettings).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             }

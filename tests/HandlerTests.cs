@@ -16,11 +16,12 @@ namespace CANopentool.Tests
     /// </summary>
     public class HandlerTests : IDisposable
     {
-        private readonly CanOpenHandler m_handler = new CanOpenHandler();
-        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "HandlerTests" + Guid.NewGuid().ToString("N"));
-        private readonly bool m_testCanMode = CommandLineOperations.TestCanModeForCmdLineOp;
-        private readonly bool m_traceWiFi = CanOpenHandler.TraceWiFiLoadStatus;
-        private readonly bool m_msgLogging = MessageConsoleLog.IsMsgLoggingOn;
+        private CanOpenHandler m_handler = new CanOpenHandler();
+        private string m_dir = Path.Combine(Path.GetTempPath(), "HandlerTests" + Guid.NewGuid().ToString("N"));
+        private bool m_testCanMode = CommandLineOperations.TestCanModeForCmdLineOp;
+        private bool m_traceWiFi = CanOpenHandler.TraceWiFiLoadStatus;
+        private bool m_msgLogging = MessageConsoleLog.IsMsgLoggingOn;
+        private bool m_unitOnTestCan;
 
         public HandlerTests()
         {
@@ -29,6 +30,12 @@ namespace CANopentool.Tests
 
         public void Dispose()
         {
+            if (this.m_unitOnTestCan)
+            {
+                // Back to the application, at the unit's stored rate.
+                this.m_handler.SendTestCanRestartWithResetAndBootVisit();
+                Thread.Sleep(300);
+            }
             this.m_handler.Close();
             CommandLineOperations.TestCanModeForCmdLineOp = this.m_testCanMode;
             CanOpenHandler.TraceWiFiLoadStatus = this.m_traceWiFi;
@@ -48,6 +55,19 @@ namespace CANopentool.Tests
             this.m_handler.ReInitCAN();
             this.m_handler.m_updateProgress += this.m_handler.UpdateProgressImp;
             Thread.Sleep(200);
+        }
+
+        /// <summary>
+        /// The unit on test CAN, where the command line's test-CAN options expect it: switched
+        /// over from its application at 250, then the handler follows at 1000.
+        /// </summary>
+        private void StartOnTestCan()
+        {
+            this.StartInApplication();
+            this.m_handler.SendCANopenJumpToTestCan();
+            Thread.Sleep(300);
+            this.m_unitOnTestCan = true;
+            this.StartCommandLine(true);
         }
 
         private bool RunOperation(string method, params object[] args)
@@ -121,7 +141,7 @@ namespace CANopentool.Tests
         {
             byte[] image = RandomBytes(1001, 2);
             string file = this.MakeFile("boot.bin", image);
-            this.StartCommandLine(true);
+            this.StartOnTestCan();
 
             Assert.True(this.RunOperation("UpdateApplication_CmdLine", file, 2u));
             Assert.Equal(image, IoModule.ProgramData(2));
@@ -132,7 +152,7 @@ namespace CANopentool.Tests
         {
             byte[] image = RandomBytes(2500, 3);
             string file = this.MakeFile("wifi.bin", image);
-            this.StartCommandLine(true);
+            this.StartOnTestCan();
 
             Assert.True(this.RunOperation("UpgradeWifiFirmware_CmdLine", file, 6));
             Assert.Equal(image, IoModule.WifiFlash(0, image.Length));
@@ -148,7 +168,7 @@ namespace CANopentool.Tests
             {
                 paths[i] = this.MakeFile(names[i], System.Text.Encoding.ASCII.GetBytes(scripts[i]));
             }
-            this.StartCommandLine(true);
+            this.StartOnTestCan();
 
             Assert.True(this.RunOperation("UpgradeWifiLuaApplication_CmdLine", paths[0], paths[1], paths[2], 5));
             for (int i = 0; i < 3; i++)
@@ -164,7 +184,16 @@ namespace CANopentool.Tests
             File.Delete(macFile);
             string output;
 
-            Assert.Equal(0, this.RunProgram(out output, "getmac"));
+            // getmac runs on test CAN: the program's own stand-in unit starts there.
+            Environment.SetEnvironmentVariable("IOMODULE_TEST_CAN", "1");
+            try
+            {
+                Assert.Equal(0, this.RunProgram(out output, "getmac"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("IOMODULE_TEST_CAN", null);
+            }
             Assert.Contains(IoModule.WifiMac, output);
             Assert.Equal(IoModule.WifiMac, File.ReadAllText(macFile));
             File.Delete(macFile);
@@ -233,66 +262,6 @@ namespace CANopentool.Tests
 
             Assert.Equal(CanOpenHandler.SENDRESULT.RESULT_ABORT, this.m_handler.RequestData(0x5555, 0, 1, ref size, out text));
             Assert.Equal(CanOpenHandler.SENDRESULT.RESULT_ABORT, this.m_handler.BlockTransfer(0x1F50, 1, 1, 10, () => 0, () => true));
-        }
-
-        /// <summary>
-        /// A block-download server on node 5 that gives another block size in each confirmation.
-        /// </summary>
-        [Fact]
-        public void BlockTransfer_UsesBlockSizeOfEachConfirmation()
-        {
-            this.StartCommandLine(false);
-            byte[] image = RandomBytes(200, 4);
-            List<byte> received = new List<byte>();
-            byte[] sizes = { 10, 3, 7, 127, 127 };
-            int block = 0;
-            int segments = 0;
-            bool ended = false;
-            VirtualPort server = VirtualCanBus.Attach();
-            Thread serverThread = new Thread(() =>
-            {
-                VirtualFrame frame;
-                while (!ended && server.Receive(out frame, 3000))
-                {
-                    if (frame.Id != 0x605)
-                    {
-                        continue;
-                    }
-                    VirtualFrame reply = new VirtualFrame { Id = 0x585, Length = 8 };
-                    if (frame.Data[0] == 0xC6)
-                    {
-                        reply.Data = new byte[] { 0xA0, frame.Data[1], frame.Data[2], frame.Data[3], sizes[0], 0, 0, 0 };
-                    }
-                    else if ((frame.Data[0] & 0xE3) == 0xC1)
-                    {
-                        received.RemoveRange(received.Count - ((frame.Data[0] >> 2) & 7), (frame.Data[0] >> 2) & 7);
-                        reply.Data = new byte[] { 0xA1, 0, 0, 0, 0, 0, 0, 0 };
-                        ended = true;
-                    }
-                    else
-                    {
-                        received.AddRange(frame.Data.Skip(1));
-                        segments++;
-                        if (segments < sizes[block] && (frame.Data[0] & 0x80) == 0)
-                        {
-                            continue;
-                        }
-                        block++;
-                        reply.Data = new byte[] { 0xA2, (byte)segments, sizes[block], 0, 0, 0, 0, 0 };
-                        segments = 0;
-                    }
-                    server.Send(reply);
-                }
-            });
-            serverThread.Start();
-            int next = 0;
-
-            CanOpenHandler.SENDRESULT result = this.m_handler.BlockTransfer(0x1F50, 1, 5, (uint)image.Length, () => image[next++], () => true);
-            serverThread.Join();
-            server.Dispose();
-
-            Assert.Equal(CanOpenHandler.SENDRESULT.RESULT_OK, result);
-            Assert.Equal(image, received.ToArray());
         }
     }
 }

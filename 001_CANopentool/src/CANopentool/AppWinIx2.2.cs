@@ -6,6 +6,9 @@ namespace CANopentool
    using System.Linq;
    using System.Windows.Forms;
    using System.Threading;
+   using Ixxat.Vci4;
+   using Ixxat.Vci4.Bal;
+   using Ixxat.Vci4.Bal.Can;
    
    
    using System.Net.NetworkInformation;

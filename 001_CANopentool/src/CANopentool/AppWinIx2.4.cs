@@ -26,9 +26,9 @@ namespace CANopentool
         /// <summary>
         /// Calibration references at the full scale of each range: 10 V and 32 V in mV, 20 mA in uA.
         /// </summary>
-        private const ushort CalibrationReference10V = 10000;
-        private const ushort CalibrationReference32V = 32000;
-        private const ushort CalibrationReferenceCurrent = 20000;
+        private const ushort CalibrationRef10V = 10000;
+        private const ushort CalibrationRef32V = 32000;
+        private const ushort CalibrationRefCurrent = 20000;
 
         /// <summary>
         /// The analog mode the calibration page sets on inputs 1-8 (0-32 V), and the digital mode it
@@ -167,7 +167,7 @@ namespace CANopentool
             }
 
             this.IX_SwUpgradeObrenixPage_WiFiCancel();
-            foreach (Thread thread in new[] { this.WifiMonitorThread, this.WifiMonitorTestThread })
+            foreach (Thread thread in new Thread[] { this.WifiMonitorThread, this.WifiMonitorTestThread })
             {
                 if (thread != null)
                 {
@@ -758,7 +758,7 @@ namespace CANopentool
 
         private void SetButtonsWifiDownloading(bool downloadOngoing)
         {
-            foreach (Button button in new[] { this.button14, this.button15, this.button16, this.button17, this.button19, this.button20, this.button22 })
+            foreach (Button button in new Button[] { this.button14, this.button15, this.button16, this.button17, this.button19, this.button20, this.button22 })
             {
                 this.SetButtonDownloading(button, downloadOngoing);
             }
@@ -839,17 +839,17 @@ namespace CANopentool
 
         private ComboBox[] StatusPageAnalogComboBoxes
         {
-            get { return new[] { this.comboBox2, this.comboBox3, this.comboBox4, this.comboBox5, this.comboBox6, this.comboBox7, this.comboBox8, this.comboBox9 }; }
+            get { return new ComboBox[] { this.comboBox2, this.comboBox3, this.comboBox4, this.comboBox5, this.comboBox6, this.comboBox7, this.comboBox8, this.comboBox9 }; }
         }
 
         private ComboBox[] StatusPageDigitalComboBoxes
         {
-            get { return new[] { this.comboBox10, this.comboBox11, this.comboBox12, this.comboBox13 }; }
+            get { return new ComboBox[] { this.comboBox10, this.comboBox11, this.comboBox12, this.comboBox13 }; }
         }
 
         private ComboBox[] StatusPageFrequencyComboBoxes
         {
-            get { return new[] { this.comboBox18, this.comboBox19 }; }
+            get { return new ComboBox[] { this.comboBox18, this.comboBox19 }; }
         }
 
         /// <summary>
@@ -892,7 +892,7 @@ namespace CANopentool
             ComboBox[] digital = this.StatusPageDigitalComboBoxes;
             ComboBox[] frequency = this.StatusPageFrequencyComboBoxes;
             this.button1.Enabled = false;
-            Task.Run(() =>
+            Task task = new Task(() =>
             {
                 int[] analogModes = analog.Select(c => this.canOpenHandler.GetAnalogMode((int)c.Tag)).ToArray();
                 int[] digitalModes = digital.Select(c => this.canOpenHandler.GetDigitalMode((int)c.Tag)).ToArray();
@@ -907,6 +907,7 @@ namespace CANopentool
                     this.button1.Enabled = true;
                 }));
             });
+            task.Start();
         }
 
         private static void SetModeComboBoxes(ComboBox[] comboBoxes, int[] modes)
@@ -972,38 +973,27 @@ namespace CANopentool
 
         private void IX_CalibrationPage_Calibration_0_10V_Click()
         {
-            this.RunCalibration("Calibration 0-10 V", () => this.canOpenHandler.Calibrate10V(CalibrationReference10V));
+            this.RunCalibrations(Calibration("Calibration 0-10 V", () => this.canOpenHandler.Calibrate10V(CalibrationRef10V)));
         }
 
         private void IX_CalibrationPage_Calibration_0_32V_Click()
         {
-            this.RunCalibration("Calibration 0-32 V", () => this.canOpenHandler.Calibrate32V(CalibrationReference32V));
+            this.RunCalibrations(Calibration("Calibration 0-32 V", () => this.canOpenHandler.Calibrate32V(CalibrationRef32V)));
         }
 
         private void IX_CalibrationPage_CurrentCalibrationInputs_1_4_ToDo_Click()
         {
-            this.RunCalibration("Current calibration inputs 1-4", () => this.CalibrateCurrentInputs(1, 4));
+            this.RunCurrentCalibration(1, 4);
         }
 
         private void IX_CalibrationPage_CurrentCalibrationInputs_5_8_ToDo_Click()
         {
-            this.RunCalibration("Current calibration inputs 5-8", () => this.CalibrateCurrentInputs(5, 8));
+            this.RunCurrentCalibration(5, 8);
         }
 
         private void IX_CalibrationPage_CurrentCalibrationInputs_1_8_Click()
         {
-            this.RunCalibration("Current calibration inputs 1-8", () => this.CalibrateCurrentInputs(1, 8));
-        }
-
-        private bool CalibrateCurrentInputs(int first, int last)
-        {
-            bool ok = true;
-            for (int input = first; input <= last; input++)
-            {
-                this.canOpenHandler.TerminateCanTemp();
-                ok &= this.canOpenHandler.CalibrateCurr(CalibrationReferenceCurrent, input);
-            }
-            return ok;
+            this.RunCurrentCalibration(1, 8);
         }
 
         private void IX_CalibrationPage_CalibrationSetAnalogModeClick()
@@ -1012,7 +1002,7 @@ namespace CANopentool
             {
                 this.canOpenHandler.SetAnalogMode(input, CalibrationAnalogMode);
             }
-            this.AppendCalibrationText("Analog inputs 1-8 set to 0-32 V");
+            this.AddCalibrationText("Analog inputs 1-8 set to 0-32 V");
         }
 
         private void IX_CalibrationPage_CalibrationSetDigitalModeClick()
@@ -1021,11 +1011,11 @@ namespace CANopentool
             {
                 this.canOpenHandler.SetDigitalMode(input, CalibrationDigitalMode);
             }
-            this.AppendCalibrationText("Digital inputs 1-4 set to 0-24 V");
+            this.AddCalibrationText("Digital inputs 1-4 set to 0-24 V");
         }
 
         /// <summary>
-        /// Keeps the newest line of the calibration log in view.
+        /// The calibration log keeps its latest line in view.
         /// </summary>
         private void IX_CalibrationPage_CalibrationTextBoxTextChanged()
         {
@@ -1033,29 +1023,53 @@ namespace CANopentool
             this.richTextBox1.ScrollToCaret();
         }
 
-        /// <summary>
-        /// A calibration takes seconds per round, so it runs off the window's thread and logs its
-        /// result.
-        /// </summary>
-        private void RunCalibration(string name, Func<bool> calibrate)
+        private void RunCurrentCalibration(int firstInput, int lastInput)
         {
-            this.AppendCalibrationText(name + " ...");
-            Task.Run(() =>
+            List<KeyValuePair<string, CalibrationAction>> calibrations = new List<KeyValuePair<string, CalibrationAction>>();
+            for (int input = firstInput; input <= lastInput; input++)
             {
-                // A fresh temporary interface holds only the readings sent after the reference.
-                this.canOpenHandler.TerminateCanTemp();
-                bool ok = calibrate();
-                this.AppendCalibrationText(name + (ok ? " OK" : " FAILED"));
-            });
+                int calibratedInput = input;
+                calibrations.Add(Calibration("Current calibration input " + input, () => this.canOpenHandler.CalibrateCurr(CalibrationRefCurrent, calibratedInput)));
+            }
+            this.RunCalibrations(calibrations.ToArray());
         }
 
-        private void AppendCalibrationText(string text)
+        private static KeyValuePair<string, CalibrationAction> Calibration(string name, CalibrationAction calibrate)
         {
-            if (this.richTextBox1.InvokeRequired)
+            return new KeyValuePair<string, CalibrationAction>(name, calibrate);
+        }
+
+        /// <summary>
+        /// A calibration takes seconds: they run in order on a task, with the page disabled until
+        /// the last one ends. Each result goes to the log.
+        /// </summary>
+        private void RunCalibrations(params KeyValuePair<string, CalibrationAction>[] calibrations)
+        {
+            this.tabPageCalibration.Enabled = false;
+            Task task = new Task(() =>
             {
-                this.richTextBox1.BeginInvoke(new Action<string>(this.AppendCalibrationText), text);
-                return;
-            }
+                this.Invoke(new VoidAction(this.BeginTestCanVisit));
+                foreach (KeyValuePair<string, CalibrationAction> calibration in calibrations)
+                {
+                    // A fresh temporary interface holds only readings sent after this
+                    // calibration's reference, not those queued during the one before.
+                    this.canOpenHandler.TerminateCanTemp();
+                    bool ok = calibration.Value();
+                    this.BeginInvoke(new Action<string>(this.AddCalibrationText), calibration.Key + (ok ? ": OK" : ": FAILED"));
+                }
+                this.Invoke(new VoidAction(this.EndTestCanVisit));
+                this.BeginInvoke(new VoidAction(this.CalibrationsDone));
+            });
+            task.Start();
+        }
+
+        private void CalibrationsDone()
+        {
+            this.tabPageCalibration.Enabled = true;
+        }
+
+        private void AddCalibrationText(string text)
+        {
             this.richTextBox1.AppendText(text + "\r\n");
         }
 

@@ -6,6 +6,9 @@ using System.Windows.Forms;
 using System.Diagnostics;
 
 
+using Ixxat.Vci4;
+using Ixxat.Vci4.Bal;
+using Ixxat.Vci4.Bal.Can;
 
 using System.Data.OleDb;
 using System.Xml.Linq;

@@ -1,3 +1,6 @@
+using Ixxat.Vci4;
+using Ixxat.Vci4.Bal;
+using Ixxat.Vci4.Bal.Can;
 using System;
 using System.Security.Principal;
 using System.Text;

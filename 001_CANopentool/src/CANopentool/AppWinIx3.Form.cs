@@ -41,15 +41,15 @@ namespace CANopentool
         private CANopenNmtView m_nmtView;
 
         /// <summary>
-        /// Calibration reference values: 10 V and 30 V in mV for the two voltage ranges, 20 mA in
-        /// µA for the current inputs.
+        /// Calibration references at the full scale of each range: 10 V and 32 V in mV, 20 mA in uA.
         /// </summary>
-        private const UInt16 CalibrationRef10V = 10000;
-        private const UInt16 CalibrationRef32V = 32000;
-        private const UInt16 CalibrationRefCurrent = 20000;
+        private const ushort CalibrationRef10V = 10000;
+        private const ushort CalibrationRef32V = 32000;
+        private const ushort CalibrationRefCurrent = 20000;
+
         /// <summary>
-        /// The modes the calibration page sets, as in AppWinIx2: analog inputs 1-8 at 0-32 V,
-        /// digital ports 1-4 as digital inputs 0-24 V.
+        /// The analog mode the calibration page sets on inputs 1-8 (0-32 V), and the digital mode it
+        /// sets on digital inputs 1-4 (0-24 V, nominal value 22 V).
         /// </summary>
         private const int CalibrationAnalogMode = 7;
         private const int CalibrationDigitalMode = 2;
@@ -570,7 +570,7 @@ namespace CANopentool
             {
                 this.canOpenHandler.SetAnalogMode(input, CalibrationAnalogMode);
             }
-            this.AddCalibrationText("Analog inputs 1-8 set to mode " + CalibrationAnalogMode);
+            this.AddCalibrationText("Analog inputs 1-8 set to 0-32 V");
         }
 
         private void IX_CalibrationPage_CalibrationSetDigitalModeClick()
@@ -579,7 +579,7 @@ namespace CANopentool
             {
                 this.canOpenHandler.SetDigitalMode(input, CalibrationDigitalMode);
             }
-            this.AddCalibrationText("Digital ports 1-4 set to mode " + CalibrationDigitalMode);
+            this.AddCalibrationText("Digital inputs 1-4 set to 0-24 V");
         }
 
         /// <summary>
@@ -593,7 +593,7 @@ namespace CANopentool
 
         private void RunCurrentCalibration(int firstInput, int lastInput)
         {
-            List<KeyValuePair<string, Func<bool>>> calibrations = new List<KeyValuePair<string, Func<bool>>>();
+            List<KeyValuePair<string, CalibrationAction>> calibrations = new List<KeyValuePair<string, CalibrationAction>>();
             for (int input = firstInput; input <= lastInput; input++)
             {
                 int calibratedInput = input;
@@ -602,22 +602,22 @@ namespace CANopentool
             this.RunCalibrations(calibrations.ToArray());
         }
 
-        private static KeyValuePair<string, Func<bool>> Calibration(string name, Func<bool> calibrate)
+        private static KeyValuePair<string, CalibrationAction> Calibration(string name, CalibrationAction calibrate)
         {
-            return new KeyValuePair<string, Func<bool>>(name, calibrate);
+            return new KeyValuePair<string, CalibrationAction>(name, calibrate);
         }
 
         /// <summary>
-        /// A calibration takes seconds: they run in order on a pool task, with the page disabled
-        /// until the last one ends. Each result goes to the log.
+        /// A calibration takes seconds: they run in order on a task, with the page disabled until
+        /// the last one ends. Each result goes to the log.
         /// </summary>
-        private void RunCalibrations(params KeyValuePair<string, Func<bool>>[] calibrations)
+        private void RunCalibrations(params KeyValuePair<string, CalibrationAction>[] calibrations)
         {
             this.tabPageCalibration.Enabled = false;
-            Task.Run(() =>
+            Task task = new Task(() =>
             {
-                this.Invoke(new Action(this.BeginTestCanVisit));
-                foreach (KeyValuePair<string, Func<bool>> calibration in calibrations)
+                this.Invoke(new VoidAction(this.BeginTestCanVisit));
+                foreach (KeyValuePair<string, CalibrationAction> calibration in calibrations)
                 {
                     // A fresh temporary interface holds only readings sent after this
                     // calibration's reference, not those queued during the one before.
@@ -625,9 +625,10 @@ namespace CANopentool
                     bool ok = calibration.Value();
                     this.BeginInvoke(new Action<string>(this.AddCalibrationText), calibration.Key + (ok ? ": OK" : ": FAILED"));
                 }
-                this.Invoke(new Action(this.EndTestCanVisit));
-                this.BeginInvoke(new Action(this.CalibrationsDone));
+                this.Invoke(new VoidAction(this.EndTestCanVisit));
+                this.BeginInvoke(new VoidAction(this.CalibrationsDone));
             });
+            task.Start();
         }
 
         private void CalibrationsDone()

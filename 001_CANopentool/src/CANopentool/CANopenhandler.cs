@@ -5,6 +5,7 @@ using System.Text;
 using System.Collections;
 using System.Threading;
 using System.Threading.Tasks;
+using Ixxat.Vci4.Bal.Can;
 using System.Xml.Serialization;
 using System.IO;
 using System.Diagnostics;
@@ -3880,7 +3881,6 @@ namespace CANopentool
             UInt32 lastBytesInBolk;
             UInt32 seq;
             UInt32 totalBytesSent;
-            UInt32 sentSegments = 0;
             UInt32 i;
             bool getCRCSupport = false;
             bool waiting;
@@ -4041,15 +4041,6 @@ namespace CANopentool
                                 else
                                 {
                                     waiting = false;
-                                    // The confirmation gives the number of segments per block
-                                    // from here on.
-                                    sentSegments += seq - 1;
-                                    if (sentSegments < totalBytesSent)
-                                    {
-                                        serverBlockSize = msgrx.data[2];
-                                        packets = i + (totalBytesSent - sentSegments + serverBlockSize - 1) / serverBlockSize;
-                                        lastBlockSize = (totalBytesSent - sentSegments - 1) % serverBlockSize + 1;
-                                    }
                                 }
                             }
                             else

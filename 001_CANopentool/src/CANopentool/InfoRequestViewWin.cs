@@ -31,7 +31,7 @@ namespace CANopentool
         /// <summary>
         /// The baud rates in the unit's index order: index 0 is 1000 and index 8 is 10.
         /// </summary>
-        private static readonly string[] BaudrateTexts = { "1000", "800", "500", "250", "125", "100", "50", "20", "10" };
+        private static string[] BaudrateTexts = { "1000", "800", "500", "250", "125", "100", "50", "20", "10" };
 
         protected override void Dispose(bool disposing)
         {

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Windows.Forms;
 using System.Diagnostics;
+using Ixxat.Vci4;
 
 namespace CANopentool
 {

@@ -80,7 +80,7 @@ namespace CrossFireIXTool
         /// </summary>
         private class ShowOnWriteWriter : TextWriter
         {
-            private readonly TextWriter m_inner;
+            private TextWriter m_inner;
 
             public ShowOnWriteWriter(TextWriter inner)
             {

@@ -56,7 +56,7 @@ namespace CrossFireIXTool
         /// <summary>
         /// SYNC (0x08) data: 0x07 0x07 0x12 0x20 followed by 32 bytes of 0x55.
         /// </summary>
-        public static readonly byte[] ESP_SYNC_DATA = new byte[]
+        public static byte[] ESP_SYNC_DATA = new byte[]
         {
             0x07, 0x07, 0x12, 0x20,
             0x55, 0x55, 0x55, 0x55, 0x55, 0x55, 0x55, 0x55,
@@ -68,8 +68,8 @@ namespace CrossFireIXTool
         /// <summary>
         /// FLASH_END (0x04) data: a 32-bit little-endian flag, 0 to reboot, 1 to run the user code.
         /// </summary>
-        public static readonly byte[] ESP_FLASH_END_REBOOT = new byte[] { 0x00, 0x00, 0x00, 0x00 };
+        public static byte[] ESP_FLASH_END_REBOOT = new byte[] { 0x00, 0x00, 0x00, 0x00 };
 
-        public static readonly byte[] ESP_FLASH_END_RUN = new byte[] { 0x01, 0x00, 0x00, 0x00 };
+        public static byte[] ESP_FLASH_END_RUN = new byte[] { 0x01, 0x00, 0x00, 0x00 };
     }
 }

@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using System.Text;
 using System.IO;
+using Ixxat.Vci4;
+using Ixxat.Vci4.Bal.Can;
 using CANopentool;
 using System.Threading;
 
