@@ -9,6 +9,7 @@ namespace CANopentool
         public AppWinIx3()
         {
             this.InitializeComponent();
+            this.m_calibrationPage = new CalibrationPage(this.tabPageCalibration, this.richTextBox1, this.canOpenHandler, this.BeginTestCanVisit, this.EndTestCanVisit);
         }
 
         /// <summary>

@@ -32,6 +32,7 @@ namespace CANopentool
         private EventHandler m_diagRequsetTimeoutTimerHandler;
         private int m_preTestCanBaudrate = 1000;
         private bool m_testCanVisitStarted;
+        private CalibrationPage m_calibrationPage;
         /// <summary>
         /// Off until AppLoad has chosen the driver and the baud rate, so that filling the combo
         /// boxes does not start CAN once per box.
@@ -39,20 +40,6 @@ namespace CANopentool
         private bool m_canSettingsLoaded;
         private List<BauderateItem> m_baudrateItems;
         private CANopenNmtView m_nmtView;
-
-        /// <summary>
-        /// Calibration references at the full scale of each range: 10 V and 32 V in mV, 20 mA in uA.
-        /// </summary>
-        private const ushort CalibrationRef10V = 10000;
-        private const ushort CalibrationRef32V = 32000;
-        private const ushort CalibrationRefCurrent = 20000;
-
-        /// <summary>
-        /// The analog mode the calibration page sets on inputs 1-8 (0-32 V), and the digital mode it
-        /// sets on digital inputs 1-4 (0-24 V, nominal value 22 V).
-        /// </summary>
-        private const int CalibrationAnalogMode = 7;
-        private const int CalibrationDigitalMode = 2;
 
         #endregion Fields
 
@@ -541,104 +528,42 @@ namespace CANopentool
 
         private void IX_CalibrationPage_Calibration_0_10V_Click()
         {
-            this.RunCalibrations(Calibration("Calibration 0-10 V", () => this.canOpenHandler.Calibrate10V(CalibrationRef10V)));
+            this.m_calibrationPage.Calibrate10V();
         }
 
         private void IX_CalibrationPage_Calibration_0_32V_Click()
         {
-            this.RunCalibrations(Calibration("Calibration 0-32 V", () => this.canOpenHandler.Calibrate32V(CalibrationRef32V)));
+            this.m_calibrationPage.Calibrate32V();
         }
 
         private void IX_CalibrationPage_CurrentCalibrationInputs_1_4_ToDo_Click()
         {
-            this.RunCurrentCalibration(1, 4);
+            this.m_calibrationPage.CalibrateCurrent(1, 4);
         }
 
         private void IX_CalibrationPage_CurrentCalibrationInputs_5_8_ToDo_Click()
         {
-            this.RunCurrentCalibration(5, 8);
+            this.m_calibrationPage.CalibrateCurrent(5, 8);
         }
 
         private void IX_CalibrationPage_CurrentCalibrationInputs_1_8_Click()
         {
-            this.RunCurrentCalibration(1, 8);
+            this.m_calibrationPage.CalibrateCurrent(1, 8);
         }
 
         private void IX_CalibrationPage_CalibrationSetAnalogModeClick()
         {
-            for (int input = 1; input <= 8; input++)
-            {
-                this.canOpenHandler.SetAnalogMode(input, CalibrationAnalogMode);
-            }
-            this.AddCalibrationText("Analog inputs 1-8 set to 0-32 V");
+            this.m_calibrationPage.SetAnalogMode();
         }
 
         private void IX_CalibrationPage_CalibrationSetDigitalModeClick()
         {
-            for (int input = 1; input <= 4; input++)
-            {
-                this.canOpenHandler.SetDigitalMode(input, CalibrationDigitalMode);
-            }
-            this.AddCalibrationText("Digital inputs 1-4 set to 0-24 V");
+            this.m_calibrationPage.SetDigitalMode();
         }
 
-        /// <summary>
-        /// The calibration log keeps its latest line in view.
-        /// </summary>
         private void IX_CalibrationPage_CalibrationTextBoxTextChanged()
         {
-            this.richTextBox1.SelectionStart = this.richTextBox1.TextLength;
-            this.richTextBox1.ScrollToCaret();
-        }
-
-        private void RunCurrentCalibration(int firstInput, int lastInput)
-        {
-            List<KeyValuePair<string, CalibrationAction>> calibrations = new List<KeyValuePair<string, CalibrationAction>>();
-            for (int input = firstInput; input <= lastInput; input++)
-            {
-                int calibratedInput = input;
-                calibrations.Add(Calibration("Current calibration input " + input, () => this.canOpenHandler.CalibrateCurr(CalibrationRefCurrent, calibratedInput)));
-            }
-            this.RunCalibrations(calibrations.ToArray());
-        }
-
-        private static KeyValuePair<string, CalibrationAction> Calibration(string name, CalibrationAction calibrate)
-        {
-            return new KeyValuePair<string, CalibrationAction>(name, calibrate);
-        }
-
-        /// <summary>
-        /// A calibration takes seconds: they run in order on a task, with the page disabled until
-        /// the last one ends. Each result goes to the log.
-        /// </summary>
-        private void RunCalibrations(params KeyValuePair<string, CalibrationAction>[] calibrations)
-        {
-            this.tabPageCalibration.Enabled = false;
-            Task task = new Task(() =>
-            {
-                this.Invoke(new VoidAction(this.BeginTestCanVisit));
-                foreach (KeyValuePair<string, CalibrationAction> calibration in calibrations)
-                {
-                    // A fresh temporary interface holds only readings sent after this
-                    // calibration's reference, not those queued during the one before.
-                    this.canOpenHandler.TerminateCanTemp();
-                    bool ok = calibration.Value();
-                    this.BeginInvoke(new Action<string>(this.AddCalibrationText), calibration.Key + (ok ? ": OK" : ": FAILED"));
-                }
-                this.Invoke(new VoidAction(this.EndTestCanVisit));
-                this.BeginInvoke(new VoidAction(this.CalibrationsDone));
-            });
-            task.Start();
-        }
-
-        private void CalibrationsDone()
-        {
-            this.tabPageCalibration.Enabled = true;
-        }
-
-        private void AddCalibrationText(string text)
-        {
-            this.richTextBox1.AppendText(text + "\r\n");
+            this.m_calibrationPage.ShowLatestLine();
         }
 
         #endregion Calibration page
