@@ -75,7 +75,7 @@ namespace CANopentool
 	  }
 
 	  /// <summary>
-	  /// Runs on the CAN side. It restarts the 1 s timeout on the calling thread, then marshals to
+	  /// Runs on the CAN side. It has the 1 s timeout restarted on the UI thread, then marshals to
 	  /// the UI thread, which restarts it again there.
 	  /// </summary>
 	  private void OnDiagRequestAliveAction()
@@ -109,11 +109,16 @@ namespace CANopentool
 	  }
 
 	  /// <summary>
-	  /// Reuses the existing timer if there is one. Calling Start again does not reset it, but
+	  /// Reuses the existing timer if there is one. Stopping and starting it again resets it, and
 	  /// KillDiagRequsetTimeoutTimer disposes it, so the next start creates a new one.
 	  /// </summary>
 	  private void StartDiagRequsetTimeoutTimer()
 	  {
+	     if(this.InvokeRequired)
+	     {
+		this.BeginInvoke(new MethodInvoker(StartDiagRequsetTimeoutTimer));
+		return;
+	     }
 	     if(m_diagRequsetTimeoutTimer == null)
 	     {
 		System.Windows.Forms.Timer newDiagRequsetTimeoutTimer = new System.Windows.Forms.Timer();
@@ -122,6 +127,7 @@ namespace CANopentool
 		newDiagRequsetTimeoutTimer.Tick += DiagRequsetTimeoutTimerHandler;
 		m_diagRequsetTimeoutTimer = newDiagRequsetTimeoutTimer;
 	     }
+	     m_diagRequsetTimeoutTimer.Stop();
 	     m_diagRequsetTimeoutTimer.Start();
 	  }
 
@@ -150,6 +156,11 @@ namespace CANopentool
 	  /// </summary>
 	  private void KillDiagRequsetTimeoutTimer()
 	  {
+	     if(this.InvokeRequired)
+	     {
+		this.BeginInvoke(new MethodInvoker(KillDiagRequsetTimeoutTimer));
+		return;
+	     }
 	     if(m_diagRequsetTimeoutTimer == null)
 	     {
 		return;
@@ -698,8 +709,8 @@ namespace CANopentool
 						Thread.Sleep(100);
 						timeOut++;
 				   	}
-					// timeOut stays below 10 only if a valid frame arrived within the 1 s window.
-					if(timeOut < 10)
+					// messageReceived is set only if a valid frame arrived within the 1 s window.
+					if(messageReceived)
 					{
 						testRes = "Data received ok!\r\n";
 						testsOk++;
