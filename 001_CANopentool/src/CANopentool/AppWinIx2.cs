@@ -948,6 +948,7 @@ namespace CANopentool
 			CanOpenHandler.SENDRESULT result;
 			
 			string toLog = null;
+			bool ownsMutex = false;
 
 			BytesSent = 0;
             BytesReceived = 0;
@@ -996,8 +997,10 @@ namespace CANopentool
 							if (result == CanOpenHandler.SENDRESULT.RESULT_OK)
 							{
 								serialMutex.WaitOne();
+								ownsMutex = true;
 		                		WifiUpgradeSerialPort.Write(requestedData, 0, (int)dataLength);
                                 serialMutex.ReleaseMutex();
+                                ownsMutex = false;
 
 								BytesReceived += (int)dataLength;
 							}
@@ -1011,7 +1014,11 @@ namespace CANopentool
 	            catch(Exception ex)
 	            {
 	            	toLog = ex.ToString();
-	                serialMutex.ReleaseMutex();
+	                if (ownsMutex)
+	                {
+	                    serialMutex.ReleaseMutex();
+	                    ownsMutex = false;
+	                }
 	            }
 	        }
 		}
