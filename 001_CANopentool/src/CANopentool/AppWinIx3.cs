@@ -474,8 +474,8 @@ namespace CANopentool{
         }
 
         /// <summary>
-        /// This runs on the caller's thread. The UI step is marshalled with BeginInvoke, so the
-        /// WinForms timer is also started on the UI thread.
+        /// This runs on the caller's thread. The timer and the UI step are both marshalled with
+        /// BeginInvoke, so the WinForms timer is only touched on the UI thread.
         /// </summary>
         void OnDiagRequestAliveAction()
         {
@@ -533,6 +533,11 @@ namespace CANopentool{
 
         void StartDiagRequsetTimeoutTimer()
         {
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new MethodInvoker(this.StartDiagRequsetTimeoutTimer));
+                return;
+            }
             if(m_diagRequsetTimeoutTimer == null)
             {
                 System.Windows.Forms.Timer t = new System.Windows.Forms.Timer();
@@ -547,10 +552,16 @@ namespace CANopentool{
 
             // Restarting the timer resets its one-second count, so each alive report gives the
             // request another second. The timer is created once and reused until it is killed.
+            m_diagRequsetTimeoutTimer.Stop();
             m_diagRequsetTimeoutTimer.Start();
         }
         void KillDiagRequsetTimeoutTimer()
         {
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new MethodInvoker(this.KillDiagRequsetTimeoutTimer));
+                return;
+            }
             if(m_diagRequsetTimeoutTimer == null)
             {
                 return ;   
