@@ -192,7 +192,7 @@ namespace CANopentool
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return AsStr.GetHashCode();
         }
 
         public static bool operator !=(StdCanMessage a, StdCanMessage b)
