@@ -280,6 +280,17 @@ namespace CANopentool
             {
                 return false;
             }
+            finally
+            {
+                deviceManager = null;
+                deviceList = null;
+                deviceEnum = null;
+                bal = null;
+                control = null;
+                channel = null;
+                reader = null;
+                writer = null;
+            }
             return true;
         } // Close
 
@@ -325,6 +336,7 @@ namespace CANopentool
             bool ok = EnvironmentSettings.GetMostRecentCanInit(out baudRate, out net);
             if (ok)
             {
+                Close();
                 Init(baudRate, net);
             }
             else
