@@ -18,14 +18,20 @@ namespace CrossFireIXTool
 		{
 			if (DEBUG) {
 				string t = DateTime.Now.ToString("HH:mm ss.ffff");    
-				File.AppendAllText(@"C:\Temp\IXTool_WifiLUA.txt", "[" + t + "] " + str + "\r\n");
+				try {
+					File.AppendAllText(@"C:\Temp\IXTool_WifiLUA.txt", "[" + t + "] " + str + "\r\n");
+				} catch (Exception) {
+				}
 			}
 		}
 		
 		private void log(string str, byte[] bytes, int size) {
 			if (DEBUG) {
 				string t = DateTime.Now.ToString("HH:mm ss.ffff");
-				File.AppendAllText(@"C:\Temp\IXTool_WifiLUA.txt", "[" + t + "] " + str + PrintBytes(bytes, size) + "\r\n");
+				try {
+					File.AppendAllText(@"C:\Temp\IXTool_WifiLUA.txt", "[" + t + "] " + str + PrintBytes(bytes, size) + "\r\n");
+				} catch (Exception) {
+				}
 			}
 		}
 
