@@ -116,31 +116,32 @@ namespace ErrorOutNamespace
             private void ThreadBody(object parameter)
             {
                 string[] info = parameter as string[];
+                ErrorReportForm form = null;
                 while (true)
                 {
                     string[] infoToReport = PopPendingInfo();
                     if (infoToReport != null)
                     {
-                        if (m_form == null)
+                        if (form == null)
                         {
-                            m_form = new ErrorReportForm();
+                            form = new ErrorReportForm();
                         }
-                        m_form.TitleInfo = "CrossFire IX Tool";
-                        m_form.BriefInfo = GetInfoStr(infoToReport, 0);
-                        m_form.BulkInfo = GetInfoStr(infoToReport, 1);
+                        form.TitleInfo = "CrossFire IX Tool";
+                        form.BriefInfo = GetInfoStr(infoToReport, 0);
+                        form.BulkInfo = GetInfoStr(infoToReport, 1);
                         // Blocks this worker thread until the user closes the dialog; later
                         // reports wait in the queue meanwhile.
-                        m_form.ShowDialogTopMost();
+                        form.ShowDialogTopMost();
                     }
                     else
                     {
                         break;
                     }
                 } // while (pendingInfo != null)
-                if (m_form != null)
+                if (form != null)
                 {
-                    m_form.Dispose();
-                    m_form = null;
+                    form.Dispose();
+                    form = null;
                 }
             } // ThreadBody
             /// <summary>
