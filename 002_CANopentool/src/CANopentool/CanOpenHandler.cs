@@ -989,9 +989,10 @@ namespace CANopentool
             {
                 exceptionText = ex.ToString();
                 Console.WriteLine("PerformTestCanCommandLineOperations() Exception:\r\n{0}", exceptionText);
+                m_commandLineOpeartionReady = true;
             }
-            // Only the GetMac branch sets the ready flag. Every other path is expected to exit the
-            // process before reaching here.
+            // The GetMac branch and an exception set the ready flag. Every other path is expected
+            // to exit the process before reaching here.
             while (!m_commandLineOpeartionReady)
             {
                 System.Threading.Thread.Sleep(40);
@@ -3716,8 +3717,8 @@ namespace CANopentool
                     response = m_receiveQueue.Dequeue();
 
                     // A reply of 0xC2 carries the size the node will send, in bytes 4 to 7, least
-                    // significant first. A reply of 0xC6 starts the transfer without taking a size
-                    // from the frame, so expectedbytes stays 0.
+                    // significant first. A reply of 0xC6 carries the size in the same bytes and
+                    // also announces CRC support.
                     if (response.data[0] == 0xC2 && response.data[1] == index % 256 && response.data[2] == index / 256 && response.data[3] == subIndex)
                     {
                         expectedbytes = response.data[4] + ((uint)response.data[5] << 8) + ((uint)response.data[6] << 16) + ((uint)response.data[7] << 24);
@@ -3726,6 +3727,7 @@ namespace CANopentool
 
                     if (response.data[0] == 0xC6 && response.data[1] == index % 256 && response.data[2] == index / 256 && response.data[3] == subIndex)
                     {
+                        expectedbytes = response.data[4] + ((uint)response.data[5] << 8) + ((uint)response.data[6] << 16) + ((uint)response.data[7] << 24);
                         re = 0;
                     }
 
@@ -3876,6 +3878,11 @@ namespace CANopentool
             // as soon as the end frame has been seen.
             timer.Stop();
             timer.Dispose();
+            waitForID = INVALID_ID;
+            if (!running)
+            {
+                return SENDRESULT.RESULT_TIMEOUT;
+            }
             return SENDRESULT.RESULT_OK;
         }
 
