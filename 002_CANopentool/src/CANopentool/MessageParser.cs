@@ -71,7 +71,7 @@ namespace CANopentool
                 dataForMsg = new byte[0];
 
             // Keep the ID within the 11-bit standard range:
-            if ((idForMsg & 0x7FF)!=0)
+            if ((idForMsg & ~0x7FF)!=0)
                 idForMsg = (short)(idForMsg & 0x07FF);
 
         }
