@@ -278,6 +278,17 @@ namespace CANopentool
 	        {
 		        return false;
 	        }
+	        finally
+	        {
+                deviceManager = null;
+                deviceList = null;
+                deviceEnum = null;
+                bal = null;
+                control = null;
+                channel = null;
+                reader = null;
+                writer = null;
+	        }
 	        return true;
         }
 
