@@ -105,6 +105,35 @@ namespace CANopentool.Tests
         }
 
         /// <summary>
+        /// VCIDriver.Reset inits the line again at the rate Init used: after Restart CAN a request
+        /// still reaches a port at 500.
+        /// </summary>
+        [Fact]
+        public void Vci3ResetKeepsTheRateOfInit()
+        {
+            CanOpenHandler handler = new CanOpenHandler();
+            try
+            {
+                Assert.True(handler.Init(new VCIDriver(), 500, 1));
+                using (VirtualPort bus = VirtualCanBus.Attach())
+                {
+                    bus.BitRate = 500;
+                    handler.RestartCAN();
+                    Thread.Sleep(200);
+
+                    Assert.Null(handler.GetSdoValue(0x1000, 0, Node));
+                    VirtualFrame frame;
+                    Assert.True(bus.Receive(out frame, 0));
+                    Assert.Equal(0x600u + Node, frame.Id);
+                }
+            }
+            finally
+            {
+                handler.Close();
+            }
+        }
+
+        /// <summary>
         /// SimCanDriver sends the one-byte diagnostics requests on 0x559, and the answers make the
         /// report.
         /// </summary>

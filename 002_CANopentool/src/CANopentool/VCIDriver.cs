@@ -35,6 +35,7 @@ namespace CANopentool
         ICanMessageReader reader;
         ICanMessageWriter writer;
         CanMessage msg;
+        CanBitrate lineBitrate = CanBitrate.Cia250KBit;
 
         private ShortSessionCollection m_shortSessionCollection = new ShortSessionCollection();
 
@@ -130,6 +131,7 @@ namespace CANopentool
                                 BaudRate = CanBitrate.Cia1000KBit;
                                 break;
                         }
+                        lineBitrate = BaudRate;
 
                         control.InitLine(CanOperatingModes.Standard | CanOperatingModes.ErrFrame, BaudRate);
 
@@ -202,6 +204,15 @@ namespace CANopentool
                 DisposeVciObject(reader);
                 DisposeVciObject(writer);
 
+                deviceManager = null;
+                deviceList = null;
+                deviceEnum = null;
+                bal = null;
+                control = null;
+                channel = null;
+                reader = null;
+                writer = null;
+
             }
             catch (Exception)
             {
@@ -257,13 +268,13 @@ namespace CANopentool
         }
 
         /// <summary>
-        /// Resets the line at 250 kbit whatever rate Init used. control must not be null here,
+        /// Resets the line at the rate Init used. control must not be null here,
         /// because it is called without a check.
         /// </summary>
         public void Reset()
         {
             control.ResetLine();
-            control.InitLine(CanOperatingModes.Standard | CanOperatingModes.ErrFrame, CanBitrate.Cia250KBit);
+            control.InitLine(CanOperatingModes.Standard | CanOperatingModes.ErrFrame, lineBitrate);
             control.SetAccFilter(CanFilter.Std, (uint)CanAccCode.All, (uint)CanAccMask.All);
             control.StartLine();    //this Starts the CAN communication
 
@@ -343,8 +354,7 @@ namespace CANopentool
                 if (disp != null)
                 {
                     disp.Dispose();
-                    // Only the local copy is cleared. The fields keep their references to the
-                    // disposed objects.
+                    // Only the local copy is cleared. Close clears the fields.
                     obj = null;
                 }
             }
