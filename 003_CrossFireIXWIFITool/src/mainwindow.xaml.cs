@@ -148,7 +148,7 @@ namespace CrossFireIXWIFITool
                     }
                 }
             }
-            catch (SocketException se)
+            catch (Exception se)
             {
                 Console.WriteLine(se);
             }
@@ -172,7 +172,7 @@ namespace CrossFireIXWIFITool
                     }
                 }
             }
-            catch (SocketException se)
+            catch (Exception se)
             {
                 Console.WriteLine(se);
             }
@@ -413,7 +413,7 @@ namespace CrossFireIXWIFITool
                             }
                         }
                     }
-                    catch (SocketException ex)
+                    catch (Exception ex)
                     {
                         Console.WriteLine(ex);
                     }
