@@ -75,10 +75,9 @@ namespace CANopentool
             Boolean recv2 = false;
             button31.Text = "Getting data";
             int timeout = 0;
-            // The loop ends as soon as either frame has arrived, not when both have. The other
-            // four rows keep whatever column 2 held before, and the cast on lines 466-482 needs
-            // those cells to hold an int.
-            while (!recv1 && !recv2 && timeout < 100)
+            // The loop ends when both frames have arrived or the wait runs out, and the casts
+            // below need column 2 of every row to hold an int.
+            while (!(recv1 && recv2) && timeout < 100)
             {
                 Thread.Sleep(100);
                 timeout++;
@@ -122,9 +121,7 @@ namespace CANopentool
                     }
                 }
             }
-            // Reaching 100 means no frame arrived in time. If a frame arrived on the 100th pass,
-            // timeout is still 100 and that reading is reported as a failure as well.
-            if (timeout == 100)
+            if (!(recv1 && recv2))
             {
                 button31.Text = "Failed to get data";
                 return;
