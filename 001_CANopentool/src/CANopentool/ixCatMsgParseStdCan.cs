@@ -523,7 +523,7 @@ namespace CANopentool
             }
 
             // Some validations...
-            var hasEffectOn11bit = ((idForMsg & 2047) != 0);
+            var hasEffectOn11bit = ((idForMsg & ~2047) != 0);
             if (hasEffectOn11bit)
             {
                 idForMsg = (short)(idForMsg & 2047);
