@@ -3720,16 +3720,14 @@ namespace CANopentool
                     if (msgrx.data[0] == 0xC2 && msgrx.data[1] == (byte)(index % 256)
                     && msgrx.data[2] == (byte)(index / 256) && msgrx.data[3] == (byte)subIndex)
                     {
-                        // Only data[4] and data[5] contribute their real weight. data[6] and
-                        // data[7] are shifted by 8 like data[5], so sizes of 64 KiB or more are
-                        // not reproduced.
-                        uploadSize = (uint)(msgrx.data[4] + (msgrx.data[5] << 8) + (msgrx.data[6] << 8) + (msgrx.data[7] << 8));
+                        uploadSize = (uint)(msgrx.data[4] + (msgrx.data[5] << 8) + (msgrx.data[6] << 16) + (msgrx.data[7] << 24));
                         getCRCSupport = false;
                         waiting = false;
                     }
                     if (msgrx.data[0] == 0xC6 && msgrx.data[1] == (byte)(index % 256)
                     && msgrx.data[2] == (byte)(index / 256) && msgrx.data[3] == (byte)subIndex)
                     {
+                        uploadSize = (uint)(msgrx.data[4] + (msgrx.data[5] << 8) + (msgrx.data[6] << 16) + (msgrx.data[7] << 24));
                         getCRCSupport = true;
                         waiting = false;
                     }
@@ -3853,6 +3851,11 @@ namespace CANopentool
 
             timer.Stop();
             timer.Dispose();
+            waitForID = INVALID_ID;
+            if (!running)
+            {
+                return SENDRESULT.RESULT_TIMEOUT;
+            }
             return SENDRESULT.RESULT_OK;
         }
 
