@@ -69,7 +69,6 @@ namespace ErrorOutNamespace
 
             ///////////////////////////////////////////
             // PRIVATE MEMBERS
-            private ErrorReportForm m_form;
             private List<string[]> m_listOfPendingInfo = new List<string[]>();
             private ParameterizedThreadStart m_threadBodyMethod;
             /// <summary>
