@@ -462,7 +462,7 @@ namespace CANopentool
         /// <summary>
         /// Rewrites the node scan range boxes in the notation they were typed in.
         /// </summary>
-        private void GetNodeScanRange()
+        private void RewriteNodeScanRange()
         {
             this.DeviceIdFirstCANopenNodeScan_Update();
             this.DeviceIdLastCANopenNodeScan_Update();
@@ -539,7 +539,7 @@ namespace CANopentool
 
         private bool HasValidFileName(FileDialog dialog)
         {
-            return this.HasValidFileNameBase01(dialog);
+            return this.HasValidChosenFileName(dialog);
         }
 
         /// <summary>
@@ -597,7 +597,7 @@ namespace CANopentool
 
         private static string GetVersionInfoText(FileDialog dialog)
         {
-            if (!HasValidFileNameBase00(dialog))
+            if (!DialogFileExists(dialog))
             {
                 return string.Empty;
             }
@@ -969,12 +969,12 @@ namespace CANopentool
             this.m_calibrationPage.Calibrate32V();
         }
 
-        private void IX_CalibrationPage_CurrentCalibrationInputs_1_4_ToDo_Click()
+        private void IX_CalibrationPage_CurrentCalibrationInputs_1_4_Click()
         {
             this.m_calibrationPage.CalibrateCurrent(1, 4);
         }
 
-        private void IX_CalibrationPage_CurrentCalibrationInputs_5_8_ToDo_Click()
+        private void IX_CalibrationPage_CurrentCalibrationInputs_5_8_Click()
         {
             this.m_calibrationPage.CalibrateCurrent(5, 8);
         }

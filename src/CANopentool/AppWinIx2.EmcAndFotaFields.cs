@@ -11,10 +11,9 @@ namespace CANopentool
     public partial class AppWinIx2 : Form, IMessageFilter
     {
         /// <summary>
-        /// This value is in kbit/s if it follows the usual CAN convention, but the shown code does
-        /// not confirm the unit.
+        /// The CAN baud rate in kbit/s used at start-up.
         /// </summary>
-        static int default_baudrate = 1000;
+        static int default_baudrate = CommandLineOperations.BAUDRATE_1000_K;
         static bool TraceWiFiLoadStatus = true;
         static bool RefreshBootAndAppVersionsOnlyOnF5 = true;
         static bool VisitBootToReadBootVersion = true;

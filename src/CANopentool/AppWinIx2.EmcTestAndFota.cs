@@ -237,8 +237,8 @@ namespace CANopentool
                     // verMatch is not used to build the version; the shown version comes only from
                     // the file bytes.
                     Match verMatch = Regex.Match(Path.GetFileName(fileDialog.FileName), fileVersionRegex);
-                    byte[] binSamples = File.ReadAllBytes(fileDialog.FileName);
-                    String version = binSamples[IX_BIN_VERSION_OFFSET + 3].ToString() + "." + binSamples[IX_BIN_VERSION_OFFSET + 2].ToString() + "." + binSamples[IX_BIN_VERSION_OFFSET + 1].ToString() + "." + binSamples[IX_BIN_VERSION_OFFSET + 0].ToString();
+                    byte[] fileBytes = File.ReadAllBytes(fileDialog.FileName);
+                    String version = fileBytes[IX_BIN_VERSION_OFFSET + 3].ToString() + "." + fileBytes[IX_BIN_VERSION_OFFSET + 2].ToString() + "." + fileBytes[IX_BIN_VERSION_OFFSET + 1].ToString() + "." + fileBytes[IX_BIN_VERSION_OFFSET + 0].ToString();
                     filePath.Text = fileDialog.FileName;
                     fileVersion.Text = version;
                 }

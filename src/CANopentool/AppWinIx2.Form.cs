@@ -181,7 +181,7 @@ namespace CANopentool
                 // 600 ms gives the device time to switch over before the adapter changes rate,
                 // since after ReInitCAN at 1000 the old rate can no longer reach it.
                 SleepSome(600);
-                CanBaudrate = 1000;
+                CanBaudrate = CommandLineOperations.BAUDRATE_1000_K;
                 this.ReInitCAN();
                 // With version checks turned off, the switch is taken as done without any
                 // confirmation, and the success steps below, which disable the settings controls,
@@ -220,7 +220,7 @@ namespace CANopentool
                     this.canOpenHandler.SwitchToTestCan(deviceId);
 
                     // 2nd try of all this, with restart of CAN
-                    CanBaudrate = 1000;
+                    CanBaudrate = CommandLineOperations.BAUDRATE_1000_K;
 
                     try
                     {
@@ -265,7 +265,7 @@ namespace CANopentool
         {
             this.canOpenHandler.SendTestCanRestartWithResetAndBootVisit();
             // The adapter is re-initialized only when the earlier rate was not already 1000.
-            if (m_preTestCanBaudrate != 1000)
+            if (m_preTestCanBaudrate != CommandLineOperations.BAUDRATE_1000_K)
             {
                 CanBaudrate = m_preTestCanBaudrate;
                 this.ReInitCAN();
@@ -290,18 +290,15 @@ namespace CANopentool
 
         private bool GetIxVersion_Base()
         {
-            bool res;
             // In test-CAN mode the version is read over the test-CAN path, and the result is
             // always reported as success.
             if (! this.IsTestCanOn)
             {
-                res = this.GetIxVersionFromCANopenApp();
-                return res;
+                return this.GetIxVersionFromCANopenApp();
             }
 
             GetIxVersionFromTestCanApp();
-            res = true;
-            return res;
+            return true;
         }
 
         /// <summary>
@@ -393,14 +390,14 @@ namespace CANopentool
         /// </summary>
         private void KeyPressDeviceIdImpl(Object sender, KeyPressEventArgs e)
         {
-            var tb0 = sender as TextBoxBase;
+            var textBox = sender as TextBoxBase;
             if (e.KeyChar == 8)
                 return;
 
-            var tl = tb0.TextLength;
-            if (tb0.SelectionLength == 0)
+            var textLength = textBox.TextLength;
+            if (textBox.SelectionLength == 0)
             {
-                if (tl >= 4)
+                if (textLength >= 4)
                     e.Handled = true;
             }
             var keyChar = e.KeyChar;
@@ -488,7 +485,7 @@ namespace CANopentool
             }
         }
 
-        private String DeviceIdFirstCANopenNodeScanVb
+        private String DeviceIdFirstCANopenNodeScanText
         {
             get
             {
@@ -498,7 +495,7 @@ namespace CANopentool
 
         private void DeviceIdFirstCANopenNodeScan_Update(NumberStatus? ns = null)
         {
-            var s1 = (!ns.HasValue) ? this.DeviceIdFirstCANopenNodeScanVb : ToString(this.DeviceIdFirstCANopenNodeScan, ns.Value);
+            var s1 = (!ns.HasValue) ? this.DeviceIdFirstCANopenNodeScanText : ToString(this.DeviceIdFirstCANopenNodeScan, ns.Value);
             UpdateTextBoxInvoke(DeviceIdFirstCANopenNodeScanTb, s1);
         }
 
@@ -551,7 +548,7 @@ namespace CANopentool
             }
         }
 
-        private String DeviceIdLastCANopenNodeScanVb
+        private String DeviceIdLastCANopenNodeScanText
         {
             get
             {
@@ -561,7 +558,7 @@ namespace CANopentool
 
         private void DeviceIdLastCANopenNodeScan_Update(NumberStatus? ns = null)
         {
-            var s1 = (!ns.HasValue) ? this.DeviceIdLastCANopenNodeScanVb : ToString(this.DeviceIdLastCANopenNodeScan, ns.Value);
+            var s1 = (!ns.HasValue) ? this.DeviceIdLastCANopenNodeScanText : ToString(this.DeviceIdLastCANopenNodeScan, ns.Value);
             UpdateTextBoxInvoke(DeviceIdLastCANopenNodeScanTb, s1);
         }
 
@@ -601,7 +598,7 @@ namespace CANopentool
             }
         }
 
-        private String DeviceIdCANopenVb
+        private String DeviceIdCANopenText
         {
             get
             {
@@ -715,7 +712,7 @@ namespace CANopentool
             int value;
             if (xIndex == -1)
             {
-                if (AppWinIx2.HasHexDigit(s))
+                if (AppWinIx2.HasHexLetter(s))
                 {
                     if (!int.TryParse(s2, System.Globalization.NumberStyles.HexNumber, null, out value))
                         return null;
@@ -778,21 +775,18 @@ namespace CANopentool
                         var s = numberValue.ToString("X");
                         if (HexDigitCount != null)
                             s = s.PadLeft(HexDigitCount.Value, '0');
-                        s = String.Format("0x{0}", s);
-                        return s;
+                        return String.Format("0x{0}", s);
                     }
                 default:
                     {
-                        var s = numberValue.ToString();
-                        return s;
+                        return numberValue.ToString();
                     }
             }
         }
 
         private static NumberStatus GetNumberStatus(TextBoxBase tb)
         {
-            var ns1 = GetNumberStatus(tb == null ? null : tb.Text);
-            return ns1;
+            return GetNumberStatus(tb == null ? null : tb.Text);
         }
 
         /// <summary>
@@ -812,7 +806,7 @@ namespace CANopentool
         }
 
         /// <summary>
-        /// ToUIntNImpl picks the parser. 0 uses ToUIntN00, and any other value uses NumberParse
+        /// ToUIntNImpl picks the parser. 0 uses ToUIntNDirect, and any other value uses NumberParse
         /// through ToUInt. The numeric results follow the same rules.
         /// </summary>
         public static uint? ToUIntN(String s)
@@ -820,7 +814,7 @@ namespace CANopentool
             var ns = NumberStatus.NoNumber;
             switch (ToUIntNImpl)
             {
-                case 0: return ToUIntN00(s);
+                case 0: return ToUIntNDirect(s);
                 case 1: break;
             }
             return AppWinIx2.ToUInt(s, out ns);
@@ -839,7 +833,7 @@ namespace CANopentool
             return value;
         }
 
-        public static uint? ToUIntN00(String s)
+        public static uint? ToUIntNDirect(String s)
         {
             var s2 = s;
             if (s == null)
@@ -849,7 +843,7 @@ namespace CANopentool
             uint value;
             if (xIndex == -1)
             {
-                if (HasHexDigit(s))
+                if (HasHexLetter(s))
                 {
                     if (!uint.TryParse(s2, System.Globalization.NumberStyles.HexNumber, null, out value))
                         return null;
@@ -884,19 +878,13 @@ namespace CANopentool
             // letter or an 'x' is accepted here.
             var parseDecimal = false;
             NumberStatus numberStatus;
-            var rv = AppWinIx2.NumberParse(s, parseDecimal, out numberStatus, out value);
-            if (!rv)
-                return false;
-            return true;
+            return AppWinIx2.NumberParse(s, parseDecimal, out numberStatus, out value);
         }
 
         private static bool NumberParse(String s, out NumberStatus numberStatus, out uint value)
         {
             var parseDecimal = true;
-            var rv = AppWinIx2.NumberParse(s, parseDecimal, out numberStatus, out value);
-            if (!rv)
-                return false;
-            return true;
+            return AppWinIx2.NumberParse(s, parseDecimal, out numberStatus, out value);
         }
 
         /// <summary>
@@ -917,7 +905,7 @@ namespace CANopentool
             var xIndex = s2.IndexOf("x", 0, StringComparison.InvariantCultureIgnoreCase);
             if (xIndex == -1)
             {
-                if (HasHexDigit(s))
+                if (HasHexLetter(s))
                 {
                     uint value3;
                     if (!uint.TryParse(s2, System.Globalization.NumberStyles.HexNumber, null, out value3))
@@ -965,13 +953,13 @@ namespace CANopentool
         }
 
 
-        private static bool HasHexDigit(String s)
+        private static bool HasHexLetter(String s)
         {
             if (string.IsNullOrEmpty(s))
                 return false;
             foreach (var ch in s)
             {
-                if (AppWinIx2.IsHexDigitSpecial(ch))
+                if (AppWinIx2.IsHexLetter(ch))
                     return true;
             }
             return false;
@@ -979,9 +967,9 @@ namespace CANopentool
 
         /// <summary>
         /// Only the letters a-f and A-F count here. Digits are deliberately left out, because
-        /// HasHexDigit uses this to tell unprefixed hex from decimal.
+        /// HasHexLetter uses this to tell unprefixed hex from decimal.
         /// </summary>
-        private static bool IsHexDigitSpecial(char ch)
+        private static bool IsHexLetter(char ch)
         {
             if (ch >= 'a' && ch <= 'f')
                 return true;
@@ -994,7 +982,7 @@ namespace CANopentool
         {
             if (char.IsDigit(ch))
                 return true;
-            if (IsHexDigitSpecial(ch))
+            if (IsHexLetter(ch))
                 return true;
             return false;
         }
@@ -1024,9 +1012,9 @@ namespace CANopentool
                 // form is shown.
                 if (!this.IsHandleCreated)
                     return false;
-                var hans1 = this.Handle;
-                var hans2 = AppWinIx2.GetActiveWindow();
-                if (hans2 == hans1)
+                var ownHandle = this.Handle;
+                var activeHandle = AppWinIx2.GetActiveWindow();
+                if (activeHandle == ownHandle)
                     return true;
                 return false;
             }
@@ -1085,7 +1073,7 @@ namespace CANopentool
             bool windowIsActive = this.IsThisWinActive;
             if (!windowIsActive)
             {
-                if (TraceFlag017)
+                if (TraceKeyPressWhenInactive)
                     Console.WriteLine("Key press when window not active Key:{0}", keyData);
                 return false;
             }
@@ -1182,7 +1170,7 @@ namespace CANopentool
                         if (AppWinIx2.CtrlDown)
                         {
                             this.GetVersionInfoFromFile();
-                            this.GetNodeScanRange();
+                            this.RewriteNodeScanRange();
                         }
                     break;
                 case Keys.F5:

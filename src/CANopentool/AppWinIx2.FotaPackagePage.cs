@@ -31,10 +31,10 @@ namespace CANopentool
           {
             // This loose pattern runs only after the strict match above, so group 1 always holds
             // just the four-part version.
-            Match versionString = Regex.Match(lines[0], @"-- IX LUA script v(.*)$");
+            Match versionMatch = Regex.Match(lines[0], @"-- IX LUA script v(.*)$");
 
             textBox18.Text = wifi_fileDialog.FileName;
-            textBox23.Text = versionString.Groups[1].Value;
+            textBox23.Text = versionMatch.Groups[1].Value;
 
             if (File.Exists(Path.GetDirectoryName(wifi_fileDialog.FileName) + "\\network_handler.lua"))
             {
@@ -44,7 +44,7 @@ namespace CANopentool
               {
                 textBox16.Text = Path.GetDirectoryName(wifi_fileDialog.FileName) + "\\network_handler.lua";
                 // Companion scripts found next to init.lua take the init.lua version.
-                textBox24.Text = versionString.Groups[1].Value;
+                textBox24.Text = versionMatch.Groups[1].Value;
               }
             }
 
@@ -53,7 +53,7 @@ namespace CANopentool
               if ((!String.IsNullOrEmpty(textBox17.Text) && Path.GetDirectoryName(textBox17.Text) == Path.GetDirectoryName(wifi_fileDialog.FileName)) || String.IsNullOrEmpty(textBox17.Text))
               {
                 textBox17.Text = Path.GetDirectoryName(wifi_fileDialog.FileName) + "\\wifi_settings.lua";
-                textBox25.Text = versionString.Groups[1].Value;
+                textBox25.Text = versionMatch.Groups[1].Value;
               }
             }
           }

@@ -122,8 +122,8 @@ namespace CANopentool
 	     if(m_diagRequsetTimeoutTimer == null)
 	     {
 		System.Windows.Forms.Timer newDiagRequsetTimeoutTimer = new System.Windows.Forms.Timer();
-		const int INTERVAL_cmSEC = 1000;
-		newDiagRequsetTimeoutTimer.Interval = INTERVAL_cmSEC;
+		const int INTERVAL_MSEC = 1000;
+		newDiagRequsetTimeoutTimer.Interval = INTERVAL_MSEC;
 		newDiagRequsetTimeoutTimer.Tick += DiagRequsetTimeoutTimerHandler;
 		m_diagRequsetTimeoutTimer = newDiagRequsetTimeoutTimer;
 	     }
@@ -208,12 +208,12 @@ namespace CANopentool
 
 	  private void button4_Click_1(object sender, EventArgs e)
 	  {
-	      IX_CalibrationPage_CurrentCalibrationInputs_1_4_ToDo_Click();
+	      IX_CalibrationPage_CurrentCalibrationInputs_1_4_Click();
 	  }
 
 	  private void button5_Click_1(object sender, EventArgs e)
 	  {
-	      IX_CalibrationPage_CurrentCalibrationInputs_5_8_ToDo_Click();
+	      IX_CalibrationPage_CurrentCalibrationInputs_5_8_Click();
 	  }
 
 	  private void button6_Click_1(object sender, EventArgs e)
@@ -420,8 +420,8 @@ namespace CANopentool
 	  {
         try
         {   
-	   	UdpClient u = (UdpClient)((UdpState)(ar.AsyncState)).u;
-	   	IPEndPoint e = (IPEndPoint)((UdpState)(ar.AsyncState)).e;
+	   	UdpClient u = ((UdpState)(ar.AsyncState)).u;
+	   	IPEndPoint e = ((UdpState)(ar.AsyncState)).e;
 	   	Byte[] receiveBytes = u.EndReceive(ar, ref e);
 	   	WifiMeasureData data = ByteArrayToWifiMeasureData(receiveBytes);
 
@@ -573,8 +573,8 @@ namespace CANopentool
 
 	      try
            	{
-	   		UdpClient u = (UdpClient)((UdpState)(ar.AsyncState)).u;
-	   		IPEndPoint e = (IPEndPoint)((UdpState)(ar.AsyncState)).e;
+	   		UdpClient u = ((UdpState)(ar.AsyncState)).u;
+	   		IPEndPoint e = ((UdpState)(ar.AsyncState)).e;
 	   		Byte[] receiveBytes = u.EndReceive(ar, ref e);
 	   		WifiMeasureData data = ByteArrayToWifiMeasureData(receiveBytes);
 

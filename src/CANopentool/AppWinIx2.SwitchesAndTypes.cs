@@ -22,7 +22,7 @@ namespace CANopentool
         static int? HexDigitCount = 2;
         static int ToUIntNImpl = 1;
         static bool GetMessagesForAWhileOn = false;
-        static bool TraceFlag017 = false;
+        static bool TraceKeyPressWhenInactive = false;
         static bool TestCanTemporaryOnOfEnabled = false;
         static int NodeScanExecuteImpl = 2;
         static bool UseNodeScanCanInitCheck = false;
@@ -113,8 +113,7 @@ namespace CANopentool
                     return null;
                 }
 
-                BauderateItem item = items[index];
-                return item;
+                return items[index];
             }
 
             /// <summary>

@@ -81,9 +81,9 @@ namespace CANopentool
         /// A direct file selection always makes this false and clears the fields of the dialog,
         /// even when the file exists.
         /// </summary>
-        private bool HasValidFileNameBase01(FileDialog dialog)
+        private bool HasValidChosenFileName(FileDialog dialog)
         {
-            var rslt = HasValidFileNameBase00(dialog);
+            var rslt = DialogFileExists(dialog);
             if (HasSelectedFileByUsingDirectFileSelect)
             {
                 rslt = false;
@@ -95,7 +95,7 @@ namespace CANopentool
         /// <summary>
         /// True only for a non-empty file name of a file that exists; a null dialog gives false.
         /// </summary>
-        private static bool HasValidFileNameBase00(FileDialog dialog)
+        private static bool DialogFileExists(FileDialog dialog)
         {
             var fileName = dialog == null ? null : dialog.FileName;
             var rslt = !string.IsNullOrEmpty(fileName);
@@ -159,7 +159,7 @@ namespace CANopentool
 			var id = DeviceIdCANopen;
             var isBootSwUpdate = IsBootSwUpdate(dialog);
             var isAppSwUpdate = IsAppSwUpdate(dialog);
-            var qr = this;
+            var form = this;
             var latestSwUpdateFilePath = GetLatestSwUpdateFilePath(dialog);
 
             if (!HasValidFileName(dialog))
@@ -213,7 +213,7 @@ namespace CANopentool
 
             if (SwitchToTestCanBaudrateForSwUpdate)
             {
-                CanBaudrate = 1000;
+                CanBaudrate = CommandLineOperations.BAUDRATE_1000_K;
             }
 
             if (isBootSwUpdate)
@@ -261,7 +261,7 @@ namespace CANopentool
 
             // Locals are captured so the worker thread reads the file path, slot, node id and form
             // as they were at start, not later changes to the dialogs.
-            Thread t = new Thread(() => CanUploaderThread(filePathSwUpdate, slot, id, qr));
+            Thread t = new Thread(() => CanUploaderThread(filePathSwUpdate, slot, id, form));
             t.Start();
         }
 
@@ -295,7 +295,7 @@ namespace CANopentool
 		{
 			string filePathSwUpdate = filename;
 			uint id = DeviceIdCANopen;
-            var qt = this;
+            var form = this;
 
 			
 			if (filePathSwUpdate == "")
@@ -314,7 +314,7 @@ namespace CANopentool
 
 			tabPage10.Enabled = false;
 
-			CanBaudrate = 1000;
+			CanBaudrate = CommandLineOperations.BAUDRATE_1000_K;
 
 			// jump to bootloader
 			if (!canOpenHandler.IsInitialized())
@@ -332,7 +332,7 @@ namespace CANopentool
 			Thread.Sleep(100);
 
 			// start in new thread
-			Thread t = new Thread(() => CanUploaderThread(filePathSwUpdate, slot, id, qt));
+			Thread t = new Thread(() => CanUploaderThread(filePathSwUpdate, slot, id, form));
 			t.Start();
 
             // The caller waits at most two minutes; if the uploader thread is still running then,
