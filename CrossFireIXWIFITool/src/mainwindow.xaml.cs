@@ -40,10 +40,10 @@ namespace CrossFireIXWIFITool
             }
 
             // open file
-            FileStream fi;
+            FileStream fileStream;
             try
             {
-                fi = File.OpenRead(fileNameTextBox.Text);
+                fileStream = File.OpenRead(fileNameTextBox.Text);
             }
             catch (Exception ex)
             {
@@ -73,34 +73,34 @@ namespace CrossFireIXWIFITool
                         // send the file
                         Int32 bytesRead;
                         Byte[] data = new Byte[128];
-                        Byte[] data2 = new Byte[258];
+                        Byte[] escapedData = new Byte[258];
                         // Each 128-byte chunk is SLIP-style escaped before sending: 0xC0 becomes
                         // 0xDB 0xDC and 0xDB becomes 0xDB 0xDD, so 0xC0 only ever appears as the
                         // frame terminator. The worst case doubles every byte, 128 to 256, which
-                        // is why data2 holds 258.
-                        while ((bytesRead = fi.Read(data, 0, 128)) > 0)
+                        // is why escapedData holds 258.
+                        while ((bytesRead = fileStream.Read(data, 0, 128)) > 0)
                         {
-                            int bytes = 0;
+                            int escapedLength = 0;
                             for (int i = 0; i < bytesRead; i++)
                             {
                                 if (data[i] == 0xC0)
                                 {
-                                    data2[bytes++] = 0xDB;
-                                    data2[bytes++] = 0xDC;
+                                    escapedData[escapedLength++] = 0xDB;
+                                    escapedData[escapedLength++] = 0xDC;
                                 }
                                 else if (data[i] == 0xDB)
                                 {
-                                    data2[bytes++] = 0xDB;
-                                    data2[bytes++] = 0xDD;
+                                    escapedData[escapedLength++] = 0xDB;
+                                    escapedData[escapedLength++] = 0xDD;
                                 }
                                 else
                                 {
-                                    data2[bytes++] = data[i];
+                                    escapedData[escapedLength++] = data[i];
                                 }
                             }
                             // Only the escaped length is written, never the full buffer, so stale
                             // bytes from a longer earlier chunk are not sent.
-                            netStream.Write(data2, 0, bytes);
+                            netStream.Write(escapedData, 0, escapedLength);
                         }
 
                         // send end of packet
@@ -113,7 +113,7 @@ namespace CrossFireIXWIFITool
                 {
                     Console.WriteLine(ex);
                 }
-                fi.Close();
+                fileStream.Close();
             });
             t.Start();
         }
@@ -365,7 +365,7 @@ namespace CrossFireIXWIFITool
 
                 Task t = new Task(() =>
                 {
-                    int i;
+                    int available;
                     Byte[] data;
                     try
                     {
@@ -392,15 +392,15 @@ namespace CrossFireIXWIFITool
                                 // The loop polls Available with a 1 ms sleep instead of a blocking
                                 // Read, so clearing tcpListenRunning is noticed even when the
                                 // device sends nothing.
-                                i = tcpClient.Available;
-                                if (i > 0)
+                                available = tcpClient.Available;
+                                if (available > 0)
                                 {
-                                    data = new Byte[i];
-                                    tcpClient.GetStream().Read(data, 0, i);
+                                    data = new Byte[available];
+                                    tcpClient.GetStream().Read(data, 0, available);
                                     // Reads may split a multi-byte UTF-8 character across chunks,
                                     // and each chunk is decoded on its own.
-                                    string t2 = System.Text.Encoding.UTF8.GetString(data);
-                                    Dispatcher.BeginInvoke(new Action(() => tcpStatusTextBox.AppendText(t2)));
+                                    string receivedText = System.Text.Encoding.UTF8.GetString(data);
+                                    Dispatcher.BeginInvoke(new Action(() => tcpStatusTextBox.AppendText(receivedText)));
                                 }
                                 else
                                 {

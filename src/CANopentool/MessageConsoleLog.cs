@@ -170,8 +170,7 @@ namespace CANopentool
             /// <returns></returns>
             public CanDriverInterface CreateTemporaryInterface()
             {
-                CanDriverInterface tempInterface = m_shortSessionCollection.Add(this);
-                return tempInterface;
+                return m_shortSessionCollection.Add(this);
             }
 
 
@@ -197,8 +196,7 @@ namespace CANopentool
 
             public bool HasTemporaryInterfaceBeenInUseSince(CanDriverInterface temporaryInterface, uint millisecondTimeInterval)
             {
-                bool hasBeenInUse = m_shortSessionCollection.HasTemporaryInterfaceBeenInUseSince(temporaryInterface, millisecondTimeInterval);
-                return hasBeenInUse;
+                return m_shortSessionCollection.HasTemporaryInterfaceBeenInUseSince(temporaryInterface, millisecondTimeInterval);
             }
 
             #endregion
@@ -212,16 +210,14 @@ namespace CANopentool
             {
                 if (RealInterface == null)
                     return false;
-                bool isOk = RealInterface.Init(baudrate, net);
-                return isOk;
+                return RealInterface.Init(baudrate, net);
             }
 
             bool CanDriverInterface.Close()
             {
                 if (RealInterface == null)
                     return false;
-                bool isOk = RealInterface.Close();
-                return isOk;
+                return RealInterface.Close();
             }
 
             /// <summary>
@@ -312,10 +308,10 @@ namespace CANopentool
             {
                 if (!isTx)
                 {
-                    uint byteMask = 0xFFFFFF80;
+                    uint functionCodeMask = 0xFFFFFF80;
                     uint msgId = (uint)msg.id;
-                    uint msgIdMask = byteMask & msgId;
-                    switch (msgIdMask)
+                    uint functionCode = functionCodeMask & msgId;
+                    switch (functionCode)
                     {
                         case 0x180:
                         case 0x480:
@@ -458,8 +454,8 @@ namespace CANopentool
                 long diffPrev;
                 GetLoggingTime(out microsecondTotTime, out diffPrev);
 
-                timeStamp = ToTimeStampStr1(microsecondTotTime);
-                diffTimeStamp = ToTimeStampStr1(diffPrev);
+                timeStamp = ToTimeStampStr(microsecondTotTime);
+                diffTimeStamp = ToTimeStampStr(diffPrev);
             }
 
 
@@ -469,8 +465,8 @@ namespace CANopentool
             string ToString(bool isTx, StdCanMessage msg)
             {
                 string timeStamp;
-                string potLineTimeStamp;
-                GetLoggingTime(out timeStamp, out potLineTimeStamp);
+                string diffTimeStamp;
+                GetLoggingTime(out timeStamp, out diffTimeStamp);
 
 
                 // Run number is padded to six digits, e.g. 42 becomes 000042; larger values simply
@@ -483,9 +479,7 @@ namespace CANopentool
 
                 string dataStr = ToDataStr(msg);
 
-                string logStr = $" {runNumberStr} | {timeStamp} | {potLineTimeStamp} | {txOrRxStr} | {dataByteNumStr} | {canMsgIdStr} | {dataStr} |";
-
-                return logStr;
+                return $" {runNumberStr} | {timeStamp} | {diffTimeStamp} | {txOrRxStr} | {dataByteNumStr} | {canMsgIdStr} | {dataStr} |";
             }
 
 
@@ -500,7 +494,7 @@ namespace CANopentool
             /// </summary>
             /// <param name="microsecondTotTime"></param>
             /// <returns></returns>
-            static string ToTimeStampStr1(long microsecondTotTime)
+            static string ToTimeStampStr(long microsecondTotTime)
             {
                 // With UseHmsZero false, leading hour and minute fields are replaced by spaces
                 // when zero so columns stay aligned.
@@ -552,8 +546,7 @@ namespace CANopentool
                     .AppendFormat(".{0}.{1}", millStr, first1decOfMicroSStr);
 
 
-                string timeStamp = timeStampSb.ToString();
-                 return timeStamp;
+                return timeStampSb.ToString();
             }
 
 
@@ -596,11 +589,7 @@ namespace CANopentool
                     dataSb.Append(value);
                 }
 
-                string canDatStr = dataSb.ToString();
-                string canDatStrPad = canDatStr.PadRight(23);
-
-
-                return canDatStrPad;
+                return dataSb.ToString().PadRight(23);
             }
 
 
@@ -627,7 +616,7 @@ namespace CANopentool
                 int msgNumbersLng = msgNumbers == null ? 0 : msgNumbers.Count;
                 int dataByteLng = msgNumbersLng >= 1 ? msgNumbersLng - 1 : 0;
                 UInt64 canMsgIdL = msgNumbersLng == 0 ? 0 : msgNumbers[0];
-                UInt64 canMsgIdLm = 0x007FF & ((UInt64)canMsgIdL);
+                UInt64 canMsgIdLm = 0x007FF & canMsgIdL;
                 Byte[] canMsgData = new Byte[dataByteLng];
                 for (int dataBytePos = 0; dataBytePos < dataByteLng; dataBytePos++)
                 {
@@ -639,7 +628,7 @@ namespace CANopentool
 
                 Int16 canMsgId = (Int16)canMsgIdLm;
                 Int16 canMsgLength = (Int16)canMsgData.Length;
-                StdCanMessage canMsg = new StdCanMessage()
+                return new StdCanMessage()
                 {
                     id = canMsgId,
                     length = canMsgLength,
@@ -647,7 +636,6 @@ namespace CANopentool
 
                     data = canMsgData,
                 };
-                return canMsg;
             }
 
             static IList<UInt64> FromHexNumbers(string hexNumbers)
@@ -691,10 +679,10 @@ namespace CANopentool
                 }
 
                 // Flushes the last number when the text ends without a separator.
-                string valueAsStr1 = sb.ToString();
-                UInt64? valueAsUInt641 = FromHexStr(valueAsStr1);
-                if (valueAsUInt641 != null)
-                    values.Add(valueAsUInt641.Value);
+                string lastValueAsStr = sb.ToString();
+                UInt64? lastValue = FromHexStr(lastValueAsStr);
+                if (lastValue != null)
+                    values.Add(lastValue.Value);
 
                 return values;
             }

@@ -34,8 +34,7 @@ namespace CANopentool
         public CanDriverInterface CreateTemporaryInterface()
         {
             // The collection always returns a new session, so this never returns null as written.
-            CanDriverInterface shortSessionCanDriver = m_shortSessionCollection.Add(this);
-            return shortSessionCanDriver;
+            return m_shortSessionCollection.Add(this);
         }
 
         /// <summary>
@@ -52,9 +51,8 @@ namespace CANopentool
         public bool HasTemporaryInterfaceBeenInUseSince(
             CanDriverInterface temporaryInterface, uint millisecondTimeInterval)
         {
-            bool inUse = m_shortSessionCollection.HasTemporaryInterfaceBeenInUseSince(
+            return m_shortSessionCollection.HasTemporaryInterfaceBeenInUseSince(
                 temporaryInterface, millisecondTimeInterval );
-            return inUse;
         }
 
         /// <summary>
@@ -374,9 +372,7 @@ namespace CANopentool
         {
             get
             {
-                long elapsedMilliseconds = m_rxPutStopwatch.ElapsedMilliseconds;
-                uint elapsedMs = ToUInt(elapsedMilliseconds);
-                return elapsedMs;
+                return ToUInt(m_rxPutStopwatch.ElapsedMilliseconds);
             }
         }
 
@@ -387,9 +383,7 @@ namespace CANopentool
         {
             get
             {
-                long elapsedMilliseconds = m_rxGetStopwatch.ElapsedMilliseconds;
-                uint elapsedMs = ToUInt(elapsedMilliseconds);
-                return elapsedMs;
+                return ToUInt(m_rxGetStopwatch.ElapsedMilliseconds);
             }
         }
 
@@ -479,10 +473,8 @@ namespace CANopentool
             {
                 return false;
             }
-            bool inUse =
-                RealInterface.HasTemporaryInterfaceBeenInUseSince(temporaryInterface,
+            return RealInterface.HasTemporaryInterfaceBeenInUseSince(temporaryInterface,
                     millisecondTimeInterval);
-            return inUse;
         }
 
 
@@ -490,8 +482,7 @@ namespace CANopentool
             Int32 Baudrate,
             uint net)
         {
-            bool hResult = RealInterface.Init(Baudrate, net);
-            return hResult;
+            return RealInterface.Init(Baudrate, net);
 
         }
         /// <summary>
@@ -504,8 +495,7 @@ namespace CANopentool
         }
         bool CanDriverInterface.SendMessage(StdCanMessage msg)
         {
-            bool hResult = RealInterface.SendMessage(msg);
-            return hResult;
+            return RealInterface.SendMessage(msg);
         }
 
         public void PushMessageToShortSessionQueue(StdCanMessage msg)
@@ -557,7 +547,7 @@ namespace CANopentool
                             // this drains the local queue, releasing one put ticket for each frame
                             // removed.
                             GetAllMessagesAndThrowAway();
-                            if (TaceOn001)
+                            if (TraceOn)
                             {
                                 Console.WriteLine("ShortSessionCanInterface.PushMessageToShortSessionQueue() "+
                                     "FAILED retrySpinCount={0}, elapsedTimeToPut={1}",
@@ -616,7 +606,7 @@ namespace CANopentool
                         retrySpinCount++;
                         if (elapsedTimeToGet > timeout)
                         {
-                            if (TaceOn001)
+                            if (TraceOn)
                             {
                                 Console.WriteLine("ShortSessionCanInterface.GetMessage() " +
                                     "FAILED retrySpinCount={0}, elapsedTimeToGet={1}",
@@ -633,7 +623,7 @@ namespace CANopentool
                 }
                 // Returning the put ticket only after the Dequeue keeps the queue at no more than
                 // 500 entries: 500 put tickets minus the frames held equals the free slots.
-                Int32 getSemaphoreCountDummy = m_rxPutSemaphore.Release();
+                Int32 putSemaphoreCountDummy = m_rxPutSemaphore.Release();
                 msg = localMsg;
                 return true;
             }
@@ -663,6 +653,6 @@ namespace CANopentool
             RealInterface.Reset();
         }
 
-        private static bool TaceOn001 = false;
+        private static bool TraceOn = false;
     }
 }

@@ -35,22 +35,22 @@ namespace CANopentool
             get
             {
                 int len = (int)length;
-                int max2 = (data == null) ? 0 : data.Length;
+                int bufferLength = (data == null) ? 0 : data.Length;
 
                 // A length of zero or less means "use the whole buffer", so a new message with
                 // length 0 reports 8 bytes.
                 if (len <= 0)
                 {
-                        return max2;
+                        return bufferLength;
                 }
                 else
                 {
                     // The result never exceeds the buffer size, even if length was set directly to
                     // a larger value.
-                    if (len < max2)
+                    if (len < bufferLength)
                         return len;
                     else
-                        return max2;
+                        return bufferLength;
                 }
             }
             set
@@ -64,26 +64,26 @@ namespace CANopentool
                     len = 0;
 
                 length = (short)len;
-                int max2 = (data == null) ? 0 : data.Length;
+                int bufferLength = (data == null) ? 0 : data.Length;
 
                 // The buffer is resized to exactly len bytes. Existing bytes are kept up to the
                 // new size, and added bytes are zeroed.
-                if (max2 != len)
+                if (bufferLength != len)
                 {
-                    if (max2 > len)
-                        max2 = len;
+                    if (bufferLength > len)
+                        bufferLength = len;
 
                     // Make copy of the data, truncate if < the existing size.
                     byte[] temp = new byte[len];
 
                     int cnt = 0;
-                    while (cnt < max2)
+                    while (cnt < bufferLength)
                     {
                         temp[cnt] = data[cnt];
                         cnt++;
                     }
                     // Now blank out any new trailing space
-                    cnt = max2;
+                    cnt = bufferLength;
                     while (cnt < length)
                     {
                         temp[cnt] = 0;
@@ -111,9 +111,7 @@ namespace CANopentool
                     ix++;
                 }
 
-                string result = sb.ToString();
- 
-                return result;
+                return sb.ToString();
             }
         }
 
@@ -122,9 +120,7 @@ namespace CANopentool
             get
             {
  
-                string result = id.ToString("X").PadLeft(3, '0');
-
-                return result;
+                return id.ToString("X").PadLeft(3, '0');
             }
         }
 
@@ -137,9 +133,7 @@ namespace CANopentool
                 string data_str = DataAsStr;
 
                 // For example, ID 0x123 with data 01 02 gives "0x123 0102".
-                string result = (string.Format("0x{0} {1}", id_str, data_str));
-
-                return result;
+                return string.Format("0x{0} {1}", id_str, data_str);
             }
         }
         /// <summary>
@@ -157,26 +151,15 @@ namespace CANopentool
             if (str != null)
             {
                 // Compare to "AsStr"
-                string t1 = AsStr;
-
-                if (t1 == str)
-                    return true;
-                else
-                    return false;
+                return AsStr == str;
             }
 
             // Catch attempts to compare to StdCanMessage
-            StdCanMessage tTm = obj as StdCanMessage;
-            if (tTm != null)
+            StdCanMessage otherMessage = obj as StdCanMessage;
+            if (otherMessage != null)
             {
                 // Compare to "AsStr"
-                string t1 = AsStr;
-                string t2 = tTm.AsStr;
-
-                if (t1 == t2)
-                    return true;
-                else
-                    return false;
+                return AsStr == otherMessage.AsStr;
             }
 
             // Shouldn't reach here, but if we do, use default method.
@@ -186,8 +169,7 @@ namespace CANopentool
         public override string ToString()
         {
             // Return as String using overloaded property (fast and easy)
-            string result = this.AsStr;
-            return result;
+            return this.AsStr;
         }
 
         public override int GetHashCode()
@@ -197,8 +179,7 @@ namespace CANopentool
 
         public static bool operator !=(StdCanMessage a, StdCanMessage b)
         {
-            bool result = (!(a == b));
-            return result;
+            return !(a == b);
         }
 
         public static bool operator ==(StdCanMessage a, StdCanMessage b)
@@ -212,11 +193,7 @@ namespace CANopentool
             }
 
             // *a* object is not null; rely on its Equals method to solve it.
-            bool equal = a.Equals(b);
-            if (equal)
-                return true;
-            else
-                return false;
+            return a.Equals(b);
         }
 
         public static implicit operator String(StdCanMessage msg)
@@ -230,9 +207,7 @@ namespace CANopentool
 
         public static implicit operator StdCanMessage(String msgAsStr)
         {
-            StdCanMessage msg = MessageParser.ToStdCanMessage(msgAsStr);
-
-            return msg;
+            return MessageParser.ToStdCanMessage(msgAsStr);
         }
     }
 }

@@ -78,8 +78,7 @@ namespace CANopentool
             IMessageFactory factory = MessageFactory;
             // Create a new message by passing the type of the message to the message factory.
             object obj = factory.CreateMsg(typeof(ICanMessage));
-            ICanMessage retVal = obj as ICanMessage;
-            return retVal;
+            return obj as ICanMessage;
         } // CreateMessage
 
 
@@ -112,8 +111,7 @@ namespace CANopentool
         /// </summary>
         public CanDriverInterface CreateTemporaryInterface()
         {
-            CanDriverInterface temporaryInterface = m_shortSessionCollection.Add(this);
-            return temporaryInterface;
+            return m_shortSessionCollection.Add(this);
         } // CreateTemporaryInterface
 
 
@@ -129,9 +127,8 @@ namespace CANopentool
 
         public bool HasTemporaryInterfaceBeenInUseSince(CanDriverInterface temporaryInterface, uint millisecondTimeInterval)
         {
-            bool retVal = m_shortSessionCollection.HasTemporaryInterfaceBeenInUseSince(
+            return m_shortSessionCollection.HasTemporaryInterfaceBeenInUseSince(
                 temporaryInterface, millisecondTimeInterval);
-            return retVal;
         } // HasTemporaryInterfaceBeenInUseSince
         /// <summary>
         /// Opens the first adapter's channel numbered net (1-based; socket net-1) at baudRate in
@@ -241,8 +238,7 @@ namespace CANopentool
                 string excText = exc.ToString();
                 string console = string.Format("VCI4Driver EXCEPTION: {0}", excText);
                 Console.WriteLine(console);
-                string bulkInfo = console;
-                ErrorOut.ReportErrorCanInitError(bulkInfo);
+                ErrorOut.ReportErrorCanInitError(console);
                 Close();
                 EnvironmentSettings.WasMostRecentCanInitOk = false;
                 return false;
@@ -359,7 +355,7 @@ namespace CANopentool
         /// Reads at most one frame without blocking, and timeout is unused. Returns false on an
         /// empty FIFO or a non-data frame such as an error or status frame.
         /// </summary>
-        public bool GetMessage(out StdCanMessage agtMessage, uint timeout)
+        public bool GetMessage(out StdCanMessage message, uint timeout)
         {
             if (!ShortSessionCollection.HasSharingRxBeenStarted)
             {
@@ -367,7 +363,7 @@ namespace CANopentool
             }
             ICanMessage canMessage;
             canMessage = CreateMessage();
-            agtMessage = new StdCanMessage();
+            message = new StdCanMessage();
             if (reader == null)
             {
                 return false;
@@ -393,19 +389,19 @@ namespace CANopentool
             //==============================================================
             // Now communicate to upper layer
             //==============================================================
-            agtMessage.id = (short)canMessage.Identifier;
-            // Caps the length to 8 data bytes, so agtMessage.data is never overrun.
+            message.id = (short)canMessage.Identifier;
+            // Caps the length to 8 data bytes, so message.data is never overrun.
             if (canMessage.DataLength > 8)
-                agtMessage.length = 8; // SHOULD NEVER HAPPEN HERE
+                message.length = 8; // SHOULD NEVER HAPPEN HERE
             else
-                agtMessage.length = canMessage.DataLength;
-            for (short i = 0; i < agtMessage.length; ++i)
-                agtMessage.data[i] = canMessage[i];
+                message.length = canMessage.DataLength;
+            for (short i = 0; i < message.length; ++i)
+                message.data[i] = canMessage[i];
             Globals.RxCount++;
             // ++++++++++++++++++++++++++++++
             if (m_shortSessionCollection.HaveAnyShortSessions)
             {
-                m_shortSessionCollection.ForwardRxMsgToShortSessions(agtMessage);
+                m_shortSessionCollection.ForwardRxMsgToShortSessions(message);
             } 
             // ++++++++++++++++++++++++++++++
             return true;

@@ -41,8 +41,7 @@ namespace CANopentool
 
         public CanDriverInterface CreateTemporaryInterface()
         {
-            CanDriverInterface temporaryInterface = m_shortSessionCollection.Add(this);
-            return temporaryInterface;
+            return m_shortSessionCollection.Add(this);
         }
         public void DisconnectTemporaryInterface(CanDriverInterface temporaryInterface)
         {
@@ -55,8 +54,7 @@ namespace CANopentool
         }
         public bool HasTemporaryInterfaceBeenInUseSince(CanDriverInterface temporaryInterface, uint millisecondTimeInterval)
         {
-            bool answer = m_shortSessionCollection.HasTemporaryInterfaceBeenInUseSince(temporaryInterface, millisecondTimeInterval);
-            return answer;
+            return m_shortSessionCollection.HasTemporaryInterfaceBeenInUseSince(temporaryInterface, millisecondTimeInterval);
         }
         public bool Init(int baudRate, uint net)
         {
@@ -93,47 +91,47 @@ namespace CANopentool
                         writer = channel.GetMessageWriter();
 
                         // Rates not listed in the switch fall back to 125 kbit.
-                        CanBitrate BaudRate = CanBitrate.Cia125KBit;
+                        CanBitrate canBitrate = CanBitrate.Cia125KBit;
 
 
                         switch (baudRate)
                         {
                             case 10:
-                                BaudRate = CanBitrate.Cia10KBit;
+                                canBitrate = CanBitrate.Cia10KBit;
                                 break;
                             case 20:
-                                BaudRate = CanBitrate.Cia20KBit;
+                                canBitrate = CanBitrate.Cia20KBit;
                                 break;
                             case 100:
-                                BaudRate = CanBitrate._100KBit;
+                                canBitrate = CanBitrate._100KBit;
                                 break;
                             case 50:
-                                BaudRate = CanBitrate.Cia50KBit;
+                                canBitrate = CanBitrate.Cia50KBit;
                                 break;
                             case 125:
-                                BaudRate = CanBitrate.Cia125KBit;
+                                canBitrate = CanBitrate.Cia125KBit;
                                 break;
                             case 250:
-                                BaudRate = CanBitrate.Cia250KBit;
+                                canBitrate = CanBitrate.Cia250KBit;
                                 break;
                             case 400:
                                 // 400 kbit has no predefined value, so it is built from raw
                                 // bit-timing register values.
-                                BaudRate = new CanBitrate(1, 0x16);
+                                canBitrate = new CanBitrate(1, 0x16);
                                 break;
                             case 500:
-                                BaudRate = CanBitrate.Cia500KBit;
+                                canBitrate = CanBitrate.Cia500KBit;
                                 break;
                             case 800:
-                                BaudRate = CanBitrate.Cia800KBit;
+                                canBitrate = CanBitrate.Cia800KBit;
                                 break;
                             case 1000:
-                                BaudRate = CanBitrate.Cia1000KBit;
+                                canBitrate = CanBitrate.Cia1000KBit;
                                 break;
                         }
-                        lineBitrate = BaudRate;
+                        lineBitrate = canBitrate;
 
-                        control.InitLine(CanOperatingModes.Standard | CanOperatingModes.ErrFrame, BaudRate);
+                        control.InitLine(CanOperatingModes.Standard | CanOperatingModes.ErrFrame, canBitrate);
 
                         //Initialize CAN unit in acceptance filter shared mode
 
@@ -143,8 +141,8 @@ namespace CANopentool
                     }
                     else
                     {
-                        string msg2 = "VCI3Driver FAILED CHANNEL CONTROL SECTION";
-                        ErrorOut.ReportErrorCanInitError(msg2);
+                        string errorText = "VCI3Driver FAILED CHANNEL CONTROL SECTION";
+                        ErrorOut.ReportErrorCanInitError(errorText);
                         // Close disposes whatever was opened so far. It also runs when Init fails
                         // partway.
                         Close();
@@ -155,8 +153,8 @@ namespace CANopentool
                 }
                 else
                 {
-                    string msg3 = "VCI3Driver FAILED BUS_ACCESS_LAYER";
-                    ErrorOut.ReportErrorCanInitError(msg3);
+                    string errorText = "VCI3Driver FAILED BUS_ACCESS_LAYER";
+                    ErrorOut.ReportErrorCanInitError(errorText);
                     Close();
                     return false;
                 }
@@ -280,7 +278,7 @@ namespace CANopentool
 
         }
 
-        public bool GetMessage(out StdCanMessage agtMessage, uint timeout)
+        public bool GetMessage(out StdCanMessage message, uint timeout)
         {
             // The shared-rx check runs on every read, before the reader is checked.
             if (!ShortSessionCollection.HasSharingRxBeenStarted)
@@ -291,7 +289,7 @@ namespace CANopentool
         
 
             canMsg = new CanMessage();
-            agtMessage = new StdCanMessage();
+            message = new StdCanMessage();
 
             if (reader == null)
                 return false;
@@ -320,22 +318,22 @@ namespace CANopentool
             else
             {
 
-                agtMessage.id = (short)canMsg.Identifier;
-                // Limited to 8 bytes. agtMessage.data is written directly, so StdCanMessage must
+                message.id = (short)canMsg.Identifier;
+                // Limited to 8 bytes. message.data is written directly, so StdCanMessage must
                 // allocate at least 8 bytes.
                 if (canMsg.DataLength > 8)
-                    agtMessage.length = 8;
+                    message.length = 8;
                 else
-                    agtMessage.length = canMsg.DataLength;
-                for (short i = 0; i < agtMessage.length; i++)
-                    agtMessage.data[i] = canMsg.get_Data((int)i);
+                    message.length = canMsg.DataLength;
+                for (short i = 0; i < message.length; i++)
+                    message.data[i] = canMsg.get_Data((int)i);
 
                 Globals.RxCount++;
 
                 #region - R e g i s t e r   m s g   f o r   t e m p o r a r y   l o g g i n g   -
                 if (m_shortSessionCollection.HaveAnyShortSessions)
                 {
-                    m_shortSessionCollection.ForwardRxMsgToShortSessions(agtMessage);
+                    m_shortSessionCollection.ForwardRxMsgToShortSessions(message);
                 }
                 #endregion - R e g i s t e r   m s g   f o r   t e m p o r a r y   l o g g i n g   -
 
@@ -401,43 +399,43 @@ namespace CANopentool
                         reader = channel.GetMessageReader();
                         writer = channel.GetMessageWriter();
 
-                        CanBitrate BaudRate = CanBitrate.Cia125KBit;
+                        CanBitrate canBitrate = CanBitrate.Cia125KBit;
 
                 
 
                         switch (baudRate)
                         {
                             case 10:
-                                BaudRate = CanBitrate.Cia10KBit;
+                                canBitrate = CanBitrate.Cia10KBit;
                                 break;
                             case 20:
-                                BaudRate = CanBitrate.Cia20KBit;
+                                canBitrate = CanBitrate.Cia20KBit;
                                 break;
 
                             case 50:
-                                BaudRate = CanBitrate.Cia50KBit;
+                                canBitrate = CanBitrate.Cia50KBit;
                                 break;
                             case 125:
-                                BaudRate = CanBitrate.Cia125KBit;
+                                canBitrate = CanBitrate.Cia125KBit;
                                 break;
                             case 250:
-                                BaudRate = CanBitrate.Cia250KBit;
+                                canBitrate = CanBitrate.Cia250KBit;
                                 break;
                             case 400:
-                                BaudRate = new CanBitrate(1, 0x16);
+                                canBitrate = new CanBitrate(1, 0x16);
                                 break;
                             case 500:
-                                BaudRate = CanBitrate.Cia500KBit;
+                                canBitrate = CanBitrate.Cia500KBit;
                                 break;
                             case 800:
-                                BaudRate = CanBitrate.Cia800KBit;
+                                canBitrate = CanBitrate.Cia800KBit;
                                 break;
                             case 1000:
-                                BaudRate = CanBitrate.Cia1000KBit;
+                                canBitrate = CanBitrate.Cia1000KBit;
                                 break;
                         }
 
-                        control.InitLine(CanOperatingModes.Standard | CanOperatingModes.ErrFrame, BaudRate);
+                        control.InitLine(CanOperatingModes.Standard | CanOperatingModes.ErrFrame, canBitrate);
 
                         //Initialize CAN unit in acceptance filter shared mode
 

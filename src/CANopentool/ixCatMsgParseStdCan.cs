@@ -34,8 +34,7 @@ namespace CANopentool
         {
             get
             {
-                var x = GetAsStr();
-                return x;
+                return GetAsStr();
             }
         }
 
@@ -47,7 +46,7 @@ namespace CANopentool
         /// </summary>
         public long GetValue(DiagnosticReqCmd idCmd)
         {
-            var dblValue = GetValueBase(idCmd);
+            var rawValue = GetValueBase(idCmd);
             switch (idCmd)
             {
             case DiagnosticReqCmd.MaxTemp:
@@ -56,12 +55,12 @@ namespace CANopentool
                 // Removes the storage offset of 55. A raw value of 80 reports 25 °C, and a raw
                 // value of 0 reports -55 °C. The cast to long keeps the result signed, so values
                 // below 55 come out negative instead of wrapping.
-                var nValue = (long) dblValue;
+                var nValue = (long) rawValue;
                 nValue = nValue - 55;
                 return nValue;
             }
             default:
-                return dblValue;
+                return rawValue;
             }
         }
 
@@ -171,7 +170,7 @@ namespace CANopentool
         /// </summary>
         private List<List<string>> GetAsStrs()
         {
-            var x = new List<List<string>>();
+            var rows = new List<List<string>>();
 
             var cmds = DiagnosticReqCmdHelper.GetCommands();
             var lTimeRunning = GetValue(DiagnosticReqCmd.NumRunningMinutes);
@@ -222,7 +221,7 @@ namespace CANopentool
                             // Gives the share of the total running minutes. For example, a band
                             // with 300 minutes out of 1200 shows "25.0 %". The running-minutes row
                             // itself always comes out as 100.
-                            var percentage = timeRunningMinutes > 0 ? (double) ((100.0*value)/timeRunningMinutes) : (double) 0.0;
+                            var percentage = timeRunningMinutes > 0 ? (100.0*value)/timeRunningMinutes : 0.0;
                             // Forces a dot as the decimal separator even under cultures that use a
                             // comma.
                             var strPct = percentage.ToString("F1").Replace(',', '.');
@@ -269,9 +268,9 @@ namespace CANopentool
                 var asStr = new List<string>();
                 asStr.Add(name);
                 asStr.Add(strValue);
-                x.Add(asStr);
+                rows.Add(asStr);
             }
-            return x;
+            return rows;
         }
 
         private string GetAsStr()
@@ -295,8 +294,7 @@ namespace CANopentool
                 sb.Append(s1);
                 sb.Append("\r\n");
             }
-            var def = sb.ToString();
-            return def;
+            return sb.ToString();
         }
     }
 
@@ -496,8 +494,7 @@ namespace CANopentool
             byte[] dataForMsg;
             ParseMsgData(msgAsStr, out idForMsg, out dataForMsg);
 
-            var msg = new StdCanMessage() { id = idForMsg, data = dataForMsg, length = (short)dataForMsg.Length };
-            return msg;
+            return new StdCanMessage() { id = idForMsg, data = dataForMsg, length = (short)dataForMsg.Length };
         }
 
         private static void ParseMsgData(string msgAsStr, 
@@ -511,10 +508,10 @@ namespace CANopentool
             var strIdForMsg = parts.Count > 0 ? parts[0] : string.Empty;
             var strDataForMsg = parts.Count > 1 ? parts[1] : string.Empty;
 
-            var idO = ToInt(strIdForMsg);
-            if (idO != null)
+            var parsedId = ToInt(strIdForMsg);
+            if (parsedId != null)
             {
-                idForMsg = idO.Value;
+                idForMsg = parsedId.Value;
             }
             dataForMsg = FromHexStrToData(strDataForMsg);
             if (dataForMsg == null)
@@ -597,8 +594,7 @@ namespace CANopentool
                     reslist.RemoveAt(reslist.Count - 1);
                 }
             }
-            var result = reslist.ToArray();
-            return result;
+            return reslist.ToArray();
         }
 
         /// <summary>

@@ -135,13 +135,13 @@ namespace CrossFireIXTool
 
         public static DescriptionFile JsonToDescriptionFile(string json)
         {
-            DescriptionFile deserializedUser = new DescriptionFile();
+            DescriptionFile descriptionFile = new DescriptionFile();
             MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(json));
-            DataContractJsonSerializer ser = new DataContractJsonSerializer(deserializedUser.GetType());
+            DataContractJsonSerializer ser = new DataContractJsonSerializer(descriptionFile.GetType());
             // The "as" cast returns null if the JSON root does not produce a DescriptionFile.
-            deserializedUser = ser.ReadObject(ms) as DescriptionFile;
+            descriptionFile = ser.ReadObject(ms) as DescriptionFile;
             ms.Close();
-            return deserializedUser;
+            return descriptionFile;
         }
 
         /// <summary>
@@ -186,15 +186,15 @@ namespace CrossFireIXTool
             });
 
             byte[] buffer = new byte[Marshal.SizeOf(packageHeader) + packageHeader.PayloadLength];
-            byte[] packageHeaderStructure = StructToByteArray(packageHeader);
+            byte[] headerBytes = StructToByteArray(packageHeader);
 
-            Array.Copy(packageHeaderStructure, buffer, packageHeaderStructure.Length);
+            Array.Copy(headerBytes, buffer, headerBytes.Length);
 
             #endregion
 
             #region Add filedata
 
-            UInt32 filePointer = (UInt32)packageHeaderStructure.Length;
+            UInt32 filePointer = (UInt32)headerBytes.Length;
 
             foreach (FirmwareFileInfo ff in firmwareFiles)
             {
@@ -208,13 +208,13 @@ namespace CrossFireIXTool
                 fileHeader.ReleaseVersion = Convert.ToByte(version[2]);
                 fileHeader.BuildVersion = Convert.ToByte(version[3]);
 
-                packageHeaderStructure = StructToByteArray(fileHeader);
+                headerBytes = StructToByteArray(fileHeader);
 
                 // The file header goes at the current write offset, and its data follows directly
                 // after it.
-                Array.Copy(packageHeaderStructure, 0, buffer, filePointer, packageHeaderStructure.Length);
+                Array.Copy(headerBytes, 0, buffer, filePointer, headerBytes.Length);
 
-                filePointer += (UInt32)packageHeaderStructure.Length;
+                filePointer += (UInt32)headerBytes.Length;
 
                 #endregion
 
@@ -235,8 +235,8 @@ namespace CrossFireIXTool
             CalculateChecksum(ref packageHeader.Checksum, buffer);
             // The header is serialized and copied again so that the computed checksum lands in the
             // first bytes of the buffer.
-            packageHeaderStructure = StructToByteArray(packageHeader);
-            Array.Copy(packageHeaderStructure, buffer, packageHeaderStructure.Length);
+            headerBytes = StructToByteArray(packageHeader);
+            Array.Copy(headerBytes, buffer, headerBytes.Length);
 
             #endregion
 

@@ -146,7 +146,7 @@ namespace CrossFireIXTool
             m_wifiUpgrader.FlashUploadThread( firmwareFilepath );
             // Scripts are skipped when the firmware phase ends in the state for code 11; m_state
             // then stays at firmware and State keeps showing that result.
-            if ( m_wifiUpgrader.State != WifiUpgradeConstants.EspStateToString(11) )
+            if ( m_wifiUpgrader.State != WifiUpgradeConstants.EspStateToString((byte)WifiUpgradeConstants.WifiProcessState.STATE_DEVICE_CHECK_FAILED) )
             {
                 // Lua files are sent after the firmware so firmware upgrade over uart is not interfered with lua data from previous transfers.
                 m_state = State_Lua;

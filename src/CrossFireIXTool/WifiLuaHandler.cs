@@ -25,7 +25,7 @@ namespace CrossFireIXTool
           private bool m_stop;
           private int m_encoding;   // encoding chosen
           private Encoding m_encodingObj;           // = encoding chosen
-          private Encoding m_encodingObj2;
+          private Encoding m_defaultEncodingObj;
 
           private static bool TraceToRealAppConsole;
           private static bool RetrySyncWithOtherEncoding = false;    // when Sync failes retry read with other encoding  (this will allow getting text also)
@@ -65,13 +65,13 @@ namespace CrossFireIXTool
                }
           }
 
-          private Encoding EncodingObj2
+          private Encoding DefaultEncodingObj
           {
                get
                {
-                    if (m_encodingObj2 == null)
-                         m_encodingObj2 = Encoding.Default;
-                    return m_encodingObj2;
+                    if (m_defaultEncodingObj == null)
+                         m_defaultEncodingObj = Encoding.Default;
+                    return m_defaultEncodingObj;
                }
           }
 
@@ -263,19 +263,17 @@ namespace CrossFireIXTool
 
           private byte GetBlockTransferDataEx()
           {
-               byte c = 0;
                // Called by the block transfer for each byte. It reads from the stream that the
                // current send method created.
-               c = (byte)binReader.ReadByte();
-               return c;
+               return binReader.ReadByte();
           }
 
           private byte[] ReadBytes()
           {
                uint receiveBufferSize = 0x8000;
-               uint SubIndex = 1;
-               uint nob = 0;
-               string se;
+               uint nodeId = 1;
+               uint receivedCount = 0;
+               string errorText;
                byte[] buffer;
                byte[] memoryBuffer = new byte[receiveBufferSize];
                res = CanOpenHandler.SENDRESULT.RESULT_OK;
@@ -287,21 +285,21 @@ namespace CrossFireIXTool
                {
                     CheckStop();
                     res = canOpenHandler.RequestData(8016u, 3u,
-                         (uint)SubIndex, ref nob, out se, out buffer);
+                         nodeId, ref receivedCount, out errorText, out buffer);
                     if (res == CanOpenHandler.SENDRESULT.RESULT_OK)
                     {
-                         Array.Copy(buffer, 0, memoryBuffer, copiedBytes, nob);
-                         copiedBytes += nob;
-                         BytesReceived += (int)nob;
+                         Array.Copy(buffer, 0, memoryBuffer, copiedBytes, receivedCount);
+                         copiedBytes += receivedCount;
+                         BytesReceived += (int)receivedCount;
                     }
                }
                byte[] retBuffer = new byte[copiedBytes];
                Array.Copy(memoryBuffer, 0, retBuffer, 0, copiedBytes);
-               Encoding enc1 = EncodingObj;
-               Encoding enc2 = EncodingObj2;
+               Encoding enc = EncodingObj;
+               Encoding defaultEnc = DefaultEncodingObj;
 
-               String retStr = enc1.GetString(retBuffer);
-               String retStr2 = enc2.GetString(retBuffer);
+               String retStr = enc.GetString(retBuffer);
+               String retStrDefault = defaultEnc.GetString(retBuffer);
 
                if (LOGREADWRITE)
                {
@@ -398,7 +396,7 @@ namespace CrossFireIXTool
           private bool SendScriptLineByLine(List<string> script)
           {
                Encoding enc = EncodingObj;
-               uint SubIndex = 1;
+               uint nodeId = 1;
                string written;
                foreach (string line in script)
                {
@@ -412,7 +410,7 @@ namespace CrossFireIXTool
                          CheckStop();
                          Stream stream = new MemoryStream(writtenbytes);
                          binReader = new BinaryReader(stream);
-                         res = canOpenHandler.BlockTransfer(8016u, 3u, (uint)SubIndex,
+                         res = canOpenHandler.BlockTransfer(8016u, 3u, nodeId,
                               (uint)writtenbytes.Length, new CanOpenHandler.GetMoreData(GetBlockTransferDataEx),
                               new CanOpenHandler.StartBlockTransfer(StartBlockTransferEx));
                          BytesSent += writtenbytes.Length;
@@ -475,8 +473,7 @@ namespace CrossFireIXTool
                          Thread.Sleep(700);
                          // Retries exactly once after a module reset; the nested call passes false
                          // so it cannot recurse again.
-                         String retryStr = Format(timeoutSeconds, false);
-                         return retryStr;
+                         return Format(timeoutSeconds, false);
                     }
                     return "Format FAILED: " + errorStr;
                }
@@ -593,8 +590,7 @@ namespace CrossFireIXTool
           public string GetMAC()
           {
                const bool resetRetry = true;
-               string macStr = GetMAC(resetRetry);
-               return macStr;
+               return GetMAC(resetRetry);
           }
 
           /// <summary>
@@ -604,22 +600,22 @@ namespace CrossFireIXTool
           {
                Encoding enc = EncodingObj;
                State = "GETTING MAC";
-               string script1 = AddCR("tmr.stop(0);tmr.stop(1);");
+               string stopTimersScript = AddCR("tmr.stop(0);tmr.stop(1);");
                string txStr =  AddCR("print(string.upper(wifi.ap.getmac()));");
 
                // Drains stale output before the MAC exchange. The value is only decoded, not
                // checked.
-               byte[] writtenbytes = ReadBytes();
+               byte[] staleBytes = ReadBytes();
 
-               string writtenStr = (writtenbytes != null) ? enc.GetString(writtenbytes) : String.Empty;
+               string staleStr = (staleBytes != null) ? enc.GetString(staleBytes) : String.Empty;
 
-               SendScriptStr(script1);
+               SendScriptStr(stopTimersScript);
                Thread.Sleep(SendPacketSize);
                byte[] readBytes = ReadBytes();
 
                string readStr = (readBytes != null) ? enc.GetString(readBytes) : String.Empty;
 
-               byte[] written = enc.GetBytes(script1);
+               byte[] written = enc.GetBytes(stopTimersScript);
                string errorStr = ValidateBytes(written, readBytes);
                string retMacStr = null;
                if (errorStr == String.Empty)
@@ -645,8 +641,7 @@ namespace CrossFireIXTool
                     ResetWifi();
                     Thread.Sleep(700);
                     bool retry = false;
-                    string otherMacStr = GetMAC(retry);
-                    return otherMacStr;
+                    return GetMAC(retry);
 
                }
 
@@ -662,18 +657,18 @@ namespace CrossFireIXTool
                if (macReadStr == null)
                     return null;
                String str = macReadStr;
-               int macRet = str.IndexOf(":");
+               int colonIndex = str.IndexOf(":");
                // A colon at index 0 or 1 leaves no room for two hex digits in front of it, so only
                // positions of 2 or more are tried. Only the first colon in the reply is
                // considered.
-               if (macRet > 1 && str.Length >= macRet + 15)
+               if (colonIndex > 1 && str.Length >= colonIndex + 15)
                {
                     // The 17-character window starts two characters before the first colon, so it
                     // covers "XX:XX:XX:XX:XX:XX". The length guard needs 15 characters from that
                     // colon, which is the 15 characters of the MAC that follow the first two.
-                    bool ok = Regex.IsMatch(str.Substring(macRet-2, 17), "^([0-9A-Fa-f]{2}[:-]){5}([0-9A-Fa-f]{2})$");
+                    bool ok = Regex.IsMatch(str.Substring(colonIndex-2, 17), "^([0-9A-Fa-f]{2}[:-]){5}([0-9A-Fa-f]{2})$");
                     if (ok)
-                         macRead = str.Substring(macRet - 2, 17);
+                         macRead = str.Substring(colonIndex - 2, 17);
                }
                return macRead;
           }
@@ -704,17 +699,17 @@ namespace CrossFireIXTool
                commands.Add("_up(" + packets + "," + sendPacketSize + "," + lastPacketSize + ")");
 
                log("UploadFile(" + filename + "): Starting...");
-               bool res1 = UploadStringBuffer(commands);
-               log("UploadFile(" + filename + "): CRC CHECK #1 : success = " + res1);
-               bool res2 = UploadByteBuffer(buffer);
-               log("UploadFile(" + filename + "): CRC CHECK #2 : success = " + res2);
+               bool commandsOk = UploadStringBuffer(commands);
+               log("UploadFile(" + filename + "): CRC CHECK #1 : success = " + commandsOk);
+               bool dataOk = UploadByteBuffer(buffer);
+               log("UploadFile(" + filename + "): CRC CHECK #2 : success = " + dataOk);
                SendRemoveOnboardUpFunction();
                log("UploadFile(" + filename + "): Done...");
 
                // Both the command upload and the data upload must pass, but the data is sent even
                // when the commands failed.
-               if (res1)
-                    return res2;
+               if (commandsOk)
+                    return dataOk;
                else
                     return false;
           }
@@ -728,8 +723,8 @@ namespace CrossFireIXTool
                {
                     // Rounds up. 500 bytes gives 2 packets and 501 gives 3. An empty file still
                     // counts as 1 packet.
-                    packets = (int)txByte.Length / SendPacketSize;
-                    if ((int)txByte.Length % SendPacketSize > 0)
+                    packets = txByte.Length / SendPacketSize;
+                    if (txByte.Length % SendPacketSize > 0)
                          packets++;
                }
                return packets;
@@ -850,7 +845,7 @@ namespace CrossFireIXTool
           private void SendScriptStr(String scriptString)
           {
                Encoding enc = EncodingObj;
-               uint SubIndex = 1;
+               uint nodeId = 1;
                if (scriptString.Length > 0)
                {
                     byte[] writtenbytes = enc.GetBytes(scriptString);
@@ -860,7 +855,7 @@ namespace CrossFireIXTool
                          CheckStop();
                          Stream stream = new MemoryStream(writtenbytes);
                          binReader = new BinaryReader(stream);
-                         res = canOpenHandler.BlockTransfer(8016u, 3u, (uint)SubIndex,
+                         res = canOpenHandler.BlockTransfer(8016u, 3u, nodeId,
                               (uint)writtenbytes.Length, new CanOpenHandler.GetMoreData(GetBlockTransferDataEx),
                               new CanOpenHandler.StartBlockTransfer(StartBlockTransferEx));
                          BytesSent += writtenbytes.Length;
@@ -885,7 +880,7 @@ namespace CrossFireIXTool
           private void SendScript(byte[] script)
           {
                Encoding enc = EncodingObj;
-               uint SubIndex = 1;
+               uint nodeId = 1;
                if (script.Length > 0)
                {
                     res = CanOpenHandler.SENDRESULT.RESULT_INVALID;
@@ -894,7 +889,7 @@ namespace CrossFireIXTool
                          CheckStop();
                          Stream stream = new MemoryStream(script);
                          binReader = new BinaryReader(stream);
-                         res = canOpenHandler.BlockTransfer(8016u, 3u, (uint)SubIndex,
+                         res = canOpenHandler.BlockTransfer(8016u, 3u, nodeId,
                               (uint)script.Length, new CanOpenHandler.GetMoreData(GetBlockTransferDataEx),
                               new CanOpenHandler.StartBlockTransfer(StartBlockTransferEx));
                          BytesSent += script.Length;
@@ -956,25 +951,25 @@ namespace CrossFireIXTool
           /// each byte contributes (b*20)%19. For example, the byte 0x41 (65) contributes 1300 % 19
           /// = 8.
           /// </summary>
-          private int CRC(byte[] s)
+          private int Checksum(byte[] bytes)
           {
-               int c = 0;
+               int sum = 0;
                try
                {
                     int b;
-                    for (int i = 0; i < s.Length; i++)
+                    for (int i = 0; i < bytes.Length; i++)
                     {
-                         b = s[i] & 0xFF;
-                         c = c + (b * 20) % 19;
+                         b = bytes[i] & 0xFF;
+                         sum = sum + (b * 20) % 19;
                     }
                }
                catch (Exception e)
                {
                     log(e.Message);
                     log(e.StackTrace);
-                    log("size=" + s.Length);
+                    log("size=" + bytes.Length);
                }
-               return c;
+               return sum;
           }
 
           private bool CheckCrc(byte[] readBytes, byte[] sentBytes, bool onlyPrompt)
@@ -1004,7 +999,7 @@ namespace CrossFireIXTool
                          int length = lastOffset - offset;
                          String result = readString.Substring(offset, length);
                          int recvCS = Convert.ToInt32(result);
-                         int calcCS = CRC(sentBytes);
+                         int calcCS = Checksum(sentBytes);
                          if (calcCS == recvCS)
                          {
                               log("CheckCrc: receiving checksum, check: Success");

@@ -23,7 +23,7 @@ namespace CrossFireIXTool
             System.Text.StringBuilder hex = new System.Text.StringBuilder("hex[] { ");
             for (int i = 0; i < size; i++)
             {
-                byte b = (byte)byteArray[i];
+                byte b = byteArray[i];
                 hex.Append(Convert.ToString(b, 16));
                 if (i < byteArray.Length - 1)
                 {
@@ -131,11 +131,9 @@ namespace CrossFireIXTool
 
         private byte GetBlockTransferDataEx()
         {
-            byte retval = 0;
             // Called by BlockTransfer for each byte. It reads from the reader that WriteBytes
             // opened for the current attempt.
-            retval = binReader.ReadByte();
-            return retval;
+            return binReader.ReadByte();
         }
 
         private byte[] SlipEscapeBytes(byte[] bytes)
@@ -234,11 +232,10 @@ namespace CrossFireIXTool
         public byte[] ReadBytes()
         {
             uint allocBufferSize = 4 * 1024;
-            uint allocatedTotal = 0;
+            uint receivedTotal = 0;
             byte[] temp = new byte[allocBufferSize];
-            byte[] bytes = null;
 
-            uint bufferSize = 1;
+            uint nodeId = 1;
             uint receivedDataCount = 0;
 
             string strError;
@@ -251,32 +248,30 @@ namespace CrossFireIXTool
             // fit in the 4 KiB buffer.
             while (res == CanOpenHandler.SENDRESULT.RESULT_OK)  {
 
-                res = canOpenHandler.RequestData(0x1F50, 3, bufferSize, ref receivedDataCount, out strError, out data);
+                res = canOpenHandler.RequestData(0x1F50, 3, nodeId, ref receivedDataCount, out strError, out data);
                 if (res == CanOpenHandler.SENDRESULT.RESULT_OK) {
-                    System.Array.Copy(data, 0, temp, allocatedTotal, receivedDataCount);
-                    allocatedTotal += receivedDataCount;
+                    System.Array.Copy(data, 0, temp, receivedTotal, receivedDataCount);
+                    receivedTotal += receivedDataCount;
                     BytesReceived += (int) receivedDataCount;
                 }
             }
 
-            byte[] byteBuffer = new byte[allocatedTotal];
+            byte[] byteBuffer = new byte[receivedTotal];
 
-            System.Array.Copy(temp, 0, byteBuffer, 0, allocatedTotal);
+            System.Array.Copy(temp, 0, byteBuffer, 0, receivedTotal);
 
             if (LOGREADWRITE) {
                 log("ReadBytes:", byteBuffer, byteBuffer.Length);
             }
 
-            bytes = SlipUnescapeBytes(byteBuffer);
-            
-            return bytes;
+            return SlipUnescapeBytes(byteBuffer);
         }
 
         public void WriteBytes(byte[] bytes)
         {          
-            byte[] unescapedBytes = SlipEscapeBytes(bytes);
+            byte[] escapedBytes = SlipEscapeBytes(bytes);
 
-            uint bufferSize = 1;
+            uint nodeId = 1;
 
             uint writeCount = 0;
 
@@ -290,23 +285,23 @@ namespace CrossFireIXTool
             // attempts in total before throwing.
             while (res != CanOpenHandler.SENDRESULT.RESULT_OK) {
 
-                Stream stream = new MemoryStream(unescapedBytes);
+                Stream stream = new MemoryStream(escapedBytes);
                 // Open Binary Read to internal stream for CAN open to call GetMoreData
                 binReader = new BinaryReader(stream);
 
                 if (LOGREADWRITE) {
-                    log("WriteBytes:", unescapedBytes, unescapedBytes.Length);
+                    log("WriteBytes:", escapedBytes, escapedBytes.Length);
                 }
 
                 res = canOpenHandler.BlockTransfer(0x1F50, 
                     3, 
-                    bufferSize, (uint) unescapedBytes.Length, 
+                    nodeId, (uint) escapedBytes.Length, 
                     new CanOpenHandler.GetMoreData(GetBlockTransferDataEx),
                     new CanOpenHandler.StartBlockTransfer(StartBlockTransferEx));
 
                 // This counts every attempt, including failed ones, so it can exceed the number of
                 // bytes actually delivered.
-                BytesSent += unescapedBytes.Length;
+                BytesSent += escapedBytes.Length;
 
                 binReader.Close();
 
@@ -403,19 +398,19 @@ namespace CrossFireIXTool
         {
             // Command polls up to 1000 times, 20 ms apart, which is roughly 20 s plus the read
             // time. Stop is checked before the write and before every poll.
-            uint timeout = 1000;
+            uint pollsLeft = 1000;
             CheckStop();
             WritePacket(op, data, chk);
             byte[] retValue = ReadPacket(op, out val);
-            while (retValue.Length == 0 && timeout != 0)
+            while (retValue.Length == 0 && pollsLeft != 0)
             {
                 CheckStop();
                 Thread.Sleep(20);
                 retValue = ReadPacket(op, out val);
-                timeout--;
+                pollsLeft--;
             }
 
-            if (timeout == 0) 
+            if (pollsLeft == 0) 
             {
                 throw new Exception("Command() " + Convert.ToString(op, 16) + "timed out!");
             }

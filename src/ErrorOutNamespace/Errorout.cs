@@ -174,8 +174,7 @@ namespace ErrorOutNamespace
                 }
                 else
                 {
-                    string infoStr = info[index];
-                    return infoStr;
+                    return info[index];
                 }
             }
             public bool AnyPendingInfo
@@ -200,8 +199,8 @@ namespace ErrorOutNamespace
                 string[] retVal = null;
                 lock (this)
                 {
-                    int count = m_listOfPendingInfo.Count - 1;
-                    if (count == -1)
+                    int lastIndex = m_listOfPendingInfo.Count - 1;
+                    if (lastIndex == -1)
                     {
                         m_thread = null;
                         return null;
@@ -241,13 +240,13 @@ namespace ErrorOutNamespace
                 ReportError("Error2", testException2);
                 // Exits on the second time the queue is seen empty. The first time, "Error3" is
                 // queued to check that a new thread is started after the previous one ended.
-                int countOf2 = 0;
+                int emptyQueueCount = 0;
                 while (true)
                 {
                     if (!AnyPendingInfo)
                     {
-                        countOf2 += 1;
-                        if (countOf2 > 1)
+                        emptyQueueCount += 1;
+                        if (emptyQueueCount > 1)
                         {
                             break;
                         }
