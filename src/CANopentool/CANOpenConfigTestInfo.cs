@@ -17,22 +17,17 @@ namespace CANopentool {
         private List<uint> m_numbers;
         public StdCanMessage AsStdCanMessage {
             get {
-                var stdMsg = CANOpenInterpetMessage.Convert(Tuple);
-                return stdMsg;
+                return CANOpenInterpetMessage.Convert(Tuple);
             }
         }
         public String InConfTestFormat {
             get {
-                var self = this;
-                String asString = GetCanMsgInConfTestFormat(self);
-                return asString;
+                return GetCanMsgInConfTestFormat(this);
             }
         }
         public String InLogFormat {
             get {
-                var self = this;
-                String asString = GetCanMsgInLogFormat(self);
-                return asString;
+                return GetCanMsgInLogFormat(this);
             }
         }
         public override String ToString() {
@@ -143,8 +138,7 @@ namespace CANopentool {
         }
         public Boolean HasData {
             get {
-                Boolean hasData = CanData != null;
-                return hasData;
+                return CanData != null;
             }
         }
         /// <summary>
@@ -242,10 +236,7 @@ namespace CANopentool {
         }
         public String Description {
             get {
-                String desc = Tuple == null ? null : Tuple.Item4;
-                if (desc == null)
-                    return null;
-                return desc;
+                return Tuple == null ? null : Tuple.Item4;
             }
             set {
                 var desc = value;
@@ -274,8 +265,7 @@ namespace CANopentool {
         public String DescriptionFromData {
             get {
                 if (!HasData) {
-                    string empty = String.Empty;
-                    return empty;
+                    return String.Empty;
                 }
                 // The CAN-ID is shown as hex padded to at least 3 digits, e.g. 0x1 gives "001".
                 // Longer IDs are not truncated.
@@ -304,12 +294,10 @@ namespace CANopentool {
             }
         }
         public static string GetCanMsgInLogFormat(MessageTuple mt) {
-            var str = CANOpenInterpetMessage.GetCanMsgInLogFormat(mt);
-            return str;
+            return CANOpenInterpetMessage.GetCanMsgInLogFormat(mt);
         }
         public static string GetCanMsgInLogFormat(Tuple<UInt32, Boolean, Byte[], String, Object> mt) {
-            var str = CANOpenInterpetMessage.GetCanMsgInLogFormat(mt);
-            return str;
+            return CANOpenInterpetMessage.GetCanMsgInLogFormat(mt);
 
         }
         /// <summary>
@@ -317,15 +305,14 @@ namespace CANopentool {
         /// raw-field overloads.
         /// </summary>
         public static String GetCanMsgInConfTestFormat(MessageTuple mt) {
-            var str = CANOpenInterpetMessage.GetCanMsgInLogFormat(mt);
-            return str;
+            return CANOpenInterpetMessage.GetCanMsgInLogFormat(mt);
         }
         public static String GetCanMsgInConfTestFormat(Tuple<UInt32, Boolean, Byte[], String, Object> mt) {
             var canId = mt.Item1;
-            var txVsRx = mt.Item2;
+            var isTx = mt.Item2;
             var canData = mt.Item3;
 
-            var str = GetCanMsgInConfTestFormat(canId, txVsRx, canData);
+            var str = GetCanMsgInConfTestFormat(canId, isTx, canData);
             return str;
         }
         public static String GetCanMsgInConfTestFormat(
@@ -334,11 +321,11 @@ namespace CANopentool {
             // Produces "Test CAN  : CAN1  <id> <Tx|Rx> SD  <count>  <bytes> " with a trailing
             // space. For example, CAN-ID 0x1, Tx with data 00 40 gives "Test CAN  : CAN1  001 Tx
             // SD  2  00 40 ".
-            var nPointFileDataSize = canData == null ? 0 : canData.Length;
+            var dataLength = canData == null ? 0 : canData.Length;
 
             var hexStrCanId = GetCanIdAsHexStr(canId, false);
             var csTxVsRx = isTx ? "Tx" : "Rx";
-            var dataSize = nPointFileDataSize.ToString();
+            var dataSize = dataLength.ToString();
             var dataS = GetDataAsHexStr(canData, false);
             var conf = String.Format(
                 "Test CAN  : CAN1  {0} {1} SD  {2}  {3} ",

@@ -5,7 +5,7 @@ namespace CANopentool
 {
     internal static class CANOpenInterpetMessage
     {
-        private static bool TraceOn010 = false;
+        private static bool TraceSdoSizeCommand = false;
 
         public static StdCanMessage Convert(MessageTuple msg)
         {
@@ -15,8 +15,7 @@ namespace CANopentool
             }
             else
             {
-                var res = msg.AsStdCanMessage;
-                return ( res);
+                return msg.AsStdCanMessage;
             }
         }
 
@@ -25,7 +24,7 @@ namespace CANopentool
         /// </summary>
         public static StdCanMessage Convert(Tuple<UInt32, bool, byte[], string, object> msg)
         {
-            var msg2 = new StdCanMessage()
+            return new StdCanMessage()
             {
                 id = (Int16)(msg.Item1),
                 data = msg.Item3,
@@ -33,7 +32,6 @@ namespace CANopentool
                 rtr = false
 
             };
-            return ( msg2);
 
         }
 
@@ -42,8 +40,7 @@ namespace CANopentool
 
             // When no direction is given, the message counts as transmitted.
             bool isTx = isTxMessage.HasValue ? (isTxMessage.Value) : (true);
-            var res = new Tuple<UInt32, bool, byte[], string, object>(((UInt32)(msg.id)), isTx, msg.data, msg.ToString(), msg);
-            return ( res);
+            return new Tuple<UInt32, bool, byte[], string, object>(((UInt32)(msg.id)), isTx, msg.data, msg.ToString(), msg);
         }
 
         /// <summary>
@@ -53,8 +50,7 @@ namespace CANopentool
         public static MessageTuple ConvertViaRealCanMessage(MessageTuple mt)
         {
             var msg1 = CANOpenInterpetMessage.Convert(mt);
-            var mt2 = CANOpenInterpetMessage.Convert2MessageTuple(msg1, mt.IsTx);
-            return ( mt2);
+            return CANOpenInterpetMessage.Convert2MessageTuple(msg1, mt.IsTx);
         }
 
         public static MessageTuple Convert2MessageTuple(StdCanMessage msg, bool? isTxMessage =null )
@@ -74,8 +70,7 @@ namespace CANopentool
         {
         
             var tup = mt == null ? (null) : (mt.Tuple);
-            var res = GetCanMsgInLogFormat(tup);
-            return (res);
+            return GetCanMsgInLogFormat(tup);
         }
         /// <summary>
         /// The log line is the test-format frame text, trimmed, then " // " and the decoded
@@ -87,23 +82,19 @@ namespace CANopentool
             var interpetation = GetMessageInterpetation(mt);
 
             res = res.Trim();
-            var res2 = string.Format("{0} // {1}", res, interpetation);
-            return (res2);
+            return string.Format("{0} // {1}", res, interpetation);
         }
 
         public static string GetMessageInterpetation( StdCanMessage msg, bool? isTxMessage=null)
         {
             var msgX = Convert(msg, isTxMessage);
-            var interp = GetMessageInterpetation(msgX);
-            return (interp);
+            return GetMessageInterpetation(msgX);
         }
         internal static string GetMessageInterpetation(MessageTuple msg)
         {
            
             var tup = (msg == null)  ?(null) : (msg.Tuple);
-            var res = GetMessageInterpetation(tup);
-
-            return (res);
+            return GetMessageInterpetation(tup);
         }
         /// <summary>
         /// Any exception during decoding is returned as its text rather than thrown, so one
@@ -156,13 +147,13 @@ namespace CANopentool
             var b7 = byte7.HasValue ? (byte7.Value) : (byte_0);
 
             {
-                var cmd = (byte)(b0); //client cmd or server reply
+                var cmd = b0; //client cmd or server reply
                 // The index is little-endian; for example, b1=0x18 and b2=0x10 give index 0x1018.
                 ushort mindex = (UInt16)(b2 << 8 | b1);
-                byte msubindex = (byte)(b3);
+                byte msubindex = b3;
 
                 {
-                    var val8 = (byte)(b4);
+                    var val8 = b4;
                     var val16 = (UInt16)(b5 << 8 | b4);
                     {
                         // The value is assembled little-endian from bytes 4 to 7. val16 and val8
@@ -196,14 +187,14 @@ namespace CANopentool
                                     // The upper half is shown as AI and the lower half as the
                                     // emergency code. For example, 0x00018110 gives EC=0x8110 and
                                     // AI=0x0001.
-                                    var code15 = (uint)(val32 >> 16);
-                                    string code15Str = code15 == 0 ? (string.Format("{0}", code15)) : string.Format("0x{0}", code15.ToString("X").PadLeft(4, '0'));
+                                    var additionalInfo = val32 >> 16;
+                                    string additionalInfoStr = additionalInfo == 0 ? (string.Format("{0}", additionalInfo)) : string.Format("0x{0}", additionalInfo.ToString("X").PadLeft(4, '0'));
 
-                                    var code = (uint)(0xFFFF & val32);
+                                    var code = 0xFFFF & val32;
                                     var codeStr = EmergencyErrorCodeToString(code);
                                     var codeStr2 = string.IsNullOrWhiteSpace(codeStr) ? (string.Empty) : (string.Format("={0}", codeStr));
                                     var codeIntStr = string.Format("0x{0}", code.ToString("X").PadLeft(4, '0'));
-                                    var val32str = string.Format("[EC={0}{1}, AI={2}]", codeIntStr, codeStr2.ToString(), code15Str);
+                                    var val32str = string.Format("[EC={0}{1}, AI={2}]", codeIntStr, codeStr2.ToString(), additionalInfoStr);
                                     prefix2 = string.Format("={0}", (val32str));
                                     break;
                                 }
@@ -233,26 +224,24 @@ namespace CANopentool
                                 case PdoParameterCategory.CobId:
                                     {
                                         // The low 11 bits are the CAN identifier and the upper
-                                        // bits are flags. Note the variable names are swapped:
-                                        // cobidmaskStr prints the identifier and cobIdStr prints
-                                        // the flags. For example, 0x80000181 prints
+                                        // bits are flags. For example, 0x80000181 prints
                                         // FlagsCob=0x80000000 and CobId=0x181.
-                                        var cobidFlags = (uint)(0x7FF & val32);
-                                        var cobidMask = (uint)(0xFFFFF800 & val32);
-                                        string cobidmaskStr = string.Format("0x{0}", cobidFlags.ToString("X").PadLeft(3, '0'));
-                                        string cobIdStr = (string.Format("0x{0}", cobidMask.ToString("X").PadLeft(8, '0')));
-                                        if (cobidMask == 0)
+                                        var cobId = 0x7FF & val32;
+                                        var cobIdFlags = 0xFFFFF800 & val32;
+                                        string cobIdStr = string.Format("0x{0}", cobId.ToString("X").PadLeft(3, '0'));
+                                        string cobIdFlagsStr = (string.Format("0x{0}", cobIdFlags.ToString("X").PadLeft(8, '0')));
+                                        if (cobIdFlags == 0)
                                         {
-                                            prefix2 = string.Format("= [CobId={0}]", cobidmaskStr);
+                                            prefix2 = string.Format("= [CobId={0}]", cobIdStr);
                                         }
-                                        else if (cobidFlags == 0)
+                                        else if (cobId == 0)
                                         {
-                                            prefix2 = string.Format("= [FlagsCob={0}]", cobIdStr);
+                                            prefix2 = string.Format("= [FlagsCob={0}]", cobIdFlagsStr);
 
                                         }
                                         else
                                         {
-                                            prefix2 = string.Format("= [FlagsCob={0}, CobId={1}]", cobIdStr, cobidmaskStr);
+                                            prefix2 = string.Format("= [FlagsCob={0}, CobId={1}]", cobIdFlagsStr, cobIdStr);
 
                                         }
                                         break;
@@ -304,11 +293,11 @@ namespace CANopentool
                                         // A mapping entry packs index, subindex and bit length
                                         // high to low. For example, 0x60000108 prints 0x6000_01
                                         // LEN=08.
-                                        var mappVal25 = (UInt32)(val32 >> 8);
-                                        var mappVal23 = (UInt32)(0xFFFFFF & mappVal25);
-                                        var mappValH16 = (UInt32)(0xFFFF00 & mappVal23) >> 8;
-                                        var mappValL8 = (UInt32)(0xFF & mappVal23);
-                                        var mappLen = (UInt32)(0xFF & val32);
+                                        var mappedObjectRaw = val32 >> 8;
+                                        var mappedObject = 0xFFFFFF & mappedObjectRaw;
+                                        var mappValH16 = (0xFFFF00 & mappedObject) >> 8;
+                                        var mappValL8 = 0xFF & mappedObject;
+                                        var mappLen = 0xFF & val32;
 
                                         var mappValH16str = (mappValH16.ToString("X").PadLeft(4, '0'));
                                         var mappValL8str = (mappValL8.ToString("X").PadLeft(2, '0'));
@@ -332,7 +321,7 @@ namespace CANopentool
                         bool isErrAbort = false;
 
                         var data_size = 0;
-                        var val = ((UInt32)val32);
+                        var val = val32;
 
                         // val_signed reinterprets the value at the command's width, so a negative
                         // number shows beside its unsigned form. For example, a 1-byte 0xFF prints
@@ -422,8 +411,8 @@ namespace CANopentool
 
                             string val_string = (string.Empty);
                             string data_size_str = string.Empty;
-                            string template_size_and_value_pair = "[{0}-bit]";
-                            string template_abort = "{0} Value={1}={2}";
+                            string template_size = "[{0}-bit]";
+                            string template_size_and_value = "{0} Value={1}={2}";
                             switch (cmd)
                             {
                                 case SdoConstants.SDO_COMMAND_INITIATE_DOWNLOAD_4BYTE:
@@ -431,9 +420,9 @@ namespace CANopentool
                                     {
                                         query_cmd = 3;
                                         data_size = 32;
-                                        data_size_str = string.Format(template_size_and_value_pair, data_size).PadRight(8);
+                                        data_size_str = string.Format(template_size, data_size).PadRight(8);
                                         val_string = (string.Format("0x{0}", (val).ToString("X").PadLeft(8, '0')));
-                                        value_string = string.Format(template_abort, data_size_str, val_string, val_concatenated);
+                                        value_string = string.Format(template_size_and_value, data_size_str, val_string, val_concatenated);
                                         break;
                                     }
                                 case SdoConstants.SDO_COMMAND_INITIATE_DOWNLOAD_3BYTE:
@@ -441,9 +430,9 @@ namespace CANopentool
                                     {
                                         query_cmd = 3;
                                         data_size = 24;
-                                        data_size_str = string.Format(template_size_and_value_pair, data_size).PadRight(8);
+                                        data_size_str = string.Format(template_size, data_size).PadRight(8);
                                         val_string = (string.Format("0x{0}", (val).ToString("X").PadLeft(6, '0')));
-                                        value_string = string.Format(template_abort, data_size_str, val_string, val_concatenated);
+                                        value_string = string.Format(template_size_and_value, data_size_str, val_string, val_concatenated);
                                         break;
                                     }
                                 case SdoConstants.SDO_COMMAND_INITIATE_DOWNLOAD_2BYTE:
@@ -451,9 +440,9 @@ namespace CANopentool
                                     {
                                         query_cmd = 2;
                                         data_size = 16;
-                                        data_size_str = string.Format(template_size_and_value_pair, data_size).PadRight(8);
+                                        data_size_str = string.Format(template_size, data_size).PadRight(8);
                                         val_string = (string.Format("0x{0}", (val).ToString("X").PadLeft(4, '0')));
-                                        value_string = string.Format(template_abort, data_size_str, val_string, val_concatenated);
+                                        value_string = string.Format(template_size_and_value, data_size_str, val_string, val_concatenated);
                                         break;
                                     }
                                 case SdoConstants.SDO_COMMAND_INITIATE_DOWNLOAD_1BYTE:
@@ -461,9 +450,9 @@ namespace CANopentool
                                     {
                                         query_cmd = 1;
                                         data_size = 8;
-                                        data_size_str = string.Format(template_size_and_value_pair, data_size).PadRight(8);
+                                        data_size_str = string.Format(template_size, data_size).PadRight(8);
                                         val_string = (string.Format("0x{0}", (val).ToString("X").PadLeft(2, '0')));
-                                        value_string = string.Format(template_abort, data_size_str, val_string, val_concatenated);
+                                        value_string = string.Format(template_size_and_value, data_size_str, val_string, val_concatenated);
                                         break;
                                     }
                                 case SdoConstants.SDO_SEGMENTED_UPLO_INIT://0x40
@@ -487,7 +476,7 @@ namespace CANopentool
                             }
 
 
-                            if (TraceOn010)
+                            if (TraceSdoSizeCommand)
                                 Console.WriteLine("SizeFormCommand={0}", query_cmd);
 
 
@@ -705,16 +694,16 @@ namespace CANopentool
             var isRpdo = (!isTxPdo);
             var pdoInfo = isTxPdo ? (string.Format("TPDO{0}", pdoNumber)) : (string.Format("RPDO{0}", pdoNumber));
 
-            var latFwVer = data == null ? (0) : (data.Length);
+            var dlen = data == null ? (0) : (data.Length);
             byte byte_0 = 0;
-            var byte0 = latFwVer <= 0 ? (null) : ((byte?)(data[0]));
-            var byte1 = latFwVer <= 1 ? (null) : ((byte?)(data[1]));
-            var byte2 = latFwVer <= 2 ? (null) : ((byte?)(data[2]));
-            var byte3 = latFwVer <= 3 ? (null) : ((byte?)(data[3]));
-            var byte4 = latFwVer <= 4 ? (null) : ((byte?)(data[4]));
-            var byte5 = latFwVer <= 5 ? (null) : ((byte?)(data[5]));
-            var byte6 = latFwVer <= 6 ? (null) : ((byte?)(data[6]));
-            var byte7 = latFwVer <= 7 ? (null) : ((byte?)(data[7]));
+            var byte0 = dlen <= 0 ? (null) : ((byte?)(data[0]));
+            var byte1 = dlen <= 1 ? (null) : ((byte?)(data[1]));
+            var byte2 = dlen <= 2 ? (null) : ((byte?)(data[2]));
+            var byte3 = dlen <= 3 ? (null) : ((byte?)(data[3]));
+            var byte4 = dlen <= 4 ? (null) : ((byte?)(data[4]));
+            var byte5 = dlen <= 5 ? (null) : ((byte?)(data[5]));
+            var byte6 = dlen <= 6 ? (null) : ((byte?)(data[6]));
+            var byte7 = dlen <= 7 ? (null) : ((byte?)(data[7]));
             var b0 = byte0.HasValue ? (byte0.Value) : (byte_0);
             var b1 = byte1.HasValue ? (byte1.Value) : (byte_0);
             var b2 = byte2.HasValue ? (byte2.Value) : (byte_0);
@@ -890,11 +879,10 @@ namespace CANopentool
             else
             {
 
-                UInt64 _lastResult_Lu = msgData[idxOne];
-                _lastResult_Lu <<= 8;
-                _lastResult_Lu = ((((UInt64)(65535)) & (_lastResult_Lu | msgData[idxZero])));
-                UInt16 _lastResult = (UInt16)(_lastResult_Lu);
-                return (_lastResult);
+                UInt64 analogValue = msgData[idxOne];
+                analogValue <<= 8;
+                analogValue = ((((UInt64)(65535)) & (analogValue | msgData[idxZero])));
+                return (UInt16)(analogValue);
             }
         }
 
@@ -929,24 +917,24 @@ namespace CANopentool
         /// <summary>
         /// Decodes one frame into log text. The 11-bit identifier is split into a function code
         /// (upper four bits, multiples of 128) and a node id (lower seven bits). For example, 0x581
-        /// gives ID=1408 and Flags=1. Any frame that yields no text returns "???".
+        /// gives functionCode=1408 and nodeId=1. Any frame that yields no text returns "???".
         /// </summary>
         private static string GetMessageInterpetationBase(Tuple<UInt32, bool, byte[], string, object> msg)
         {
             string str = string.Empty;
-            UInt32 FLAGS_MASK = (127);
-            UInt32 COBID_MASK_WITHOUT_FLAGS = (~FLAGS_MASK);
+            UInt32 NODE_ID_MASK = (127);
+            UInt32 FUNCTION_CODE_MASK = (~NODE_ID_MASK);
 
             // Only the lower 11 bits of Item1 are kept, so extended-frame or flag bits above bit
             // 10 never reach the switch below.
             var cobid1 = (UInt16)((UInt32)(2047) & msg.Item1);
             var isTx = msg.Item2;
 
-            UInt16 ID = (UInt16)(cobid1 & COBID_MASK_WITHOUT_FLAGS);
-            byte Flags = (byte)(cobid1 & FLAGS_MASK);
-            // Method is computed but never read. The switch uses ID, which still carries the 128
+            UInt16 functionCode = (UInt16)(cobid1 & FUNCTION_CODE_MASK);
+            byte nodeId = (byte)(cobid1 & NODE_ID_MASK);
+            // Method is computed but never read. The switch uses functionCode, which still carries the 128
             // multiples.
-            byte Method = (byte)(ID >> 7);
+            byte Method = (byte)(functionCode >> 7);
             var dat = msg.Item3;
 
             {
@@ -976,33 +964,33 @@ namespace CANopentool
                 var b7 = byte7.HasValue ? (byte7.Value) : (byte_0);
 
 
-                switch (ID)
+                switch (functionCode)
                 {
                     // NMT is only decoded for identifier 0. A non-zero node id under function code
                     // 0 falls through to "???".
                     case 0:
-                        if (Flags == 0)
+                        if (nodeId == 0)
                         {
-                            var b3_mode = "?";
+                            var modeStr = "?";
 
                             // Byte 1 is the target node, and 0 addresses all nodes. Node ids below
                             // 10 print in decimal, others in hex; for example, 12 prints as 0x0C.
-                            var b2_nodeid = b1 < 10 ? (b1.ToString()) : (string.Format("0x{0}", b1.ToString("X").PadLeft(2, '0')));
+                            var nodeIdStr = b1 < 10 ? (b1.ToString()) : (string.Format("0x{0}", b1.ToString("X").PadLeft(2, '0')));
                             if (b1 == 0)
                             {
-                                b2_nodeid = "ALL=0";
+                                nodeIdStr = "ALL=0";
                             }
 
                             switch (b0)
                             {
-                                case 1: b3_mode = "Enter Operational"; break;
-                                case 2: b3_mode = "Enter Stop"; break;
-                                case 128: b3_mode = "Enter Pre-operational"; break;
-                                case 129: b3_mode = "Reset node"; break;
-                                case 130: b3_mode = "Reset communication"; break;
+                                case (byte)CANopenMasterCmd.EnterOperational: modeStr = "Enter Operational"; break;
+                                case (byte)CANopenMasterCmd.EnterStop: modeStr = "Enter Stop"; break;
+                                case (byte)CANopenMasterCmd.EnterPreOperational: modeStr = "Enter Pre-operational"; break;
+                                case (byte)CANopenMasterCmd.ResetNode: modeStr = "Reset node"; break;
+                                case (byte)CANopenMasterCmd.ResetCommunication: modeStr = "Reset communication"; break;
                             }
 
-                            var res = string.Format("NMT DstNode={0}, Mode={1}", b2_nodeid, b3_mode);
+                            var res = string.Format("NMT DstNode={0}, Mode={1}", nodeIdStr, modeStr);
                             str = res;
                         }
                         break;
@@ -1010,7 +998,7 @@ namespace CANopentool
                     // low seven bits give the producing node.
                     case 128://SYNC
                         {
-                            if (Flags == 0)
+                            if (nodeId == 0)
                             {
                                 str = string.Format("SYNC", 0);
                             }
@@ -1028,7 +1016,7 @@ namespace CANopentool
 
                                 // The error code is little-endian in bytes 0 and 1, and byte 2 is
                                 // the error register.
-                                var MANUAL_ERR_CODE = (uint)((uint)(b1 << 8 | b0));
+                                var MANUAL_ERR_CODE = (uint)(b1 << 8 | b0);
                                 var ErrorRegister = (uint)b2;
 
 
@@ -1044,14 +1032,14 @@ namespace CANopentool
                                 var ErrRegStr = string.Format("ER={0}", ErrorRegisterHexStr);
                                 var MErrSpecificStr = string.Format("MEC={0}", MFR_ERR_CODE_WITH_EC_HEXSTR);
                                 var EmcyExtraData = string.Format("{0} {1} {2}", ErrRegStr, MErrSpecificStr, EmcyCodes);
-                                str = string.Format("EMERGENCY (NODE_ID={0}) {1}", Flags, EmcyExtraData);
+                                str = string.Format("EMERGENCY (NODE_ID={0}) {1}", nodeId, EmcyExtraData);
                             }
                             break;
                         }
 
                     case 256://TIME
                         {
-                            if (Flags == 0)
+                            if (nodeId == 0)
                             {
                                 str = string.Format("TIME", 0);
                             }
@@ -1065,7 +1053,7 @@ namespace CANopentool
                     case 384:
                         {
                             bool RPDO = false;
-                            var prefix = Flags == 0 ? string.Empty : PdoMessageInterpetation((int)(1), !RPDO, dat);
+                            var prefix = nodeId == 0 ? string.Empty : PdoMessageInterpetation(1, !RPDO, dat);
                             str = prefix;
                             break;
                         }
@@ -1073,14 +1061,14 @@ namespace CANopentool
                     case 512:
                         {
                             bool RPDO = true;
-                            var prefix = Flags == 0 ? string.Empty : PdoMessageInterpetation((int)(1), !RPDO, dat);
+                            var prefix = nodeId == 0 ? string.Empty : PdoMessageInterpetation(1, !RPDO, dat);
                             str = prefix;
                             break;
                         }
                     case 640:
                         {
                             bool RPDO = false;
-                            var prefix = Flags == 0 ? string.Empty : PdoMessageInterpetation((int)(2), !RPDO, dat);
+                            var prefix = nodeId == 0 ? string.Empty : PdoMessageInterpetation(2, !RPDO, dat);
                             str = prefix;
                             break;
                         }
@@ -1089,7 +1077,7 @@ namespace CANopentool
                     case 768:
                         {
                             bool RPDO = true;
-                            var prefix = Flags == 0 ? string.Empty : PdoMessageInterpetation((int)(2), !RPDO, dat);
+                            var prefix = nodeId == 0 ? string.Empty : PdoMessageInterpetation(2, !RPDO, dat);
                             str = prefix;
                             break;
                         }
@@ -1097,7 +1085,7 @@ namespace CANopentool
                     case 896:
                         {
                             bool RPDO = false;
-                            var prefix = Flags == 0 ? string.Empty : PdoMessageInterpetation((int)(3), !RPDO, dat);
+                            var prefix = nodeId == 0 ? string.Empty : PdoMessageInterpetation(3, !RPDO, dat);
                             str = prefix;
                             break;
                         }
@@ -1106,14 +1094,14 @@ namespace CANopentool
                     case 1024:
                         {
                             bool RPDO = true;
-                            var prefix = Flags == 0 ? string.Empty : PdoMessageInterpetation((int)(3), !RPDO, dat);
+                            var prefix = nodeId == 0 ? string.Empty : PdoMessageInterpetation(3, !RPDO, dat);
                             str = prefix;
                             break;
                         }
                     case 1152:
                         {
                             bool RPDO = false;
-                            var prefix = Flags == 0 ? string.Empty : PdoMessageInterpetation((int)(4), !RPDO, dat);
+                            var prefix = nodeId == 0 ? string.Empty : PdoMessageInterpetation(4, !RPDO, dat);
                             str = prefix;
                             break;
                         }
@@ -1121,7 +1109,7 @@ namespace CANopentool
                     case 1280:
                         {
                             bool RPDO = true;
-                            var prefix = Flags == 0 ? string.Empty : PdoMessageInterpetation((int)(4), !RPDO, dat);
+                            var prefix = nodeId == 0 ? string.Empty : PdoMessageInterpetation(4, !RPDO, dat);
                             str = prefix;
                             break;
                         }
@@ -1130,16 +1118,16 @@ namespace CANopentool
                     // direction in Item2.
                     case 1408:
                         {//sdo
-                            bool Tx = false;
-                            var prefix = Flags == 0 ? string.Empty : SdoMessageInterpetation(Tx, Flags, dat);
+                            bool isClientTx = false;
+                            var prefix = nodeId == 0 ? string.Empty : SdoMessageInterpetation(isClientTx, nodeId, dat);
                             str = prefix;
                             break;
                         }
 
                     case 1536:
                         {//sdo
-                            bool Tx = true;
-                            var prefix = Flags == 0 ? string.Empty : SdoMessageInterpetation(Tx, Flags, dat);
+                            bool isClientTx = true;
+                            var prefix = nodeId == 0 ? string.Empty : SdoMessageInterpetation(isClientTx, nodeId, dat);
                             str = prefix;
                             break;
                         }
@@ -1152,7 +1140,7 @@ namespace CANopentool
                     case 1792:
                         {
                             //NMT HearBeat
-                            if (Flags != 0)
+                            if (nodeId != 0)
                             {//Should be always 1 up to 127
                                 string status_txt;
                                 string ownStatus;

@@ -14,6 +14,6 @@ namespace CANopentool
         /// The raw conformance test script text. It is not part of the sources, so it stays empty
         /// and the parsed list of test items is empty.
         /// </summary>
-        private static string m_confTestRawData_003_PureAfterCorrections = string.Empty;
+        private static string m_confTestRawData = string.Empty;
     }
 }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using Convert = System.Convert;
 
-using SCB = System.Globalization.CultureInfo ;
 using System.Globalization;
 using System.ComponentModel;
 using System.Drawing.Text;
@@ -23,7 +22,7 @@ namespace CANopentool
         {
             get
             {
-                return m_confTestRawData_003_PureAfterCorrections ; 
+                return m_confTestRawData ; 
             }
         }
 
@@ -71,9 +70,9 @@ namespace CANopentool
             var tuples = execLines.Select(l => ConfTestItem.ToMessageTuple(l)).ToList();
 
             // Only lines whose parsed tuple has a fourth element are kept for modification.
-            var remainl = tuples.Where(mt => mt.Item4 != null).ToList();
+            var tuplesWithText = tuples.Where(mt => mt.Item4 != null).ToList();
 
-            var msgList = remainl.Select(mt => new MessageTuple() { Tuple = mt }).ToList();
+            var msgList = tuplesWithText.Select(mt => new MessageTuple() { Tuple = mt }).ToList();
 
             foreach(var msg in msgList )
             {
@@ -91,11 +90,11 @@ namespace CANopentool
 
             // Each item is framed by the first separator line on its own line, and the whole text
             // is wrapped with the same framing at both ends.
-            string sepX = String.Format("\r\n{0}\r\n", sep0);
+            string itemSeparator = String.Format("\r\n{0}\r\n", sep0);
 
-            string xx = String.Join(sepX, confTestItems.Select(i => i.ReconstruectedBase)); 
+            string joinedItems = String.Join(itemSeparator, confTestItems.Select(i => i.ReconstruectedBase)); 
 
-            string reconstructedFull = String.Format("{0}{1}{0}", sepX, xx);
+            string reconstructedFull = String.Format("{0}{1}{0}", itemSeparator, joinedItems);
 
         }
 
@@ -177,12 +176,12 @@ namespace CANopentool
             //
             // remove under represneted list items issue
             //
-            var tempItems_02 = tempItems.Where(i => i.RawLines.Count > 3).ToList();
+            var fullItems = tempItems.Where(i => i.RawLines.Count > 3).ToList();
 
             //
             // now run a some syntax deciphering
             //
-            foreach ( var tempItem in tempItems_02 )
+            foreach ( var tempItem in fullItems )
             {
                 // The first raw line of a block is the identifier line; it is kept whole in Id and
                 // also split into Id1..Id3 below.
@@ -243,9 +242,8 @@ namespace CANopentool
                     // segment.
                     seg0.RemoveAt(0) ;
 
-                    var seg0Compr = seg0;
-                    tempItem.TestShortDescLines = seg0Compr ;
-                    tempItem.TestShortDesc = string.Join("\r\n", seg0Compr );
+                    tempItem.TestShortDescLines = seg0 ;
+                    tempItem.TestShortDesc = string.Join("\r\n", seg0 );
 
                     var seg1 = segments[1];
                     tempItem.TestExecutionLines = seg1 ;
@@ -256,12 +254,11 @@ namespace CANopentool
             //
             // must be consequitve
             //
-            ConfTestItem.AssignNumbers(tempItems_02);
+            ConfTestItem.AssignNumbers(fullItems);
 
-            string numsList = string.Join(", ", tempItems_02.Select(i => i.NumberStr));
+            string numsList = string.Join(", ", fullItems.Select(i => i.NumberStr));
 
-            List<ConfTestItem> ctis = tempItems_02;
-            return ctis;
+            return fullItems;
         }
 
 
@@ -301,9 +298,7 @@ namespace CANopentool
                 result.Append( parstr);
             }
 
-            string rets = result.ToString();
-
-            return rets;
+            return result.ToString();
         }
 
         #endregion from some source
@@ -379,9 +374,7 @@ namespace CANopentool
             // CRLF is normalised to LF first so lines never keep a trailing '\r'.
             string replaced = s.Replace("\r\n", "\n");
 
-            List<string> lines = replaced.Split(new char[] { '\n' }).ToList();
-
-            return lines ;
+            return replaced.Split(new char[] { '\n' }).ToList();
         }
 
         #endregion private utils

@@ -345,7 +345,7 @@ namespace CANopentool
                 ViewCallback = this.OnCommitCallback,
                 MainCallback = CommandRequestSource.AppResultCallback,
             };
-            this.StartRequest(RequestForInfoCommand.IxNodeIdBaudrateCommit, commitData, commitData.AsStr01);
+            this.StartRequest(RequestForInfoCommand.IxNodeIdBaudrateCommit, commitData, commitData.SummaryStr);
         }
 
         private void OnCommitCallback(object commitData)

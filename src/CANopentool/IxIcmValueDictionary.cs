@@ -31,20 +31,20 @@ namespace CANopentool
 
             set
             {
-                string old, nvv;
+                string old, newValue;
 
                 // Reading through the indexer makes a missing name read as empty, so assigning
                 // null or empty to a missing name adds no entry and leaves Count unchanged.
                 old = this[name];
                 // Null is stored as empty text, so a read never returns null for a value set here.
-                nvv = value == null ? String.Empty : value;
-                if (old == nvv)
+                newValue = value == null ? String.Empty : value;
+                if (old == newValue)
                     return;                 // 古い値と同じなら、何もしない
 
                 if (m_d.ContainsKey(name) == false)
-                    m_d.Add(name, nvv);
+                    m_d.Add(name, newValue);
                 else
-                    m_d[name] = nvv;
+                    m_d[name] = newValue;
             }
         }
 
@@ -98,12 +98,7 @@ namespace CANopentool
         /// </returns>
         public static bool operator ==(IxIcmValueDictionary v1, IxIcmValueDictionary v2)
         {
-            bool b = EqualsImpl(v1, v2);
-
-            if (b == true)
-                return true;
-            else
-                return false;
+            return EqualsImpl(v1, v2);
         }
 
         /// <summary>
@@ -151,12 +146,7 @@ namespace CANopentool
             if (v2 == null)
                 return false;
 
-            bool b = EqualsImpl(this, v2);
-
-            if (b == true)
-                return true;
-            else
-                return false;
+            return EqualsImpl(this, v2);
         }
 
         /// <summary>
@@ -173,17 +163,17 @@ namespace CANopentool
             // Both sides are cast to object before the null test so that the overloaded == is not
             // called here, which would re-enter this method without end.
             tmp = (object)v1;
-            var rfvl = tmp == null;
+            var leftIsNull = tmp == null;
             tmp = (object)v2;
-            var rfvr = tmp == null;
+            var rightIsNull = tmp == null;
 
             /*
              * いずれも null 参照ならば等しいと見做す
              * いずれも null でない場合、かつ、いずれかが null 参照の場合、当然、等しくない
              */
-            if (rfvl && rfvr)
+            if (leftIsNull && rightIsNull)
                 return true;
-            else if (rfvl || rfvr)
+            else if (leftIsNull || rightIsNull)
                 return false;
 
             /*
@@ -201,14 +191,14 @@ namespace CANopentool
             if (c1 != c2)
                 return false;
 
-            IxIcmName k1;
-            string v_11, v_22;
+            IxIcmName name;
+            string value1, value2;
 
             foreach (var item in v1.m_d)
             {
-                k1 = item.Key;
-                v_11 = item.Value;
-                b = v2.m_d.TryGetValue(k1, out v_22);
+                name = item.Key;
+                value1 = item.Value;
+                b = v2.m_d.TryGetValue(name, out value2);
                 /*
                  * 同じキーの値が v2 にあること
                  */
@@ -217,7 +207,7 @@ namespace CANopentool
                 /*
                  * 同じキーに対する値が同じであること
                  */
-                if (String.Equals(v_11, v_22) == false)
+                if (String.Equals(value1, value2) == false)
                     return false;
             }
 

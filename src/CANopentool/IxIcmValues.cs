@@ -28,7 +28,7 @@ namespace CANopentool
       switch (SelectedTest)
       {
         case 1:
-          TestIt0l();
+          TestItFieldLayout();
           break;
         case 2:
           TestIt02();
@@ -382,31 +382,31 @@ namespace CANopentool
     /// <summary>
     /// 
     /// </summary>
-    private static void TestIt0l()
+    private static void TestItFieldLayout()
     {
       IList<IxIcmName> varNames = IxIcmItem.AllVarNames;
       var icmVarLookup = IxIcmItem.IcmVarLookup;
       var items = varNames.Select(i => icmVarLookup[i]).ToList();
 
 
-      int? cChk = null;
+      int? prevFieldEnd = null;
       foreach (var ci in items)
       {
-        int addrL = ci.Addr;
-        if (cChk.HasValue)
+        int fieldAddr = ci.Addr;
+        if (prevFieldEnd.HasValue)
         {
-          int addrH = cChk.Value;
-          if (addrH != addrL)
+          int prevEnd = prevFieldEnd.Value;
+          if (prevEnd != fieldAddr)
           {
-            int next = addrL - addrH;
+            int next = fieldAddr - prevEnd;
             if (next < 0)
             {
               next = -next;
             }
             int len1 = 1 + next;
-            if (addrH < addrL)
+            if (prevEnd < fieldAddr)
             {
-              int addr1 = addrH;
+              int addr1 = prevEnd;
               string addr2 = IxIcmItem.ToAddrStr(addr1);
               System.Console.WriteLine("Hole detected: {0} LEN={1}", addr2, len1);
             }
@@ -416,9 +416,9 @@ namespace CANopentool
             }
           }
         }
-        // cChk is where the previous field ends (exclusive). DATA at 0x0000 with 4 bytes gives 4,
+        // prevFieldEnd is where the previous field ends (exclusive). DATA at 0x0000 with 4 bytes gives 4,
         // which equals PCB_ART's 0x0004, so no gap is reported.
-        cChk = ci.Addr + ci.Count;
+        prevFieldEnd = ci.Addr + ci.Count;
       }
 
       var cTot0 = items.Sum(i => i.Count);
@@ -564,23 +564,20 @@ namespace CANopentool
     {
       get
       {
-        string res = IxIcmItem.CreateReportDump(m_d);
-        return res;
+        return IxIcmItem.CreateReportDump(m_d);
       }
     }
 
     public static string GetFramedText(string text)
     {
-      string res = IxIcmItem.GetFramedText(text);
-      return res;
+      return IxIcmItem.GetFramedText(text);
     }
 
     public bool IsValid
     {
       get
       {
-        bool res = GetIsValid();
-        return res;
+        return GetIsValid();
       }
     }
     #endregion Instance Props (IxIcmValue)
@@ -601,15 +598,7 @@ namespace CANopentool
     /// <returns></returns>
     public static bool operator ==(IxIcmValues v1, IxIcmValues v2)
     {
-      bool res = EqualsImpl(v1, v2);
-      if (res)
-      {
-        return true;
-      }
-      else
-      {
-        return false;
-      }
+      return EqualsImpl(v1, v2);
     }
 
     /// <summary>
@@ -620,8 +609,7 @@ namespace CANopentool
     /// <returns></returns>
     public static bool operator !=(IxIcmValues v1, IxIcmValues v2)
     {
-      bool res = !(v1 == v2);
-      return res;
+      return !(v1 == v2);
     }
 
     /// <summary>
@@ -651,15 +639,7 @@ namespace CANopentool
         return true;
       }
 
-      bool res = EqualsImpl(this, v);
-      if (res)
-      {
-        return true;
-      }
-      else
-      {
-        return false;
-      }
+      return EqualsImpl(this, v);
 
     }
 
@@ -690,15 +670,7 @@ namespace CANopentool
       }
 
       // Equality of the values is left to the == operator of IxIcmValueDictionary.
-      bool res = v1.m_d == v2.m_d;
-      if (res)
-      {
-        return true;
-      }
-      else
-      {
-        return false;
-      }
+      return v1.m_d == v2.m_d;
 
     }
 
@@ -721,8 +693,7 @@ namespace CANopentool
     /// <returns></returns>
     public static int GetMaxCharCount(IxIcmName name)
     {
-      int res = IxIcmItem.GetMaxCharCount(name);
-      return res;
+      return IxIcmItem.GetMaxCharCount(name);
     }
     #endregion static API
 
@@ -752,20 +723,17 @@ namespace CANopentool
     /// <returns></returns>
     public static List<string> GetStringsFromBinary(byte[] src)
     {
-        List<string> res = IxIcmItem.GetStringsFromBinary(src);
-        return res;
+        return IxIcmItem.GetStringsFromBinary(src);
     }
 
     public static byte[] ToBytes(string str, int charEncodingSelections = 0)
     {
-      byte[] res = IxIcmItem.ToBytes(str, charEncodingSelections);
-      return res;
+      return IxIcmItem.ToBytes(str, charEncodingSelections);
     }
 
     public static string ToStr(byte[] bytes, int charEncodingSelections = 0)
     {
-      string res = IxIcmItem.ToStr(bytes, charEncodingSelections);
-      return res;
+      return IxIcmItem.ToStr(bytes, charEncodingSelections);
     }
 
     /// <summary>
@@ -810,41 +778,41 @@ namespace CANopentool
     /// <returns></returns>
     private bool GetIsValid()
     {
-      bool isInvalid01 = string.IsNullOrWhiteSpace(DataStructureRevision);
-      bool isInvalid02 = string.IsNullOrWhiteSpace(ArticleNumberPCB);
-      bool isInvalid03 = string.IsNullOrWhiteSpace(SerialNumberPCB);
-      bool isInvalid04 = string.IsNullOrWhiteSpace(RevisionPCB);
-      bool isInvalid05 = string.IsNullOrWhiteSpace(SerialNumberOfUnit);
-      bool isInvalid06 = string.IsNullOrWhiteSpace(ManufacturingDate);
-      bool isInvalid07 = string.IsNullOrWhiteSpace(ProductRevision);
-      bool isInvalid08 = string.IsNullOrWhiteSpace(ProductArticleNumber);
-      bool isInvalid09 = string.IsNullOrWhiteSpace(WifiMacAddress); // Can be empty..
-      bool isInvalid10 = string.IsNullOrWhiteSpace(CountAnalogInputs);
-      bool isInvalid11 = string.IsNullOrWhiteSpace(CountDigitalInputs);
-      bool isInvalid12 = string.IsNullOrWhiteSpace(CountFrequencyInputs);
-      bool isInvalid13 = string.IsNullOrWhiteSpace(CountAnalogOutputs);
-      bool isInvalid14 = string.IsNullOrWhiteSpace(SizeOfFlashMemory);
-      bool isInvalid15 = string.IsNullOrWhiteSpace(CountCanInterfaces);
-      bool isInvalid16 = string.IsNullOrWhiteSpace(ReservedForAdditionalFields);
+      bool isDataStructureRevisionBlank = string.IsNullOrWhiteSpace(DataStructureRevision);
+      bool isArticleNumberPCBBlank = string.IsNullOrWhiteSpace(ArticleNumberPCB);
+      bool isSerialNumberPCBBlank = string.IsNullOrWhiteSpace(SerialNumberPCB);
+      bool isRevisionPCBBlank = string.IsNullOrWhiteSpace(RevisionPCB);
+      bool isSerialNumberOfUnitBlank = string.IsNullOrWhiteSpace(SerialNumberOfUnit);
+      bool isManufacturingDateBlank = string.IsNullOrWhiteSpace(ManufacturingDate);
+      bool isProductRevisionBlank = string.IsNullOrWhiteSpace(ProductRevision);
+      bool isProductArticleNumberBlank = string.IsNullOrWhiteSpace(ProductArticleNumber);
+      bool isWifiMacAddressBlank = string.IsNullOrWhiteSpace(WifiMacAddress); // Can be empty..
+      bool isCountAnalogInputsBlank = string.IsNullOrWhiteSpace(CountAnalogInputs);
+      bool isCountDigitalInputsBlank = string.IsNullOrWhiteSpace(CountDigitalInputs);
+      bool isCountFrequencyInputsBlank = string.IsNullOrWhiteSpace(CountFrequencyInputs);
+      bool isCountAnalogOutputsBlank = string.IsNullOrWhiteSpace(CountAnalogOutputs);
+      bool isSizeOfFlashMemoryBlank = string.IsNullOrWhiteSpace(SizeOfFlashMemory);
+      bool isCountCanInterfacesBlank = string.IsNullOrWhiteSpace(CountCanInterfaces);
+      bool isReservedForAdditionalFieldsBlank = string.IsNullOrWhiteSpace(ReservedForAdditionalFields);
 
       // Only these four fields must be non-blank; an empty WifiMacAddress, for example, still
       // counts as valid.
-      if (isInvalid01)
+      if (isDataStructureRevisionBlank)
       {
         return false;
       }
 
-      if (isInvalid02)
+      if (isArticleNumberPCBBlank)
       {
         return false;
       }
 
-      if (isInvalid05)
+      if (isSerialNumberOfUnitBlank)
       {
         return false;
       }
 
-      if (isInvalid15)
+      if (isCountCanInterfacesBlank)
       {
         return false;
       }
@@ -1031,8 +999,8 @@ namespace CANopentool
         int totLengthTx = dst == null ? 0 : dst.Length; // (number of elements in array dst, could be zero, if dst==null)
         int LastIndexTx = totLengthTx - 1; // =-1 if totlength==0 (if we do not start from 0)
 
-        int i0Tx = addr; // Start address for written string
-        int i99Tx = i0Tx + (byteCount - 1); // End address for written string
+        int startIx = addr; // Start address for written string
+        int endIx = startIx + (byteCount - 1); // End address for written string
 
 
         int totLengthRx = value == null ? 0 : value.Length; // (number of chars in value, could be zero, if value==null)
@@ -1040,35 +1008,35 @@ namespace CANopentool
 
         // A field starting outside dst writes nothing. With IncludeReservedInTransfer false the
         // array is 128 bytes, and the SPARE field at 0x0080 is skipped this way.
-        if (i0Tx < 0) // Addr can not be negative (corresponding to zero or (-1) bytes)
+        if (startIx < 0) // Addr can not be negative (corresponding to zero or (-1) bytes)
         {
           return;
         }
-        else if (i0Tx > LastIndexTx) // We are 'out of bounds'
+        else if (startIx > LastIndexTx) // We are 'out of bounds'
         {
           return;
         }
         // A field that runs past the end of dst is cut at the array end, and the NUL rule below
         // then applies to the array's last byte.
-        if (i99Tx > LastIndexTx)
+        if (endIx > LastIndexTx)
         {
-          i99Tx = LastIndexTx; // we have only 'some bytes' to write..
+          endIx = LastIndexTx; // we have only 'some bytes' to write..
         }
 
 
 
         var sb = new StringBuilder();
-        for (int ix = i0Tx; ix <= i99Tx; ix++)
+        for (int ix = startIx; ix <= endIx; ix++)
         {
           // NOTE: ixRx can jump 'out of bounds' here...
-          int ixRx = ix - i0Tx;
+          int ixRx = ix - startIx;
           // Past the end of value the rest of the field is filled with NUL bytes, so a null or
           // empty value gives an all-zero field.
           char c1 = ixRx > LastIndexRx ? (char)0 : value[ixRx];
           // The field's last byte becomes NUL whenever MustZeroNulCharTerminatingField is set, so
           // a field of Count bytes keeps at most Count - 1 characters. For example, "12345678"
           // written to the 8-byte PCB_SERIAL comes back as "1234567".
-          if (ix == i99Tx)
+          if (ix == endIx)
           {
             if (c1 != 0)
             {
@@ -1095,26 +1063,26 @@ namespace CANopentool
         int totLength = src == null ? 0 : src.Length; // (number of elements in array src, could be zero, if src==null)
         int LastIndex = totLength - 1; // =-1 if totlength==0 (if we do not start from 0)
 
-        int i0 = addr; // Start address for returned string
-        int i99 = i0 + (byteCount - 1); // End address for returned string
+        int startIx = addr; // Start address for returned string
+        int endIx = startIx + (byteCount - 1); // End address for returned string
 
         // A field that starts outside src reads as an empty string.
-        if (i0 < 0) // Addr can not be negative (corresponding to zero or (-1) bytes)
+        if (startIx < 0) // Addr can not be negative (corresponding to zero or (-1) bytes)
         {
           return string.Empty;
         }
-        else if (i0 > LastIndex) // We are 'out of bounds'
+        else if (startIx > LastIndex) // We are 'out of bounds'
         {
           return string.Empty;
         }
-        if (i99 > LastIndex)
+        if (endIx > LastIndex)
         {
-          i99 = LastIndex; // we have only 'some bytes' to parse..
+          endIx = LastIndex; // we have only 'some bytes' to parse..
         }
 
 
         var sb = new StringBuilder();
-        for (int ix = i0; ix <= i99; ix++)
+        for (int ix = startIx; ix <= endIx; ix++)
         {
           byte b1 = src[ix];
           char c1 = Byte2Char(b1);
@@ -1152,8 +1120,7 @@ namespace CANopentool
           // Invalid...
           c1 = ' ';
         }
-        byte b = (byte)c;
-        return b;
+        return (byte)c;
       }
 
       /// <summary>
@@ -1391,10 +1358,10 @@ namespace CANopentool
       {
         var allItems = ParseReportStringToTuples(parseStr);
         // Rows with a blank name are dropped, and if a name repeats, the first value wins.
-        var filterItems01 = allItems.Where(t => !string.IsNullOrWhiteSpace(t.Item1)).ToList();
-        var container1 = filterItems01.GroupBy(t => t.Item1).ToDictionary(g => g.Key, g => g.Select(i => i.Item2).ToList());
-        var sCol = container1.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.First());
-        return sCol;
+        var namedRows = allItems.Where(t => !string.IsNullOrWhiteSpace(t.Item1)).ToList();
+        var valuesByName = namedRows.GroupBy(t => t.Item1).ToDictionary(g => g.Key, g => g.Select(i => i.Item2).ToList());
+        var firstValueByName = valuesByName.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.First());
+        return firstValueByName;
       }
 
       /// <summary>
@@ -1404,13 +1371,12 @@ namespace CANopentool
       /// <returns></returns>
       private static List<Tuple<string, string>> ParseReportStringToTuples(string parseStr)
       {
-        var parseItems01 = ParseReportString(parseStr);
+        var rows = ParseReportString(parseStr);
         // Only two-cell rows are name/value pairs. Rows from the four-column report of mode 3 are
         // skipped, and so is a value holding '║', since it splits into three cells.
-        var parseItems02 = parseItems01.Where(i => i.Count == 2);
-        var parseItems03 = parseItems02.Select(i => new Tuple<string, string>(i[0], i[1]));
-        var parseItems04 = parseItems03.ToList();
-        return parseItems04;
+        var pairRows = rows.Where(i => i.Count == 2);
+        var pairs = pairRows.Select(i => new Tuple<string, string>(i[0], i[1]));
+        return pairs.ToList();
       }
 
       /// <summary>
@@ -1420,15 +1386,15 @@ namespace CANopentool
       /// <returns></returns>
       private static List<List<string>> ParseReportString(string parseStr)
       {
-        string parseStrL0 = parseStr == null ? string.Empty : parseStr;
-        string parseStr01 = parseStrL0.Replace("\r\n", "\n");
-        var parseLines02 = parseStr01.Split('\n').ToList();
+        string text = parseStr == null ? string.Empty : parseStr;
+        string lfText = text.Replace("\r\n", "\n");
+        var lines = lfText.Split('\n').ToList();
         // Only rows holding '║' are kept; border rows drawn with ╔ ╦ ╗ and ╚ ╩ ╝ have none and
         // drop out.
-        var parseLines03 = parseLines02.Where(s => s.Contains('║')).ToList();
+        var tableLines = lines.Where(s => s.Contains('║')).ToList();
         // The outer bars are trimmed first, so "║ DATA ║ 1 ║" splits into just "DATA" and "1".
-        var parseLines04 = parseLines03.Select(s => TrimReportStringLine(s)).ToList();
-        var parseItems05 = parseLines04.Select(s =>
+        var innerLines = tableLines.Select(s => TrimReportStringLine(s)).ToList();
+        var rows = innerLines.Select(s =>
         {
           string[] parts = s.Split('║');
           // Cells are trimmed, so leading or trailing spaces in a value do not survive the report
@@ -1436,7 +1402,7 @@ namespace CANopentool
           return parts.Select(t => t.Trim()).ToList();
         }).ToList();
 
-        return parseItems05;
+        return rows;
       }
 
 
@@ -1473,15 +1439,15 @@ namespace CANopentool
             // out only as long as it stays the last field in the layout.
             itemDescending.RemoveAt(0);
           }
-          IxIcmItem hi = itemDescending[0];
+          IxIcmItem highest = itemDescending[0];
 
-          int hAddr = hi.Addr;
-          int hCount = hi.Count;
+          int highestAddr = highest.Addr;
+          int highestCount = highest.Count;
           // The size is one past the last byte of the highest field. SPARE at 0x0080 with 122
           // bytes gives 250 (0xFA); CAN at 0x007C with 4 bytes gives 128 when SPARE is left out.
-          int hSigAddr = hAddr + (hCount - 1);
-          int hSigAddrX = hSigAddr + 1;
-          m_transferSize = (uint)hSigAddrX;
+          int lastByteAddr = highestAddr + (highestCount - 1);
+          int size = lastByteAddr + 1;
+          m_transferSize = (uint)size;
           return m_transferSize.Value;
         }
       }
@@ -1531,8 +1497,7 @@ namespace CANopentool
         var sList = reportList.Select(i => string.Format("{0}\r\n", string.Join("", i))).ToList();
         string sDump = string.Join("", sList);
 
-        string reportStr = $"{sDump}";
-        return reportStr;
+        return sDump;
       }
 
 
@@ -1555,23 +1520,23 @@ namespace CANopentool
         int count = item.Count;
         int lastCount = count - 1;
 
-        var strNr = number.ToString().PadLeft(2, '0');
-        var strNrD = string.Format("[{0}]", strNr);
+        var numberStr = number.ToString().PadLeft(2, '0');
+        var numberCell = string.Format("[{0}]", numberStr);
 
-        var strNr1 = number.ToString().PadLeft(2, ' ');
-        var strNrD1 = string.Format("[{0}]", fieldName);
-        var strNrD2 = string.Format("[{0}]", abvName);
-        var strNrD3 = string.Format("\"{0}\"", str1);
-        var strNrD4 = string.Format("{0}", str1);
+        var numberSpaced = number.ToString().PadLeft(2, ' ');
+        var fieldNameCell = string.Format("[{0}]", fieldName);
+        var abvNameCell = string.Format("[{0}]", abvName);
+        var quotedValue = string.Format("\"{0}\"", str1);
+        var value = string.Format("{0}", str1);
         // Address as hex with at least two digits: 0x7C stays "0x7C", and 4 gives "0x04".
-        var strNrDA = string.Format("0x{0}", addr.ToString("X").PadLeft(2, '0'));
-        var strNrDA1 = string.Format(" {0}", strNrDA);
+        var addrHex = string.Format("0x{0}", addr.ToString("X").PadLeft(2, '0'));
+        var addrHexSpaced = string.Format(" {0}", addrHex);
         var countStr = count.ToString().PadLeft(2);
-        var countStrLs = lastCount.ToString().PadLeft(2);
+        var maxCharsStr = lastCount.ToString().PadLeft(2);
         // For example, a 16-byte field shows "  15 = 16 - 1   ", the characters left after the
         // NUL.
-        var strNrDazz = string.Format("  {0} = {1} - 1   ", countStrLs, countStr);
-        var strNrDconts = string.Format("  {0}   ", abvName);
+        var maxCharsCell = string.Format("  {0} = {1} - 1   ", maxCharsStr, countStr);
+        var abvNamePadded = string.Format("  {0}   ", abvName);
 
         List<string> items = null;
         // Cells per row by mode: 5 and 4 give two (name and value), 3 gives four, 2 gives eight
@@ -1582,19 +1547,19 @@ namespace CANopentool
 
           case 5:
           case 4:
-            items = new List<string>() { abvName, strNrD4 };
+            items = new List<string>() { abvName, value };
             break;
           case 3:
-            items = new List<string>() { strNr1, strNrDA, abvName, strNrD4 };
+            items = new List<string>() { numberSpaced, addrHex, abvName, value };
             break;
           case 2:
             string d1 = $"          {v1}";
-            items = new List<string>() { d1, @" = ", strNrD3, @", // ", strNrD, strNrDA1, strNrDconts, strNrDazz };
+            items = new List<string>() { d1, @" = ", quotedValue, @", // ", numberCell, addrHexSpaced, abvNamePadded, maxCharsCell };
             break;
           default:
           case 1:
             string sep1 = " : ";
-            items = new List<string>() { strNrD2, sep1, strNrD3 };
+            items = new List<string>() { abvNameCell, sep1, quotedValue };
             break;
         }
 
@@ -1749,12 +1714,12 @@ namespace CANopentool
         var parseItems03 = allTextLines.Select(t => new List<string>() { t }).ToList();
 
 
-        int countColumns01 = 1;
+        int paddingOffset = 1;
         bool frameItems = true;
-        bool usetHeader01 = false;
+        bool useHeader = false;
         // The 1 is the padding offset, so the frame is one space wider than the longest line. Text
         // with a CRLF in it, as in TestIt05, becomes two rows in one frame.
-        var parseItems04 = PadReport(parseItems03, countColumns01, frameItems, usetHeader01);
+        var parseItems04 = PadReport(parseItems03, paddingOffset, frameItems, useHeader);
 
         // Every framed row is indented by two spaces, and the result ends with CRLF.
         var parseItems041 = parseItems04.Select(tl => string.Format("  {0}", string.Join("", tl))).ToList();
@@ -2069,7 +2034,7 @@ namespace CANopentool
       /// <summary>
       /// 
       /// </summary>
-      public string AsStr01
+      public string AsStr
       {
         get
         {
@@ -2084,7 +2049,7 @@ namespace CANopentool
       /// <returns></returns>
       public override string ToString()
       {
-        return AsStr01;
+        return AsStr;
       }
       #region Conversion Properties (10)
 
@@ -2301,8 +2266,8 @@ namespace CANopentool
             var allVarNames = AllVarNames;
             // Keys are the member names from ToString, compared exactly and case-sensitively, so
             // the spec's Variable Name column must spell them the same way.
-            var abvNameDict = allVarNames.ToDictionary(val => val.ToString(), val => val);
-            m_varNameEnumLookup = abvNameDict;
+            var varNameDict = allVarNames.ToDictionary(val => val.ToString(), val => val);
+            m_varNameEnumLookup = varNameDict;
           }
           return m_varNameEnumLookup;
         }
@@ -2458,22 +2423,22 @@ namespace CANopentool
           {
             // Cells are taken by position, matching the spec columns; missing cells become empty
             // strings.
-            string useStr01 = count01 > 0 ? itemL[0] : string.Empty;
-            string useStr02 = count01 > 1 ? itemL[1] : string.Empty;
-            string useStr03 = count01 > 2 ? itemL[2] : string.Empty;
-            string useStr04 = count01 > 3 ? itemL[3] : string.Empty;
-            string useStr05 = count01 > 4 ? itemL[4] : string.Empty;
-            string useStr06 = count01 > 5 ? itemL[5] : string.Empty;
-            string useStr07 = count01 > 6 ? itemL[6] : string.Empty;
+            string numbStr = count01 > 0 ? itemL[0] : string.Empty;
+            string addrStr = count01 > 1 ? itemL[1] : string.Empty;
+            string countStr = count01 > 2 ? itemL[2] : string.Empty;
+            string abvName = count01 > 3 ? itemL[3] : string.Empty;
+            string fieldName = count01 > 4 ? itemL[4] : string.Empty;
+            string variableNameStr = count01 > 5 ? itemL[5] : string.Empty;
+            string formatDescription = count01 > 6 ? itemL[6] : string.Empty;
             var icmItem = new IxIcmItem()
             {
-              NumbStr = useStr01,
-              AddrStr = useStr02,
-              CountStr = useStr03,
-              AbvName = useStr04,
-              FieldName = useStr05,
-              VariableNameStr = useStr06,
-              FormatDescription = useStr07,
+              NumbStr = numbStr,
+              AddrStr = addrStr,
+              CountStr = countStr,
+              AbvName = abvName,
+              FieldName = fieldName,
+              VariableNameStr = variableNameStr,
+              FormatDescription = formatDescription,
             };
 
             var vName = icmItem.VariableName;
@@ -2485,15 +2450,15 @@ namespace CANopentool
             }
             else
             {
-              string PropertyAccessStr = icmItem.VariableNameStr;
+              string propertyName = icmItem.VariableNameStr;
               // The descriptor is looked up by property name on IxIcmValues; without a matching
               // property it stays null.
-              var PropertyDescrForFloatAccess = aDescr.Find(PropertyAccessStr, false);
-              if (PropertyDescrForFloatAccess == null)
+              var propertyDescriptor = aDescr.Find(propertyName, false);
+              if (propertyDescriptor == null)
               {
-                PropertyDescrForFloatAccess = null;
+                propertyDescriptor = null;
               }
-              icmItem.PropertyDescriptorForWritingValueAccess = PropertyDescrForFloatAccess;
+              icmItem.PropertyDescriptorForWritingValueAccess = propertyDescriptor;
               itemsObj.Add(icmItem);
             }
           }
@@ -2560,9 +2525,7 @@ namespace CANopentool
       /// <returns></returns>
       public static List<string> GetStringsFromBinary(byte[] src)
       {
-        var strs01 = IxIcmValues.Bin2StrParser.GetStringsFromBinary(src);
-
-        return strs01;
+        return IxIcmValues.Bin2StrParser.GetStringsFromBinary(src);
       }
 
       public static byte[] ToBytes(string str, int charEncodingSelections = 0)
@@ -2653,10 +2616,10 @@ namespace CANopentool
           {
             return;
           }
-          int item99 = m_state;
+          int prevState = m_state;
           m_state = value;
           // Leaving state 1 or 2 clears the run buffers and counters; leaving state 0 keeps them.
-          switch (item99)
+          switch (prevState)
           {
             case 0:
               break;
@@ -2808,32 +2771,32 @@ namespace CANopentool
       }
       private void AppendInitialBinary()
       {
-        byte b99 = m_bCurr;
-        if (b99 != 0)
+        byte curByte = m_bCurr;
+        if (curByte != 0)
         {
-          m_resBin.Add(b99);
+          m_resBin.Add(curByte);
         }
       }
       private void AppendBinary()
       {
-        byte b99 = m_bCurr;
-        if (b99 != 0)
+        byte curByte = m_bCurr;
+        if (curByte != 0)
         {
           // Zero bytes are held back until a non-zero byte shows up; then one zero is inserted for
           // each earlier byte of the run, all of which were zero. So m_resBin holds the run's
           // exact bytes when any of them is non-zero, and stays empty for an all-zero run.
           if (m_resBin.Count == 0)
           {
-            int len99 = m_sb.Length;
-            if (len99 > 0)
+            int runLength = m_sb.Length;
+            if (runLength > 0)
             {
-              for (int ix = 0; ix < len99; ix++)
+              for (int ix = 0; ix < runLength; ix++)
               {
                 m_resBin.Add(0);
               }
             }
           }
-          m_resBin.Add(b99);
+          m_resBin.Add(curByte);
         }
         else
         {
@@ -2849,12 +2812,12 @@ namespace CANopentool
       private void FinalizeNonPrintable()
       {
         int sbLen = m_sb.Length;
-        var prev99 = Prev;
-        bool prevIsStrTuple99 = PrevWasStringTuple;
-        bool prevWasEmpty99 = PrevWasEmpty;
+        var prev = Prev;
+        bool prevIsPrintable = PrevWasStringTuple;
+        bool prevWasEmpty = PrevWasEmpty;
         byte[] resBin = m_resBin.Count == 0 ? null : m_resBin.ToArray();
         int sCount = m_sb.Length;
-        string s99 = m_sb.ToString();
+        string runText = m_sb.ToString();
         m_sb.Clear();
 
         // Default to empty string...
@@ -2863,23 +2826,23 @@ namespace CANopentool
 
         // True when every byte of the run was zero. For a run of three zero bytes after printable
         // text, sCount and m_zeroCount are both 3.
-        bool leadingSpace = sCount == m_zeroCount;
+        bool isAllZeroRun = sCount == m_zeroCount;
         BinParseItem res = null;
-        if (leadingSpace)
+        if (isAllZeroRun)
         {
           // Without a printable string just before it, the zero run is stored on its own, with an
           // empty StrParsed and IsPrintable true.
-          if (prevIsStrTuple99)
+          if (prevIsPrintable)
           {
             // Zero padding after a printable string is added to that string's StrIncludingWhite as
             // spaces. For example, "AB" in a 5-byte field gives StrParsed "AB" and
             // StrIncludingWhite "AB   ".
-            prev99.StrIncludingWhite = prev99.StrIncludingWhite + s99;
+            prev.StrIncludingWhite = prev.StrIncludingWhite + runText;
           }
           else
           {
             // No previous printable..
-            res = new BinParseItem(parseStr, true, s99, null);
+            res = new BinParseItem(parseStr, true, runText, null);
             m_resList.Add(res);
           }
         }
@@ -2887,7 +2850,7 @@ namespace CANopentool
         {
           // A run with any non-zero byte keeps its bytes in resBin and shows as spaces in
           // StrParsed, with IsPrintable false.
-          res = new BinParseItem(s99, false, s99, resBin);
+          res = new BinParseItem(runText, false, runText, resBin);
           m_resList.Add(res);
         }
 
@@ -2898,12 +2861,12 @@ namespace CANopentool
       private void FinalizePrintable()
       {
         int sbLen = m_sb.Length;
-        string s99 = m_sb.ToString();
+        string runText = m_sb.ToString();
         m_sb.Clear();
         // IsPrintable is set only when the string ends at a zero byte. A run cut off by another
         // non-printable byte, or by the end of the data, is stored with IsPrintable false.
         bool noBinaryAttached = m_bCurr == 0;
-        BinParseItem res = new BinParseItem(s99, noBinaryAttached, s99, null);
+        BinParseItem res = new BinParseItem(runText, noBinaryAttached, runText, null);
         m_resList.Add(res);
 
         // Switching state here clears m_sb and m_resBin before the caller adds the current byte to
@@ -3051,7 +3014,7 @@ namespace CANopentool
       /// <summary>
       /// 
       /// </summary>
-      public string AsStr01
+      public string TextStr
       {
         get
         {
@@ -3065,13 +3028,13 @@ namespace CANopentool
       /// <summary>
       /// 
       /// </summary>
-      public string AsStr02
+      public string LengthAndTextStr
       {
         get
         {
           // Prefixes the length including trailing white: StrIncludingWhite "AB   " with StrParsed
           // "AB" gives "<5><AB>".
-          return string.Format("<{0}>{1}", ParsedLength, AsStr01);
+          return string.Format("<{0}>{1}", ParsedLength, TextStr);
         }
       }
 
@@ -3081,7 +3044,7 @@ namespace CANopentool
       /// <returns></returns>
       public override string ToString()
       {
-        return AsStr02;
+        return LengthAndTextStr;
       }
 
       // Private helpers...
@@ -3134,17 +3097,17 @@ namespace CANopentool
         out List<List<List<string>>> listOfTableInfo)
       {
         listOfTableInfo = new List<List<List<string>>>();
-        var idd1 = tableInfo as List<List<string>>;
-        if (idd1 != null)
+        var singleTable = tableInfo as List<List<string>>;
+        if (singleTable != null)
         {
-          listOfTableInfo.Add(idd1);
+          listOfTableInfo.Add(singleTable);
           return;
         }
 
-        var idd2 = tableInfo as List<List<List<string>>>;
-        if (idd1 != null)
+        var tableList = tableInfo as List<List<List<string>>>;
+        if (singleTable != null)
         {
-          listOfTableInfo = idd2;
+          listOfTableInfo = tableList;
           return;
         }
 
@@ -3155,18 +3118,18 @@ namespace CANopentool
           return;
         }
 
-        var tableInfoItemList99 = ToTablesFromData(tableInfo);
-        if (tableInfoItemList99 != null)
+        var tables = ToTablesFromData(tableInfo);
+        if (tables != null)
         {
-          if (tableInfoItemList99.Count == 0)
+          if (tables.Count == 0)
           {
-            tableInfoItemList99 = null;
+            tables = null;
           }
         }
-        if (tableInfoItemList99 != null)
+        if (tables != null)
         {
 
-          foreach (var ti in tableInfoItemList99)
+          foreach (var ti in tables)
           {
             listOfTableInfo.Add(ti);
           }
@@ -3246,7 +3209,7 @@ namespace CANopentool
 
         List<List<List<string>>> res0 = MakeTxtTabSplit(tableInfo, transposeResult);
 
-        List<List<string>> resProb = null;
+        List<List<string>> rowResult = null;
         if (transposeResult)
         {
           if (res0.Count == 2)
@@ -3265,31 +3228,31 @@ namespace CANopentool
 
             // The rows are used only if each one has as many cells as the header has columns.
             // Otherwise the fallback below returns each section as one row of joined columns.
-            bool isProb02 = (countHeader01 != maxCount02)
+            bool hasCellCountMismatch = (countHeader01 != maxCount02)
               || (countHeader01 != minCount02);
 
 
 
-            if (!isProb02)
+            if (!hasCellCountMismatch)
             {
-              resProb = new List<List<string>>();
+              rowResult = new List<List<string>>();
 
               if (includeHeader)
               {
-                resProb.Add(header02);
+                rowResult.Add(header02);
               }
-              resProb.AddRange(content02);
+              rowResult.AddRange(content02);
             }
           }
         }
-        if (resProb == null)
+        if (rowResult == null)
         {
           var res1 = res0.Select(i1 => i1.Select(i2 => JoinMultiLineCell(i2)).ToList()).ToList();
           return res1;
         }
         else
         {
-          return resProb;
+          return rowResult;
         }
 
 
@@ -3354,11 +3317,7 @@ namespace CANopentool
           multiLineCell = listMl;
         }
 
-        var joinItem1 = string.Join("\r\n", multiLineCell);
-
-
-
-        return joinItem1;
+        return string.Join("\r\n", multiLineCell);
       }
 
       /// <summary>
@@ -3410,11 +3369,11 @@ namespace CANopentool
             return strItemz;
           }).ToList();
 
-        int cRowsMaxL = txtRows.Count == 0 ? 0 : txtRows.Max(i => i.Count);
-        int cRowsMinX = txtRows.Count == 0 ? 0 : txtRows.Min(i => i.Count);
+        int maxCellCount = txtRows.Count == 0 ? 0 : txtRows.Max(i => i.Count);
+        int minCellCount = txtRows.Count == 0 ? 0 : txtRows.Min(i => i.Count);
 
         // We make it square....
-        bool isSquare = (cRowsMaxL == cRowsMinX);
+        bool isSquare = (maxCellCount == minCellCount);
 
         // Rows are padded with empty cells to the widest row; a trailing line break adds a row of
         // one empty cell, which is padded like the rest.
@@ -3422,9 +3381,9 @@ namespace CANopentool
         {
           foreach (var li in txtRows)
           {
-            if (li.Count < cRowsMaxL)
+            if (li.Count < maxCellCount)
             {
-              while (li.Count < cRowsMaxL)
+              while (li.Count < maxCellCount)
               {
                 li.Add(string.Empty);
               }
@@ -3506,8 +3465,8 @@ namespace CANopentool
       private static string EnsureNoTabs(
         string strData)
       {
-        int index9 = strData.IndexOf('\t');
-        if (index9 != -1)
+        int tabIndex = strData.IndexOf('\t');
+        if (tabIndex != -1)
         {
           string strL = strData.Replace("\t", "  ");
           strData = strL;
@@ -3525,8 +3484,8 @@ namespace CANopentool
       {
 
 
-        int index9 = tableInfo == null ? -1 : tableInfo.IndexOf('\t');
-        if (index9 != -1)
+        int tabIndex = tableInfo == null ? -1 : tableInfo.IndexOf('\t');
+        if (tabIndex != -1)
         {
           tableInfo = EnsureNoTabs(tableInfo);
         }
@@ -3842,15 +3801,15 @@ namespace CANopentool
         var txtTab1 = MakeTxtTabReplace(txtTable);
         // Ensure we have only <LF> line ends....
         var txtTab2 = txtTab1.Replace("\r\n", "\n");
-        var lines99 = txtTab2.Split('\n').ToList();
-        var lines991 = lines99.Select(l => l.Trim()).ToList();
+        var lines = txtTab2.Split('\n').ToList();
+        var trimmedLines = lines.Select(l => l.Trim()).ToList();
         // The outer '║' are trimmed so splitting yields only the inner cells.
-        var lines992 = lines991.Select(i => i.Trim('║').Trim()).ToList();
+        var innerLines = trimmedLines.Select(i => i.Trim('║').Trim()).ToList();
         var txtRows = new List<List<string>>();
         var txtRowsSeq = new List<List<List<string>>>();
         var txtRowsCurr = new List<List<string>>();
         txtRowsSeq.Add(txtRowsCurr);
-        foreach (var li in lines992)
+        foreach (var li in innerLines)
         {
           if (li.Length == 0)
           {
@@ -3872,25 +3831,25 @@ namespace CANopentool
           }
 
           var strItems = li.Split('║');
-          var items991 = strItems.Select(i => i.Trim()).ToList();
+          var cells = strItems.Select(i => i.Trim()).ToList();
           // The same row lists go into both txtRows and the current section, so padding txtRows
           // below also pads every section.
-          txtRows.Add(items991);
-          txtRowsCurr.Add(items991);
+          txtRows.Add(cells);
+          txtRowsCurr.Add(cells);
         }
 
 
 
-        var lastItem11 = txtRowsSeq.LastOrDefault();
-        if (lastItem11 != null)
+        var lastSection = txtRowsSeq.LastOrDefault();
+        if (lastSection != null)
         {
-          int index1088 = txtRowsSeq.IndexOf(lastItem11);
-          if (index1088 != -1)
+          int lastSectionIndex = txtRowsSeq.IndexOf(lastSection);
+          if (lastSectionIndex != -1)
           {
             // The section opened by the bottom border has no rows and is removed here.
-            if (lastItem11.Count == 0)
+            if (lastSection.Count == 0)
             {
-              txtRowsSeq.RemoveAt(index1088);
+              txtRowsSeq.RemoveAt(lastSectionIndex);
             }
           }
         }
@@ -3921,7 +3880,7 @@ namespace CANopentool
         // column c down that section's rows. The spec table gives 7 columns of 2 header lines and
         // 7 columns of 16 data cells.
         var txtRowsSeq2 = new List<List<List<string>>>();
-        foreach (var items992 in txtRowsSeq)
+        foreach (var section in txtRowsSeq)
         {
           var txtRowsNew = new List<List<string>>() { };
           txtRowsSeq2.Add(txtRowsNew);
@@ -3929,7 +3888,7 @@ namespace CANopentool
           {
             var valInfoItems1 = new List<string>();
             txtRowsNew.Add(valInfoItems1);
-            foreach (var sList in items992)
+            foreach (var sList in section)
             {
               var valInfoItem = sList[cix];
               valInfoItems1.Add(valInfoItem);
@@ -4069,7 +4028,7 @@ namespace CANopentool
           bool isUpdated = (currStr != currStrPrev);
           if (isUpdated)
           {
-            if (TraceOn001) System.Console.WriteLine("BP Check it!");
+            if (TraceReplace) System.Console.WriteLine("BP Check it!");
           }
         }
 
@@ -4123,7 +4082,7 @@ namespace CANopentool
       /// <summary>
       /// 
       /// </summary>
-      private static bool TraceOn001 = false;
+      private static bool TraceReplace = false;
     }
   }
 

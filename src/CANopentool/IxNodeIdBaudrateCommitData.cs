@@ -169,7 +169,7 @@ namespace CANopentool
 			}
 		}
 
-		public string AsStr01
+		public string SummaryStr
 		{
 			get
 			{
@@ -189,7 +189,7 @@ namespace CANopentool
 
 		public override string ToString()
 		{
-			return AsStr01;
+			return SummaryStr;
 		}
 
 		public void Callback()

@@ -96,16 +96,14 @@ namespace CANopentool
             {
                 get
                 {
-                    double upgradeSizeD = 0.0009765625 * UpgradeSize;
-                    return upgradeSizeD;
+                    return 0.0009765625 * UpgradeSize;
                 }
             }
             public string UpgradeSizeH
             {
                 get
                 {
-                    string upgradeSizeH = ToHex(UpgradeSize);
-                    return upgradeSizeH;
+                    return ToHex(UpgradeSize);
                 }
             }
 
@@ -124,8 +122,7 @@ namespace CANopentool
                 get
                 {
 
-                    bool hasVersion = !string.IsNullOrWhiteSpace(m_version);
-                    return hasVersion;
+                    return !string.IsNullOrWhiteSpace(m_version);
                 }
             }
 
@@ -146,26 +143,23 @@ namespace CANopentool
             {
                 get
                 {
-                    string s = GetTypeStr();
-                    return s;
+                    return GetTypeStr();
                 }
             }
 
-            public string AsStr01
+            public string MemInfoStr
             {
                 get
                 {
-                    string s = GetAsString01();
-                    return s;
+                    return GetMemInfoString();
                 }
             }
 
-            public string AsStr02
+            public string DescriptionStr
             {
                 get
                 {
-                    string s = GetAsString02();
-                    return s;
+                    return GetDescriptionString();
                 }
             }
 
@@ -173,15 +167,13 @@ namespace CANopentool
             {
                 get
                 {
-                    string s = AsStr02;
-                    return s;
+                    return DescriptionStr;
                 }
             }
 
             public override string ToString()
             {
-                string s = AsStr;
-                return s;
+                return AsStr;
             }
 
             /// <summary>
@@ -283,15 +275,15 @@ namespace CANopentool
                     m_appMemInfo = upgradeSize;
             }
 
-            private string GetAsString01()
+            private string GetMemInfoString()
             {
                 string s = m_appMemInfo == null ? string.Empty : m_appMemInfo.ToString();
                 return s;
             }
 
-            private string GetAsString02()
+            private string GetDescriptionString()
             {
-                string s1 = AsStr01;
+                string s1 = MemInfoStr;
                 string s2 = TypeStr;
                 string s3 = UpgradeSizeS;
                 string s4 = Version;
@@ -585,30 +577,30 @@ namespace CANopentool
                 m_appSwFileSize = currentAppSwFileSize;
 
                 long remMemSize = fullMemSize - currentAppSwFileSize;
-                double f1 = 0.0009765625 * remMemSize;
-                double f2 = 0.0009765625 * fullMemSize;
-                double f3 = 0.0009765625 * currentAppSwFileSize;
-                double blockCnt = f3 / 2.0;
-                double pf = 100.0 * f3 / f2;
+                double remSizeK = 0.0009765625 * remMemSize;
+                double fullMemSizeK = 0.0009765625 * fullMemSize;
+                double fileSizeK = 0.0009765625 * currentAppSwFileSize;
+                double blockCnt = fileSizeK / 2.0;
+                double percentFull = 100.0 * fileSizeK / fullMemSizeK;
 
-                string f1s = string.Format("{0}k", f1.ToString("F2"));
-                string s3s = string.Format("{0}k", f3.ToString("F2"));
-                string f2s = string.Format("{0}k", f2.ToString("F2"));
+                string remSizeS = string.Format("{0}k", remSizeK.ToString("F2"));
+                string fileSizeS = string.Format("{0}k", fileSizeK.ToString("F2"));
+                string fullMemSizeS = string.Format("{0}k", fullMemSizeK.ToString("F2"));
                 string blockCntS = string.Format("{0}", blockCnt.ToString("F2"));
-                string pfs = string.Format("{0}%", pf.ToString("F2"));
+                string percentFullS = string.Format("{0}%", percentFull.ToString("F2"));
 
 
                 SizeRemForFullApp = remMemSize;
-                SizeRemForFullAppD = f1;
-                FullMemSizeD = f2;
-                OrgFileSizeD = f3;
+                SizeRemForFullAppD = remSizeK;
+                FullMemSizeD = fullMemSizeK;
+                OrgFileSizeD = fileSizeK;
                 BlockCount = blockCnt;
-                PercentFull = pf;
-                SizeRemForFullAppS = f1s;
-                OrgFileSizeS = s3s;
-                FullMemSizeS = f2s;
+                PercentFull = percentFull;
+                SizeRemForFullAppS = remSizeS;
+                OrgFileSizeS = fileSizeS;
+                FullMemSizeS = fullMemSizeS;
                 BlockCountS = blockCntS;
-                PercentFullS = pfs;
+                PercentFullS = percentFullS;
             }
         }
 
@@ -656,9 +648,9 @@ namespace CANopentool
 
                 long fullMemSize = isIxApp ? ResourceFileHelper.FullIxAppMemSize : ResourceFileHelper.FullIxBootMemSize;
 
-                IxAppMemInfo infoStr = null;
+                IxAppMemInfo memInfo = null;
                 if (isIxApp)
-                    infoStr = keepSwFileSize;
+                    memInfo = keepSwFileSize;
 
                 // From here on, fileSize reports the full memory size (0x1A000 = 106496 for app),
                 // not the original image length.
@@ -676,7 +668,7 @@ namespace CANopentool
                     }
                 }
 
-                string strInfoStr = infoStr;
+                string strInfoStr = memInfo;
                 if (isIxApp)
                 {
                     System.Console.WriteLine(strInfoStr);
@@ -1471,8 +1463,7 @@ namespace CANopentool
 
         public static string ToVersionInfo(Stream inStream)
         {
-            string s = VersionInfoFromUpgradeData.ToVersionInfo(inStream);
-            return s;
+            return VersionInfoFromUpgradeData.ToVersionInfo(inStream);
         }
         /// <summary>
         /// Retrieve a read only stream to an embedded resource.
@@ -1480,11 +1471,7 @@ namespace CANopentool
         public static bool GetEmbeddedStream(string embeddedName, out Stream embeddedStream, out long fileSize)
         {
             ResourceFileHelper obj = ResourceFileHelper.Singleton;
-            bool ok = obj.GetEmbeddedStreamImpl1(embeddedName, out embeddedStream, out fileSize);
-            if (!ok)
-                return false;
-
-            return true;
+            return obj.GetEmbeddedStreamImpl1(embeddedName, out embeddedStream, out fileSize);
         }
 
 
@@ -1525,10 +1512,10 @@ namespace CANopentool
             string s4 = null;
             try
             {
-                TestItImpl3();
-                TestItImpl2();
-                TestItImpl1();
-                TestItImpl0();
+                TestUpgradeStreamsV10();
+                TestUpgradeStreamsAllVersions();
+                TestEmbeddedStreamByFileName();
+                TestEmbeddedStreamAgainstResource();
             }
             catch (Exception ex1)
             {
@@ -1537,7 +1524,7 @@ namespace CANopentool
             }
         }
 
-        private void TestItImpl3()
+        private void TestUpgradeStreamsV10()
         {
             string[] versions = new string[] { "1.0" };
             UpgradeStream[] ustreams = new UpgradeStream[] { UpgradeStream.App, UpgradeStream.Boot };
@@ -1558,7 +1545,7 @@ namespace CANopentool
                     ok = GetUpgradeStream(ustream, version, out embeddedStream, out fileSize);
                     if (ok)
                     {
-                        s1 = GetTestTextFromStream001(embeddedStream, fileSize);
+                        s1 = GetTestTextFromStream(embeddedStream, fileSize);
                         embeddedStream.Close();
                         embeddedStream.Dispose();
                         embeddedStream = null;
@@ -1567,7 +1554,7 @@ namespace CANopentool
             }
         }
 
-        private void TestItImpl2()
+        private void TestUpgradeStreamsAllVersions()
         {
             string[] versions = new string[] { "0.9", "1.0" };
 
@@ -1589,7 +1576,7 @@ namespace CANopentool
                     ok = GetUpgradeStream(ustream, version, out embeddedStream, out fileSize);
                     if (ok)
                     {
-                        s1 = GetTestTextFromStream001(embeddedStream, fileSize);
+                        s1 = GetTestTextFromStream(embeddedStream, fileSize);
                         embeddedStream.Close();
                         embeddedStream.Dispose();
                         embeddedStream = null;
@@ -1598,14 +1585,14 @@ namespace CANopentool
             }
         }
 
-        private void TestItImpl1()
+        private void TestEmbeddedStreamByFileName()
         {
             string ss1 = "IX_APP_0.9.0.4.bin";
             Stream embeddedStream;
             long fileSize;
             bool ok = GetEmbeddedStream(ss1, out embeddedStream, out fileSize);
         }
-        private void TestItImpl0()
+        private void TestEmbeddedStreamAgainstResource()
         {
             Console.WriteLine("START CANopentool.ResourceFileHelper.TestItImpl()");
             string fileKey = @"Firmware\IX_BOOT_1.2.0.9.bin";
@@ -1632,12 +1619,12 @@ namespace CANopentool
                 if (!ok)
                     return;
 
-                s1 = GetTestTextFromStream001(embeddedStream, fileSize);
+                s1 = GetTestTextFromStream(embeddedStream, fileSize);
             }
 
             if (fileKey != null)
             {
-                s2 = GetTestTextFromStream002(fileKey);
+                s2 = GetTestTextFromResource(fileKey);
             }
 
             if ((s1 != null) && (s2 != null))
@@ -1670,10 +1657,10 @@ namespace CANopentool
         /// This reads exactly fileSize bytes, so a stream shorter than fileSize throws. It closes
         /// the stream it was given.
         /// </summary>
-        private string GetTestTextFromStream001(Stream embeddedStream, long fileSize)
+        private string GetTestTextFromStream(Stream embeddedStream, long fileSize)
         {
             string s = null;
-            Encoding unicode = Encoding.Default;
+            Encoding encoding = Encoding.Default;
             if (embeddedStream != null)
             {
 
@@ -1688,7 +1675,7 @@ namespace CANopentool
                     bytes[i] = bt;
                 }
 
-                s = unicode.GetString(bytes);
+                s = encoding.GetString(bytes);
 
                 br.Close();
                 br.Dispose();
@@ -1698,9 +1685,9 @@ namespace CANopentool
 
             return s;
         }
-        private string GetTestTextFromStream002(string fileKey)
+        private string GetTestTextFromResource(string fileKey)
         {
-            Encoding unicode = Encoding.Default;
+            Encoding encoding = Encoding.Default;
             string s = null;
 
             string path = FromFileKeyToPath(fileKey);
@@ -1708,7 +1695,7 @@ namespace CANopentool
                 return null;
 
             byte[] bytes = GetBytesFromResouceFile(fileKey);
-            s = unicode.GetString(bytes);
+            s = encoding.GetString(bytes);
 
             return s;
         }
@@ -1792,11 +1779,7 @@ namespace CANopentool
                 fileKey = "Apa.txt";
             }
 
-            string apa = FindExisting(fileKey);
-            if (apa == null)
-                return null;
-
-            return apa;
+            return FindExisting(fileKey);
         }
         /// <summary>
         /// This maps a file key to a manifest resource name. Slashes and backslashes become dots. A
@@ -1806,7 +1789,7 @@ namespace CANopentool
         /// </summary>
         private string FindExisting(string fileKey)
         {
-            int fileRelDots0 = GetCharCount(fileKey, '.');
+            int dotCountBefore = GetCharCount(fileKey, '.');
             if (ContainsChars(fileKey, '\\', '/'))
             {
                 fileKey = fileKey.Replace('\\', '.').Replace('/', '.');
@@ -1815,26 +1798,26 @@ namespace CANopentool
             List<string> stdPaths = StdResouceFilePaths;
             string stdPathsContains = stdPaths.Where(i => fileKey.StartsWith(i)).FirstOrDefault();
 
-            List<string> arr2;
+            List<string> candidatePaths;
             if (stdPathsContains != null)
             {
-                arr2 = new List<string> { fileKey };
+                candidatePaths = new List<string> { fileKey };
             }
             else
             {
-                int k2 = GetCharCount(fileKey, '.');
-                int k1 = k2 - fileRelDots0;
+                int dotCountAfter = GetCharCount(fileKey, '.');
+                int addedDots = dotCountAfter - dotCountBefore;
                 // For example, "Firmware\IX_BOOT_1.2.0.9.bin" becomes
                 // "Firmware.IX_BOOT_1.2.0.9.bin", which has one more dot, and is combined as
                 // "CrossFireIXTool.Firmware.IX_BOOT_1.2.0.9.bin".
-                if (k1 >= 1)
-                    arr2 = CombineRelPathsToAbsPaths(stdPaths, fileKey);
+                if (addedDots >= 1)
+                    candidatePaths = CombineRelPathsToAbsPaths(stdPaths, fileKey);
                 else
-                    arr2 = stdPaths.Select(i => string.Format("{0}.{1}", i, fileKey)).ToList();
+                    candidatePaths = stdPaths.Select(i => string.Format("{0}.{1}", i, fileKey)).ToList();
                 
             }
 
-            foreach (string path in arr2)
+            foreach (string path in candidatePaths)
             {
                 if (IsPathExisting(path))
                 {
@@ -1854,9 +1837,9 @@ namespace CANopentool
         {
             string rest = relPath;
             List<string> arr = rest.Split('.').ToList();
-            string baseX = arr[0];
+            string relFolder = arr[0];
             arr.RemoveAt(0);
-            string rest2 = string.Join(".", arr);
+            string relRest = string.Join(".", arr);
 
             List<string> result = new List<string>();
 
@@ -1864,21 +1847,21 @@ namespace CANopentool
             {
                 List<string> arr2 = absPath.Split('.').ToList();
                 int ix = arr2.Count - 1;
-                string endX = arr2[ix];
+                string rootLastSegment = arr2[ix];
                 arr2.RemoveAt(ix);
 
                 string first = string.Join(".", arr2);
 
-                if (!baseX.Equals(endX, StringComparison.InvariantCultureIgnoreCase))
+                if (!relFolder.Equals(rootLastSegment, StringComparison.InvariantCultureIgnoreCase))
                     continue;
 
                 List<string> parts = new List<string>();
                 parts.Add(first);
-                parts.Add(endX);
-                parts.Add(rest2);
-                string good = string.Join(".", parts);
+                parts.Add(rootLastSegment);
+                parts.Add(relRest);
+                string combinedPath = string.Join(".", parts);
 
-                result.Add(good);
+                result.Add(combinedPath);
             }
 
             return result;
@@ -1958,11 +1941,7 @@ namespace CANopentool
             fileSize = 0;
 
             string embeddedName = GetAppForVersion(version);
-            bool ok = GetEmbeddedStreamImpl1(embeddedName, out embeddedStream, out fileSize);
-            if (!ok)
-                return false;
-
-            return true;
+            return GetEmbeddedStreamImpl1(embeddedName, out embeddedStream, out fileSize);
         }
 
         private bool GetIxBootUpgradeStreamImpl(string version, out Stream embeddedStream, out long fileSize)
@@ -1971,11 +1950,7 @@ namespace CANopentool
             fileSize = 0;
 
             string embeddedName = GetBootForVersion(version);
-            bool ok = GetEmbeddedStreamImpl1(embeddedName, out embeddedStream, out fileSize);
-            if (!ok)
-                return false;
-
-            return true;
+            return GetEmbeddedStreamImpl1(embeddedName, out embeddedStream, out fileSize);
         }
 
         /// <summary>
@@ -2194,11 +2169,7 @@ namespace CANopentool
                 path = string.Empty;
             }
 
-            ManifestResourceInfo match_1 = FindResInfo(path);
-            if (match_1 == null)
-                return false;
-
-            return true;
+            return FindResInfo(path) != null;
         }
 
         ManifestResourceInfo m_resInfoLatestFound = null;
@@ -2306,11 +2277,11 @@ namespace CANopentool
 
         private static List<string> GetUpgradePairForVersion(string version)
         {
-            List<string> key;
+            List<string> files;
             // TryGetValue throws on a null version, so callers must pass a version string.
-            if (!UpgradeLookup.TryGetValue(version, out key))
+            if (!UpgradeLookup.TryGetValue(version, out files))
                 return null;
-            return key;
+            return files;
         }
 
         /// <summary>
