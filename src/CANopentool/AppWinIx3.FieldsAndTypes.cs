@@ -24,7 +24,7 @@ namespace CANopentool
         static int? HexDigitCount = 2;          
         static int ToUIntNImpl = 1;          
         static bool GetMessagesForAWhileOn = false;          
-        static bool TraceFlag017 = false;
+        static bool TraceKeyPressWhenInactive = false;
         static bool TestCanTemporaryOnOfEnabled = false;          
         static bool UseQuestionForUpgradeFileProtectionDisabel = true;          
         static bool UpgradeFileProtectionDisabeled = false;          
@@ -74,8 +74,7 @@ namespace CANopentool
                 int maxIterations = itemCount - 1;
                 if (index < 0) return null;
                 if (index >= itemCount) return null;
-                BauderateItem retVal = items[index];
-                return retVal;
+                return items[index];
             } // GetBaudrateItem
 
             /// <summary>

@@ -54,7 +54,7 @@ namespace CANopentool
 
             // The driver combo lists the drivers in CanDriverSelected order.
             this.comboBox1.SelectedIndex = (int)EnvironmentSettings.CanDriverSelected;
-            this.CanBaudrate = 250;
+            this.CanBaudrate = CommandLineOperations.BAUDRATE_250_K;
             this.comboBox6Inp.SelectedIndex = 0;
             this.comboBox5Inp.SelectedIndex = 0;
             this.comboBox7Inp.SelectedIndex = 0;
@@ -322,7 +322,7 @@ namespace CANopentool
             this.m_preTestCanBaudrate = this.CanBaudrate;
             this.canOpenHandler.SwitchToTestCan(this.DeviceIdCANopen);
             SleepSome(600);
-            this.CanBaudrate = 1000;
+            this.CanBaudrate = CommandLineOperations.BAUDRATE_1000_K;
         }
 
         private void StopTestCan()
@@ -398,7 +398,7 @@ namespace CANopentool
 
         private bool HasValidFileName(FileDialog dialog)
         {
-            return this.HasValidFileNameBase01(dialog);
+            return this.HasValidChosenFileName(dialog);
         }
 
         private void IX_SwUpgradeCANopenPage_ChooseApplicationBinaryClick()
@@ -536,12 +536,12 @@ namespace CANopentool
             this.m_calibrationPage.Calibrate32V();
         }
 
-        private void IX_CalibrationPage_CurrentCalibrationInputs_1_4_ToDo_Click()
+        private void IX_CalibrationPage_CurrentCalibrationInputs_1_4_Click()
         {
             this.m_calibrationPage.CalibrateCurrent(1, 4);
         }
 
-        private void IX_CalibrationPage_CurrentCalibrationInputs_5_8_ToDo_Click()
+        private void IX_CalibrationPage_CurrentCalibrationInputs_5_8_Click()
         {
             this.m_calibrationPage.CalibrateCurrent(5, 8);
         }

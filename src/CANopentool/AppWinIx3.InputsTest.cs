@@ -42,7 +42,7 @@ namespace CANopentool
       uint port = uint.Parse(this.comboBox6Inp.Text);
       uint node_id = uint.Parse(this.maskedTextBox4.Text);
 
-      uint temp = 0u;
+      uint modeCode = 0u;
       uint resist = 0u;
 
       // Port groups: 1-8, 9-12 and 13-14. The allowed modes are checked against these groups
@@ -59,28 +59,28 @@ namespace CANopentool
       switch (inputMode)
       {
         case InputMode.Off:
-          temp = 0;
+          modeCode = 0;
           break;
         case InputMode.Voltage_0_5V:
-          temp = 1;
+          modeCode = 1;
           break;
         case InputMode.Voltage_0_10V:
-          temp = 2;
+          modeCode = 2;
           break;
         case InputMode.Voltage_0_32V:
-          temp = 3;
+          modeCode = 3;
           break;
         case InputMode.Current_4_20mA:
-          temp = 4;
+          modeCode = 4;
           break;
         case InputMode.Digital:
-          temp = 5;
+          modeCode = 5;
           break;
         case InputMode.Encoder:
-          temp = 6;
+          modeCode = 6;
           break;
         case InputMode.Frequency:
-          temp = 7;
+          modeCode = 7;
           break;
       }
 
@@ -134,7 +134,7 @@ namespace CANopentool
 
       // The mode is written before the pull resistor. If writing the mode fails, the resistor
       // write is skipped, so the port keeps its old resistor setting.
-      CanOpenHandler.SENDRESULT rc = this.canOpenHandler.WriteData(8192u, port, node_id, 1u, temp);
+      CanOpenHandler.SENDRESULT rc = this.canOpenHandler.WriteData(8192u, port, node_id, 1u, modeCode);
       if (rc != CanOpenHandler.SENDRESULT.RESULT_OK)
       {
         MessageBox.Show("Could not set mode", ToolName);
@@ -433,12 +433,12 @@ namespace CANopentool
 
     private void button4_Click_1(object sender, EventArgs e)
     {
-      this.IX_CalibrationPage_CurrentCalibrationInputs_1_4_ToDo_Click();
+      this.IX_CalibrationPage_CurrentCalibrationInputs_1_4_Click();
     }
 
     private void button5_Click_1(object sender, EventArgs e)
     {
-      this.IX_CalibrationPage_CurrentCalibrationInputs_5_8_ToDo_Click();
+      this.IX_CalibrationPage_CurrentCalibrationInputs_5_8_Click();
     }
 
     private void button6_Click_1(object sender, EventArgs e)

@@ -85,9 +85,9 @@ namespace CANopentool{
         }
 
 
-        private bool HasValidFileNameBase01(FileDialog  dialog)
+        private bool HasValidChosenFileName(FileDialog  dialog)
         {
-            bool res = HasValidFileNameBase00(dialog);
+            bool res = DialogFileExists(dialog);
 
             // Direct file selection makes the result false and clears the fields, even when the
             // file is valid.
@@ -104,22 +104,11 @@ namespace CANopentool{
         /// Returns true only when the name is non-empty and the file exists. A null dialog gives
         /// false.
         /// </summary>
-        private static bool HasValidFileNameBase00(FileDialog dialog)
+        private static bool DialogFileExists(FileDialog dialog)
         {
             string filePath = (dialog == null ? null : dialog.FileName);
 
-            bool res = !String.IsNullOrEmpty(filePath);
-            if (res)
-            {
-                res = System.IO.File.Exists(filePath);
-            }
-
-            if (!res)
-            {
-                return false;
-            }
-
-            return true;
+            return !String.IsNullOrEmpty(filePath) && System.IO.File.Exists(filePath);
         }
 
 		
@@ -265,7 +254,7 @@ namespace CANopentool{
 
             if (SwitchToTestCanBaudrateForSwUpdate)
             {
-                this.CanBaudrate = 1000;
+                this.CanBaudrate = CommandLineOperations.BAUDRATE_1000_K;
             }
 
             if(isBootSwUpdate)
@@ -782,7 +771,7 @@ namespace CANopentool{
             uint nodeId = Convert.ToUInt32(maskedTextBox4.Text); 
             // NMT command 1 goes to the node typed in maskedTextBox4, and the pre-operational
             // button sends 128 to the same node.
-            canOpenHandler.SendNMTMessage(1, (uint)nodeId);
+            canOpenHandler.SendNMTMessage((uint)CANopenMasterCmd.EnterOperational, nodeId);
         }
         
         void Outputs_SX_ControlPage_SetPreOperationalClick()
@@ -793,7 +782,7 @@ namespace CANopentool{
                 return;
             }
             uint nodeId = Convert.ToUInt32(maskedTextBox4.Text); 
-            canOpenHandler.SendNMTMessage(128, (uint)nodeId);
+            canOpenHandler.SendNMTMessage((uint)CANopenMasterCmd.EnterPreOperational, nodeId);
         }
 
         /// <summary>
@@ -809,11 +798,11 @@ namespace CANopentool{
             {
                 // Bit (port - 1) of the first output byte holds port 1-8. Example: port 3 gives 1
                 // << 2 = 0x04, sent as sub-index 1 of 0x6200.
-                int tmpValue = (1 << ((int)port - 1));
+                int portBit = (1 << ((int)port - 1));
                 // The whole byte is written on every change, so the other ports keep the on/off
                 // state that this form last set. It does not reflect changes made by other tools
                 // or by a device restart.
-                digitalValue = digitalValue | tmpValue;
+                digitalValue = digitalValue | portBit;
                 sendRes = canOpenHandler.WriteData(0x6200, 1, nodeId, 1, (UInt32)digitalValue);
                 if (sendRes != CanOpenHandler.SENDRESULT.RESULT_OK)
                 {
@@ -825,8 +814,8 @@ namespace CANopentool{
             {
                 // Ports 9-16 map to bits 0-7 of the second output byte. Example: port 10 gives 1
                 // << 1 = 0x02, sent as sub-index 2.
-                int tmpValue = (1 << ((int)port - 9));
-                digitalValue2 = digitalValue2 | tmpValue;
+                int portBit = (1 << ((int)port - 9));
+                digitalValue2 = digitalValue2 | portBit;
                 sendRes = canOpenHandler.WriteData(0x6200, 2, nodeId, 1, (UInt32)digitalValue2);
                 if (sendRes != CanOpenHandler.SENDRESULT.RESULT_OK)
                 {
@@ -847,13 +836,13 @@ namespace CANopentool{
             uint port = Convert.ToUInt32(comboBox3Outp.Text);
             CanOpenHandler.SENDRESULT sendRes;
 
-            int tmpValue;
+            int portBit;
             if (port < 9)
             {
                 // Clearing uses the same bit position as setting. Example: port 3 clears 0x04 and
                 // leaves the other bits of the first byte unchanged.
-                tmpValue = (1 << ((int)port - 1));
-                digitalValue = digitalValue & ~tmpValue;
+                portBit = (1 << ((int)port - 1));
+                digitalValue = digitalValue & ~portBit;
                 sendRes = canOpenHandler.WriteData(0x6200, 1, nodeId, 1, (UInt32)digitalValue);
                 if (sendRes != CanOpenHandler.SENDRESULT.RESULT_OK)
                 {
@@ -863,8 +852,8 @@ namespace CANopentool{
             }
             else
             {
-                tmpValue = (1 << ((int)port - 9));
-                digitalValue2 = digitalValue2 & ~tmpValue;
+                portBit = (1 << ((int)port - 9));
+                digitalValue2 = digitalValue2 & ~portBit;
                 sendRes = canOpenHandler.WriteData(0x6200, 2, nodeId, 1, (UInt32)digitalValue2);
                 if (sendRes != CanOpenHandler.SENDRESULT.RESULT_OK)
                 {
@@ -910,7 +899,7 @@ namespace CANopentool{
             Boolean isOff = selMode == OutputMode.OFF;
             Boolean isPwm = selMode == OutputMode.PWM;
             Boolean isPwmi = selMode == OutputMode.PWMi;
-            Boolean isDigitalFinal = selMode == OutputMode.Digital;
+            Boolean isDigital = selMode == OutputMode.Digital;
 
             if (isOff)
             {
@@ -924,7 +913,7 @@ namespace CANopentool{
             {
                 mode = 2;
             }
-            else if (isDigitalFinal)
+            else if (isDigital)
             {
                 mode = 3;
             }
@@ -1018,12 +1007,12 @@ namespace CANopentool{
             UInt32 port = Convert.ToUInt32(comboBox3Outp.Text);                     // Port to read
             UInt32 nodeId = Convert.ToUInt32(maskedTextBox4.Text);                   // Set node Id
 
-            // The same timestamp variable is passed by ref through every read in this sequence.
-            UInt32 timestamp = 0;
+            // The same size variable is passed by ref through every read in this sequence.
+            UInt32 size = 0;
             CanOpenHandler.SENDRESULT sendRes;
 
             string strVal;
-            sendRes = canOpenHandler.RequestData(0x2002, port, nodeId, ref timestamp, out strVal);
+            sendRes = canOpenHandler.RequestData(0x2002, port, nodeId, ref size, out strVal);
             if (sendRes != CanOpenHandler.SENDRESULT.RESULT_OK)
             {
                 MessageBox.Show("Could not get mode", ToolName);
@@ -1043,7 +1032,7 @@ namespace CANopentool{
             }
 
             UInt32 tmpValue;
-            sendRes = canOpenHandler.RequestData(0x2003, port, nodeId, ref timestamp, out strVal, out tmpValue);
+            sendRes = canOpenHandler.RequestData(0x2003, port, nodeId, ref size, out strVal, out tmpValue);
             if (sendRes != CanOpenHandler.SENDRESULT.RESULT_OK)
             {
                 MessageBox.Show("Could not get pwm freq", ToolName);
@@ -1055,7 +1044,7 @@ namespace CANopentool{
             }
             
 
-            sendRes = canOpenHandler.RequestData(0x2004, port, nodeId, ref timestamp, out strVal, out tmpValue);
+            sendRes = canOpenHandler.RequestData(0x2004, port, nodeId, ref size, out strVal, out tmpValue);
             if (sendRes != CanOpenHandler.SENDRESULT.RESULT_OK)
             {
                 MessageBox.Show("Could not get dither freq", ToolName);
@@ -1067,7 +1056,7 @@ namespace CANopentool{
             }
 
 
-            sendRes = canOpenHandler.RequestData(0x2005, port, nodeId, ref timestamp, out strVal, out tmpValue);
+            sendRes = canOpenHandler.RequestData(0x2005, port, nodeId, ref size, out strVal, out tmpValue);
             if (sendRes != CanOpenHandler.SENDRESULT.RESULT_OK)
             {
                 MessageBox.Show("Could not get dither amplitude", ToolName);
@@ -1079,7 +1068,7 @@ namespace CANopentool{
             }
 
              
-            sendRes = canOpenHandler.RequestData(0x2006, port, nodeId, ref timestamp, out strVal, out tmpValue);
+            sendRes = canOpenHandler.RequestData(0x2006, port, nodeId, ref size, out strVal, out tmpValue);
             if (sendRes != CanOpenHandler.SENDRESULT.RESULT_OK)
             {
                 MessageBox.Show("Could not get p parameter", ToolName);
@@ -1091,7 +1080,7 @@ namespace CANopentool{
             }
 
             
-            sendRes = canOpenHandler.RequestData(0x2007, port, nodeId, ref timestamp, out strVal, out tmpValue);
+            sendRes = canOpenHandler.RequestData(0x2007, port, nodeId, ref size, out strVal, out tmpValue);
             if (sendRes != CanOpenHandler.SENDRESULT.RESULT_OK)
             {
                 MessageBox.Show("Could not get i parameter", ToolName);
@@ -1103,7 +1092,7 @@ namespace CANopentool{
             }
 
              
-            sendRes = canOpenHandler.RequestData(0x2008, port, nodeId, ref timestamp, out strVal, out tmpValue);
+            sendRes = canOpenHandler.RequestData(0x2008, port, nodeId, ref size, out strVal, out tmpValue);
             if (sendRes != CanOpenHandler.SENDRESULT.RESULT_OK)
             {
                 MessageBox.Show("Could not get d parameter", ToolName);
@@ -1115,7 +1104,7 @@ namespace CANopentool{
             }
 
             
-            sendRes = canOpenHandler.RequestData(0x2009, port, nodeId, ref timestamp, out strVal, out tmpValue);
+            sendRes = canOpenHandler.RequestData(0x2009, port, nodeId, ref size, out strVal, out tmpValue);
             if (sendRes != CanOpenHandler.SENDRESULT.RESULT_OK)
             {
                 MessageBox.Show("Could not get a parameter", ToolName);
@@ -1127,7 +1116,7 @@ namespace CANopentool{
             }
 
             
-            sendRes = canOpenHandler.RequestData(0x200A, port, nodeId, ref timestamp, out strVal, out tmpValue);
+            sendRes = canOpenHandler.RequestData(0x200A, port, nodeId, ref size, out strVal, out tmpValue);
             if (sendRes != CanOpenHandler.SENDRESULT.RESULT_OK)
             {
                 MessageBox.Show("Could not get b parameter", ToolName);
@@ -1177,7 +1166,7 @@ namespace CANopentool{
             // them. The UI thread is blocked for about two seconds.
             canOpenHandler.SendNMTMessage(0, 0x20);
             System.Threading.Thread.Sleep(1000);
-            canOpenHandler.SendNMTMessage(1, 0x20);
+            canOpenHandler.SendNMTMessage((uint)CANopenMasterCmd.EnterOperational, 0x20);
             System.Threading.Thread.Sleep(1000);
         }
         void Outputs_SX_ControlPage_UpdateSendToAllOutputConfigButtonText()

@@ -255,11 +255,11 @@ namespace CANopentool
 			MessageBox.Show("CAN not initialized!");
 			return;
 		}
-		uint canIdUsed = IdInUi;
+		uint nodeId = IdInUi;
 		// Each NMT handler differs only in the command byte: 0x01 operational, 0x80
 		// pre-operational, 0x02 stopped, 0x81 reset, 0x82 reset communication.
-		uint nmtMsgOperational = 0x01;
-		canOpenHandler.SendNMTMessage(nmtMsgOperational, canIdUsed);
+		uint nmtCommand = (uint)CANopenMasterCmd.EnterOperational;
+		canOpenHandler.SendNMTMessage(nmtCommand, nodeId);
 	}
 
 	void NmtNodeManagementStatePage_SetToPreOperartional_Click()
@@ -269,9 +269,9 @@ namespace CANopentool
 			MessageBox.Show("CAN not initialized!");
 			return;
 		}
-		uint canIdUsed = IdInUi;
-		uint nmtMsgOperational = 0x80;
-		canOpenHandler.SendNMTMessage(nmtMsgOperational, canIdUsed);
+		uint nodeId = IdInUi;
+		uint nmtCommand = (uint)CANopenMasterCmd.EnterPreOperational;
+		canOpenHandler.SendNMTMessage(nmtCommand, nodeId);
 	}
 
 	void NmtNodeManagementStatePage_Stopped_Click()
@@ -281,9 +281,9 @@ namespace CANopentool
 			MessageBox.Show("CAN not initialized!");
 			return;
 		}
-		uint canIdUsed = IdInUi;
-		uint nmtMsgOperational = 0x02;
-		canOpenHandler.SendNMTMessage(nmtMsgOperational, canIdUsed);
+		uint nodeId = IdInUi;
+		uint nmtCommand = (uint)CANopenMasterCmd.EnterStop;
+		canOpenHandler.SendNMTMessage(nmtCommand, nodeId);
 	}
 
 	void NmtNodeManagementStatePage_Reset_Click()
@@ -293,9 +293,9 @@ namespace CANopentool
 			MessageBox.Show("CAN not initialized!");
 			return;
 		}
-		uint canIdUsed = IdInUi;
-		uint nmtMsgOperational = 0x81;
-		canOpenHandler.SendNMTMessage(nmtMsgOperational, canIdUsed);
+		uint nodeId = IdInUi;
+		uint nmtCommand = (uint)CANopenMasterCmd.ResetNode;
+		canOpenHandler.SendNMTMessage(nmtCommand, nodeId);
 	}
 
 	void NmtNodeManagementStatePage_ResetCommunication_Click()
@@ -305,9 +305,9 @@ namespace CANopentool
 			MessageBox.Show("CAN not initialized!");
 			return;
 		}
-		uint canIdUsed = IdInUi;
-		uint nmtMsgOperational = 0x82;
-		canOpenHandler.SendNMTMessage(nmtMsgOperational, canIdUsed);
+		uint nodeId = IdInUi;
+		uint nmtCommand = (uint)CANopenMasterCmd.ResetCommunication;
+		canOpenHandler.SendNMTMessage(nmtCommand, nodeId);
 	}
 
 	/// <summary>

@@ -248,7 +248,7 @@ namespace CANopentool
         /// </summary>
         public bool ExecuteCommandLineCommands()
         {
-            if (!CommandLineOperations.AnyTestCanCommandLineCanArgs) { return false; }
+            if (!CommandLineOperations.AnyCommandLineOperation) { return false; }
             ReInitCAN();
             PerformTestCanCommandLineOperations();
             return true;
@@ -483,9 +483,9 @@ namespace CANopentool
                             // CodeBase is a file URI. Uri.LocalPath turns it back into a plain
                             // path and decodes escapes such as %20, so IX_MAC.txt is written next
                             // to the executable.
-                            string path_ex = (new Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase)).LocalPath;
-                            string pathNoEscapeChars_ex = Path.Combine(Path.GetDirectoryName(path_ex), "IX_MAC.txt");
-                            System.IO.File.WriteAllText(pathNoEscapeChars_ex, mac);
+                            string exePath = (new Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase)).LocalPath;
+                            string macFilePath = Path.Combine(Path.GetDirectoryName(exePath), "IX_MAC.txt");
+                            System.IO.File.WriteAllText(macFilePath, mac);
                             // The "FAILED" text is checked before emptiness, so a failure text
                             // returns exit code 1 rather than 2.
                             if (mac.Contains("FAILED"))
@@ -621,8 +621,8 @@ namespace CANopentool
                 return false;
             }
 
-            FileInfo fiQ = new FileInfo(filename);
-            filesize = fiQ.Length;
+            FileInfo fileInfo = new FileInfo(filename);
+            filesize = fileInfo.Length;
             if (filesize == 0)
             {
                 MessageBox.Show("Empty file", "FirmwareUpgrade");
@@ -748,8 +748,8 @@ namespace CANopentool
                 return false;
             }
 
-            FileInfo fiQ = new FileInfo(filename);
-            filesize = fiQ.Length;
+            FileInfo fileInfo = new FileInfo(filename);
+            filesize = fileInfo.Length;
             if (filesize == 0)
             {
                 MessageBox.Show("Empty file", "FirmwareUpgrade");
@@ -800,22 +800,22 @@ namespace CANopentool
         }
 
         /// <summary>
-        /// These label setters print only when TraceOn01 is set. The command-line build has no form
+        /// These label setters print only when TraceLabelText is set. The command-line build has no form
         /// behind them.
         /// </summary>
         private void SetLabelText1(string text)
         {
-            if (TraceOn01) Console.WriteLine("TR:{0}", text);
+            if (TraceLabelText) Console.WriteLine("TR:{0}", text);
         }
 
         private void SetLabelText12(string text)
         {
-            if (TraceOn01) Console.WriteLine("TR:{0}", text);
+            if (TraceLabelText) Console.WriteLine("TR:{0}", text);
         }
 
         private void SetLabelText13(string text)
         {
-            if (TraceOn01) Console.WriteLine("TR:{0}", text);
+            if (TraceLabelText) Console.WriteLine("TR:{0}", text);
         }
 
         private static int default_baudrate = CommandLineOperations.BAUDRATE_1000_K;
@@ -962,8 +962,8 @@ namespace CANopentool
 
             try
             {
-                FileInfo fiQ = new FileInfo(filePath);
-                filesize = fiQ.Length;
+                FileInfo fileInfo = new FileInfo(filePath);
+                filesize = fileInfo.Length;
                 if (filesize == 0)
                 {
                     MessageBox.Show("Empty file", caption);
@@ -1044,9 +1044,7 @@ namespace CANopentool
         /// </summary>
         private byte GetBlockTransferDataEx()
         {
-            byte nextByte = 0;
-            nextByte = br_ex.ReadByte();
-            return nextByte;
+            return br_ex.ReadByte();
         }
 
         /// <summary>
@@ -1229,7 +1227,7 @@ namespace CANopentool
                 return;
             }
 
-            uint pdoCob = commitData.DeviceIdCANopen;
+            uint currentNodeId = commitData.DeviceIdCANopen;
             Action<object> viewCallback = commitData.ViewCallback;
             IxNodeIdBaudrateCommitStatus status = commitData.Status;
             int baudrateIndex = commitData.BaudrateIndex;
@@ -1254,7 +1252,7 @@ namespace CANopentool
 
                     string version;
                     string bootVersion;
-                    bool getVersRes = GetIxVersionInfo(pdoCob, out version, out bootVersion);
+                    bool getVersRes = GetIxVersionInfo(currentNodeId, out version, out bootVersion);
                     if (getVersRes == false)
                     {
                         commitData.ErrorCallback("Can not find unit");
@@ -1266,9 +1264,9 @@ namespace CANopentool
                     }
                     // All three objects must be readable before anything is written. That way a
                     // unit that answers only partly is left untouched.
-                    uint? nodeIdOdValue = GetSdoValue(ODE.Node_ID_V_0x2010_00, pdoCob);
-                    uint? baudrateValue = GetSdoValue(ODE.Baudrate_V_0x2011_00, pdoCob);
-                    uint? maskValue = GetSdoValue(ODE.NodeIdPinsMask_V_0x2031_00, pdoCob);
+                    uint? nodeIdOdValue = GetSdoValue(ODE.Node_ID_V_0x2010_00, currentNodeId);
+                    uint? baudrateValue = GetSdoValue(ODE.Baudrate_V_0x2011_00, currentNodeId);
+                    uint? maskValue = GetSdoValue(ODE.NodeIdPinsMask_V_0x2031_00, currentNodeId);
                     if (nodeIdOdValue == null)
                     {
                         commitData.ErrorCallback("Can not read info from unit (1)");
@@ -1294,17 +1292,17 @@ namespace CANopentool
                     // The writes are chained: each runs only if the previous one succeeded.
                     // Because of that a later flag can be false merely because it was never
                     // attempted.
-                    bool nodeIdWriteOk = SetSdoValue(ODE.Node_ID_V_0x2010_00, pdoCob, nodeIdOdWriteValue);
+                    bool nodeIdWriteOk = SetSdoValue(ODE.Node_ID_V_0x2010_00, currentNodeId, nodeIdOdWriteValue);
 
                     bool baudrateWriteOk = false;
                     bool maskWriteOk = false;
                     if (nodeIdWriteOk)
                     {
-                        baudrateWriteOk = SetSdoValue(ODE.Baudrate_V_0x2011_00, pdoCob, baudrateWriteValue);
+                        baudrateWriteOk = SetSdoValue(ODE.Baudrate_V_0x2011_00, currentNodeId, baudrateWriteValue);
                     }
                     if (baudrateWriteOk)
                     {
-                        maskWriteOk = SetSdoValue(ODE.NodeIdPinsMask_V_0x2031_00, pdoCob, maskWriteValue);
+                        maskWriteOk = SetSdoValue(ODE.NodeIdPinsMask_V_0x2031_00, currentNodeId, maskWriteValue);
                     }
 
                     bool allWritesOk = nodeIdWriteOk && baudrateWriteOk != false && maskWriteOk != false;
@@ -1331,10 +1329,10 @@ namespace CANopentool
                     // re-addressed to 0x600 + node id. After it the unit restarts with the new
                     // node id and baud rate, so this handler's bus settings may no longer match
                     // the unit.
-                    StdCanMessage msg601 = (StdCanMessage)"0x601 | 2B 27 20 00 34 12 00 00 |";
-                    msg601.CanId = (UInt32)1536 + pdoCob;
+                    StdCanMessage rebootMsg = (StdCanMessage)"0x601 | 2B 27 20 00 34 12 00 00 |";
+                    rebootMsg.CanId = (UInt32)1536 + currentNodeId;
 
-                    can.SendMessage(msg601);
+                    can.SendMessage(rebootMsg);
 
                     commitData.Status = IxNodeIdBaudrateCommitStatus.OkWrittenChangeToUnit;
                     commitData.StatusText = "Changes have been written to unit and it hass been re-booted";
@@ -1356,24 +1354,24 @@ namespace CANopentool
         {
             bool reconnectForFindingNode = true;
             commitData.Status = IxNodeIdBaudrateCommitStatus.ReConnectCommunicationInitiative;
-            PerformReconnectBase01(commitData, reconnectForFindingNode);
+            PerformReconnectWithBootupAutoDisabled(commitData, reconnectForFindingNode);
         }
 
 
         private void PerformReconnect(IxNodeIdBaudrateCommitData commitData)
         {
             bool reconnectForFindingNode = false;
-            PerformReconnectBase01(commitData, reconnectForFindingNode);
+            PerformReconnectWithBootupAutoDisabled(commitData, reconnectForFindingNode);
         }
 
         /// <summary>
         /// DisableUseBootupAuto is raised while reconnecting and cleared after. If the reconnect
         /// throws, the flag stays set.
         /// </summary>
-        private void PerformReconnectBase01(IxNodeIdBaudrateCommitData commitData, bool reconnectForFindingNode)
+        private void PerformReconnectWithBootupAutoDisabled(IxNodeIdBaudrateCommitData commitData, bool reconnectForFindingNode)
         {
             DisableUseBootupAuto = true;
-            PerformReconnectBase00(commitData, reconnectForFindingNode);
+            PerformReconnectSequence(commitData, reconnectForFindingNode);
             DisableUseBootupAuto = false;
         }
 
@@ -1383,7 +1381,7 @@ namespace CANopentool
         /// again after a jump to boot, and again after a jump to app, waiting 800 ms after each
         /// jump.
         /// </summary>
-        private void PerformReconnectBase00(IxNodeIdBaudrateCommitData commitData, bool reconnectForFindingNode)
+        private void PerformReconnectSequence(IxNodeIdBaudrateCommitData commitData, bool reconnectForFindingNode)
         {
             const int sleepInterval = 800;
             commitData.StatusText = reconnectForFindingNode ? "Re-connecting with reset to find node" : "Re-connecting with new baudrate and node-id";
@@ -1562,8 +1560,7 @@ namespace CANopentool
                 return null;
             }
 
-            uint nodeId = nodeIdList[0];
-            return nodeId;
+            return nodeIdList[0];
         }
 
         private List<StdCanMessage> GetBootupCollecting()
@@ -1661,7 +1658,7 @@ namespace CANopentool
         }
 
         private int m_percentTransferedReported = 0;
-        private static bool TraceOn01 = false;
+        private static bool TraceLabelText = false;
 
         private void ReadWholeFramMemoryFromIxUsingTestCanProtocol()
         {
@@ -1678,12 +1675,12 @@ namespace CANopentool
         /// </summary>
         private void ReadTestCanFrequencyUntilYouGetBlue()
         {
-            CanDriverInterface canMainThreadClone = can;
-            CanDriverInterface canRxThread = canMainThreadClone.CreateTemporaryInterface();
+            CanDriverInterface canMain = can;
+            CanDriverInterface tempCan = canMain.CreateTemporaryInterface();
 
             const UInt32 testRxCanId = 0x0207;
 
-            canRxThread.AddRxId(testRxCanId);
+            tempCan.AddRxId(testRxCanId);
             float? ch1FreqFromTestCanPreviousReply = null;
             float? ch2FreqFromTestCanPreviousReply = null;
 
@@ -1692,7 +1689,7 @@ namespace CANopentool
             int rxCount = 0;
             while (true)
             {
-                bool txOk = canRxThread.SendMessage(msgTestFreq);
+                bool txOk = tempCan.SendMessage(msgTestFreq);
 
                 long rxCountBeforeWait = Globals.RxCount;
                 if (txOk)
@@ -1708,7 +1705,7 @@ namespace CANopentool
                     {
                         // Each GetMessage waits up to 400 ms. The 1400 ms stopwatch caps the whole
                         // wait for a matching frame, including frames with other ids.
-                        bool rxOk = canRxThread.GetMessage(out msgRx, timeoutForRx);
+                        bool rxOk = tempCan.GetMessage(out msgRx, timeoutForRx);
 
                         long rxCountDiff = Globals.RxCount - rxCountBeforeWait;
                         if (rxOk)
@@ -1812,9 +1809,7 @@ namespace CANopentool
             uint b1 = (uint)data[startByteIndex+1];
             uint b2 = (uint)data[startByteIndex+2];
             uint b3 = (uint)data[startByteIndex+3];
-            uint value = b0 << 24 | b1 << 16 | b2 << 8 | b3;
-
-            return value;
+            return b0 << 24 | b1 << 16 | b2 << 8 | b3;
         }
 
         /// <summary>
@@ -1846,9 +1841,7 @@ namespace CANopentool
             fqf.Byte2 = data[startByteIndex + 1];
             fqf.Byte3 = data[startByteIndex + 2];
             fqf.Byte4 = data[startByteIndex + 3];
-            float testV = (float)fqf.f;
-
-            return testV;
+            return fqf.f;
         }
 
         /// <summary>
@@ -2040,8 +2033,8 @@ namespace CANopentool
                 src = new byte[5];
             }
 
-            StdCanMessage msgTestFramRead = FramTxWriteMessage;
-            byte[] data = msgTestFramRead.data;
+            StdCanMessage msgTestFramWrite = FramTxWriteMessage;
+            byte[] data = msgTestFramWrite.data;
             data[1] = (byte)(0xff & startAddr);
             data[0] = (byte)(0xff & (startAddr >> 8));
             data[2] = (byte)writeCount;
@@ -2053,7 +2046,7 @@ namespace CANopentool
             data[7] = writeCount > 4 ? src[4] : ZeroByte;
 
             int rxCount = 0;
-            bool txOk = canDevice.SendMessage(msgTestFramRead);
+            bool txOk = canDevice.SendMessage(msgTestFramWrite);
 
             long rxCountBeforeWait = Globals.RxCount;
 
@@ -2067,13 +2060,13 @@ namespace CANopentool
                 bool rxOk;
                 while (true)
                 {
-                    rxOk = canDevice.GetMessage(out msgTestFramRead, timeoutForRx);
+                    rxOk = canDevice.GetMessage(out msgTestFramWrite, timeoutForRx);
 
                     long rxCountDiff = Globals.RxCount - rxCountBeforeWait;
                     if (rxOk)
                     {
                         rxCount++;
-                        if (msgTestFramRead.id != 0x21A)
+                        if (msgTestFramWrite.id != 0x21A)
                         {
                             rxOk = false;
                         }
@@ -2098,8 +2091,8 @@ namespace CANopentool
                     return false;
                 }
 
-                dataFromTestCanRx = msgTestFramRead.data;
-                dataByteCountFromTestCanRx = msgTestFramRead.DataLen;
+                dataFromTestCanRx = msgTestFramWrite.data;
+                dataByteCountFromTestCanRx = msgTestFramWrite.DataLen;
                 if (dataByteCountFromTestCanRx != 8)
                 {
                     rxOk = false;
@@ -2195,9 +2188,7 @@ namespace CANopentool
                 uint c = cNegIndex + 1;
                 chArr[i] = (char)('0' + c % 10);
             }
-            string testString = new string(chArr);
-
-            return testString;
+            return new string(chArr);
         }
 
         /// <summary>
@@ -2241,8 +2232,7 @@ namespace CANopentool
                 return null;
             }
 
-            string readStr = IxIcmValues.ToStr(dataBuffer, 0);
-            return readStr;
+            return IxIcmValues.ToStr(dataBuffer, 0);
         }
 
         private bool WriteFramMemoryString(uint startAddr, string str)
@@ -2263,12 +2253,7 @@ namespace CANopentool
             uint len = (uint)length;
 
             uint endAddr = startAddr + (len - 1);
-            bool writeRes = WriteFramMemory(startAddr, bytes);
-            if (!writeRes)
-            {
-                return false;
-            }
-            return true;
+            return WriteFramMemory(startAddr, bytes);
         }
 
         /// <summary>
@@ -2305,32 +2290,32 @@ namespace CANopentool
         {
             uint size = (uint)(dstArea == null ? 0 : dstArea.Length);
 
-            CanDriverInterface canMainThreadClone = can;
-            CanDriverInterface canRxThread = canMainThreadClone.CreateTemporaryInterface();
+            CanDriverInterface canMain = can;
+            CanDriverInterface tempCan = canMain.CreateTemporaryInterface();
 
             const UInt32 testFramRxCanId = 0x0219;
 
-            canRxThread.AddRxId(testFramRxCanId);
+            tempCan.AddRxId(testFramRxCanId);
 
-            uint packCountDiv = size / 7;
+            uint packCount = size / 7;
             uint packCountMod = size % 7;
             if (packCountMod != 0)
             {
-                packCountDiv++;
+                packCount++;
             }
 
             uint offset = 0;
             Byte[] dataBuffer = new byte[7];
-            uint checkSum = 0;
+            uint packsDone = 0;
             uint nonFilledItemCount = 0;
-            // With a zero-length buffer packCountDiv is 0 and this wraps to uint.MaxValue; the
+            // With a zero-length buffer packCount is 0 and this wraps to uint.MaxValue; the
             // loop does not run and the read counts as successful.
-            uint lastIndex = (packCountDiv - 1);
+            uint lastIndex = (packCount - 1);
 
-            double percentPerStep = 100.0 / packCountDiv;
+            double percentPerStep = 100.0 / packCount;
             double percent = 0;
 
-            for (uint i = 0; i < packCountDiv; i++)
+            for (uint i = 0; i < packCount; i++)
             {
                 percent += percentPerStep;
                 uint startAddrThisPack = startAddr + offset;
@@ -2352,7 +2337,7 @@ namespace CANopentool
                     readCount = 7;
                 }
 
-                bool readRes = ReadOneFramPack(canRxThread, startAddrThisPack, ref dataBuffer, ref readCount);
+                bool readRes = ReadOneFramPack(tempCan, startAddrThisPack, ref dataBuffer, ref readCount);
 
                 if (!readRes)
                 {
@@ -2360,20 +2345,20 @@ namespace CANopentool
                     break;
                 }
                 percent += percentPerStep;
-                int newInt = (int)(percent + 0.5);
-                if (m_percentTransferedReported != newInt)
+                int roundedPercent = (int)(percent + 0.5);
+                if (m_percentTransferedReported != roundedPercent)
                 {
-                    m_percentTransferedReported = newInt;
+                    m_percentTransferedReported = roundedPercent;
                     SendRequestInfoProgress(m_percentTransferedReported);
                 }
 
-                checkSum += 1;
+                packsDone += 1;
                 for (uint jj = 0; jj < readCount; jj++)
                 {
-                    uint big = offset + jj;
-                    if (big < size)
+                    uint areaIndex = offset + jj;
+                    if (areaIndex < size)
                     {
-                        dstArea[big] = dataBuffer[jj];
+                        dstArea[areaIndex] = dataBuffer[jj];
                     }
                     else
                     {
@@ -2384,11 +2369,11 @@ namespace CANopentool
                 offset += 7;
             }
 
-            bool ok = (checkSum == packCountDiv);
+            bool ok = (packsDone == packCount);
 
             // The temporary interface is always released before returning, on success and on
             // failure.
-            canMainThreadClone.DisconnectTemporaryInterface(canRxThread);
+            canMain.DisconnectTemporaryInterface(tempCan);
 
             if (ok)
             {
@@ -2396,7 +2381,7 @@ namespace CANopentool
                 return true;
             }
 
-            if (checkSum == 0)
+            if (packsDone == 0)
             {
                 SendRequestInfoResult("\r\n ╔═══════════════════════════════╗ \r\n ║ ERROR No information received ║ \r\n ╚═══════════════════════════════╝ \r\n");
             }
@@ -2421,30 +2406,30 @@ namespace CANopentool
         {
             uint size = (uint)(srcArea == null ? 0 : srcArea.Length);
 
-            CanDriverInterface canMainThreadClone = can;
-            CanDriverInterface canRxThread = canMainThreadClone.CreateTemporaryInterface();
+            CanDriverInterface canMain = can;
+            CanDriverInterface tempCan = canMain.CreateTemporaryInterface();
 
             const UInt32 testFramRxCanId = 0x021A;
 
-            canRxThread.AddRxId(testFramRxCanId);
+            tempCan.AddRxId(testFramRxCanId);
 
-            uint packCountDiv = size / 5;
+            uint packCount = size / 5;
             uint packCountMod = size % 5;
             if (packCountMod != 0)
             {
-                packCountDiv++;
+                packCount++;
             }
 
             uint offset = 0;
             Byte[] dataBuffer = new byte[5];
-            uint checkSum = 0;
+            uint packsDone = 0;
             uint nonFilledItemCount = 0;
-            uint lastIndex = (packCountDiv - 1);
+            uint lastIndex = (packCount - 1);
 
-            double percentPerStep = 100.0 / packCountDiv;
+            double percentPerStep = 100.0 / packCount;
             double percent = 0;
 
-            for (uint i = 0; i < packCountDiv; i++)
+            for (uint i = 0; i < packCount; i++)
             {
                 percent += percentPerStep;
                 uint startAddrThisPack = startAddr + offset;
@@ -2468,10 +2453,10 @@ namespace CANopentool
 
                 for (uint jj = 0; jj < readCount; jj++)
                 {
-                    uint big = offset + jj;
-                    if (big < size)
+                    uint areaIndex = offset + jj;
+                    if (areaIndex < size)
                     {
-                        dataBuffer[jj] = srcArea[big];
+                        dataBuffer[jj] = srcArea[areaIndex];
                     }
                     else
                     {
@@ -2482,7 +2467,7 @@ namespace CANopentool
 
                 // dataBuffer is reused across packs. Bytes beyond readCount in the last pack keep
                 // old values, but WriteOneFramPack sends zeros for them.
-                bool readRes = WriteOneFramPack(canRxThread, startAddrThisPack, ref dataBuffer, ref readCount);
+                bool readRes = WriteOneFramPack(tempCan, startAddrThisPack, ref dataBuffer, ref readCount);
 
                 if (!readRes)
                 {
@@ -2490,20 +2475,20 @@ namespace CANopentool
                     break;
                 }
                 percent += percentPerStep;
-                int newInt = (int)(percent + 0.5);
-                if (m_percentTransferedReported != newInt)
+                int roundedPercent = (int)(percent + 0.5);
+                if (m_percentTransferedReported != roundedPercent)
                 {
-                    m_percentTransferedReported = newInt;
+                    m_percentTransferedReported = roundedPercent;
                     SendRequestInfoProgress(m_percentTransferedReported);
                 }
 
-                checkSum += 1;
+                packsDone += 1;
                 offset += 5;
             }
 
-            bool ok = (checkSum == packCountDiv);
+            bool ok = (packsDone == packCount);
 
-            canMainThreadClone.DisconnectTemporaryInterface(canRxThread);
+            canMain.DisconnectTemporaryInterface(tempCan);
 
             if (ok)
             {
@@ -2511,7 +2496,7 @@ namespace CANopentool
                 return true;
             }
 
-            if (checkSum == 0)
+            if (packsDone == 0)
             {
                 SendRequestInfoResult("\r\n ╔════════════════════════════╗ \r\n ║ ERROR No information sent  ║ \r\n ╚════════════════════════════╝ \r\n");
             }
@@ -2750,8 +2735,8 @@ namespace CANopentool
         private void TestIxBootRxFilter(uint idDevice)
         {
             //0x0 RTR should be handled (0x000)
-            uint dataCanId = 0 + 0x000;
-            uint frameCanId = 0x600 + idDevice;
+            uint nmtCanId = 0 + 0x000;
+            uint sdoRequestCanId = 0x600 + idDevice;
             bool testOurCan = true;
             bool testIx = true;
 
@@ -2759,9 +2744,9 @@ namespace CANopentool
             if (testOurCan)
             {
                 Console.WriteLine("=== (1) Messages that should pass the RX filter ===");
-                SendTestCanMessageWithId(dataCanId);
+                SendTestCanMessageWithId(nmtCanId);
                 SleepSome(10);
-                SendTestCanMessageWithId(frameCanId);
+                SendTestCanMessageWithId(sdoRequestCanId);
                 SleepSome(10);
             }
 
@@ -2769,7 +2754,7 @@ namespace CANopentool
             uint legalIdVal = 0x7ff;
             for (uint i = 0; i <= legalIdVal; i++)
             {
-                if (i == dataCanId || i == frameCanId)
+                if (i == nmtCanId || i == sdoRequestCanId)
                 {
                     continue;
                 }
@@ -2780,9 +2765,9 @@ namespace CANopentool
             if (testIx)
             {
                 Console.WriteLine("=== (3) Messages that should pass the RX filter ===");
-                SendTestCanMessageWithId(dataCanId);
+                SendTestCanMessageWithId(nmtCanId);
                 SleepSome(10);
-                SendTestCanMessageWithId(frameCanId);
+                SendTestCanMessageWithId(sdoRequestCanId);
                 SleepSome(10);
             }
         }
@@ -2819,12 +2804,7 @@ namespace CANopentool
         public bool? GetIsIgnitionOn(uint idDevice)
         {
             CanOpenHandler canOpenHandler = this;
-            bool? readValue = canOpenHandler.GetBoolSdoValue(0x2039, 0, idDevice);
-            if (readValue == null)
-            {
-                return null;
-            }
-            return readValue;
+            return canOpenHandler.GetBoolSdoValue(0x2039, 0, idDevice);
         }
 
         public void SetIsIgnitionOn(uint idDevice, bool value)
@@ -2841,8 +2821,7 @@ namespace CANopentool
             uint index;
             uint subIndex;
             ObjectDictionaryIndentity.GetIndexInfo(odEntry, out index, out subIndex);
-            bool? hasValue = GetBoolSdoValue(index, subIndex, idDevice);
-            return hasValue;
+            return GetBoolSdoValue(index, subIndex, idDevice);
         }
 
         /// <summary>
@@ -2855,15 +2834,7 @@ namespace CANopentool
             {
                 return null;
             }
-            bool boolVersion = (value.Value == 0 ? 0 : 1) != 0;
-            if (boolVersion)
-            {
-                return true;
-            }
-            else
-            {
-                return false;
-            }
+            return (value.Value == 0 ? 0 : 1) != 0;
         }
 
         public bool SetBoolSdoValue(ODE odEntry, uint idDevice, bool bValue)
@@ -2871,8 +2842,7 @@ namespace CANopentool
             uint index;
             uint subIndex;
             ObjectDictionaryIndentity.GetIndexInfo(odEntry, out index, out subIndex);
-            bool wasOk = SetBoolSdoValue(index, subIndex, idDevice, bValue);
-            return wasOk;
+            return SetBoolSdoValue(index, subIndex, idDevice, bValue);
         }
 
         /// <summary>
@@ -2883,15 +2853,7 @@ namespace CANopentool
         {
             CanOpenHandler canOpenHandler = this;
             uint iValue = (uint)(bValue ? 1 : 0);
-            bool didWrite = SetSdoValue(index, subIndex, idDevice, iValue);
-            if (didWrite)
-            {
-                return true;
-            }
-            else
-            {
-                return false;
-            }
+            return SetSdoValue(index, subIndex, idDevice, iValue);
         }
 
         public uint? GetSdoValue(ODE odEntry, uint idDevice)
@@ -2899,8 +2861,7 @@ namespace CANopentool
             uint index;
             uint subIndex;
             ObjectDictionaryIndentity.GetIndexInfo(odEntry, out index, out subIndex);
-            uint? hasValue = GetSdoValue(index, subIndex, idDevice);
-            return hasValue;
+            return GetSdoValue(index, subIndex, idDevice);
         }
 
         public bool SetSdoValue(ODE odEntry, uint idDevice, uint value)
@@ -2908,12 +2869,7 @@ namespace CANopentool
             uint index;
             uint subIndex;
             ObjectDictionaryIndentity.GetIndexInfo(odEntry, out index, out subIndex);
-            bool wasSet = SetSdoValue(index, subIndex, idDevice, value);
-            if (!wasSet)
-            {
-                return false;
-            }
-            return true;
+            return SetSdoValue(index, subIndex, idDevice, value);
         }
 
         public uint? GetSdoValue(UInt32 index, UInt32 subIndex, uint idDevice)//To get values from Cobra.
@@ -2937,8 +2893,7 @@ namespace CANopentool
             uint index;
             uint subIndex;
             ObjectDictionaryIndentity.GetIndexInfo(odEntry, out index, out subIndex);
-            Tuple<uint?, string> getResultTouple = GetSdoValueBase(index, subIndex, idDevice);
-            return getResultTouple;
+            return GetSdoValueBase(index, subIndex, idDevice);
         }
 
         /// <summary>
@@ -2963,11 +2918,9 @@ namespace CANopentool
                 return null;
             }
 
-            Tuple<uint?, string> readTouple = isTextBasedODEntries == false
+            return isTextBasedODEntries == false
                 ? new Tuple<uint?, string>(intvalue, strvalue)
                 : new Tuple<uint?, string>(null, strvalue);
-
-            return readTouple;
         }
 
         /// <summary>
@@ -2984,15 +2937,7 @@ namespace CANopentool
             uint size = cachedSize.Value; //Object size in bytes
 
             SENDRESULT resultvalue = WriteData(index, subIndex, idDevice, size, value);
-            bool writeOk = resultvalue == SENDRESULT.RESULT_OK;
-            if (writeOk)
-            {
-                return true;
-            }
-            else
-            {
-                return false;
-            }
+            return resultvalue == SENDRESULT.RESULT_OK;
         }
 
         private Dictionary<string, uint> m_sizeCache = new Dictionary<string, uint>();
@@ -3026,8 +2971,7 @@ namespace CANopentool
         /// </summary>
         private static string GetSdoKey(uint index, uint subIndex)
         {
-            string key = string.Format("0x{0}_{1}", index.ToString("X").PadLeft(4, '0'), subIndex.ToString("X").PadLeft(2, '0'));
-            return key;
+            return string.Format("0x{0}_{1}", index.ToString("X").PadLeft(4, '0'), subIndex.ToString("X").PadLeft(2, '0'));
         }
 
         /// <summary>
@@ -3101,23 +3045,23 @@ namespace CANopentool
         }
 
         /// <summary>
-        /// Runs on a pool task and returns at once; UpgradeIxSwImpl0 prints any exception.
+        /// Runs on a pool task and returns at once; UpgradeIxSwLoggingExceptions prints any exception.
         /// </summary>
         private void UpgradeIxSwBase(SoftwareUpgrade.UpgradeStream upgradeStream, string version)
         {
             Task task = new Task(() =>
             {
-                UpgradeIxSwImpl0(upgradeStream, version);
+                UpgradeIxSwLoggingExceptions(upgradeStream, version);
             });
             task.Start();
         }
 
-        private void UpgradeIxSwImpl0(SoftwareUpgrade.UpgradeStream upgradeStream, string version)
+        private void UpgradeIxSwLoggingExceptions(SoftwareUpgrade.UpgradeStream upgradeStream, string version)
         {
             string errorInfo = null;
             try
             {
-                UpgradeIxSwImpl1(upgradeStream, version);
+                UpgradeIxSwStreams(upgradeStream, version);
             }
             catch (System.Exception ex)
             {
@@ -3129,7 +3073,7 @@ namespace CANopentool
         /// <summary>
         /// "Both" flashes the bootloader first and the application second.
         /// </summary>
-        private void UpgradeIxSwImpl1(SoftwareUpgrade.UpgradeStream upgradeStreamSpec, string version)
+        private void UpgradeIxSwStreams(SoftwareUpgrade.UpgradeStream upgradeStreamSpec, string version)
         {
             SoftwareUpgrade.UpgradeStream[] upgradeStreams = upgradeStreamSpec == SoftwareUpgrade.UpgradeStream.Both
                         ? new SoftwareUpgrade.UpgradeStream[] { SoftwareUpgrade.UpgradeStream.Boot, SoftwareUpgrade.UpgradeStream.App }
@@ -3139,7 +3083,7 @@ namespace CANopentool
 
             foreach (SoftwareUpgrade.UpgradeStream upgradeStream in upgradeStreamsSelected)
             {
-                UpgradeIxSwImpl2(upgradeStream, version);
+                UpgradeIxSwStream(upgradeStream, version);
             }
         }
 
@@ -3153,9 +3097,7 @@ namespace CANopentool
 
         private byte SwUpgradeGetBlockTransferData()
         {
-            byte nextByte = 0;
-            nextByte = TransferDataReader.ReadByte();
-            return nextByte;
+            return TransferDataReader.ReadByte();
         }
 
         private bool SwUpgradeStartBlockTransfer()
@@ -3197,7 +3139,7 @@ namespace CANopentool
         /// is followed by an NMT reset of that node. The jump to the app after an app upgrade
         /// happens only when AppJumpAferAppUpgrade is set.
         /// </summary>
-        private void UpgradeIxSwImpl2(SoftwareUpgrade.UpgradeStream upgradeStream, string version)
+        private void UpgradeIxSwStream(SoftwareUpgrade.UpgradeStream upgradeStream, string version)
         {
             Stream fileStream = null;
             long fileLen;
@@ -3429,8 +3371,8 @@ namespace CANopentool
             msg = (StdCanMessage)"0x601 | 2B 07 30 00 36 15 00 00 |";
             if (idDevice != null)
             {
-                Int16 idChanged = ToDeviceId(idDevice);
-                msg.CanId = (Int16)(1536 + idChanged);
+                Int16 nodeId = ToDeviceId(idDevice);
+                msg.CanId = (Int16)(1536 + nodeId);
             }
             can.SendMessage(msg);
         }
@@ -3442,8 +3384,8 @@ namespace CANopentool
             msg = (StdCanMessage)"0x601 | 2F 51 1F 01 00 00 00 00 |";
             if (idDevice != null)
             {
-                Int16 idChanged = ToDeviceId(idDevice);
-                msg.CanId = (Int32)1536 + idChanged;
+                Int16 nodeId = ToDeviceId(idDevice);
+                msg.CanId = 1536 + nodeId;
             }
             can.SendMessage(msg);
         }
@@ -3454,8 +3396,8 @@ namespace CANopentool
             msg = (StdCanMessage)"0x601 | 2F 51 1F 01 01 00 00 00 |";
             if (idDevice != null)
             {
-                Int16 idChanged = ToDeviceId(idDevice);
-                msg.CanId = (Int32)1536 + idChanged;
+                Int16 nodeId = ToDeviceId(idDevice);
+                msg.CanId = 1536 + nodeId;
             }
             can.SendMessage(msg);
         }
@@ -3466,8 +3408,8 @@ namespace CANopentool
             msg = (StdCanMessage)"0x601 | 2F 11 20 00 00 00 00 00 |";
             if (idDevice != null)
             {
-                Int16 idChanged = ToDeviceId(idDevice);
-                msg.CanId = (Int32)1536 + idChanged;
+                Int16 nodeId = ToDeviceId(idDevice);
+                msg.CanId = 1536 + nodeId;
             }
             can.SendMessage(msg);
         }
@@ -3529,7 +3471,7 @@ namespace CANopentool
             byte baudrateValue = (byte)baudrateIndex;
 
             msg.DataLen = 8;
-            msg.data[0] = 0x2F;
+            msg.data[0] = SdoConstants.SDO_COMMAND_INITIATE_DOWNLOAD_1BYTE;
             msg.data[1] = 0x11;
             msg.data[2] = 0x20;
             msg.data[3] = 0x00;
@@ -3542,9 +3484,9 @@ namespace CANopentool
 
             if (idDevice != null)
             {
-                Int16 idChanged = ToDeviceId(idDevice);
-                msg.CanId = 1536 + idChanged;
-                msg2.CanId = 1536 + idChanged;
+                Int16 nodeId = ToDeviceId(idDevice);
+                msg.CanId = 1536 + nodeId;
+                msg2.CanId = 1536 + nodeId;
             }
 
             can.SendMessage(msg);
@@ -3567,9 +3509,9 @@ namespace CANopentool
 
             if (idDevice != null)
             {
-                Int16 idChanged = ToDeviceId(idDevice);
-                msg.CanId = 1536 + idChanged;
-                msg2.CanId = 1536 + idChanged;
+                Int16 nodeId = ToDeviceId(idDevice);
+                msg.CanId = 1536 + nodeId;
+                msg2.CanId = 1536 + nodeId;
             }
 
             can.SendMessage(msg);
@@ -3595,13 +3537,13 @@ namespace CANopentool
         public void PerformMasterCommand(uint id, CANopenMasterCmd masterCmd)
         {
             StdCanMessage msg = new StdCanMessage();
-            byte idPart = (byte)(int)masterCmd;
-            byte cmdPart = (byte)((0x7F) & id);
+            byte commandByte = (byte)(int)masterCmd;
+            byte nodeIdByte = (byte)((0x7F) & id);
 
             msg.id = 0;
             msg.length = 2;
-            msg.data[0] = idPart;
-            msg.data[1] = cmdPart;
+            msg.data[0] = commandByte;
+            msg.data[1] = nodeIdByte;
 
             SendMsg(msg);
         }
@@ -3617,7 +3559,7 @@ namespace CANopentool
             msg.length = 8;
             if (stay)
             {
-                msg.data[0] = 0x2f;
+                msg.data[0] = SdoConstants.SDO_COMMAND_INITIATE_DOWNLOAD_1BYTE;
                 msg.data[1] = 0x51;
                 msg.data[2] = 0x1f;
                 msg.data[3] = 0x01;
@@ -3628,7 +3570,7 @@ namespace CANopentool
             }
             else
             {
-                msg.data[0] = 0x2b;
+                msg.data[0] = SdoConstants.SDO_COMMAND_INITIATE_DOWNLOAD_2BYTE;
                 msg.data[1] = 0x27;
                 msg.data[2] = 0x20;
                 msg.data[3] = 0x00;
@@ -3698,7 +3640,7 @@ namespace CANopentool
             msg.data[6] = 0;
             msg.data[7] = 0;
 
-            waitForID = (UInt32)(0x580 + id); // SDO request id 
+            waitForID = 0x580 + id; // SDO request id 
             m_receiveQueue.Clear();
 
             can.SendMessage(msg);
@@ -3731,9 +3673,9 @@ namespace CANopentool
                         getCRCSupport = true;
                         waiting = false;
                     }
-                    if (getCRCSupport && TraceOn010) Console.WriteLine("CRC support");
+                    if (getCRCSupport && TraceBlockUploadCrc) Console.WriteLine("CRC support");
 
-                    if (msgrx.data[0] == 0x80)
+                    if (msgrx.data[0] == SdoConstants.SDO_REPLY_ERROR_ABORT)
                     {
                         waitForID = INVALID_ID;
                         timer.Stop();
@@ -3838,7 +3780,7 @@ namespace CANopentool
                     {
                         waiting = false;
                     }
-                    if (msgrx.data[0] == 0x80)
+                    if (msgrx.data[0] == SdoConstants.SDO_REPLY_ERROR_ABORT)
                     {
                         waitForID = INVALID_ID;
                         timer.Stop();
@@ -3906,7 +3848,7 @@ namespace CANopentool
             msg.data[6] = (byte)((size >> 16) & 0xff);
             msg.data[7] = (byte)((size >> 24) & 0xff);
 
-            waitForID = (UInt32)(0x580 + id); // SDO request id 
+            waitForID = 0x580 + id; // SDO request id 
             m_receiveQueue.Clear();
 
             can.SendMessage(msg);
@@ -3945,7 +3887,7 @@ namespace CANopentool
                             getCRCSupport = false;
                             waiting = false;
                         }
-                        if (msgrx.data[0] == 0x80)
+                        if (msgrx.data[0] == SdoConstants.SDO_REPLY_ERROR_ABORT)
                         {
                             waitForID = INVALID_ID;
                             timer.Stop();
@@ -3987,7 +3929,7 @@ namespace CANopentool
 
             for (i = 1; i <= packets; i++)
             {
-                m_updateProgress((uint)(i * 100 / packets));
+                m_updateProgress(i * 100 / packets);
                 for (seq = 1; seq <= serverBlockSize; seq++)
                 {
                     // The last segment of the last block sets bit 7 and carries only
@@ -4047,7 +3989,7 @@ namespace CANopentool
                                 }
                             }
                             else
-                                if (msgrx.data[0] == 0x80)
+                                if (msgrx.data[0] == SdoConstants.SDO_REPLY_ERROR_ABORT)
                                 {
                                     waitForID = INVALID_ID;
                                     timer.Stop();
@@ -4109,7 +4051,7 @@ namespace CANopentool
                         {
                             waiting = false;
                         }
-                        if (msgrx.data[0] == 0x80)
+                        if (msgrx.data[0] == SdoConstants.SDO_REPLY_ERROR_ABORT)
                         {
                             waitForID = INVALID_ID;
                             timer.Stop();
@@ -4155,7 +4097,7 @@ namespace CANopentool
             UInt32 count = 0;
             UInt32 id = (UInt32)myid;
             char blockSize = (char)0x05;
-            char blocks = (char)0x01;
+            char expectedSeq = (char)0x01;
 
             msg.id = (Int16)(0x580 + id);
             msg.length = 8;
@@ -4168,7 +4110,7 @@ namespace CANopentool
             lock (thislock)
             {
                 m_receiveQueue.Clear();
-                waitForID = (UInt32)(0x600 + id);
+                waitForID = 0x600 + id;
             }
 
             while ((blockserverrunning))
@@ -4199,7 +4141,7 @@ namespace CANopentool
                                 msg.data[6] = 0;
                                 msg.data[7] = 0;
                                 can.SendMessage(msg);
-                                blocks = (char)1;
+                                expectedSeq = (char)1;
                                 count = 0;
                                 state = downloadstate.DOWNLOADING;
                             }
@@ -4212,14 +4154,14 @@ namespace CANopentool
                             // count grows by 7 per segment; the unused-byte count from the end
                             // frame is subtracted later. For example, 3 segments with 2 unused
                             // bytes give 21 - 2 = 19.
-                            if ((msgrx.data[0] & 0x7f) == blocks)
+                            if ((msgrx.data[0] & 0x7f) == expectedSeq)
                             {
                                 count += 7;
                                 if ((msgrx.data[0] & 0x80) != 0)
                                 {
                                     state = downloadstate.LASTMESSAGE;
                                     msg.data[0] = 0xA2;
-                                    msg.data[1] = (byte)(blocks);
+                                    msg.data[1] = (byte)(expectedSeq);
                                     msg.data[2] = (byte)(blockSize);
                                     msg.data[3] = 0;
                                     msg.data[4] = 0;
@@ -4232,9 +4174,9 @@ namespace CANopentool
                                 {
                                     // After the fifth segment of a block it acks and restarts the
                                     // sequence at 1.
-                                    if (blocks == blockSize)
+                                    if (expectedSeq == blockSize)
                                     {
-                                        blocks = (char)(0);
+                                        expectedSeq = (char)(0);
                                         msg.data[0] = 0xA2;
                                         msg.data[1] = (byte)blockSize;
                                         msg.data[2] = (byte)blockSize;
@@ -4245,7 +4187,7 @@ namespace CANopentool
                                         msg.data[7] = 0;
                                         can.SendMessage(msg);
                                     }
-                                    blocks++;
+                                    expectedSeq++;
                                 }
                             }
                             else
@@ -4331,16 +4273,16 @@ namespace CANopentool
             switch (size)
             {
                 case 1:// size b
-                    msg.data[0] = 0x2F;
+                    msg.data[0] = SdoConstants.SDO_COMMAND_INITIATE_DOWNLOAD_1BYTE;
                     msg.data[4] = (byte)(data & 0xFF);
                     break;
                 case 2:// size = w
-                    msg.data[0] = 0x2B;
+                    msg.data[0] = SdoConstants.SDO_COMMAND_INITIATE_DOWNLOAD_2BYTE;
                     msg.data[4] = (byte)(data & 0xFF);
                     msg.data[5] = (byte)((data >> 8) & 0xFF);
                     break;
                 case 4:// size = d
-                    msg.data[0] = 0x23;
+                    msg.data[0] = SdoConstants.SDO_COMMAND_INITIATE_DOWNLOAD_4BYTE;
                     msg.data[4] = (byte)(data & 0xFF);
                     msg.data[5] = (byte)((data >> 8) & 0xFF);
                     msg.data[6] = (byte)((data >> 16) & 0xFF);
@@ -4365,7 +4307,7 @@ namespace CANopentool
 
             lock (thislock)
             {
-                waitForID = (UInt32)(0x580 + id);
+                waitForID = 0x580 + id;
                 if (m_receiveQueue != null)
                 {
                     m_receiveQueue.Clear();
@@ -4400,7 +4342,7 @@ namespace CANopentool
                     {
                         msgrx = m_receiveQueue.Dequeue();
 
-                        if (msgrx.data[0] == 0x80)
+                        if (msgrx.data[0] == SdoConstants.SDO_REPLY_ERROR_ABORT)
                         {
                             waitForID = INVALID_ID;
                             timer.Stop();
@@ -4408,7 +4350,7 @@ namespace CANopentool
                             return SENDRESULT.RESULT_ABORT;
                         }
 
-                        if (msgrx.data[0] == 0x60 && msgrx.data[1] == msg.data[1]
+                        if (msgrx.data[0] == SdoConstants.SDO_REPLY_OK && msgrx.data[1] == msg.data[1]
                             && msgrx.data[2] == msg.data[2] && msgrx.data[3] == msg.data[3])
                         {
                             waitForID = INVALID_ID;
@@ -4500,8 +4442,7 @@ namespace CANopentool
             SENDRESULT res = RequestData(index, subIndex, id, ref size, out resultvalue, out intvalue);
 
             string strVerFromValue = IntVer2StrVer(intvalue);
-            string verStr = res != SENDRESULT.RESULT_OK ? "?" :  strVerFromValue;
-            return verStr;
+            return res != SENDRESULT.RESULT_OK ? "?" : strVerFromValue;
         }
 
         public string ReadIxBootSwVersionString(uint id) //To get values from Cobra.
@@ -4520,8 +4461,7 @@ namespace CANopentool
             SENDRESULT res = RequestData(index, subIndex, id, ref size, out resultvalue, out intvalue);
 
             string strVerFromValue = IntVer2StrVer(intvalue);
-            string verStr = res != SENDRESULT.RESULT_OK ? "?" : strVerFromValue;
-            return verStr;
+            return res != SENDRESULT.RESULT_OK ? "?" : strVerFromValue;
         }
 
         private static string IntVer2StrVer(object value)
@@ -4548,14 +4488,12 @@ namespace CANopentool
                 versionNumber = (UInt64)val;
             }
 
-            UInt64 one1 = (versionNumber >> 0) & 0xFF;
-            UInt64 two1 = (versionNumber >> 8) & 0xFF;
-            UInt64 three1 = (versionNumber >> 16) & 0xFF;
-            UInt64 four1 = (versionNumber >> 24) & 0xFF;
+            UInt64 versionByte0 = (versionNumber >> 0) & 0xFF;
+            UInt64 versionByte1 = (versionNumber >> 8) & 0xFF;
+            UInt64 versionByte2 = (versionNumber >> 16) & 0xFF;
+            UInt64 versionByte3 = (versionNumber >> 24) & 0xFF;
 
-            string strVer = string.Format("{0}.{1}.{2}.{3}", four1, three1, two1, one1);
-
-            return strVer;
+            return string.Format("{0}.{1}.{2}.{3}", versionByte3, versionByte2, versionByte1, versionByte0);
         }
 
         public void GetIxVersionInfoFromTestCan(out string appSwVersion, out string bootSwVersion)
@@ -4564,11 +4502,11 @@ namespace CANopentool
             switch (TestCanVersionsImplSelected)
             {
                 case 0:
-                    GetTestCanVersionsImpl000(out appSwVersion, out bootSwVersion);
+                    GetTestCanVersionsSeparately(out appSwVersion, out bootSwVersion);
                     break;
                 case 1:
                 default:
-                    GetTestCanVersionsImpl001(out appSwVersion, out bootSwVersion);
+                    GetTestCanVersionsFromOneReply(out appSwVersion, out bootSwVersion);
                     break;
             }
         }
@@ -4619,8 +4557,7 @@ namespace CANopentool
         public object[] GetNodeScaningResult(uint id)
         {
             string[] strResults = GetNodeScaningResultBase(id);
-            object[] objResults = ToObj(strResults);
-            return objResults;
+            return ToObj(strResults);
         }
 
         /// <summary>
@@ -4630,28 +4567,28 @@ namespace CANopentool
         private string[] GetNodeScaningResultBase(uint id)
         {
             CanOpenHandler canOpenHandler = this;
-            string bootResult = String.Empty;
+            string deviceNameResult = String.Empty;
             string versionOfUnit = String.Empty;
             string versionInfo = null;
-            string bootName = null;
-            uint pdoCob = 0;
-            SENDRESULT res = canOpenHandler.RequestData(0x100A, 0x0, id, ref pdoCob, out versionInfo);
+            string deviceName = null;
+            uint size = 0;
+            SENDRESULT res = canOpenHandler.RequestData(0x100A, 0x0, id, ref size, out versionInfo);
             if (res == SENDRESULT.RESULT_OK)
             {
-                res = canOpenHandler.RequestData(0x1008, 0x0, id, ref pdoCob, out bootName);
+                res = canOpenHandler.RequestData(0x1008, 0x0, id, ref size, out deviceName);
                 if (res == SENDRESULT.RESULT_OK)
                 {
                     StringBuilder sb = new StringBuilder();
-                    sb.AppendFormat("Id:{0} Data:{1} {2}", id.ToString(), versionInfo, bootName);
+                    sb.AppendFormat("Id:{0} Data:{1} {2}", id.ToString(), versionInfo, deviceName);
                     Console.WriteLine(sb.ToString());
 
                     versionOfUnit = versionInfo;
-                    bootResult = bootName;
+                    deviceNameResult = deviceName;
                 }
                 else
                 {
                     versionOfUnit = versionInfo;
-                    bootResult = "not found";
+                    deviceNameResult = "not found";
                 }
             }
             else
@@ -4659,32 +4596,25 @@ namespace CANopentool
                 if (res == SENDRESULT.RESULT_NOCAN)
                 {
                     versionOfUnit = String.Empty;
-                    bootResult = "´CAN not initialized";
+                    deviceNameResult = "´CAN not initialized";
                 }
                 else
                 {
                     versionOfUnit = String.Empty;
-                    bootResult = "not found";
+                    deviceNameResult = "not found";
                 }
             }
 
-            bootResult = CanOpenHandler.TrimZeroTerminator(bootResult);
+            deviceNameResult = CanOpenHandler.TrimZeroTerminator(deviceNameResult);
             versionOfUnit = CanOpenHandler.TrimZeroTerminator(versionOfUnit);
 
-            string[] results = new string[3] { id.ToString(), bootResult, versionOfUnit };
-            return results;
+            return new string[3] { id.ToString(), deviceNameResult, versionOfUnit };
         }
 
         public static bool HasCanNotInitializedResult(object result)
         {
-            bool res;
             string itemToFind = "CAN not initialized";
-            res = FindResult(result, itemToFind);
-            if (res)
-            {
-                return true;
-            }
-            return false;
+            return FindResult(result, itemToFind);
         }
 
         /// <summary>
@@ -4837,7 +4767,7 @@ namespace CANopentool
                 }
             }
 
-            bool appVersionIsValid = IsValidVerStr(bootSwVersion);
+            bool bootVersionIsValid = IsValidVerStr(bootSwVersion);
             bool appVersionIOk = IsValidVerStr(appSwVersion);
 
             bool isBootwVersionUsed = bootVersionOk;
@@ -4852,7 +4782,7 @@ namespace CANopentool
 
             bool isBootVersionPresentedAsVersion = bootSwVersion == appSwVersion;
 
-            if (appVersionIOk && appVersionIsValid)
+            if (appVersionIOk && bootVersionIsValid)
             {
                 if (isBootVersionPresentedAsVersion)
                 {
@@ -4919,15 +4849,13 @@ namespace CANopentool
         public SENDRESULT RequestData(UInt32 index, UInt32 subIndex, uint id, ref uint size, out string resultString, out uint intValue) //To get values from Cobra.
         {
             Byte[] receivedBytes;
-            SENDRESULT res = RequestData(index, subIndex, id, ref size, out resultString, out receivedBytes, out intValue);
-            return res;
+            return RequestData(index, subIndex, id, ref size, out resultString, out receivedBytes, out intValue);
         }
 
         public SENDRESULT RequestData(UInt32 index, UInt32 subIndex, uint id, ref uint size, out string resultString, out Byte[] bytes) //To get values from Cobra.
         {
             uint intValue;
-            SENDRESULT res = RequestData(index, subIndex, id, ref size, out resultString, out bytes, out intValue);
-            return res;
+            return RequestData(index, subIndex, id, ref size, out resultString, out bytes, out intValue);
         }
 
         public static bool EarlyCanInitError { get { return EnvironmentSettings.EarlyCanInitError; } }
@@ -4941,8 +4869,8 @@ namespace CANopentool
         public SENDRESULT RequestData(UInt32 index, UInt32 subIndex, uint id, ref uint size, out string resultString, out Byte[] bytes, out UInt32 intValue) //To get values from Cobra.
         {
             System.Timers.Timer timer;
-            bool toggleNegated = false;
-            bool waiting = false;
+            bool segmentedTransfer = false;
+            bool frameReceived = false;
             resultString = "";
             intValue = 0;
             bytes = new byte[4];
@@ -4965,7 +4893,7 @@ namespace CANopentool
 
             // Write
             msg.id = (Int16)(0x600 + id); // id for Cobra
-            msg.data[0] = 0x40; // Write class
+            msg.data[0] = SdoConstants.SDO_SEGMENTED_UPLO_INIT; // Write class
             msg.data[1] = (byte)(index % 256);// index Low for Cobra object 
             msg.data[2] = (byte)(index / 256);// index High for Cobra object 
             msg.data[3] = (byte)subIndex;// subindex to be changed (example uses 1E)
@@ -4981,7 +4909,7 @@ namespace CANopentool
                 {
                     m_receiveQueue.Clear();
                 }
-                waitForID = (UInt32)(0x580 + id);
+                waitForID = 0x580 + id;
             }
 
             // Index 0 sends no request and only listens. The index and subindex to match are then
@@ -5015,13 +4943,13 @@ namespace CANopentool
             StringBuilder sb = new StringBuilder();
             while (running)
             {
-                waiting = false;
+                frameReceived = false;
                 lock (thislock)
                 {
                     if (m_receiveQueue.Count > 0)
                     {
                         msgrx = m_receiveQueue.Dequeue();
-                        waiting = true;
+                        frameReceived = true;
 
                         // kludge to deal with "segmented" transfer initiate does not have index sub index data
                         if (index == 0)
@@ -5032,15 +4960,15 @@ namespace CANopentool
                         }
                     }
                 }
-                if (waiting)
+                if (frameReceived)
                 {
                     // In a segment, bits 1..3 hold the unused byte count and bit 0 marks the last
                     // one. For example, 0x0B means last segment with 5 unused bytes, so 2 bytes
                     // count. All 7 bytes are still appended to the text, so callers trim trailing
                     // NULs.
-                    if (toggleNegated)// Segmented transfer
+                    if (segmentedTransfer)// Segmented transfer
                     {
-                        UInt32 c = (UInt32)((msgrx.data[0]) & 1);
+                        UInt32 lastSegmentFlag = (UInt32)((msgrx.data[0]) & 1);
                         UInt32 n = (UInt32)((msgrx.data[0] >> 1) & 7);
                         size += (7 - n);
                         char[] newbyte = new char[7];
@@ -5052,7 +4980,7 @@ namespace CANopentool
                         newbyte[5] = (Char)msgrx.data[6];
                         newbyte[6] = (Char)msgrx.data[7];
                         sb.Append(newbyte);
-                        if (c == 1)// Last segment
+                        if (lastSegmentFlag == 1)// Last segment
                         {
                             running = false;
                             break;
@@ -5077,14 +5005,14 @@ namespace CANopentool
                     }
                     else
                     {
-                        if (msgrx.data[0] == 0x80)
+                        if (msgrx.data[0] == SdoConstants.SDO_REPLY_ERROR_ABORT)
                         {
                             sb.Append("Error - SDO abort received");
                             size = 0;
                             returnValue = SENDRESULT.RESULT_ABORT;
                             running = false;
                         }
-                        if (msgrx.data[0] == 0x4F &&  msgrx.data[1] == msg.data[1] && msgrx.data[2] == msg.data[2] && msgrx.data[3] == msg.data[3])
+                        if (msgrx.data[0] == SdoConstants.SDO_REPLY_1BYTE_READ &&  msgrx.data[1] == msg.data[1] && msgrx.data[2] == msg.data[2] && msgrx.data[3] == msg.data[3])
                         {
                             UInt32 value = msgrx.data[4];
                             sb.Append("0x" + Convert.ToString(value, 16));
@@ -5093,7 +5021,7 @@ namespace CANopentool
                             intValue = value;
                             running = false;
                         }
-                        if (msgrx.data[0] == 0x4B && msgrx.data[1] == msg.data[1] && msgrx.data[2] == msg.data[2] && msgrx.data[3] == msg.data[3])
+                        if (msgrx.data[0] == SdoConstants.SDO_REPLY_2BYTE_READ && msgrx.data[1] == msg.data[1] && msgrx.data[2] == msg.data[2] && msgrx.data[3] == msg.data[3])
                         {
                             UInt32 value = (UInt32)(msgrx.data[4] + (msgrx.data[5] << 8));
                             sb.Append("0x" + Convert.ToString(value, 16));
@@ -5103,7 +5031,7 @@ namespace CANopentool
                             intValue = value;
                             running = false;
                         }
-                        if (msgrx.data[0] == 0x43 && msgrx.data[1] == msg.data[1] && msgrx.data[2] == msg.data[2] && msgrx.data[3] == msg.data[3])
+                        if (msgrx.data[0] == SdoConstants.SDO_REPLY_4BYTE_READ && msgrx.data[1] == msg.data[1] && msgrx.data[2] == msg.data[2] && msgrx.data[3] == msg.data[3])
                         {
                             UInt32 value = (UInt32)(msgrx.data[4] + (msgrx.data[5] << 8) + (msgrx.data[6] << 16) + (msgrx.data[7] << 24));
                             sb.Append("0x" + Convert.ToString(value, 16));
@@ -5127,7 +5055,7 @@ namespace CANopentool
                             msg.data[7] = 0;
                             msg.length = 8;
                             can.SendMessage(msg);
-                            toggleNegated = true;
+                            segmentedTransfer = true;
                         }
                     }
                 }
@@ -5206,19 +5134,19 @@ namespace CANopentool
             uint sleep,                             // Sleep between rounds (cob id list range in ms)
             uint datasize)                          // Size of test message range 2-8
         {
-            LoadTestInfo t = new LoadTestInfo();
-            t.id = id;
-            t.messages = messages;
-            t.cobidlist = cobids;
-            t.sleep = sleep;
-            t.datasize = datasize;
+            LoadTestInfo loadTestInfo = new LoadTestInfo();
+            loadTestInfo.id = id;
+            loadTestInfo.messages = messages;
+            loadTestInfo.cobidlist = cobids;
+            loadTestInfo.sleep = sleep;
+            loadTestInfo.datasize = datasize;
             if (canInitialized == false)
             {
                 return false;
             }
             loadTestRunning = true;
             loadTestThread = new Thread(LoadTest);
-            loadTestThread.Start(t);
+            loadTestThread.Start(loadTestInfo);
             return true;
         }
 
@@ -5326,7 +5254,7 @@ namespace CANopentool
                             {
                                 int deviceNodeId = msg.id & 0x7f;
                                 bool downLoadAppCandidate = false;
-                                byte bootupStat = msg.data == null ? (byte)0xff : msg.data.Length == 0 ? (byte)0xff : (byte)msg.data[0];
+                                byte bootupStat = msg.data == null ? (byte)0xff : msg.data.Length == 0 ? (byte)0xff : msg.data[0];
                                 
                                 switch (bootupStat)
                                 {
@@ -5412,7 +5340,7 @@ namespace CANopentool
         private static bool? m_bootupAutoFeaturesDeactivated = null;
         private static bool? m_bootupAutoFeaturesOn = null;
 
-        private static bool TraceOn010 = false;
+        private static bool TraceBlockUploadCrc = false;
 
         #endregion //LoadTest
 
@@ -5425,7 +5353,7 @@ namespace CANopentool
         public void GetMessageIX(out StdCanMessage msg1, out StdCanMessage msg2)
         {
             StdCanMessage msg = new StdCanMessage();
-            CanDriverInterface local = CanTemp;
+            CanDriverInterface canTemp = CanTemp;
             bool rxok;
             bool got_msgIx1 = false;
             bool got_msgIx2 = false;
@@ -5434,7 +5362,7 @@ namespace CANopentool
             msg2 = null;
             for (int i = 0; i < 1000; i++)
             {
-                rxok = local.GetMessage(out msg, 1000);
+                rxok = canTemp.GetMessage(out msg, 1000);
                 if (rxok)
                 {
                     if (msg.id == 0x300)
@@ -5462,7 +5390,7 @@ namespace CANopentool
         {
             StdCanMessage msg = new StdCanMessage();
             StdCanMessage rxmsg = new StdCanMessage();
-            CanDriverInterface local = CanTemp;
+            CanDriverInterface canTemp = CanTemp;
             bool sent, rxok;
             int count = 0;
             int count2 = 0;
@@ -5487,12 +5415,12 @@ namespace CANopentool
 
                     for (int i = 0; i < 500; i++)
                     {
-                        rxok = local.GetMessage(out rxmsg, 1000);
+                        rxok = canTemp.GetMessage(out rxmsg, 1000);
                         if (rxok)
                         {
                             if (rxmsg.id == 0x10B)
                             {
-                                return (int)rxmsg.data[(int)(input - 1)];
+                                return (int)rxmsg.data[input - 1];
                             }
                         }
                         System.Threading.Thread.Sleep(1);
@@ -5506,7 +5434,7 @@ namespace CANopentool
         {
             StdCanMessage msg = new StdCanMessage();
             StdCanMessage rxmsg = new StdCanMessage();
-            CanDriverInterface local = CanTemp;
+            CanDriverInterface canTemp = CanTemp;
             bool sent, rxok;
             int count = 0;
             int count2 = 0;
@@ -5531,12 +5459,12 @@ namespace CANopentool
 
                     for (int i = 0; i < 500; i++)
                     {
-                        rxok = local.GetMessage(out rxmsg, 1000);
+                        rxok = canTemp.GetMessage(out rxmsg, 1000);
                         if (rxok)
                         {
                             if(rxmsg.id==0x205)
                             {
-                                return (int)rxmsg.data[(int)(input-1)];
+                                return (int)rxmsg.data[input-1];
                             }
                         }
                         System.Threading.Thread.Sleep(1);
@@ -5550,7 +5478,7 @@ namespace CANopentool
         {
             StdCanMessage msg = new StdCanMessage();
             StdCanMessage rxmsg = new StdCanMessage();
-            CanDriverInterface local = CanTemp;
+            CanDriverInterface canTemp = CanTemp;
             bool sent, rxok;
             int count = 0;
             int count2 = 0;
@@ -5575,12 +5503,12 @@ namespace CANopentool
 
                     for (int i = 0; i < 500; i++)
                     {
-                        rxok = local.GetMessage(out rxmsg, 1000);
+                        rxok = canTemp.GetMessage(out rxmsg, 1000);
                         if (rxok)
                         {
                             if (rxmsg.id == 0x209)
                             {
-                                return (int)rxmsg.data[(int)(input - 1)];
+                                return (int)rxmsg.data[input - 1];
                             }
                         }
                         System.Threading.Thread.Sleep(1);
@@ -5590,7 +5518,7 @@ namespace CANopentool
             return 0;
         }
 
-        private void GetTestCanVersionsImpl000(out string appSwVersion, out string bootSwVersion)
+        private void GetTestCanVersionsSeparately(out string appSwVersion, out string bootSwVersion)
         {
             try
             {
@@ -5692,14 +5620,14 @@ namespace CANopentool
         /// Bytes 0..3 give the app version and bytes 4..7 the boot version, each as "vA.B.C.D".
         /// Other frames are collected only for debugging. On no reply both stay "Error".
         /// </summary>
-        private void GetTestCanVersionsImpl001(out string appSwVersion, out string bootSwVersion)
+        private void GetTestCanVersionsFromOneReply(out string appSwVersion, out string bootSwVersion)
         {
             appSwVersion = "Error";
             bootSwVersion = "Error";
 
             StdCanMessage msg = new StdCanMessage();
             StdCanMessage rxmsg = new StdCanMessage();
-            CanDriverInterface local = CanTemp;
+            CanDriverInterface canTemp = CanTemp;
 
             Dictionary<Int16, LogCanMsg> testDbg = new Dictionary<Int16, LogCanMsg>();
 
@@ -5732,7 +5660,7 @@ namespace CANopentool
                     const long rxWait = 2000;
                     while (timeSinceReceive < rxWait)
                     {
-                        rxok = local.GetMessage(out rxmsg, 1000);
+                        rxok = canTemp.GetMessage(out rxmsg, 1000);
                         if (rxok)
                         {
                             rxCount++;
@@ -5775,11 +5703,11 @@ namespace CANopentool
             switch (TestCanVersionsImplSelected)
             {
                 case 0:
-                    return this.getBlVersion000(); 
+                    return this.getBlVersionDirect(); 
                 case 1:
                 break;
             }
-            return getBlVersion001();
+            return getBlVersionFromVersionsReply();
         }
 
         public String getAppVersion()
@@ -5787,32 +5715,32 @@ namespace CANopentool
             switch (TestCanVersionsImplSelected)
             {
                 case 0:
-                    return this.getAppVersion000();
+                    return this.getAppVersionDirect();
                 case 1:
                     break;
             }
-            return getAppVersion001();
+            return getAppVersionFromVersionsReply();
         }
 
-        private String getBlVersion001()
+        private String getBlVersionFromVersionsReply()
         {
             string appSwVersion, bootSwVersion;
-            GetTestCanVersionsImpl001(out appSwVersion, out bootSwVersion);
+            GetTestCanVersionsFromOneReply(out appSwVersion, out bootSwVersion);
             return bootSwVersion;
         }
 
-        private String getAppVersion001()
+        private String getAppVersionFromVersionsReply()
         {
             string appSwVersion, bootSwVersion;
-            GetTestCanVersionsImpl001(out appSwVersion, out bootSwVersion);
+            GetTestCanVersionsFromOneReply(out appSwVersion, out bootSwVersion);
             return appSwVersion;
         }
 
-        private String getBlVersion000()
+        private String getBlVersionDirect()
         {
             StdCanMessage msg = new StdCanMessage();
             StdCanMessage rxmsg = new StdCanMessage();
-            CanDriverInterface local = CanTemp;
+            CanDriverInterface canTemp = CanTemp;
             bool sent, rxok;
             int count = 0;
             int count2 = 0;
@@ -5833,7 +5761,7 @@ namespace CANopentool
                     } while (!sent && count < 100);
                     for (int i = 0; i < 100; i++)
                     {
-                        rxok = local.GetMessage(out rxmsg, 1000);
+                        rxok = canTemp.GetMessage(out rxmsg, 1000);
                         if (rxok)
                         {
                             if (rxmsg.id == 0x104)
@@ -5848,11 +5776,11 @@ namespace CANopentool
             return "Error";
         }
 
-        public String getAppVersion000()
+        public String getAppVersionDirect()
         {
             StdCanMessage msg = new StdCanMessage();
             StdCanMessage rxmsg = new StdCanMessage();
-            CanDriverInterface local = CanTemp;
+            CanDriverInterface canTemp = CanTemp;
             bool sent, rxok;
             int count = 0;
             int count2 = 0;
@@ -5873,7 +5801,7 @@ namespace CANopentool
                     } while (!sent && count < 100);
                     for (int i = 0; i < 100; i++)
                     {
-                        rxok = local.GetMessage(out rxmsg, 1000);
+                        rxok = canTemp.GetMessage(out rxmsg, 1000);
                         if (rxok)
                         {
                             if (rxmsg.id == 0x104)
@@ -5900,7 +5828,7 @@ namespace CANopentool
             };
             StdCanMessage msg = new StdCanMessage();
             StdCanMessage msgrx = new StdCanMessage();
-            CanDriverInterface local = CanTemp;
+            CanDriverInterface canTemp = CanTemp;
             bool rxok, sent;
             int count = 0;
             int ctrl = 0;
@@ -5919,7 +5847,7 @@ namespace CANopentool
 
                 for (int j = 0; j < 500; j++)
                 {
-                    rxok = local.GetMessage(out msgrx, 1000);
+                    rxok = canTemp.GetMessage(out msgrx, 1000);
                     if (rxok)
                     {
                         if (msgrx.id == 0x103)
@@ -5940,7 +5868,7 @@ namespace CANopentool
         {
             StdCanMessage msg = new StdCanMessage();
             StdCanMessage rxmsg = new StdCanMessage();
-            CanDriverInterface local = CanTemp;
+            CanDriverInterface canTemp = CanTemp;
             bool rxok, sent;
             int count =0;
             int ctrl = 0;
@@ -5958,7 +5886,7 @@ namespace CANopentool
                 } while (!sent && count < 100);
                 for (int j = 0; j < 500; j++)
                 {
-                    rxok = local.GetMessage(out rxmsg, 1000);
+                    rxok = canTemp.GetMessage(out rxmsg, 1000);
                     if (rxok)
                     {
                         if (rxmsg.id == 0x203)
@@ -5983,7 +5911,7 @@ namespace CANopentool
         {
             StdCanMessage msg = new StdCanMessage();
             StdCanMessage rxmsg = new StdCanMessage();
-            CanDriverInterface local = CanTemp;
+            CanDriverInterface canTemp = CanTemp;
             bool rxok, sent;
             int count = 0;
             int ctrl = 0;
@@ -6001,7 +5929,7 @@ namespace CANopentool
                 } while (!sent && count < 100);
                 for (int j = 0; j < 500; j++)
                 {
-                    rxok = local.GetMessage(out rxmsg, 1000);
+                    rxok = canTemp.GetMessage(out rxmsg, 1000);
                     if (rxok)
                     {
                         if (rxmsg.id == 0x206)
@@ -6026,7 +5954,7 @@ namespace CANopentool
         {
             StdCanMessage msg = new StdCanMessage();
             StdCanMessage rxmsg = new StdCanMessage();
-            CanDriverInterface local = CanTemp;
+            CanDriverInterface canTemp = CanTemp;
             bool rxok, sent;
             int count = 0;
             int ctrl = 0;
@@ -6044,7 +5972,7 @@ namespace CANopentool
                 } while (!sent && count < 100);
                 for (int j = 0; j < 500; j++)
                 {
-                    rxok = local.GetMessage(out rxmsg, 1000);
+                    rxok = canTemp.GetMessage(out rxmsg, 1000);
                     if (rxok)
                     {
                         if (rxmsg.id == 0x207)
@@ -6246,8 +6174,7 @@ namespace CANopentool
             get
             {
                 Stopwatch sw = CanTempSw;
-                long ms = sw.ElapsedMilliseconds;
-                return ms;
+                return sw.ElapsedMilliseconds;
             }
         }
 
@@ -6277,13 +6204,13 @@ namespace CANopentool
         private bool CalibrateVoltage(Int16 msgId, UInt16 refval)
         {
             StdCanMessage msg = new StdCanMessage();
-            CanDriverInterface local = CanTemp;
+            CanDriverInterface canTemp = CanTemp;
             bool sent = false;
             int count = 0;
             int count2 = 0;
-            bool x = false;
+            bool withinTolerance = false;
             int n = 0;
-            while (!x && n < 10)
+            while (!withinTolerance && n < 10)
             {
                 count = 0;
                 count2 = 0;
@@ -6296,7 +6223,7 @@ namespace CANopentool
                 {
                     do
                     {
-                        sent = local.SendMessage(msg);
+                        sent = canTemp.SendMessage(msg);
                         count2++;
                         if (!sent) { Thread.Sleep(1); }
                     } while (!sent && count2 < 100);
@@ -6324,18 +6251,18 @@ namespace CANopentool
                 }
                 if (m1 != null && m2 != null)
                 {
-                    x = true;
+                    withinTolerance = true;
                     for (int i = 0; i < 8; i++)
                     {
                         if (values[i] > refval * 1.003 || values[i] < refval * 0.997)
                         {
-                            x = false;
+                            withinTolerance = false;
                         }
                     }
                 }
                 ++n;
             }
-            return x;
+            return withinTolerance;
         }
 
         public bool Calibrate10V(UInt16 refval)
@@ -6355,17 +6282,17 @@ namespace CANopentool
         public bool CalibrateCurr(UInt16 refval, int input)
         {
             StdCanMessage msg = new StdCanMessage();
-            CanDriverInterface local = CanTemp;
+            CanDriverInterface canTemp = CanTemp;
             bool sent = false;
             int count =0;
             int count2 = 0;
-            bool x = false;
+            bool withinTolerance = false;
             int n = 0;
 
             if (input < 1 || input > 8)
                 return false;
 
-            while (!x && n < 10)
+            while (!withinTolerance && n < 10)
             {
                 count = 0;
                 count2 = 0;
@@ -6378,7 +6305,7 @@ namespace CANopentool
                 {
                     do
                     {
-                        sent = local.SendMessage(msg);
+                        sent = canTemp.SendMessage(msg);
                         count2++;
                         if (!sent) { Thread.Sleep(1); }
                     } while (!sent && count2 < 100);
@@ -6405,15 +6332,15 @@ namespace CANopentool
                 }
                 if (m1 != null || m2 != null)
                 {
-                    x = true;
+                    withinTolerance = true;
                     if (values[input - 1] > refval * 1.003 || values[input - 1] < refval * 0.997)
                     {
-                        x = false;
+                        withinTolerance = false;
                     }
                 }
                 ++n;
             }
-            return x;
+            return withinTolerance;
         }
 
         private int m_syncTime = 0;
@@ -6490,7 +6417,7 @@ namespace CANopentool
             StdCanMessage msg = new StdCanMessage();
             msg.id = (Int16)(0x600 + id);
             msg.length = 8;
-            msg.data[0] = 0x2f;
+            msg.data[0] = SdoConstants.SDO_COMMAND_INITIATE_DOWNLOAD_1BYTE;
             msg.data[1] = 0x51;
             msg.data[2] = 0x1f;
             msg.data[3] = 0x01;
@@ -6509,7 +6436,7 @@ namespace CANopentool
             StdCanMessage msg = new StdCanMessage();
             msg.id = (Int16)(0x600 + id);
             msg.length = 8;
-            msg.data[0] = 0x2B;
+            msg.data[0] = SdoConstants.SDO_COMMAND_INITIATE_DOWNLOAD_2BYTE;
             msg.data[1] = 0x07;
             msg.data[2] = 0x30;
             msg.data[3] = 0x00;
@@ -6528,7 +6455,7 @@ namespace CANopentool
             StdCanMessage msg = new StdCanMessage();
             msg.id = (Int16)(0x600 + id);
             msg.length = 8;
-            msg.data[0] = 0x2F;
+            msg.data[0] = SdoConstants.SDO_COMMAND_INITIATE_DOWNLOAD_1BYTE;
             msg.data[1] = 0x51;
             msg.data[2] = 0x1f;
             msg.data[3] = 0x01;

@@ -98,8 +98,7 @@ namespace CANopentool
 			// An index past the end gives an empty string instead of throwing, so Trim is always
 			// called on a non-null value, unless the array itself holds a null entry.
 			String arg = (arguments_size > index ? arguments[index] : String.Empty);
-			String result = arg.Trim();
-			return result;
+			return arg.Trim();
 			
 		}	//  GetArg(int index, String[] arguments = null)
 
@@ -118,7 +117,7 @@ namespace CANopentool
 		public static void PerformOperationsIfAny()
 		{
 			
-			if (!AnyTestCanCommandLineCanArgs) { return; }
+			if (!AnyCommandLineOperation) { return; }
 
 			// This flag starts true and is not changed in this class; when false, operations are
 			// skipped even if arguments were parsed.
@@ -140,7 +139,7 @@ namespace CANopentool
 #endregion
 
 
-		public static bool AnyTestCanCommandLineCanArgs
+		public static bool AnyCommandLineOperation
 		{ get {
 			
 			// Reading CurrentCommandLineOperation here triggers the one-time parse.
@@ -149,7 +148,7 @@ namespace CANopentool
 			
 			return true;
 			
-		} }		//  AnyTestCanCommandLineCanArgs		
+		} }		//  AnyCommandLineOperation		
 
 
 		public static CommandLineOperation CurrentCommandLineOperation

@@ -124,8 +124,7 @@ namespace CANopentool
             {
                 if (m_addSomeOfMyIrrelevantTestInfoOn == -1)
                     m_addSomeOfMyIrrelevantTestInfoOn = 0;
-                bool isOn = m_addSomeOfMyIrrelevantTestInfoOn == 0 ? false : true;
-                return isOn;
+                return m_addSomeOfMyIrrelevantTestInfoOn != 0;
             }
         }
         #endregion

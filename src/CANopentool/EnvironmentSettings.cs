@@ -85,19 +85,19 @@ namespace CANopentool
 
                 string path1 = Directory.GetCurrentDirectory();
 
-                string dllPath = string.Format(@"{0}\Ixxat.vci4.contract.dll", folderpath);
+                string contractDllPath = string.Format(@"{0}\Ixxat.vci4.contract.dll", folderpath);
 
-                string dllPath1 = string.Format(@"{0}\Ixxat.vci4.dll", folderpath);
+                string vci4DllPath = string.Format(@"{0}\Ixxat.vci4.dll", folderpath);
 
-                string dllPath2 = string.Format(@"{0}\vcinet.x86.dll", folderpath);
+                string vciNetDllPath = string.Format(@"{0}\vcinet.x86.dll", folderpath);
 
                 // The DLLs are loaded by path before the resolve handler is added; LoadFrom throws
                 // if a file is missing.
-                Assembly asmCom = Assembly.LoadFrom(dllPath);
+                Assembly asmCom = Assembly.LoadFrom(contractDllPath);
 
-                Assembly asm1 = Assembly.LoadFrom(dllPath1);
+                Assembly vci4Assembly = Assembly.LoadFrom(vci4DllPath);
 
-                Assembly asmNorm = Assembly.LoadFrom(dllPath2);
+                Assembly vciNetAssembly = Assembly.LoadFrom(vciNetDllPath);
 
                 if (folderpath != null)
                 {
@@ -141,23 +141,14 @@ namespace CANopentool
         {
             Console.WriteLine("KKK");
 
-            Assembly retVal = null;
-
-            return retVal;
+            return null;
         }
 
         public static string VCI4InstallFolder
         {
             get
             {
-                string folder = Vci4FolderPath;
-
-                if (folder != null)
-                {
-                    return folder;
-                }
-
-                return null;
+                return Vci4FolderPath;
             }
         }
 
@@ -165,14 +156,7 @@ namespace CANopentool
         {
             get
             {
-                string folder = Vci3FolderPath;
-
-                if (folder != null)
-                {
-                    return folder;
-                }
-
-                return null;
+                return Vci3FolderPath;
             }
         }
         #endregion SelectVciToUseBasedOnIxxatInstallationsFound
@@ -381,9 +365,7 @@ namespace CANopentool
             
             if(!found) return false;  //K not found in Dictionary.
 
-            if (IsPartOf(v, vInDictionary)) return true;
-            
-            return false;
+            return IsPartOf(v, vInDictionary);
         }
 
         #endregion   //UseAppConsole
@@ -454,7 +436,7 @@ namespace CANopentool
             // "ixxat-vci3", and "1" matches "10" or "0.1".
             if(s.Length < part.Length) return false;
 
-            var funcIndexFoundForPart = new List<string>() { part };
+            var acceptedSpellings = new List<string>() { part };
 
 
             // 0/off/false and 1/on/true are treated as equivalent spellings, so "AppConsole=on"
@@ -464,39 +446,39 @@ namespace CANopentool
             switch(partTrim)
             {
                 case "0":
-                    funcIndexFoundForPart.Add("off");
-                    funcIndexFoundForPart.Add("false");
+                    acceptedSpellings.Add("off");
+                    acceptedSpellings.Add("false");
                     break;
                 case "off":
-                    funcIndexFoundForPart.Add("0");
-                    funcIndexFoundForPart.Add("false");
+                    acceptedSpellings.Add("0");
+                    acceptedSpellings.Add("false");
                     break;
                 case "false":
-                    funcIndexFoundForPart.Add("0");
-                    funcIndexFoundForPart.Add("off");
+                    acceptedSpellings.Add("0");
+                    acceptedSpellings.Add("off");
                     break;
                 case "1":
-                    funcIndexFoundForPart.Add("on");
-                    funcIndexFoundForPart.Add("true");
+                    acceptedSpellings.Add("on");
+                    acceptedSpellings.Add("true");
                     break;
                 case "on":
-                    funcIndexFoundForPart.Add("1");
-                    funcIndexFoundForPart.Add("true");
+                    acceptedSpellings.Add("1");
+                    acceptedSpellings.Add("true");
                     break;
                 case "true":
-                    funcIndexFoundForPart.Add("1");
-                    funcIndexFoundForPart.Add("on");
+                    acceptedSpellings.Add("1");
+                    acceptedSpellings.Add("on");
                     break;
                 default:
                     break;
             }
 
-            int funcIndexFound;
+            int foundIndex;
             
-            foreach(var part2 in funcIndexFoundForPart)
+            foreach(var spelling in acceptedSpellings)
             {
-                funcIndexFound = s.IndexOf(part2, StringComparison.InvariantCultureIgnoreCase);
-                if(funcIndexFound != -1) return true;
+                foundIndex = s.IndexOf(spelling, StringComparison.InvariantCultureIgnoreCase);
+                if(foundIndex != -1) return true;
             }
 
             return false;
@@ -510,8 +492,7 @@ namespace CANopentool
             // defaults.
             if(string.IsNullOrWhiteSpace(settingsFilePath))
             {
-                retVal = new Dictionary<string, string>();
-                return retVal;
+                return new Dictionary<string, string>();
             }
 
             string exTrace = null;
@@ -519,9 +500,7 @@ namespace CANopentool
 
             if(!File.Exists(settingsFilePath))
             {
-                retVal = new Dictionary<string, string>();
-
-                return retVal;
+                return new Dictionary<string, string>();
             }
 
             try
@@ -538,11 +517,11 @@ namespace CANopentool
 
                 // Duplicate keys are grouped and the first occurrence in the file wins, so a later
                 // line can never override an earlier one. Key matching is case-sensitive.
-                var d1 = tuples.GroupBy(t => t.Item1).ToDictionary((g => g.Key), (g => g.ToList()));
+                var tuplesByKey = tuples.GroupBy(t => t.Item1).ToDictionary((g => g.Key), (g => g.ToList()));
 
-                var d2 = d1.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.First().Item2);
+                var firstValueByKey = tuplesByKey.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.First().Item2);
 
-                retVal = d2;
+                retVal = firstValueByKey;
             }
             catch(Exception ex)
             {
@@ -611,9 +590,7 @@ namespace CANopentool
             var sn = s.Replace("\r\n", "\n");
 
 
-            var lines = sn.Split('\n').ToList();
-
-            return lines;
+            return sn.Split('\n').ToList();
         }
         #endregion SettingsDictionary
 
@@ -752,14 +729,14 @@ namespace CANopentool
 
                     var dict = ToDict(envs);
 
-                    // Only a diagnostic listing; s11 and pFilesDict do not feed the folder list,
+                    // Only a diagnostic listing; programFilesListing and pFilesDict do not feed the folder list,
                     // which comes from goodEnvs below.
                     var pFilesDict = dict.Where(kvp => kvp.Value.IndexOf("\\Program Fi", StringComparison.InvariantCultureIgnoreCase) != -1 &&
                                                        kvp.Key.IndexOf("Prog", StringComparison.InvariantCultureIgnoreCase) == 0).
                                           ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
 
 
-                    var s11 = string.Join("\r\n", pFilesDict.Select(kvp => string.Format("<[<{0}>]>=<[<{1}>]>", kvp.Key.PadRight(40), kvp.Value)));
+                    var programFilesListing = string.Join("\r\n", pFilesDict.Select(kvp => string.Format("<[<{0}>]>=<[<{1}>]>", kvp.Key.PadRight(40), kvp.Value)));
 
 
                     // Keys must start with "ProgramFiles" or "ProgramW6432", case-insensitive, so

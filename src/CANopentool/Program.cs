@@ -41,7 +41,7 @@ namespace CANopentool
         {
             get
             {
-                if (CommandLineOperations.AnyTestCanCommandLineCanArgs)
+                if (CommandLineOperations.AnyCommandLineOperation)
                 {
                     return false;
                 }
@@ -56,19 +56,10 @@ namespace CANopentool
                     {
                         if (UseAppConsoleInDebugger)
                         {
-                            res = true;
-                            if (res)
-                            {
-                                return true;
-                            }
+                            return true;
                         }
                     }
-                    if (res)
-                    {
-                        return true;
-                    }
-                    else
-                        return false;
+                    return res;
                 }
             }
         }
@@ -141,7 +132,7 @@ namespace CANopentool
             }
             // Test operations run before the window is created; Application.Run is still reached
             // afterwards.
-            if (CommandLineOperations.AnyTestCanCommandLineCanArgs)
+            if (CommandLineOperations.AnyCommandLineOperation)
             {
                 CommandLineOperations.PerformOperationsIfAny();
             }

@@ -15,16 +15,14 @@ namespace CANopentool
         public static int Parse2Int( ComboBox src )
         {
             string text = src == null ? string.Empty : src.Text;
-            int result = Parse2Int( text );
-            return result;
+            return Parse2Int( text );
 
         }
 
         public static int Parse2Int( TextBoxBase src )
         {
             string text = src == null ? string.Empty : src.Text;
-            int result = Parse2Int( text );
-            return result;
+            return Parse2Int( text );
         }
 
         /// <summary>
@@ -45,22 +43,19 @@ namespace CANopentool
             {
                 value = max;
             }
-            int result = (int)value;
-            return result;
+            return (int)value;
         }
 
         public static uint Parse2UInt( ComboBox src )
         {
             string text = src == null ? string.Empty : src.Text;
-            uint result = Parse2UInt( text );
-            return result;
+            return Parse2UInt( text );
         }
 
         public static uint Parse2UInt( TextBoxBase src )
         {
             string text = src == null ? string.Empty : src.Text;
-            uint result = Parse2UInt( text );
-            return result;
+            return Parse2UInt( text );
         }
 
         /// <summary>
@@ -185,8 +180,7 @@ namespace CANopentool
         public static uint Parse2UInt( DataGridViewRow src, string srcColumn )
         {
             string text = src.Cells[srcColumn].Value.ToString();
-            uint result = Parse2UInt( text );
-            return result;
+            return Parse2UInt( text );
         }
 
         /// <summary>
@@ -198,10 +192,10 @@ namespace CANopentool
         {
             if( op == null ) { op = string.Empty; }
             string ret = "?";
-            string fop = op.Trim();
-            string fopup = fop.ToUpper();
-            int l = fopup.Length;
-            const string fsection = "{0} ";
+            string opName = op.Trim();
+            string opUpper = opName.ToUpper();
+            int l = opUpper.Length;
+            const string sectionFormat = "{0} ";
             string section;
             if( l == 0 )
             {
@@ -209,9 +203,9 @@ namespace CANopentool
             }
             else
             {
-                section = string.Format( fsection, fop );
+                section = string.Format( sectionFormat, opName );
             }
-            switch( fopup )
+            switch( opUpper )
             {
                 case "READ":
                     {
@@ -369,15 +363,13 @@ namespace CANopentool
                     s = string.Format( "0x{0}", s );
                     return s;
                 default:
-                    string s2 = result.ToString();
-                    return s2;
+                    return result.ToString();
             }
         }
 
         public static NumberStatus GetNumberStatus( TextBoxBase tb )
         {
-            NumberStatus ns = GetNumberStatus( tb == null ? null : tb.Text );
-            return ns;
+            return GetNumberStatus( tb == null ? null : tb.Text );
         }
 
         /// <summary>
@@ -399,7 +391,7 @@ namespace CANopentool
         }
 
         /// <summary>
-        /// ToUIntNImpl selects the parser. 0 uses ToUIntN00; 1, or any other value, uses the
+        /// ToUIntNImpl selects the parser. 0 uses ToUIntNDirect; 1, or any other value, uses the
         /// NumberParse-based ToUInt.
         /// </summary>
         public static uint? ToUIntN( string s )
@@ -407,7 +399,7 @@ namespace CANopentool
             NumberStatus ns = NumberStatus.NoNumber;
             switch( ToUIntNImpl )
             {
-                case 0: return ToUIntN00( s );
+                case 0: return ToUIntNDirect( s );
                 case 1: return ToUInt( s, out ns );
             }
             return ToUInt( s, out ns );
@@ -439,17 +431,17 @@ namespace CANopentool
         /// Follows the same 'x'/letter/decimal detection rules as NumberParse, but reports only the
         /// value and not the notation.
         /// </summary>
-        public static uint? ToUIntN00( string s )
+        public static uint? ToUIntNDirect( string s )
         {
             if( s == null )
             {
                 s = string.Empty;
             }
             int l = s.Length - 1;
-            int ax = s.IndexOf( "x", 0, StringComparison.InvariantCultureIgnoreCase );
-            if( ax == -1 )
+            int xIndex = s.IndexOf( "x", 0, StringComparison.InvariantCultureIgnoreCase );
+            if( xIndex == -1 )
             {
-                if( HasHexDigit( s ) )
+                if( HasHexLetter( s ) )
                 {
                     uint v;
                     if( false == uint.TryParse( s, NumberStyles.HexNumber, null, out v ) )
@@ -459,15 +451,15 @@ namespace CANopentool
                     return v;
                 }
             }
-            if( ax != -1 )
+            if( xIndex != -1 )
             {
-                if( ax == l )
+                if( xIndex == l )
                 {
                     return null;
                 }
-                int strst = ax + 1;
-                int strln = (1 + l) - strst;
-                s = s.Substring( strst, strln );
+                int digitsStart = xIndex + 1;
+                int digitsLength = (1 + l) - digitsStart;
+                s = s.Substring( digitsStart, digitsLength );
                 uint v;
                 if( false == uint.TryParse( s, NumberStyles.HexNumber, null, out v ) )
                 {
@@ -503,12 +495,7 @@ namespace CANopentool
             bool parseDecimal = false;
             {
                 NumberStatus numberstatus;
-                bool ok = NumberParse( s, parseDecimal, out numberstatus, out value );
-                if( ok == false )
-                {
-                    return false;
-                }
-                return true;
+                return NumberParse( s, parseDecimal, out numberstatus, out value );
             }
         }
 
@@ -516,12 +503,7 @@ namespace CANopentool
         {
             bool parseDecimal = true;
             {
-                bool ok = NumberParse( s, parseDecimal, out numberStatus, out value );
-                if( ok == false )
-                {
-                    return false;
-                }
-                return true;
+                return NumberParse( s, parseDecimal, out numberStatus, out value );
             }
         }
 
@@ -539,10 +521,10 @@ namespace CANopentool
                 s = string.Empty;
             }
             int l = s.Length - 1;
-            int ax = s.IndexOf( "x", 0, StringComparison.InvariantCultureIgnoreCase );
-            if( ax == -1 )
+            int xIndex = s.IndexOf( "x", 0, StringComparison.InvariantCultureIgnoreCase );
+            if( xIndex == -1 )
             {
-                if( HasHexDigit( s ) )
+                if( HasHexLetter( s ) )
                 {
                     uint v;
                     if( false == uint.TryParse( s, NumberStyles.HexNumber, null, out v ) )
@@ -554,16 +536,16 @@ namespace CANopentool
                     return true;
                 }
             }
-            if( ax != -1 )
+            if( xIndex != -1 )
             {
                 // A text ending in 'x' has no digits to parse and is rejected.
-                if( ax == l )
+                if( xIndex == l )
                 {
                     return false;
                 }
-                int strst = ax + 1;
-                int strln = (1 + l) - strst;
-                s = s.Substring( strst, strln );
+                int digitsStart = xIndex + 1;
+                int digitsLength = (1 + l) - digitsStart;
+                s = s.Substring( digitsStart, digitsLength );
                 uint v;
                 if( false == uint.TryParse( s, NumberStyles.HexNumber, null, out v ) )
                 {
@@ -599,24 +581,23 @@ namespace CANopentool
         /// Only the letters a-f and A-F count here; plain digits never make this true, since they
         /// are also valid decimal.
         /// </summary>
-        public static bool HasHexDigit( string s )
+        public static bool HasHexLetter( string s )
         {
-            bool ret = false;
             if( string.IsNullOrEmpty( s ) )
             {
-                return ret;
+                return false;
             }
             foreach( var ch in s )
             {
-                if( IsHexDigitSpecial( ch ) )
+                if( IsHexLetter( ch ) )
                 {
                     return true;
                 }
             }
-            return ret;
+            return false;
         }
 
-        public static bool IsHexDigitSpecial( char ch )
+        public static bool IsHexLetter( char ch )
         {
             if( ch >= 'a' && ch <= 'f' )
             {
@@ -638,7 +619,7 @@ namespace CANopentool
             {
                 return true;
             }
-            else if( IsHexDigitSpecial( ch ) )
+            else if( IsHexLetter( ch ) )
             {
                 return true;
             }
@@ -669,17 +650,17 @@ namespace CANopentool
                 else
                 {
                     string sep = "x";
-                    int ind = text.IndexOf( sep );
-                    if( ind != -1 )
+                    int xIndex = text.IndexOf( sep );
+                    if( xIndex != -1 )
                     {
-                        int st = ind + sep.Length;
+                        int digitsStart = xIndex + sep.Length;
                         int l = text.Length - 1;
-                        int l2 = 1 + (l - st);
+                        int digitsLength = 1 + (l - digitsStart);
                         // A trailing 'x' such as "0x" yields an empty string, which the callers'
                         // TryParse rejects, so they return 0.
-                        result = l2 <= 0
+                        result = digitsLength <= 0
                             ? string.Empty
-                            : text.Substring( st, l2 );
+                            : text.Substring( digitsStart, digitsLength );
                     }
                 }
             }
