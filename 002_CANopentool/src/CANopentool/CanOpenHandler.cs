@@ -962,7 +962,7 @@ namespace CANopentool
         /// </summary>
         public bool ExecuteCommandLineCommands()
         {
-            if (CommandLineOperations.AnyTestCanCommandLineCanArgs == false)
+            if (CommandLineOperations.AnyCommandLineOperation == false)
             {
                 return false;
             }
