@@ -84,19 +84,8 @@ namespace CANopentool.Tests
                 Assert.Equal(500, baudRate);
                 Assert.Equal(1u, net);
 
-                using (VirtualPort bus = VirtualCanBus.Attach())
-                {
-                    bus.BitRate = 500;
-                    handler.RestartCAN();
-                    // As the program does after a CAN init, give the handler's receive thread time to start.
-                    Thread.Sleep(200);
-
-                    Assert.True(EnvironmentSettings.WasMostRecentCanInitOk);
-                    Assert.Null(handler.GetSdoValue(0x1000, 0, Node));
-                    VirtualFrame frame;
-                    Assert.True(bus.Receive(out frame, 0));
-                    Assert.Equal(0x600u + Node, frame.Id);
-                }
+                AssertRestartStaysAt500(handler);
+                Assert.True(EnvironmentSettings.WasMostRecentCanInitOk);
             }
             finally
             {
@@ -115,21 +104,30 @@ namespace CANopentool.Tests
             try
             {
                 Assert.True(handler.Init(new VCIDriver(), 500, 1));
-                using (VirtualPort bus = VirtualCanBus.Attach())
-                {
-                    bus.BitRate = 500;
-                    handler.RestartCAN();
-                    Thread.Sleep(200);
-
-                    Assert.Null(handler.GetSdoValue(0x1000, 0, Node));
-                    VirtualFrame frame;
-                    Assert.True(bus.Receive(out frame, 0));
-                    Assert.Equal(0x600u + Node, frame.Id);
-                }
+                AssertRestartStaysAt500(handler);
             }
             finally
             {
                 handler.Close();
+            }
+        }
+
+        /// <summary>
+        /// After Restart CAN, a request reaches a port at 500 and the unit, at 250, does not answer.
+        /// </summary>
+        private static void AssertRestartStaysAt500(CanOpenHandler handler)
+        {
+            using (VirtualPort bus = VirtualCanBus.Attach())
+            {
+                bus.BitRate = 500;
+                handler.RestartCAN();
+                // As the program does after a CAN init, give the handler's receive thread time to start.
+                Thread.Sleep(200);
+
+                Assert.Null(handler.GetSdoValue(0x1000, 0, Node));
+                VirtualFrame frame;
+                Assert.True(bus.Receive(out frame, 0));
+                Assert.Equal(0x600u + Node, frame.Id);
             }
         }
 
