@@ -334,7 +334,7 @@ namespace CANopentool.Tests
                 this.Get<Button>("button29Outp").PerformClick();
                 this.Get<Button>("button30Outp").PerformClick();
                 this.Get<Button>("button54Outp").PerformClick();
-                Assert.Equal(new string[] { "01 01", "80 01", "00 20", "01 20" }, bus.Frames(0x000));
+                Assert.Equal(new string[] { "01 01", "80 01", "81 20", "01 20" }, bus.Frames(0x000));
             }
             Assert.Empty(this.m_messages);
             this.WriteAll(0x2002, 8, 1, 0);

@@ -143,6 +143,25 @@ namespace CANopentool.Tests
             Assert.Equal("???", Interpret("0x105 01"));
         }
 
+        // ---- Conformance test script ----
+
+        [Fact]
+        public void ConformanceScriptItemKeepsItsLinesAndPrintsFramesInScriptForm()
+        {
+            string script = "//<<====>><<====>><<====>><<====>><<====>><<====>\n" +
+                "NMT 1 2 boot\nThe node boots and reports\n" +
+                new string('\u2014', 27) + "\n" +
+                "Test CAN  : CAN1  000 Tx SD  2  81 01\nTest CAN  : CAN1  701 Rx SD  1  00\n";
+            ConfTestItem item = CANopenConformanceTest.Convert2ConfTestItems(script).Single();
+
+            List<MessageTuple> frames = item.Messages.Where(m => m.HasData).ToList();
+
+            Assert.Equal(new string[] { "Test CAN  : CAN1  000 Tx SD  2  81 01 ", "Test CAN  : CAN1  701 Rx SD  1  00 " },
+                frames.Select(m => m.InConfTestFormat));
+            Assert.Equal(2, item.TestExecutionLineCount);
+            Assert.Single(item.ReconstruectedBase.Split('\n'), l => l.Contains("NMT 1 2 boot"));
+        }
+
         // ---- ICM record ----
 
         private static IxIcmValues NewIcmRecord()

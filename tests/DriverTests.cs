@@ -133,15 +133,18 @@ namespace CANopentool.Tests
 
         /// <summary>
         /// SimCanDriver sends the one-byte diagnostics requests on 0x559, and the answers make the
-        /// report.
+        /// report; Init on a net other than 1 or 2 fails, and a short session times its waits and
+        /// its use from its last read, not from when it was made.
         /// </summary>
         [Fact]
         public void SimCanSendsShortDiagnosticsRequests()
         {
             CanOpenHandler handler = new CanOpenHandler();
+            SimCanDriver driver = new SimCanDriver();
             try
             {
-                Assert.True(handler.Init(new SimCanDriver(), 250, 1));
+                Assert.False(driver.Init(250, 3));
+                Assert.True(handler.Init(driver, 250, 1));
                 Thread.Sleep(200);
                 string report = null;
                 using (ManualResetEvent ready = new ManualResetEvent(false))
@@ -154,6 +157,17 @@ namespace CANopentool.Tests
                     Assert.True(ready.WaitOne(5000));
                 }
                 Assert.Contains("PowerOnCount", report);
+
+                // A session a while old still waits its whole timeout and counts as in use after.
+                CanDriverInterface session = driver.CreateTemporaryInterface();
+                session.AddRxId(0x7FF);
+                Thread.Sleep(1500);
+                StdCanMessage frame;
+                System.Diagnostics.Stopwatch waited = System.Diagnostics.Stopwatch.StartNew();
+                Assert.False(session.GetMessage(out frame, 400));
+                Assert.InRange(waited.ElapsedMilliseconds, 400, 1000);
+                Assert.True(driver.HasTemporaryInterfaceBeenInUseSince(session, 1000));
+                driver.DisconnectTemporaryInterface(session);
             }
             finally
             {

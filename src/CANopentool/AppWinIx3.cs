@@ -1162,9 +1162,9 @@ namespace CANopentool{
 
         public void forceRestart()
         {
-            // NMT command 0 and then command 1 go to node 0x20, with one-second waits between
+            // Reset node and then Enter operational go to node 0x20, with one-second waits between
             // them. The UI thread is blocked for about two seconds.
-            canOpenHandler.SendNMTMessage(0, 0x20);
+            canOpenHandler.SendNMTMessage((uint)CANopenMasterCmd.ResetNode, 0x20);
             System.Threading.Thread.Sleep(1000);
             canOpenHandler.SendNMTMessage((uint)CANopenMasterCmd.EnterOperational, 0x20);
             System.Threading.Thread.Sleep(1000);

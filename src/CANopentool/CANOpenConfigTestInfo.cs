@@ -300,12 +300,8 @@ namespace CANopentool {
             return CANOpenInterpetMessage.GetCanMsgInLogFormat(mt);
 
         }
-        /// <summary>
-        /// Returns the log format, not the conference-test format produced by the tuple and
-        /// raw-field overloads.
-        /// </summary>
         public static String GetCanMsgInConfTestFormat(MessageTuple mt) {
-            return CANOpenInterpetMessage.GetCanMsgInLogFormat(mt);
+            return GetCanMsgInConfTestFormat(mt.Tuple);
         }
         public static String GetCanMsgInConfTestFormat(Tuple<UInt32, Boolean, Byte[], String, Object> mt) {
             var canId = mt.Item1;
@@ -509,16 +505,14 @@ namespace CANopentool {
                 if (TestShortDescLines != null) {
                     buf.AddRange(TestShortDescLines);
                 }
-                // Prepends a blank line, the Id, a blank line and the short-description lines to
-                // TestExecutionLines itself, so the list grows by these entries and
-                // TestExecutionLinesS changes if it is built after this. Messages is cached, so
-                // the insertion happens only once per item.
-                testExecutionLines.InsertRange(0, buf);
+                // A blank line, the Id, a blank line and the short-description lines come before
+                // a copy of TestExecutionLines; the item's own lines stay as they are.
+                buf.AddRange(testExecutionLines);
                 // Every line yields one MessageTuple; lines that do not parse as CAN messages
                 // become description-only entries, so the message count equals the line count
-                // after insertion.
+                // of buf.
                 m_messages =
-                (from i in testExecutionLines
+                (from i in buf
                  select ConvertToMessageTuple(i)).ToList()
                  ;
                 MessageTuple.AssignNumbers(m_messages);
@@ -764,8 +758,7 @@ namespace CANopentool {
                 if (localTestExecutionCount == 0)
                     return String.Empty;
 
-                // Cached on first read; lines added later, for example by Messages, are missing
-                // from the cached text.
+                // Cached on first read; lines added later are missing from the cached text.
                 m_testExecutionLinesS = 
                     String.Join("\r\n", localTestExecutionLines);
 

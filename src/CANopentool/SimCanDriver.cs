@@ -71,11 +71,12 @@ namespace CANopentool
         /// <returns>True, if successful.</returns>
         public bool Init(int baudrate, uint net)
         {
-            // Any net other than 1 or 2 leaves the handle unchanged, and Init still returns true.
+            // Any net other than 1 or 2, like a failed CanOpen, leaves the handle 0 and fails.
+            hInterface = 0;
             if (net == 1) hInterface = SimCan.CanOpen("CAN1");
             if (net == 2) hInterface = SimCan.CanOpen("CAN2");
 
-            return true;
+            return hInterface != 0;
         }
 
         /// <summary>
@@ -351,17 +352,18 @@ namespace CANopentool
         public CanDriverInterface RealInterface;
 
         /// <summary>
-        /// Stop followed by Start resumes the stopwatch instead of zeroing it, so the elapsed time
-        /// keeps accumulating from the earliest start.
+        /// The elapsed time counts again from zero.
         /// </summary>
         void RestartPutStopwatch()
         {
             m_rxPutStopwatch.Stop();
+            m_rxPutStopwatch.Reset();
             m_rxPutStopwatch.Start();
         }
         void RestartGetStopwatch()
         {
             m_rxGetStopwatch.Stop();
+            m_rxGetStopwatch.Reset();
             m_rxGetStopwatch.Start();
         }
 
